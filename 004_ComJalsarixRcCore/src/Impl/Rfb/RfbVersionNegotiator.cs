@@ -1,0 +1,20 @@
+namespace Com.Jalsarix.RcCore.Impl.Rfb
+{
+    /// <summary>
+    /// Base implementation for all RfbVersion classes. Manages the version
+    /// exchange process and mediates between specific sub versions.
+    /// </summary>
+    internal class RfbVersionNegotiator : RfbHandler
+    {
+        /// <summary>
+        /// Only the hello and version PDUs are loaded here, because only the version exchange takes
+        /// place before a sub-version is chosen.
+        /// </summary>
+        protected override void LoadPdus()
+        {
+            helloMsg = new V01_00.RfbHelloMsgV01_00();
+            versionMsgIn = new V01_00.RfbVersionMsgV01_00();
+            versionMsgOut = new V01_00.RfbVersionMsgV01_00();
+        }
+    }
+}

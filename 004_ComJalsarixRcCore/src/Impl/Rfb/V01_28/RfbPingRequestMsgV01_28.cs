@@ -1,0 +1,36 @@
+using Com.Jalsarix.Core.Impl;
+using Com.Jalsarix.RcCore.Impl.Rfb.Pdu;
+
+
+namespace Com.Jalsarix.RcCore.Impl.Rfb.V01_28
+{
+    internal class RfbPingRequestMsgV01_28 : RfbPingRequestMsg
+    {
+        public override void Read( MonitoringDataInputStream sIn, bool skipType )
+        {
+            if( !skipType )
+            {
+                sIn.ReadByte(); //  type
+            }
+
+            // Three pad bytes put the serial on a 4-byte boundary.
+            sIn.ReadByte();	//  pad
+            sIn.ReadByte();	//  pad
+            sIn.ReadByte();	//  pad
+
+            Serial = sIn.ReadUnsignedInt();
+        }
+        public override void Write(MonitoringDataOutputStream sOut)
+        {
+            // Sent with the ping type; the server answers with a reply carrying the same serial.
+            WriteByte( (byte ) RfbMessageType.rfbMsgClientPing);
+            WriteByte( 0 );	//  pad
+            WriteByte( 0 );	//  pad
+            WriteByte( 0 );	//  pad
+            WriteUnsignedInt(this.Serial);
+
+            sOut.Write( this );
+        }
+
+     }
+}

@@ -1,0 +1,8 @@
+namespace Com.Jalsarix.VmCore.Impl.Msp
+{
+    using Com.Jalsarix.Core.Impl;
+
+    internal abstract class MspMessage : ProtocolMessage
+    {
+    }
+}
