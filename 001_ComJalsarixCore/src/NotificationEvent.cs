@@ -32,6 +32,62 @@ namespace Com.Jalsarix.Core
             SeverityDebug   = 3
         }
 
+        /// <summary>
+        /// The device's error codes that RfbNotificationEvent explains to the user, by their
+        /// ErrorCodes constants; the four with no constant take free numbers of their subgroup.
+        /// </summary>
+        public enum ErrorCodes
+        {
+            INVALID_PRIVILEGE = Core.ErrorCodes.PP_ERR_RFB_NO_PERM,
+            INVALID_USER = 0x10000004,
+            INVALID_LOGIN = Core.ErrorCodes.PP_ERR_RFB_AUTH_FAILED,
+            VM_SHARE_MODE_OFF = Core.ErrorCodes.PP_ERR_RFB_VM_SHARE_DENIED,
+            VM_FS_CONNECT_DENIED = Core.ErrorCodes.PP_ERR_RFB_VM_MFS_CONN_DENIED,
+            VM_FS_ACCESS_DENIED = Core.ErrorCodes.PP_ERR_RFB_VM_MFS_CONN_FAILED,
+            VM_LIMIT_EXCEEDED = Core.ErrorCodes.PP_ERR_RFB_TOO_MANY_VM_CLIENTS,
+            VM_COMM_ERROR = Core.ErrorCodes.PP_ERR_RFB_VM_MFS_BAD_PARAMETER,
+            VM_ALTERNATE_INTERFACE_OPEN = Core.ErrorCodes.PP_ERR_RFB_VM_ALREADY_OTHER_SESSION,
+            NO_VM_PERMISSION = Core.ErrorCodes.PP_ERR_RFB_VM_PERMISSION_DENIED,
+            DEVICE_IN_USE = Core.ErrorCodes.PP_ERR_RFB_VM_DRIVE_BUSY,
+            EXCLUSIVE_ACCESS_ACTIVE = Core.ErrorCodes.PP_ERR_RFB_EXCL_ACCESS,
+            NO_PORT_ACCESS = Core.ErrorCodes.PP_ERR_RFB_KVM_PORT_DENIED,
+            MAX_PORT_CONN_REACHED = Core.ErrorCodes.PP_ERR_RFB_TOO_MANY_CLIENTS,
+            OPEN_CONNECTION_FAILED = Core.ErrorCodes.PP_ERR_RFB_PORT_CONNECT_FAILED,
+            MAX_KVM_CONN_REACHED = Core.ErrorCodes.PP_ERR_RFB_ALL_LINKS_BUSY,
+            VM_SHARE_DISCONNECTED = Core.ErrorCodes.PP_ERR_RFB_SWITCHING_VM_SHARE_DENIED,
+            AUDIO_SHARE_DISCONNECTED = Core.ErrorCodes.PP_ERR_RFB_SWITCH_AUDIO_SHARE_DENIED,
+            REMOTE_ACCESS_NOT_ALLOWED = Core.ErrorCodes.PP_ERR_RFB_REMOTE_ACCESS_DENIED,
+            LOCAL_DEV_FIRMWARE_VERSION_OLD = Core.ErrorCodes.PP_WARN_RFB_CIM_FW_UPGRADE_AVAILABLE,
+            USB_CONNECTION_PROFILE_CHANGE_NOT_ALLOWED = Core.ErrorCodes.PP_ERR_RFB_USB_PROFILE_SWITCH_DENIED,
+            LOCAL_DEV_NOT_SUPPORTED = Core.ErrorCodes.PP_WARN_RFB_USB_PROFILE_NOT_PREFERRED,
+            USB_CONNECTION_PROFILE_INVALID = Core.ErrorCodes.PP_ERR_RFB_USB_PROFILE_NOT_APPLICABLE,
+            INVALID_MESSAGE = Core.ErrorCodes.PP_ERR_RFB_PROTO_ERROR,
+            UNKNOWN_OPCODE = Core.ErrorCodes.PP_ERR_RFB_UNEXPECTED,
+            UNKNOWN_ENCODING_TYPE = 0x10040006,
+            ENCODING_ERROR = 0x10040007,
+            SSL_NON_SECURE_CONNECTION = Core.ErrorCodes.PP_ERR_RFB_NO_SSL_CONN,
+            CONNECT_TO_TARGET_FAILED = Core.ErrorCodes.PP_ERR_RFB_MM_SSH_CONN_FAILED,
+            PORT_GROUP_CONNECTION_CLOSED = Core.ErrorCodes.PP_INFO_RFB_DISCONNECT_FORCE_CONN,
+            INTERNAL_ERROR = Core.ErrorCodes.PP_ERR_RFB_INTERNAL_ERROR,
+        }
+
+        /// <summary>
+        /// Codes the GUI compares: the device's "switched to port" info ends a connect.
+        /// </summary>
+        public enum GuiEvent
+        {
+            ConnectCompleted = Core.ErrorCodes.PP_INFO_RFB_SWITCH_COMPLETED,
+        }
+
+        /// <summary>
+        /// Codes of the frame grabber's status reports (RFB subgroup 09, info).
+        /// </summary>
+        public enum FrameGrabberEvent
+        {
+            ConDevStatus = 0x12090001,
+            UsbProfileUpdated = 0x12090002,
+        }
+
         private const byte upperNibbleMask = 0xf0;
         private const byte lowerNibbleMask = 0x0f;
 

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.IO;
 
 using Com.Jalsarix.KxGui.Dialogs;
-using Com.Jalsarix.Util;
 using Com.Jalsarix.KxGui.Common;
 using Com.Jalsarix.KxGui.Preferences;
 using Com.Jalsarix.KxGui.KxGuiFacade;

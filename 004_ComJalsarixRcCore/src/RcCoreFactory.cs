@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using log4net;
 using Com.Jalsarix.RcCore.Impl;
-using Com.Jalsarix.Util;
 
 namespace Com.Jalsarix.RcCore
 {

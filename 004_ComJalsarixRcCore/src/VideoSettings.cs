@@ -1,6 +1,5 @@
 using System;
 using Com.Jalsarix.Core;
-using Com.Jalsarix.Util;
 
 namespace Com.Jalsarix.RcCore
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Windows.Forms;
-using Com.Jalsarix.Core.NotificationHandler;
+using static Com.Jalsarix.Core.NotificationHandler;
 using Com.Jalsarix.SmartCard.Impl;
 
 namespace Com.Jalsarix.SmartCard

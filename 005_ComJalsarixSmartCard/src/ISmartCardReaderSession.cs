@@ -1,4 +1,4 @@
-using Com.Jalsarix.Core.NotificationHandler;
+using static Com.Jalsarix.Core.NotificationHandler;
 
 namespace Com.Jalsarix.SmartCard
 {

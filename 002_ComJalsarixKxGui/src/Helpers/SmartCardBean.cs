@@ -8,7 +8,7 @@ namespace Com.Jalsarix.KxGui.Helpers
     using System.Windows.Forms;
 
     using Com.Jalsarix.Core;
-    using Com.Jalsarix.Core.NotificationHandler;
+    using static Com.Jalsarix.Core.NotificationHandler;
     using Com.Jalsarix.SmartCard;
 
     /// <summary>

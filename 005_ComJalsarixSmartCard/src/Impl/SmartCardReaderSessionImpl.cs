@@ -6,7 +6,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Com.Jalsarix.Core;
 using Com.Jalsarix.Core.Impl;
-using Com.Jalsarix.Core.NotificationHandler;
+using static Com.Jalsarix.Core.NotificationHandler;
 using Com.Jalsarix.SmartCard.Impl.Crp;
 using log4net;
 

@@ -5,7 +5,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
-using Com.Jalsarix.Util;
 
 namespace Com.Jalsarix.RcCore.Impl.Render {
 /// <summary>

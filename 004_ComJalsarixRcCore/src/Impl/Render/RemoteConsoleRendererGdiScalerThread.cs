@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Drawing;
 using Com.Jalsarix.RcCore.Impl;
-using Com.Jalsarix.Util;
 using System.Windows.Forms;
 using log4net;
 using Com.Jalsarix.Core;

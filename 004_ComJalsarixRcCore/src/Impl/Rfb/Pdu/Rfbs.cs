@@ -5,7 +5,6 @@ using System.Text;
 using Com.Jalsarix.RcCore.Impl;
 using Com.Jalsarix.RcCore.Impl.Rect;
 using Com.Jalsarix.Core.Impl;
-using Com.Jalsarix.Core.Impl.Protocols;
 using Com.Jalsarix.Core;
 
 namespace Com.Jalsarix.RcCore.Impl.Rfb.Pdu

@@ -3,7 +3,6 @@ using System.Linq;
 using Com.Jalsarix.RcCore.Impl.Rfb.Pdu;
 using Com.Jalsarix.Core.Impl;
 using Com.Jalsarix.Core;
-using Com.Jalsarix.Core.Impl.Protocols;
 
 namespace Com.Jalsarix.RcCore.Impl.Rfb.V01_29
 {

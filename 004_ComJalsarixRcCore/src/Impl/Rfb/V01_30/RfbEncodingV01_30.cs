@@ -6,7 +6,6 @@ using RcPixelFormat = Com.Jalsarix.RcCore.Impl.RfbHandler.PixelFormat;
 using RfbPixelFormat = Com.Jalsarix.RcCore.Impl.Rfb.Pdu.RfbPixelFormats;
 using Com.Jalsarix.RcCore.Impl.Rfb.V01_29;
 using log4net;
-using Com.Jalsarix.Core.Impl.Tunnel;
 using Com.Jalsarix.RcCore;
 using Com.Jalsarix.RcCore.Impl.Rfb.V01_28;
 

@@ -1,5 +1,5 @@
 using System;
-using Com.Jalsarix.Core.NotificationHandler;
+using static Com.Jalsarix.Core.NotificationHandler;
 using Com.Jalsarix.SmartCard.Impl.Commands;
 
 namespace Com.Jalsarix.SmartCard.Impl.Crp.V01_00

@@ -1,6 +1,5 @@
 using Com.Jalsarix.Core;
 using log4net;
-using Com.Jalsarix.Core.Util;
 using Com.Jalsarix.RcCore.Impl.Rfb.Encodings.Ehive;
 using System.Security.Cryptography;
 
