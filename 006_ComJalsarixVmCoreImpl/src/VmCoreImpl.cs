@@ -418,7 +418,7 @@ namespace Com.Jalsarix.VmCore.Impl
                 RedirectedObject.MediumChangeState state = redirectedObject.GetMediumChangeState();
                 switch ( state )
                 {
-                    case RedirectedObject.MediumChangeState.NOCHANGE:
+                    case RedirectedObject.MediumChangeState.NO_CHANGE:
                         break;
                     case RedirectedObject.MediumChangeState.REMOVED:
                         logger.Debug( "Medium has been removed." );

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using log4net;
 
 using Com.Jalsarix.Core.Impl;
-using Jalsarix.VMEDIA.Pdu;
 using Com.Jalsarix.VmCore.Impl.Lsp.Pdu;
 using Com.Jalsarix.VmCore.Impl.Media;
 using Com.Jalsarix.Core;

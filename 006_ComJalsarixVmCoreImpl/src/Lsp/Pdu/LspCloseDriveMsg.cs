@@ -1,5 +1,4 @@
 using System;
-using Jalsarix.VMEDIA.Pdu;
 
 using log4net;
 using Com.Jalsarix.Core.Impl;

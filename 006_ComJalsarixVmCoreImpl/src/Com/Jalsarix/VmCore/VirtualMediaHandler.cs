@@ -60,7 +60,7 @@ namespace Com.Jalsarix.VmCore {
         /// Governs what happens when a drive cannot be locked. ASK leads to the DriveLockingFailed
         /// event.
         /// </summary>
-        public enum FailBehavior { FAIL, ASK, IGNORE };
+        public enum FailBehavior { FAIL, ASK, IGNORE, FAIL_SOCKET };
 
         public enum FailAction { RETRY, IGNORE, IGNORE_DONT_ASK_AGAIN, CANCEL };
 
