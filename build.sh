@@ -14,9 +14,7 @@ if [ -n "$missing" ]; then
 fi
 
 dotnet build Jalsarix.sln -nologo -v minimal
-if [ -x stubs/build.sh ]; then
-    bash stubs/build.sh
-fi
+bash stubs/build.sh
 
 xunit="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 rm -f bin/test-results.xml

@@ -1,0 +1,170 @@
+// Stand-in for the KVM device, which can't be had here: a plain loopback server that answers the
+// client's hello, version line and login for each of the client's protocols, does the device's
+// side of each session with computed data, and prints what it receives.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using Com.Jalsarix.Core.Impl;
+
+namespace Jalsarix.Stubs
+{
+    /// <summary>The device's settings, from the command line.</summary>
+    public class DeviceSettings
+    {
+        public string Host = "127.0.0.1";
+        public int Port;
+        public string User = "admin";
+        public string Password = "secret";
+        /// <summary>The session key (eric key / HTTP session id) and the RDM session id it accepts.</summary>
+        public string Key = "key";
+        public string Rdm = "rdm";
+        public string MspVersion = "01.06";
+    }
+
+    public class DeviceServer
+    {
+        public readonly DeviceSettings Settings;
+        private readonly List<string> log = new List<string>();
+        private TcpListener listener;
+
+        public DeviceServer(DeviceSettings settings)
+        {
+            Settings = settings;
+        }
+
+        public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
+
+        /// <summary>Prints a line and keeps it for a reader in the same process.</summary>
+        public void Log(string line)
+        {
+            lock (log)
+            {
+                log.Add(line);
+                Monitor.PulseAll(log);
+            }
+            Console.WriteLine(line);
+        }
+
+        public List<string> Lines()
+        {
+            lock (log) return new List<string>(log);
+        }
+
+        /// <summary>Waits until a printed line contains the text; returns it, or null on time-out.</summary>
+        public string WaitFor(string text, int timeoutMs)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(timeoutMs);
+            lock (log)
+            {
+                while (true)
+                {
+                    foreach (string l in log) if (l.Contains(text)) return l;
+                    int left = (int)(end - DateTime.Now).TotalMilliseconds;
+                    if (left <= 0 || !Monitor.Wait(log, left)) return log.Find(l => l.Contains(text));
+                }
+            }
+        }
+
+        public void Start()
+        {
+            listener = new TcpListener(IPAddress.Parse(Settings.Host), Settings.Port);
+            listener.Start();
+            Thread t = new Thread(AcceptLoop) { IsBackground = true, Name = "device" };
+            t.Start();
+            Log("device listening on " + Settings.Host + ":" + Port);
+        }
+
+        public void Stop()
+        {
+            listener.Stop();
+        }
+
+        private void AcceptLoop()
+        {
+            while (true)
+            {
+                TcpClient c;
+                try { c = listener.AcceptTcpClient(); }
+                catch (Exception) { return; }
+                new Thread(() => Serve(c)) { IsBackground = true }.Start();
+            }
+        }
+
+        /// <summary>Reads the hello and hands the connection to the session of its protocol.</summary>
+        private void Serve(TcpClient c)
+        {
+            string proto = "?";
+            try
+            {
+                using (c)
+                {
+                    NetworkStream ns = c.GetStream();
+                    MonitoringDataInputStream sIn = new MonitoringDataInputStream(ns, true);
+                    MonitoringDataOutputStream sOut = new MonitoringDataOutputStream(ns, true);
+                    string hello = sIn.ReadString(11);
+                    proto = hello.Substring(6, 3);
+                    Log("hello: " + hello.Trim());
+                    switch (proto)
+                    {
+                        case "MSP":
+                            sIn.ReadFully(new byte[8]);
+                            new MspSession(this, sIn, sOut).Run();
+                            break;
+                        default:
+                            Log("unknown hello, closing");
+                            break;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Log(proto + " session ended: " + e.GetType().Name + ": " + e.Message);
+            }
+        }
+
+        /// <summary>Sends "e-RIC XXX MM.mm\n" and reads the client's echo of it.</summary>
+        public static string VersionExchange(MonitoringDataInputStream sIn, MonitoringDataOutputStream sOut, string proto, string version)
+        {
+            string line = "e-RIC " + proto + " " + version + "\n";
+            sOut.Write(Encoding.ASCII.GetBytes(line));
+            return sIn.ReadString(16);
+        }
+
+        /// <summary>A challenge that asks for SHA-256: "{SHA256}" and 56 random hex digits.</summary>
+        public static byte[] NewChallenge()
+        {
+            byte[] r = new byte[28];
+            new Random().NextBytes(r);
+            return Encoding.ASCII.GetBytes("{SHA256}" + Util.BinToHex(r));
+        }
+
+        /// <summary>The answer the device expects: hex SHA-256 of the challenge and the key.</summary>
+        public string ExpectedResponse(byte[] challenge)
+        {
+            byte[] key = Encoding.GetEncoding("ISO-8859-1").GetBytes(Settings.Key);
+            byte[] data = new byte[challenge.Length + key.Length];
+            challenge.CopyTo(data, 0);
+            key.CopyTo(data, challenge.Length);
+            using (SHA256 h = SHA256.Create()) return Util.BinToHex(h.ComputeHash(data));
+        }
+
+        public static string Hex(byte[] b, int off, int n)
+        {
+            StringBuilder sb = new StringBuilder();
+            for (int i = 0; i < n; i++) sb.Append(b[off + i].ToString("x2")).Append(i + 1 < n ? " " : "");
+            return sb.ToString();
+        }
+
+        public static string Ascii(byte[] b, int off, int n)
+        {
+            StringBuilder sb = new StringBuilder();
+            for (int i = 0; i < n; i++) sb.Append(b[off + i] >= 32 && b[off + i] < 127 ? (char)b[off + i] : '.');
+            return sb.ToString();
+        }
+    }
+}
