@@ -423,7 +423,7 @@ namespace Com.Jalsarix.KxGui
                     }
                     else if (null == SmartCardCore)
                     {
-                        if (_exceptionCause == SmartCard.SmartCardInitException.ExceptionCause.UNKNOWN ||
+                        if (_exceptionCause == SmartCard.SmartCardInitException.ExceptionCause.UNKNOWN_ERROR ||
                             _exceptionCause == SmartCard.SmartCardInitException.ExceptionCause.INTERNAL_ERROR)
                         {
                             toolTip = KxGuiResources.SmartCard_Menu_Unknown_Error + Environment.NewLine +

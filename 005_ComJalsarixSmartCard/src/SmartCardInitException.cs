@@ -7,7 +7,7 @@ namespace Com.Jalsarix.SmartCard {
     /// callers branch without parsing the text.
     /// </summary>
     public class SmartCardInitException : Exception {
-        public enum ExceptionCause { NATIVE_LIBRARY_ERROR, NO_SUPPORTED_SMARTCARD_IMPL, UNSUPPORTED_OS, UNKNOWN_ERROR }
+        public enum ExceptionCause { NATIVE_LIBRARY_ERROR, NO_SUPPORTED_SMARTCARD_IMPL, UNSUPPORTED_OS, UNKNOWN_ERROR, INTERNAL_ERROR }
         private readonly ExceptionCause _cause;
 
         /// <summary>

@@ -115,6 +115,10 @@ namespace Jalsarix.Stubs
                             sIn.ReadFully(new byte[8]);
                             new MspSession(this, sIn, sOut).Run();
                             break;
+                        case "CRP":
+                            sIn.ReadByte();
+                            new CrpSession(this, sIn, sOut).Run();
+                            break;
                         default:
                             Log("unknown hello, closing");
                             break;

@@ -14,6 +14,22 @@ namespace Com.Jalsarix.SmartCard.Impl.Crp
     sealed class SmartCardNotificationEvent : NotificationEvent
     {
         /// <summary>
+        /// Flags of an event: ERROR carries the quit flag, so the session ends.
+        /// </summary>
+        public static class Source
+        {
+            public const int ERROR = UserNotfFlagQuit;
+        }
+
+        /// <summary>
+        /// Codes of the events the client raises itself.
+        /// </summary>
+        public static class Reason
+        {
+            public const int COMM_ERROR = Core.ErrorCodes.PP_ERR_CRP_PROTOCOL_ERROR;
+        }
+
+        /// <summary>
         ///  Create SmartCard Notification event with the flags set to 0
         /// </summary>
         /// <param name="errorCode">error code that occurred</param>

@@ -1,5 +1,6 @@
 using System;
 using static Com.Jalsarix.Core.NotificationHandler;
+using Com.Jalsarix.Core.Impl;
 using Com.Jalsarix.SmartCard.Impl.Commands;
 
 namespace Com.Jalsarix.SmartCard.Impl.Crp.V01_00
