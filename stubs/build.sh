@@ -6,5 +6,5 @@ cd "$(dirname "$0")/.."
 mkdir -p bin
 for src in stubs/native/*.c; do
     name=$(basename "$src" .c)
-    gcc -shared -fPIC -O2 -Wall -o "bin/lib$name.so" "$src"
+    gcc -shared -fPIC -O2 -Wall -o "bin/lib$name.so" "$src" -lm
 done

@@ -36,18 +36,11 @@ namespace Jalsarix.Stubs
             int type = sIn.ReadByte();
             if (type == 7)
             {
-                string rdm = sIn.ReadString(sIn.ReadByte()).TrimEnd('\0');
-                device.Log("CRP rdm session " + rdm);
-                return rdm == device.Settings.Rdm;
+                return device.RdmLogin("CRP", sIn);
             }
             if (type == 6)
             {
-                byte[] challenge = DeviceServer.NewChallenge();
-                sOut.Write(Encoding.ASCII.GetBytes("CRP CHAL="));
-                sOut.Write(challenge);
-                string resp = sIn.ReadString(73).Substring(9);
-                device.Log("CRP session key response " + resp);
-                return resp == device.ExpectedResponse(challenge);
+                return device.KeyLogin("CRP", sIn, sOut);
             }
             device.Log("CRP unknown auth type " + type);
             return false;

@@ -115,6 +115,9 @@ namespace Jalsarix.Stubs
                             sIn.ReadFully(new byte[8]);
                             new MspSession(this, sIn, sOut).Run();
                             break;
+                        case "RAP":
+                            new RapSession(this, sIn, sOut).Run();
+                            break;
                         case "CRP":
                             sIn.ReadByte();
                             new CrpSession(this, sIn, sOut).Run();
@@ -145,6 +148,28 @@ namespace Jalsarix.Stubs
             byte[] r = new byte[28];
             new Random().NextBytes(r);
             return Encoding.ASCII.GetBytes("{SHA256}" + Util.BinToHex(r));
+        }
+
+        /// <summary>
+        /// The session-key login: sends "XXX CHAL=" and a challenge, reads "XXX RESP=" and the
+        /// answer (73 bytes in all) and checks it.
+        /// </summary>
+        public bool KeyLogin(string proto, MonitoringDataInputStream sIn, MonitoringDataOutputStream sOut)
+        {
+            byte[] challenge = NewChallenge();
+            sOut.Write(Encoding.ASCII.GetBytes(proto + " CHAL="));
+            sOut.Write(challenge);
+            string resp = sIn.ReadString(73).Substring(9).TrimEnd('\0');
+            Log(proto + " session key response " + resp);
+            return resp == ExpectedResponse(challenge);
+        }
+
+        /// <summary>The RDM-session login: a length byte and the session id with its closing zero.</summary>
+        public bool RdmLogin(string proto, MonitoringDataInputStream sIn)
+        {
+            string rdm = sIn.ReadString(sIn.ReadByte()).TrimEnd('\0');
+            Log(proto + " rdm session " + rdm);
+            return rdm == Settings.Rdm;
         }
 
         /// <summary>The answer the device expects: hex SHA-256 of the challenge and the key.</summary>

@@ -43,16 +43,9 @@ namespace Jalsarix.Stubs
                     device.Log("MSP login " + user);
                     return user == device.Settings.User && pass == device.Settings.Password;
                 case 7:
-                    string rdm = sIn.ReadString(sIn.ReadByte()).TrimEnd('\0');
-                    device.Log("MSP rdm session " + rdm);
-                    return rdm == device.Settings.Rdm;
+                    return device.RdmLogin("MSP", sIn);
                 case 6:
-                    byte[] challenge = DeviceServer.NewChallenge();
-                    sOut.Write(Encoding.ASCII.GetBytes("MSP CHAL="));
-                    sOut.Write(challenge);
-                    string resp = sIn.ReadString(73).Substring(9).TrimEnd('\0');
-                    device.Log("MSP session key response " + resp);
-                    return resp == device.ExpectedResponse(challenge);
+                    return device.KeyLogin("MSP", sIn, sOut);
                 default:
                     device.Log("MSP unknown auth type " + type);
                     return false;

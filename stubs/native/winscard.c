@@ -27,7 +27,7 @@
 
 static const char READER[] = "Jalsarix Virtual Reader 0";
 static const uint8_t ATR[] = { 0x3B, 0x88, 0x80, 0x01, 'J', 'A', 'L', 'S', 'A', 'R', 'I', 'X', 0x5E };
-static volatile int cancelled;
+static volatile int cancelled, waiting;
 
 typedef struct { uint32_t dwProtocol; uint32_t cbPciLength; } io_request_t;
 typedef struct {
@@ -64,16 +64,18 @@ uint32_t SCardListReadersA(intptr_t ctx, const char *groups, char *readers, uint
     return SCARD_S_SUCCESS;
 }
 
-uint32_t SCardCancel(intptr_t ctx) { (void)ctx; cancelled = 1; return SCARD_S_SUCCESS; }
+/* Ends a wait of SCardGetStatusChange that is under way. */
+uint32_t SCardCancel(intptr_t ctx) { (void)ctx; if (waiting) cancelled = 1; return SCARD_S_SUCCESS; }
 
 /* Polls the card every 50 ms until a reader's state differs from the caller's current state. */
 uint32_t SCardGetStatusChangeA(intptr_t ctx, uint32_t timeout, reader_state_t *states, uint32_t count)
 {
     uint32_t waited = 0, i;
     (void)ctx;
+    waiting = 1;
     for (;;) {
         int changed = 0;
-        if (cancelled) { cancelled = 0; return SCARD_E_CANCELLED; }
+        if (cancelled) { cancelled = waiting = 0; return SCARD_E_CANCELLED; }
         for (i = 0; i < count; i++) {
             uint32_t now = strcmp(states[i].szReader, READER) != 0 ? STATE_UNKNOWN
                          : card_present() ? STATE_PRESENT : STATE_EMPTY;
@@ -88,8 +90,10 @@ uint32_t SCardGetStatusChangeA(intptr_t ctx, uint32_t timeout, reader_state_t *s
                 states[i].dwEventState = now;
             }
         }
-        if (changed) return SCARD_S_SUCCESS;
-        if (timeout != INFINITE && waited >= timeout) return SCARD_E_TIMEOUT;
+        if (changed || (timeout != INFINITE && waited >= timeout)) {
+            waiting = 0;
+            return changed ? SCARD_S_SUCCESS : SCARD_E_TIMEOUT;
+        }
         usleep(50000);
         waited += 50;
     }

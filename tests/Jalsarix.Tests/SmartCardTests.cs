@@ -22,6 +22,9 @@ namespace Jalsarix.Tests
         public SmartCardTests()
         {
             Environment.SetEnvironmentVariable("JALSARIX_CARD_FILE", cardFile);
+            // The reader monitor's BackgroundWorker reports its end through the creating thread's
+            // context; this thread runs no message loop, so it must not get the WinForms one.
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
             device.Start();
         }
 

@@ -8,5 +8,9 @@ namespace Com.Jalsarix.AudioCore.Impl.Rap
     /// </summary>
     internal abstract class RapMessage : ProtocolMessage
     {
+        /// <summary>
+        /// The type of the device's answer to the login and to the connection request.
+        /// </summary>
+        public const byte RAP_REQUEST_CONNECTION = 128;
     }
 }
