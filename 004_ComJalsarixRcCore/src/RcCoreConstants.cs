@@ -158,7 +158,9 @@ namespace Com.Jalsarix.RcCore
             /// </summary>
             ABSOLUTE = 0,
             AUTOMATIC = 1,
-            STANDARD = 2
+            STANDARD = 2,
+            /// <summary>No mouse mode yet: the device has not reported one.</summary>
+            Off = 3
         }
 
         /// <summary>
@@ -174,7 +176,9 @@ namespace Com.Jalsarix.RcCore
             /// </summary>
             FAST,
             HARD,
-            NORM
+            NORM,
+            /// <summary>Sent as wire code 2.</summary>
+            DOUBLE
         }
 
         /// <summary>
@@ -187,7 +191,8 @@ namespace Com.Jalsarix.RcCore
             CENTER_FULL_WIDTH,
             CENTER_TEXT_WIDTH,
             BOTTOM_FULL_WIDTH,
-            BOTTOM_TEXT_WIDTH
+            BOTTOM_TEXT_WIDTH,
+            BOTTOM_OBS
         }
 
         /// <summary>
@@ -270,6 +275,20 @@ namespace Com.Jalsarix.RcCore
             MULTI_MONITOR_ASSOCIATION_ID,
             MULTI_MONITOR_NOT_TOP_LEFT
         };
+
+        /// <summary>
+        /// Ids of the hotkeys the console reports through HotkeyDetected. The ten macro hotkeys
+        /// follow HOTKEY_MACRO_1 (4 to 13); the reminder comes after them.
+        /// </summary>
+        public enum RcApiHotkeyConstants
+        {
+            HOTKEY_QUIT = 0,
+            HOTKEY_FULLSCREEN_TOGGLE = 1,
+            HOTKEY_SCALING_TOGGLE = 2,
+            HOTKEY_SINGLECURSOR_TOGGLE = 3,
+            HOTKEY_MACRO_1 = 4,
+            HOTKEY_FULLSCREEN_REMINDER = 15
+        }
 
     } // public static class RcCoreConstants
 }

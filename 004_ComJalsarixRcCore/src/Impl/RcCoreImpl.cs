@@ -1278,6 +1278,23 @@ namespace Com.Jalsarix.RcCore.Impl
 		}
 		
 		/// <summary>
+		/// Associates the sessions that show the other monitors of the same target: each one at
+		/// the monitor position of its screen configuration, this one at its own, with the client
+		/// side mouse association on.
+		/// </summary>
+		public void SetAssociatedRcCores(List<RcCore> rcCores)
+		{
+			List<AssociatedRcCore> others = rcCores.Where(c => c != this)
+				.Select(c => new AssociatedRcCore(c, ((RcCoreImpl)c).MonitorAssociation)).ToList();
+			SetAssociatedRcCores(others, MonitorAssociation, true);
+		}
+
+		private Association MonitorAssociation
+		{
+			get { return new Association(screenOffset.HasValue ? screenOffset.Value.X : 0, screenOffset.HasValue ? screenOffset.Value.Y : 0); }
+		}
+
+		/// <summary>
 		/// Returns a fresh list each time, empty before SetAssociatedRcCores was first called.
 		/// Callers cannot change the stored association set through it.
 		/// </summary>

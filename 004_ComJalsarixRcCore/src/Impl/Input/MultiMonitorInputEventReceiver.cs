@@ -217,7 +217,7 @@ namespace Com.Jalsarix.RcCore.Impl.Input
         private void SendAdjustedMouseCoordinates(double x, double y, uint buttons, RfbHandler rfbHandler,
             Size resolution, Size desktopResolution)
         {
-            if (rfbHandler.GetCurrentMouseMode() == RcCoreConstants.MouseMode.MouseModeAbsolute)
+            if (rfbHandler.GetCurrentMouseMode() == RcCoreConstants.MouseMode.ABSOLUTE)
             {
                 // map outer desktop coordinates (x, y) to fit into inner desktop
                 // map outer desktop coordinates (outerDesktopResolution.Width, outerDesktopResolution.Height) to

@@ -64,7 +64,7 @@ internal class BitmapBackBufferGdi : BitmapBackBuffer {
         }
         // Smoothing runs while the bits are still locked because it works on the raw Scan0
         // pointer.
-        if (Smoothing != RcCoreConstants.Smoothing.OFF) {
+        if (Smoothing != RcCoreConstants.Smoothing.NONE) {
             changedRect = Smooth(changedRect, (int*)bmpData.Scan0, this.framebufferImage.Width, bmpData.Stride / 4, this.framebufferImage.Height);
         }
 

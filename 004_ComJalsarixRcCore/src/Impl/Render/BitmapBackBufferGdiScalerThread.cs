@@ -73,6 +73,7 @@ internal class BitmapBackBufferGdiScalerThread : BitmapBackBufferGdi {
         // Only BEST and GOOD go through GDI+ DrawImage; every other interpolation uses GDI
         // StretchBlt or BitBlt.
         bool useBitBlt = (interpolation == RcCoreConstants.Interpolation.BEST || interpolation == RcCoreConstants.Interpolation.GOOD) ? false : true;
+        useBitBlt &= Environment.OSVersion.Platform == PlatformID.Win32NT; // gdi32 blits exist on Windows only
 
         lock (lockingObject) {
             if (this.framebufferImage == null || this.scaledImage == null || this.renderer.scalingRectangle.IsEmpty) {

@@ -136,7 +136,7 @@ internal class BitmapBackBufferOpenGL : BitmapBackBuffer {
     /// </summary>
     private void DoCreateBuffers(RendererColorSpace colorSpace) {
         this.ClearYCbCrBuffers();
-        if (colorSpace == RendererColorSpace.ARGB) {
+        if (colorSpace == RendererColorSpace.ARGB32) {
             this.frameBufferImageMemory = new int[this.framebufferImageWidth * this.framebufferImageHeight];
             return;
         }
@@ -184,7 +184,7 @@ internal class BitmapBackBufferOpenGL : BitmapBackBuffer {
             }
         }
 
-        if (Smoothing != RcCoreConstants.Smoothing.OFF) {
+        if (Smoothing != RcCoreConstants.Smoothing.NONE) {
             fixed (int* frameBufferVector = this.frameBufferImageMemory) {
                 // The height limit passed to Smooth is dataRect.Height, not the frame height.
                 changedRect = Smooth(changedRect, frameBufferVector, this.framebufferImageWidth, this.framebufferImageWidth, dataRect.Height);
@@ -213,7 +213,7 @@ internal class BitmapBackBufferOpenGL : BitmapBackBuffer {
     }
 
     private void CreateTextures(OpenGL gl) {
-        if (this._colorSpace == RendererColorSpace.ARGB) {
+        if (this._colorSpace == RendererColorSpace.ARGB32) {
             if (this.textures == null) {
                 this.CreateArgbTexture(gl);
             }
@@ -328,7 +328,7 @@ internal class BitmapBackBufferOpenGL : BitmapBackBuffer {
     private TextureDescriptor UpdateTextures(OpenGL gl, bool forceRecreate) {
         TextureDescriptor texDesc = new TextureDescriptor();
         texDesc.ColorSpace = this._colorSpace;
-        if (this._colorSpace == RendererColorSpace.ARGB) {
+        if (this._colorSpace == RendererColorSpace.ARGB32) {
             if (this.frameBufferImageMemory == null) {
                 return null;
             }
@@ -386,7 +386,7 @@ internal class BitmapBackBufferOpenGL : BitmapBackBuffer {
         BitmapData data = outImage.LockBits(new Rectangle(0, 0, outImage.Width, outImage.Height), ImageLockMode.WriteOnly, outImage.PixelFormat);
         try {
             int[] imageData;
-            if (this._colorSpace == RendererColorSpace.ARGB) {
+            if (this._colorSpace == RendererColorSpace.ARGB32) {
                 if (this.frameBufferImageMemory == null) {
                     return null;
                 }

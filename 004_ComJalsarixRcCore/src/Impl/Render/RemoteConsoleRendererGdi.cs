@@ -39,7 +39,7 @@ class RemoteConsoleRendererGdi : RemoteConsoleRendererGraphical {
     /// <returns></returns>
     public override RendererColorSpace[] GetSupportedColorSpaces() {
         // Only RGB is offered, so pixel data always arrives in the layout the GDI bitmap expects.
-        RendererColorSpace[] colorSpaces = { RendererColorSpace.RGB };
+        RendererColorSpace[] colorSpaces = { RendererColorSpace.ARGB32 };
         return colorSpaces;
     }
 
@@ -135,7 +135,8 @@ class RemoteConsoleRendererGdi : RemoteConsoleRendererGraphical {
         // Interpolation only needs to be applied manually if the size need to be changed
         // If you apply interpolation without actually needing it to be in effect, it will cause an apparent
         // slowdown for no reason other than setting interpolation modes
-        bool handleInterpolationManually = scaling && interpolation != RcCoreConstants.Interpolation.BEST && interpolation != RcCoreConstants.Interpolation.GOOD;
+        bool handleInterpolationManually = scaling && interpolation != RcCoreConstants.Interpolation.BEST && interpolation != RcCoreConstants.Interpolation.GOOD
+            && Environment.OSVersion.Platform == PlatformID.Win32NT; // gdi32 blits exist on Windows only
         // The GDI+ mode set here only matters for DrawImage; the GDI32 path sets its own stretch
         // mode on the raw DC.
         if (scaling) {

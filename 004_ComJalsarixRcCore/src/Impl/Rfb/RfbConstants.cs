@@ -486,5 +486,53 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb
 	/// </summary>
 	internal const String preconfiguredEncodingValue			= "preconf";
 	internal const String fourBitColorModemValue				= "modem_4bit";
+
+	/// <summary>
+	/// The server messages of the login handshake, as switch labels.
+	/// </summary>
+	internal static class RFBServerNumbers
+	{
+	    internal const byte SERVERMSG_SERVERINIT = rfbServerInit;
+	    internal const byte SERVERMSG_AUTHCAPS = rfbAuthCaps;
+	    internal const byte SERVERMSG_SESSIONCHALLENGE = rfbSessionChallenge;
+	    internal const byte SERVERMSG_ACCEPTED = rfbAuthSuccessful;
+	}
+    }
+
+    /// <summary>
+    /// The type bytes of the messages as the PDU classes name them: the client's messages, and the
+    /// server's handshake messages that the handlers switch on.
+    /// </summary>
+    internal enum RfbMessageType : byte
+    {
+        rfbMsgSetPixelFormat = RfbConstants.rfbSetPixelFormat,
+        rfbMsgSetEncoding = RfbConstants.rfbSetEncodings,
+        rfbMsgGetFrameBufferUpdate = RfbConstants.rfbFramebufferUpdateRequest,
+        rfbMsgKeyEvent = RfbConstants.rfbKeyEvent,
+        rfbMsgPointerEvent = RfbConstants.rfbPointerEvent,
+        rfbMsgUtf8String = RfbConstants.rfbUtf8String,
+        rfbMsgLogin = RfbConstants.rfbLogin,
+        rfbMsgMouseSync = RfbConstants.rfbMouseSyncEvent,
+        rfbMsgUserPropChange = RfbConstants.rfbUserPropChange,
+        rfbMsgKvmSwitch = RfbConstants.rfbKVMSwitchEvent,
+        rfbMsgChangeVideoMode = RfbConstants.rfbVideoSettingsC2SEvent,
+        rfbMsgRequestNewVideoMode = RfbConstants.rfbVideoRefreshRequest,
+        rfbMsgRLVPointerEvent = RfbConstants.rfbPointerRelativeEvent,
+        rfbMsgClientPing = RfbConstants.rfbPingRequestEvent,
+        rfbMsgClientPong = RfbConstants.rfbPingReply,
+        rfbMsgConnectionParameters = RfbConstants.rfbSetConnectionParameter,
+        rfbMsgUsbProfileSelect = RfbConstants.rfbUsbProfileSelect,
+        rfbMsgServerInitialization = RfbConstants.rfbServerInit,
+        CapabilitiesMsg = RfbConstants.rfbAuthCaps,
+        rfbMsgChallenge = RfbConstants.rfbSessionChallenge,
+        rfbMsgInitialization = RfbConstants.rfbAuthSuccessful
+    }
+
+    internal static class RcRfbConstants
+    {
+        internal enum RfbSubType : byte
+        {
+            CHALLENGE_RESPONSE = RfbConstants.rfbChallengeResponse
+        }
     }
 }

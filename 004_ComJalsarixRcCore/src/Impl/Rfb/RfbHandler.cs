@@ -2967,6 +2967,15 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb
             encoding = framebufferUpdateChunkRectMsg.Encoding;
         }
 
+        /// <summary>
+        /// The video quality message has no reader in this client: its length is unknown, so the
+        /// stream can't go on after it.
+        /// </summary>
+        protected void ReadVideoQualityMsg()
+        {
+            throw new RcException(T._("Protocol Error: video quality message not supported"));
+        }
+
         protected VideoSettings ReadVideoSettingsMsg()
         {
             EnsureMessage(videoSettingsS2CMsg);

@@ -1,3 +1,4 @@
+using System;
 namespace Com.Jalsarix.RcCore.Impl.Rfb
 {
     /// <summary>
@@ -16,5 +17,13 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb
             versionMsgIn = new V01_00.RfbVersionMsgV01_00();
             versionMsgOut = new V01_00.RfbVersionMsgV01_00();
         }
+
+        // The negotiator receives no framebuffer update, so the update properties are never asked.
+        protected override Boolean UpdateIsZlib() { return false; }
+        internal override Boolean UpdateIsChunkWise() { return false; }
+        protected override Boolean UpdateRectIsZlibStreamed() { return false; }
+        protected override Boolean UpdateRectIsZlibCompress() { return false; }
+        protected override UInt32 GetUpdateRectEncoding() { return 0; }
+        protected override UInt32 GetUpdateRectSubencoding() { return 0; }
     }
 }

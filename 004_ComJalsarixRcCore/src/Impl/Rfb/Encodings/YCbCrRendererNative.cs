@@ -1,5 +1,4 @@
 using Com.Jalsarix.Core;
-using Com.Jalsarix.RcCore.Video;
 using log4net;
 using System;
 using System.Runtime.InteropServices;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Text;
 using Com.Jalsarix.RcCore.Impl;
-using Com.Jalsarix.RcCore.Impl.Rect;
 using Com.Jalsarix.Core.Impl;
 using Com.Jalsarix.Core;
 

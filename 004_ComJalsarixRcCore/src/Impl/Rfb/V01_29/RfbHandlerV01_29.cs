@@ -3,7 +3,6 @@ using Com.Jalsarix.Core.Impl;
 using Com.Jalsarix.RcCore.Impl.Rfb.Pdu;
 using Com.Jalsarix.RcCore.Impl.Rfb.V01_28;
 using Com.Jalsarix.RcCore.Impl.Rfb.V01_00;
-using Com.Jalsarix.Client;
 
 namespace Com.Jalsarix.RcCore.Impl.Rfb.V01_29
 {

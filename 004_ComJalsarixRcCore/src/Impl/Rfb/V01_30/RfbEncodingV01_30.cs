@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Com.Jalsarix.RcCore.Impl.Rfb.Pdu;
-using RcPixelFormat = Com.Jalsarix.RcCore.Impl.RfbHandler.PixelFormat;
-using RfbPixelFormat = Com.Jalsarix.RcCore.Impl.Rfb.Pdu.RfbPixelFormats;
 using Com.Jalsarix.RcCore.Impl.Rfb.V01_29;
 using log4net;
 using Com.Jalsarix.RcCore;

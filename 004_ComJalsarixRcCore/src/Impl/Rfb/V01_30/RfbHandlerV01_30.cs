@@ -4,7 +4,6 @@ using Com.Jalsarix.RcCore.Impl.Rfb.Pdu;
 using Com.Jalsarix.RcCore.Impl.Rfb.V01_28;
 using Com.Jalsarix.RcCore.Impl.Rfb.V01_29;
 using Com.Jalsarix.RcCore.Impl.Rfb.V01_00;
-using Com.Jalsarix.Client;
 
 namespace Com.Jalsarix.RcCore.Impl.Rfb.V01_30
 {

@@ -2,11 +2,10 @@ using Com.Jalsarix.RcCore.Impl.Rfb.Pdu;
 using log4net;
 using System.Net.Sockets;
 using Com.Jalsarix.RcCore;
-using RcPixelFormat = Com.Jalsarix.RcCore.Impl.RfbHandler.PixelFormat;
-using RfbPixelFormat = Com.Jalsarix.RcCore.Impl.Rfb.Pdu.RfbPixelFormats;
 using Com.Jalsarix.Core.Impl;
 using Com.Jalsarix.RcCore.Impl.Rfb.V01_30;
 using Com.Jalsarix.RcCore.Impl.Rfb.V01_28;
+using Com.Jalsarix.RcCore.Impl.Rfb.V01_29;
 
 namespace Com.Jalsarix.RcCore.Impl.Rfb.V01_31
 {

@@ -6,6 +6,7 @@ using Com.Jalsarix.RcCore.Impl.Rfb;
 using Com.Jalsarix.RcCore.Scan.Impl.Rsp.V01_00;
 using Com.Jalsarix.RcCore.Scan.Impl.Rsp;
 using Com.Jalsarix.Core.Impl;
+using Com.Jalsarix.Core;
 
 namespace Com.Jalsarix.RcCore.Scan.Impl.Rsp
 {

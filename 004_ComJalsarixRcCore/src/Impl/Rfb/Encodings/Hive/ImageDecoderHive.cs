@@ -6,7 +6,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using Com.Jalsarix.Core;
 using log4net;
-using Com.Jalsarix.Drawing;
 
 namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings.Hive
 {

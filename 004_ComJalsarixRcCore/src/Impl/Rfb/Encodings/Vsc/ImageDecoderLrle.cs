@@ -4,7 +4,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using Com.Jalsarix.Core;
-using Com.Jalsarix.Drawing;
 using log4net;
 
 namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings.Vsc
