@@ -24,6 +24,7 @@ namespace Jalsarix.Stubs
         public string Key = "key";
         public string Rdm = "rdm";
         public string MspVersion = "01.06";
+        public string RfbVersion = "01.28";
     }
 
     public class DeviceServer
@@ -115,8 +116,15 @@ namespace Jalsarix.Stubs
                             sIn.ReadFully(new byte[8]);
                             new MspSession(this, sIn, sOut).Run();
                             break;
+                        case "AUT":
+                            new RfbSession(this, sIn, sOut).Run();
+                            break;
                         case "RAP":
                             new RapSession(this, sIn, sOut).Run();
+                            break;
+                        case "RSP":
+                            sIn.ReadByte();
+                            new RspSession(this, sIn, sOut).Run();
                             break;
                         case "CRP":
                             sIn.ReadByte();
@@ -162,6 +170,16 @@ namespace Jalsarix.Stubs
             string resp = sIn.ReadString(73).Substring(9).TrimEnd('\0');
             Log(proto + " session key response " + resp);
             return resp == ExpectedResponse(challenge);
+        }
+
+        /// <summary>The user login: a pad byte, the two lengths (16 bits each), the name and the password.</summary>
+        public bool UserLogin(string proto, MonitoringDataInputStream sIn)
+        {
+            sIn.ReadByte();
+            int ul = sIn.ReadUnsignedShort(), pl = sIn.ReadUnsignedShort();
+            string user = sIn.ReadString(ul), pass = sIn.ReadString(pl);
+            Log(proto + " login " + user);
+            return user == Settings.User && pass == Settings.Password;
         }
 
         /// <summary>The RDM-session login: a length byte and the session id with its closing zero.</summary>

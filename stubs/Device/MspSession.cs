@@ -37,11 +37,7 @@ namespace Jalsarix.Stubs
             switch (type)
             {
                 case 0:
-                    sIn.ReadByte();
-                    int ul = sIn.ReadUnsignedShort(), pl = sIn.ReadUnsignedShort();
-                    string user = sIn.ReadString(ul), pass = sIn.ReadString(pl);
-                    device.Log("MSP login " + user);
-                    return user == device.Settings.User && pass == device.Settings.Password;
+                    return device.UserLogin("MSP", sIn);
                 case 7:
                     return device.RdmLogin("MSP", sIn);
                 case 6:

@@ -66,11 +66,7 @@ namespace Jalsarix.Stubs
             switch (type)
             {
                 case 4:
-                    sIn.ReadByte();
-                    int ul = sIn.ReadUnsignedShort(), pl = sIn.ReadUnsignedShort();
-                    string user = sIn.ReadString(ul), pass = sIn.ReadString(pl);
-                    device.Log("RAP login " + user);
-                    return user == device.Settings.User && pass == device.Settings.Password;
+                    return device.UserLogin("RAP", sIn);
                 case 6:
                     return device.RdmLogin("RAP", sIn);
                 case 5:
