@@ -8,7 +8,6 @@ using log4net;
 using Com.Jalsarix.KxGui.FavoriteDevices;
 using Com.Jalsarix.KxGui.Scan;
 using System.Diagnostics;
-using Com.Jalsarix.KxGui.Util;
 using Com.Jalsarix.RcCore;
 using Com.Jalsarix.KxGui.Preferences;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Web;
 using System.Drawing;
 using System.Windows.Forms;
 using Com.Jalsarix.KxGui.Helpers;

@@ -6,7 +6,6 @@ using System.Timers;
 using System.Windows.Forms;
 using Com.Jalsarix.Core;
 using Com.Jalsarix.KxGui.FavoriteDevices;
-using Com.Jalsarix.KxGui.Theme;
 using Com.Jalsarix.KxGui.Preferences;
 using log4net;
 using Com.Jalsarix.KxGui.Helpers;

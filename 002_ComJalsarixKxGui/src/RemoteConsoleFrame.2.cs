@@ -11,7 +11,7 @@ using Com.Jalsarix.RcCore;
 using Com.Jalsarix.KxGui.Dialogs;
 using Com.Jalsarix.KxGui.Preferences;
 using Com.Jalsarix.KxGui.Helpers;
-using Com.Jalsarix.KxGui.Com.Jalsarix.KxGui.Helpers;
+using Com.Jalsarix.KxGui.Helpers;
 
 
 namespace Com.Jalsarix.KxGui {

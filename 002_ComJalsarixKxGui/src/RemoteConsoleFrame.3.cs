@@ -5,11 +5,8 @@ using System.Reflection;
 using System.IO;
 
 using Com.Jalsarix.KxGui.Dialogs;
-using Com.Jalsarix.KxGui.Common;
 using Com.Jalsarix.KxGui.Preferences;
-using Com.Jalsarix.KxGui.KxGuiFacade;
 using Com.Jalsarix.RcCore;
-using Com.Jalsarix.Saf;
 using Com.Jalsarix.VmCore;
  
 namespace Com.Jalsarix.KxGui

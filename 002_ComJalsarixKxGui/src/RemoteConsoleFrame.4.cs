@@ -9,8 +9,6 @@ using System.Windows.Forms;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using log4net;
-using Com.Jalsarix.Applications.WebUtilities;
-using Com.Jalsarix.JavaWrapper;
 using Com.Jalsarix.KxGui.Dialogs;
 using Com.Jalsarix.KxGui.Preferences;
 using Com.Jalsarix.RcCore;
@@ -207,7 +205,7 @@ namespace Com.Jalsarix.KxGui
             if (RcApiCore.IsRawVideoSnapshotSupported() &&
                 (RcApiCore.GetSupportedColorFormatsForRawVideo().Count > 0))
             {
-                using (global::Com.Jalsarix.KxGui.Com.Jalsarix.KxGui.Dialogs.DiagnosticsProgressDialog dialog = new global::Com.Jalsarix.KxGui.Com.Jalsarix.KxGui.Dialogs.DiagnosticsProgressDialog(RcApiCore, _deviceConnectionParams))
+                using (global::Com.Jalsarix.KxGui.Dialogs.DiagnosticsProgressDialog dialog = new global::Com.Jalsarix.KxGui.Dialogs.DiagnosticsProgressDialog(RcApiCore, _deviceConnectionParams))
                 {
                     dialog.ShowDialog(this);
                 }

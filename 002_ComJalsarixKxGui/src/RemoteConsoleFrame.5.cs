@@ -1,4 +1,4 @@
-using Com.Jalsarix.KxGui.Com.Jalsarix.KxGui.Dialogs;
+using Com.Jalsarix.KxGui.Dialogs;
 using log4net;
 using System;
 using System.Drawing;
@@ -8,7 +8,6 @@ using System.Globalization;
 using System.Windows.Forms;
 using Com.Jalsarix.KxGui.Dialogs;
 using Com.Jalsarix.KxGui.Preferences;
-using Com.Jalsarix.KxGui.Properties;
 using Com.Jalsarix.RcCore;
 using Com.Jalsarix.Core;
 using System.Collections.Generic;
@@ -20,6 +19,7 @@ using System.Resources;
 using System.Security.Principal;
 using System.Security.Cryptography.X509Certificates;
 using System.Runtime.CompilerServices;
+using KeyboardMacro = Com.Jalsarix.KxGui.Preferences.KeyboardMacro;
 
 namespace Com.Jalsarix.KxGui
 {
@@ -566,7 +566,7 @@ namespace Com.Jalsarix.KxGui
 
         private void ExternalDeviceSettingsClick(object sender, EventArgs e)
         {
-            new global::Com.Jalsarix.KxGui.Com.Jalsarix.KxGui.Dialogs.ExternalDeviceSettingsDialog(RcApiCore).ShowDialog(this);
+            new global::Com.Jalsarix.KxGui.Dialogs.ExternalDeviceSettingsDialog(RcApiCore).ShowDialog(this);
         }
 
         private void UpdateExternalDeviceMenu()

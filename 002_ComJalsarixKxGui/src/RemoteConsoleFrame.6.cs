@@ -12,11 +12,9 @@ using log4net;
 using Com.Jalsarix.KxGui.Preferences;
 using Com.Jalsarix.KxGui.Dialogs;
 using Com.Jalsarix.KxGui.Helpers;
-using Com.Jalsarix.KxGui.VirtualMediaDlg;
 
 using Com.Jalsarix.Core;
 using Com.Jalsarix.RcCore;
-using Com.Jalsarix.KxGui.AudioDlg;
 using Com.Jalsarix.SmartCard;
 
 namespace Com.Jalsarix.KxGui

@@ -3,10 +3,6 @@ using System.Windows.Forms;
 using Com.Jalsarix.AudioCore;
 using Com.Jalsarix.KxGui.Dialogs;
 using Com.Jalsarix.KxGui.Helpers;
-using Com.Jalsarix.KxGui.Kvm;
-using Com.Jalsarix.KxGui.Kvm.VuSearch;
-using Com.Jalsarix.KxGui.SmartCard;
-using Com.Jalsarix.KxGui.UserSettings;
 using Com.Jalsarix.RcCore;
 using log4net;
 

@@ -10,7 +10,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using VMHelper;
+using static Com.Jalsarix.KxGui.VMHelper;
 
 namespace Com.Jalsarix.KxGui
 {

@@ -1,6 +1,7 @@
 namespace Com.Jalsarix.KxGui
 {
     using System;
+    using System.Web;
     using System.Collections.Generic;
     using System.Collections.Specialized;
     using System.Deployment.Application;
@@ -24,7 +25,7 @@ namespace Com.Jalsarix.KxGui
     using global::Com.Jalsarix.KxGui.Helpers;
     using global::Com.Jalsarix.KxGui.Preferences;
     using global::Com.Jalsarix.RcCore;
-    using UrlHelper = global::Com.Jalsarix.KxGui.Com.Jalsarix.KxGui.Helpers.UrlHelper;
+    using UrlHelper = global::Com.Jalsarix.KxGui.Helpers.UrlHelper;
 
     public class RemoteConsoleMain
     {

@@ -278,16 +278,16 @@ namespace Com.Jalsarix.RcCore
 
         /// <summary>
         /// Ids of the hotkeys the console reports through HotkeyDetected. The ten macro hotkeys
-        /// follow HOTKEY_MACRO_1 (4 to 13); the reminder comes after them.
+        /// follow HOTKEY_MACRO_1 (4 to 13); the quit hotkey comes after them.
         /// </summary>
         public enum RcApiHotkeyConstants
         {
-            HOTKEY_QUIT = 0,
-            HOTKEY_FULLSCREEN_TOGGLE = 1,
-            HOTKEY_SCALING_TOGGLE = 2,
-            HOTKEY_SINGLECURSOR_TOGGLE = 3,
+            HOTKEY_FULLSCREEN_TOGGLE = 0,
+            HOTKEY_SCALING_TOGGLE = 1,
+            HOTKEY_SINGLECURSOR_TOGGLE = 2,
+            HOTKEY_FULLSCREEN_REMINDER = 3,
             HOTKEY_MACRO_1 = 4,
-            HOTKEY_FULLSCREEN_REMINDER = 15
+            HOTKEY_QUIT = 14
         }
 
     } // public static class RcCoreConstants

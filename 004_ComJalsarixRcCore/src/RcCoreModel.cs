@@ -189,3 +189,14 @@ namespace Com.Jalsarix.RcCore
         public RcException(int errorCode, string message) : base(errorCode, message) { }
     }
 }
+
+namespace Com.Jalsarix.RcCore
+{
+    /// <summary>
+    /// Values of SetContrastEnhance.
+    /// </summary>
+    public static class ContrastEnhancement
+    {
+        public const int OFF = 0;
+    }
+}

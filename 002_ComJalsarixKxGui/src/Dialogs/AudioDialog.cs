@@ -241,7 +241,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
                 for (; i < len; i++) {
                     AudioDevice audioDevice = devices[i];
                     deviceCombo.Items.Add(audioDevice);
-                    if (global::Com.Jalsarix.KxGui.Com.Jalsarix.KxGui.Helpers.AudioHelper.DeviceMatches(audioDevice, device)) {
+                    if (global::Com.Jalsarix.KxGui.Helpers.AudioHelper.DeviceMatches(audioDevice, device)) {
                         index = i;
                     }
                 }

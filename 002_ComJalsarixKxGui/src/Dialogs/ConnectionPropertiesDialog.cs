@@ -11,7 +11,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
         protected static readonly log4net.ILog Logger =
             log4net.LogManager.GetLogger(typeof(ConnectionPropertiesDialog));
 
-        protected readonly RcCore _core;
+        protected readonly RcCore.RcCore _core;
 
         protected readonly DevicePreferencesManager _devPrefMgr;
 
@@ -20,7 +20,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
         /// supports it may also report plain ICT support. Only the 4K variant receives the
         /// connection params and parent frame.
         /// </summary>
-        public static ConnectionPropertiesDialog Create(RcCore core, DevicePreferencesManager devicePreferencesManager, DeviceConnectionParams deviceConnectionParams, RemoteConsoleFrame parent)
+        public static ConnectionPropertiesDialog Create(RcCore.RcCore core, DevicePreferencesManager devicePreferencesManager, DeviceConnectionParams deviceConnectionParams, RemoteConsoleFrame parent)
         {
             if (core.IsEncodingIct4KSupported())
             {
@@ -40,7 +40,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
         /// Protected so dialogs are built through Create, which chooses the subclass from the
         /// core's encoding support.
         /// </summary>
-        protected ConnectionPropertiesDialog(RcCore core, DevicePreferencesManager devicePreferencesManager)
+        protected ConnectionPropertiesDialog(RcCore.RcCore core, DevicePreferencesManager devicePreferencesManager)
         {
             _core = core;
             _devPrefMgr = devicePreferencesManager;

@@ -22,7 +22,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
         private readonly SmoothingSlider   _slider;
         private readonly Button            _btnApply;
 
-        public ConnectionPropertiesDialogG2(RcCore core, DevicePreferencesManager devicePreferencesManager) : base(core, devicePreferencesManager)
+        public ConnectionPropertiesDialogG2(RcCore.RcCore core, DevicePreferencesManager devicePreferencesManager) : base(core, devicePreferencesManager)
         {
 
             StartPosition                  = FormStartPosition.CenterParent;

@@ -93,7 +93,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
         private int _bps;
         private int _fps;
 
-        public ConnectionPropertiesDialogICT4K(RcCore core, DevicePreferencesManager devicePreferencesManager, DeviceConnectionParams deviceConnectionParams, RemoteConsoleFrame parent) : base (core, devicePreferencesManager)
+        public ConnectionPropertiesDialogICT4K(RcCore.RcCore core, DevicePreferencesManager devicePreferencesManager, DeviceConnectionParams deviceConnectionParams, RemoteConsoleFrame parent) : base (core, devicePreferencesManager)
         {
             _connectionParams = deviceConnectionParams;
             _parent = parent;

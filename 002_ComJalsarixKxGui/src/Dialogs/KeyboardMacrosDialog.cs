@@ -7,6 +7,7 @@ using System.Drawing;
 using log4net;
 using System.Collections.Generic;
 using Com.Jalsarix.KxGui.Helpers;
+using KeyboardMacro = Com.Jalsarix.KxGui.Preferences.KeyboardMacro;
 
 namespace Com.Jalsarix.KxGui.Dialogs {
     /// <summary>

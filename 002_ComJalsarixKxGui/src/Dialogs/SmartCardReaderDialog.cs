@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
-using Com.Jalsarix.Common;
 using Com.Jalsarix.Core;
 using Com.Jalsarix.KxGui.Helpers;
 using Com.Jalsarix.KxGui.Preferences;

@@ -2,8 +2,8 @@ using System;
 using System.Windows.Forms;
 using Com.Jalsarix.KxGui.Dialogs;
 using System.Drawing;
-using Com.Jalsarix.RcCore.KvmPort;
-using VMHelper;
+using static Com.Jalsarix.RcCore.KvmPort;
+using static Com.Jalsarix.KxGui.VMHelper;
 using log4net;
 using Com.Jalsarix.VmCore;
 

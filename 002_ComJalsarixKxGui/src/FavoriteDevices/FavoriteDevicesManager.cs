@@ -11,7 +11,7 @@ using System.Xml.Serialization;
 using log4net;
 
 using Com.Jalsarix.KxGui.Preferences;
-using Com.Jalsarix.RcCore.RcCoreConstants;
+using static Com.Jalsarix.RcCore.RcCoreConstants;
 
 namespace Com.Jalsarix.KxGui.FavoriteDevices
 {

@@ -1,5 +1,5 @@
 using Com.Jalsarix.RcCore;
-using Com.Jalsarix.RcCore.RcCoreConstants;
+using static Com.Jalsarix.RcCore.RcCoreConstants;
 
 namespace Com.Jalsarix.KxGui.Helpers
 {

@@ -10,11 +10,11 @@ using log4net;
 
 namespace Com.Jalsarix.RcCore.Impl.Render {
 /// <summary>
-/// The console as a control: the back buffer that the decoded frames are drawn into, painted
+/// The console as a control (a panel, as the scan window takes it): the back buffer that the decoded frames are drawn into, painted
 /// scaled or not, with the on-screen display on top; it routes the control's mouse and keyboard to
 /// the session. Subclasses choose the back buffer and do the painting.
 /// </summary>
-internal abstract class RemoteConsoleRendererGraphical : UserControl, RemoteConsoleRenderer {
+internal abstract class RemoteConsoleRendererGraphical : Panel, RemoteConsoleRenderer {
     protected readonly ILog logger;
     protected readonly RcCoreImpl rcCoreImpl;
     protected BitmapBackBuffer _bmpBuffer;

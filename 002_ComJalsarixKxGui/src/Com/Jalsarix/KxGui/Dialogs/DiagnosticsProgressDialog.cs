@@ -13,10 +13,10 @@ using System.Windows.Forms;
 
 using Com.Jalsarix.KxGui.Helpers;
 using Com.Jalsarix.KxGui.Dialogs;
-using Com.Jalsarix.KxGui.Com.Jalsarix.KxGui.Helpers;
+using Com.Jalsarix.KxGui.Helpers;
 using Com.Jalsarix.RcCore;
 
-namespace Com.Jalsarix.KxGui.Com.Jalsarix.KxGui.Dialogs
+namespace Com.Jalsarix.KxGui.Dialogs
 {
     class DiagnosticsProgressDialog : Form
     {

@@ -4,7 +4,7 @@ using Com.Jalsarix.KxGui.Dialogs;
 using Com.Jalsarix.KxGui.Helpers;
 using Com.Jalsarix.RcCore;
 
-namespace Com.Jalsarix.KxGui.Com.Jalsarix.KxGui.Dialogs
+namespace Com.Jalsarix.KxGui.Dialogs
 {
     internal class ExternalDeviceSettingsDialog : Form
     {

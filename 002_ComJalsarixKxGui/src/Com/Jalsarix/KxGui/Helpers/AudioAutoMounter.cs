@@ -8,7 +8,7 @@ using Com.Jalsarix.KxGui.Helpers;
 using Com.Jalsarix.KxGui.Preferences;
 using log4net;
 
-namespace Com.Jalsarix.KxGui.Com.Jalsarix.KxGui.Helpers
+namespace Com.Jalsarix.KxGui.Helpers
 {
     /// <summary>
     /// Connects remote audio to a chosen local playback device on a background thread while a modal

@@ -1,6 +1,6 @@
 using Com.Jalsarix.AudioCore;
 
-namespace Com.Jalsarix.KxGui.Com.Jalsarix.KxGui.Helpers
+namespace Com.Jalsarix.KxGui.Helpers
 {
     static class AudioHelper
     {

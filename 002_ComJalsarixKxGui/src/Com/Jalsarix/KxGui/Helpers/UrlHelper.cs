@@ -2,7 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 
-namespace Com.Jalsarix.KxGui.Com.Jalsarix.KxGui.Helpers
+namespace Com.Jalsarix.KxGui.Helpers
 {
     class UrlHelper
     {
