@@ -1,7 +1,7 @@
 <?xml version="1.0" encoding="UTF-8"?>
 <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform" xmlns:xsi="http://www.w3.org/2001/XMLSchema-instance">
   <!-- XmlDevicePreferences to the entries of a device's stored map. -->
-  <xsl:output method="xml" omit-xml-declaration="yes" conformance-level="fragment"/>
+  <xsl:output method="xml" omit-xml-declaration="yes"/>
   <xsl:template match="/DevicePreferences">
     <xsl:for-each select="ConnectionSpeed[not(@xsi:nil='true')]"><entry key="g3ConnectionSpeed" value="{.}"/></xsl:for-each>
     <xsl:for-each select="ColorDepth[not(@xsi:nil='true')]"><entry key="g3ColorDepth" value="{.}"/></xsl:for-each>

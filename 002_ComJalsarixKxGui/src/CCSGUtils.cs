@@ -259,27 +259,27 @@ namespace Com.Jalsarix.KxGui
 
             // With no Access entry control is full; with an Access entry that is neither "Control"
             // nor "View", access is none.
-            KvmPort.KvmPermissions kvmPermission = KvmPort.KvmPermissions.rw;
+            KvmPort.KvmPermissions kvmPermission = KvmPort.KvmPermissions.CONTROL;
             if (cscInfoParams.ContainsKey(CCSG_PARAM_DEVICE_Access))
             {
                 var kvmAccess = cscInfoParams[CCSG_PARAM_DEVICE_Access];
                 if ("Control".Equals(kvmAccess, StringComparison.InvariantCultureIgnoreCase))
-                    kvmPermission = KvmPort.KvmPermissions.rw;
+                    kvmPermission = KvmPort.KvmPermissions.CONTROL;
                 else if ("View".Equals(kvmAccess, StringComparison.InvariantCultureIgnoreCase))
-                    kvmPermission = KvmPort.KvmPermissions.r;
+                    kvmPermission = KvmPort.KvmPermissions.VIEW;
                 else
-                    kvmPermission = KvmPort.KvmPermissions.none;
+                    kvmPermission = KvmPort.KvmPermissions.DENY;
             }
 
             // Virtual media defaults to none unless the gateway grants read-write or read-only.
-            KvmPort.VmPermissions vmPermission = KvmPort.VmPermissions.none;
+            KvmPort.VmPermissions vmPermission = KvmPort.VmPermissions.DENY;
             if (cscInfoParams.ContainsKey(CCSG_PARAM_DEVICE_VirtualMedia))
             {
                 var vmAccess = cscInfoParams[CCSG_PARAM_DEVICE_VirtualMedia];
                 if ("read-write".Equals(vmAccess, StringComparison.InvariantCultureIgnoreCase))
-                    vmPermission = KvmPort.VmPermissions.rw;
+                    vmPermission = KvmPort.VmPermissions.READWRITE;
                 else if ("read-only".Equals(vmAccess, StringComparison.InvariantCultureIgnoreCase))
-                    vmPermission = KvmPort.VmPermissions.r;
+                    vmPermission = KvmPort.VmPermissions.READONLY;
             }
 
             // Null means the gateway gave no terminal block setting, which callers can tell apart

@@ -85,13 +85,13 @@ namespace Com.Jalsarix.KxGui
         internal static RcCore.KvmPort.VmPermissions GetVmPermission(string portPermission)
         {
             if (String.IsNullOrEmpty(portPermission) || portPermission.Length <= 1)
-                return RcCore.KvmPort.VmPermissions.none;
+                return RcCore.KvmPort.VmPermissions.DENY;
             return TranslateVmPermission(portPermission[1]);
         }
         internal static RcCore.KvmPort.KvmPermissions GetKvmPermission(string portPermission)
         {
             if (String.IsNullOrEmpty(portPermission))
-                return RcCore.KvmPort.KvmPermissions.none;
+                return RcCore.KvmPort.KvmPermissions.DENY;
             return TranslateKvmPermission(portPermission[0]);
         }
         internal static bool GetPowerPermission(string portPermission)      // index 2
@@ -114,26 +114,26 @@ namespace Com.Jalsarix.KxGui
         /// </summary>
         internal static RcCore.KvmPort.VmPermissions GetMostRestrictiveVmPermission(System.Collections.Generic.IEnumerable<RcCore.KvmPort.VmPermissions> perms)
         {
-            RcCore.KvmPort.VmPermissions ret = RcCore.KvmPort.VmPermissions.rw;
+            RcCore.KvmPort.VmPermissions ret = RcCore.KvmPort.VmPermissions.READWRITE;
             foreach (var perm in perms)
             {
-                if (perm == RcCore.KvmPort.VmPermissions.none)
-                    return RcCore.KvmPort.VmPermissions.none;
-                if (perm == RcCore.KvmPort.VmPermissions.r && ret == RcCore.KvmPort.VmPermissions.rw)
-                    ret = RcCore.KvmPort.VmPermissions.r;
+                if (perm == RcCore.KvmPort.VmPermissions.DENY)
+                    return RcCore.KvmPort.VmPermissions.DENY;
+                if (perm == RcCore.KvmPort.VmPermissions.READONLY && ret == RcCore.KvmPort.VmPermissions.READWRITE)
+                    ret = RcCore.KvmPort.VmPermissions.READONLY;
             }
             return ret;
         }
 
         internal static RcCore.KvmPort.KvmPermissions GetMostRestrictiveKvmPermission(System.Collections.Generic.IEnumerable<RcCore.KvmPort.KvmPermissions> perms)
         {
-            RcCore.KvmPort.KvmPermissions ret = RcCore.KvmPort.KvmPermissions.rw;
+            RcCore.KvmPort.KvmPermissions ret = RcCore.KvmPort.KvmPermissions.CONTROL;
             foreach (var perm in perms)
             {
-                if (perm == RcCore.KvmPort.KvmPermissions.none)
-                    return RcCore.KvmPort.KvmPermissions.none;
-                if (perm == RcCore.KvmPort.KvmPermissions.r && ret == RcCore.KvmPort.KvmPermissions.rw)
-                    ret = RcCore.KvmPort.KvmPermissions.r;
+                if (perm == RcCore.KvmPort.KvmPermissions.DENY)
+                    return RcCore.KvmPort.KvmPermissions.DENY;
+                if (perm == RcCore.KvmPort.KvmPermissions.VIEW && ret == RcCore.KvmPort.KvmPermissions.CONTROL)
+                    ret = RcCore.KvmPort.KvmPermissions.VIEW;
             }
             return ret;
         }
@@ -145,18 +145,18 @@ namespace Com.Jalsarix.KxGui
         {
             switch (Char.ToLowerInvariant(perm))
             {
-                case 'c': return RcCore.KvmPort.KvmPermissions.rw;
-                case 'r': return RcCore.KvmPort.KvmPermissions.r;
-                default: return RcCore.KvmPort.KvmPermissions.none;
+                case 'c': return RcCore.KvmPort.KvmPermissions.CONTROL;
+                case 'r': return RcCore.KvmPort.KvmPermissions.VIEW;
+                default: return RcCore.KvmPort.KvmPermissions.DENY;
             }
         }
         static RcCore.KvmPort.VmPermissions TranslateVmPermission(char perm)
         {
             switch (Char.ToLowerInvariant(perm))
             {
-                case 'c': return RcCore.KvmPort.VmPermissions.rw;
-                case 'r': return RcCore.KvmPort.VmPermissions.r;
-                default: return RcCore.KvmPort.VmPermissions.none;
+                case 'c': return RcCore.KvmPort.VmPermissions.READWRITE;
+                case 'r': return RcCore.KvmPort.VmPermissions.READONLY;
+                default: return RcCore.KvmPort.VmPermissions.DENY;
             }
         }
 

@@ -41,7 +41,7 @@ namespace Com.Jalsarix.KxGui {
             // The menu opens only when at least one medium has an index, the window is top-left,
             // the port supports VM and the permission is not NoAccess; the same conditions are
             // repeated for the toolbar buttons below.
-            _virtualMediaMenu.Enabled = (_connectCdIsoMenuItem.Enabled || _connectDriveMenuItem.Enabled) && IsTopLeft && kvmPort.VmPortType && !kvmPort.VmPermission.Equals(KvmPort.VmPermissions.NoAccess);
+            _virtualMediaMenu.Enabled = (_connectCdIsoMenuItem.Enabled || _connectDriveMenuItem.Enabled) && IsTopLeft && kvmPort.VmPortType && !kvmPort.VmPermission.Equals(KvmPort.VmPermissions.DENY);
 
             // With one index shared by drive and CD/ISO, only one of them may be connected at a
             // time: a connected drive blocks CD/ISO, and an existing CD/ISO helper blocks the
@@ -73,7 +73,7 @@ namespace Com.Jalsarix.KxGui {
             this._connectDriveButton.Enabled = false;
 
  
-            if (IsTopLeft && kvmPort.VmPortType && !kvmPort.VmPermission.Equals(KvmPort.VmPermissions.NoAccess)) {
+            if (IsTopLeft && kvmPort.VmPortType && !kvmPort.VmPermission.Equals(KvmPort.VmPermissions.DENY)) {
 
                 if (_cdIsoMsIndex != -1) {
                     this._connectCdIsoButton.Enabled = true;
@@ -111,7 +111,7 @@ namespace Com.Jalsarix.KxGui {
         {
             KvmPort kvmPort = KvmPort;
 
-            bool hasVmControlPermission = !kvmPort.VmPermission.Equals(KvmPort.VmPermissions.NoAccess);
+            bool hasVmControlPermission = !kvmPort.VmPermission.Equals(KvmPort.VmPermissions.DENY);
 
             int mediaConnected = 0;
 
@@ -375,10 +375,10 @@ namespace Com.Jalsarix.KxGui {
             // The menu needs at least one enabled mouse mode item, a top-left window and full KVM
             // permission; the tooltip reports permission first, then position.
             this._mouseMenu.Enabled = (this._autoSenseMenuItem.Enabled || this._intelligentMouseMenuItem.Enabled || this._standardMouseMenuItem.Enabled) 
-                && this.IsTopLeft && KvmPort.KvmPermission == KvmPort.KvmPermissions.Full;
+                && this.IsTopLeft && KvmPort.KvmPermission == KvmPort.KvmPermissions.CONTROL;
             if (this._mouseMenu.Enabled) {
                 this._mouseMenu.ToolTipText = null;
-            } else if (KvmPort.KvmPermission != KvmPort.KvmPermissions.Full) {
+            } else if (KvmPort.KvmPermission != KvmPort.KvmPermissions.CONTROL) {
                 this._mouseMenu.ToolTipText = String.Format(KxGuiResources.MouseMenu_Tooltip_ControlDenied_Full, KvmPort.PortName);
             } else if ( !this.IsTopLeft) {
                 this._mouseMenu.ToolTipText = KxGuiResources.MouseMenu_Tooltip_NotTopLeft;
@@ -389,17 +389,17 @@ namespace Com.Jalsarix.KxGui {
             }
 
             // The menu item and the toolbar button share one enabled state.
-            this._singleMouseMenuItem.Enabled = this._singleCursorMouseButton.Enabled = this.IsTopLeft && KvmPort.KvmPermission == KvmPort.KvmPermissions.Full;
-            this._singleCursorMouseButton.ToolTipText = (KvmPort.KvmPermission != KvmPort.KvmPermissions.Full ? KxGuiResources.MouseMenu_Tooltip_ControlDenied_Short
+            this._singleMouseMenuItem.Enabled = this._singleCursorMouseButton.Enabled = this.IsTopLeft && KvmPort.KvmPermission == KvmPort.KvmPermissions.CONTROL;
+            this._singleCursorMouseButton.ToolTipText = (KvmPort.KvmPermission != KvmPort.KvmPermissions.CONTROL ? KxGuiResources.MouseMenu_Tooltip_ControlDenied_Short
                 : ( this.IsTopLeft ? KxGuiResources.ToolBar_SingleMouseCur_ToolTip : KxGuiResources.ToolBar_SingleMouseCur_ToolTip_NotTopLeft));
         }
 
         private void EnableKeyboardMenu() {
-            this._keyboardMenu.Enabled = KvmPort.KvmPermission == KvmPort.KvmPermissions.Full;
-            this._keyboardMenu.ToolTipText = KvmPort.KvmPermission == KvmPort.KvmPermissions.Full ? null
+            this._keyboardMenu.Enabled = KvmPort.KvmPermission == KvmPort.KvmPermissions.CONTROL;
+            this._keyboardMenu.ToolTipText = KvmPort.KvmPermission == KvmPort.KvmPermissions.CONTROL ? null
                                                  : String.Format(KxGuiResources.KeyboardMenu_Tooltip_ControlDenied_Full, KvmPort.PortName);
-            this._sendCadButton.Enabled = KvmPort.KvmPermission == KvmPort.KvmPermissions.Full;
-            this._sendCadButton.ToolTipText = KvmPort.KvmPermission == KvmPort.KvmPermissions.Full ? KxGuiResources.ToolBar_SendCAD_ToolTip
+            this._sendCadButton.Enabled = KvmPort.KvmPermission == KvmPort.KvmPermissions.CONTROL;
+            this._sendCadButton.ToolTipText = KvmPort.KvmPermission == KvmPort.KvmPermissions.CONTROL ? KxGuiResources.ToolBar_SendCAD_ToolTip
                                                  : KxGuiResources.KeyboardMenu_Tooltip_ControlDenied_Short;
         }
 

@@ -456,7 +456,7 @@ namespace Com.Jalsarix.KxGui
         /// </summary>
         private void UpdateVMMenusOnVMDisconnect(VMHelper.VMType type, bool dispose)
         {
-            if (type == VMHelper.VMType.DRIVE)
+            if (type == VMHelper.VMType.LOCAL_DRIVE)
             {
                 _connectDriveMenuItem.Text = KxGuiResources.Menu_ConnectDrive;
                 _connectDriveButton.ToolTipText = _connectDriveMenuItem.Text;

@@ -513,7 +513,7 @@ namespace Com.Jalsarix.KxGui
             _devicePreferencesManager = devicePreferencesManager;
 
             // Anything short of full access connects in monitor mode.
-            RcApiCore.SetMonitorMode(port.KvmPermission != KvmPort.KvmPermissions.FullAccess);
+            RcApiCore.SetMonitorMode(port.KvmPermission != KvmPort.KvmPermissions.CONTROL);
 
             _deviceConnectionParams = deviceConnectionParams;
             _connectionStartTime = DateTime.Now;
@@ -589,12 +589,12 @@ namespace Com.Jalsarix.KxGui
         {
             // ICT 4K support picks performance, 4:2:0 subsampling and the high defaults; otherwise
             // bandwidth and 4:4:4.
-            RcCoreConstants.PreferredConnectionType defaultPreferredConnectionType = RcApiCore.IsEncodingIct4KSupported() ? RcCoreConstants.PreferredConnectionType.PREFERREDCONNECTIONTYPE_PERFORMANCE : RcCoreConstants.PreferredConnectionType.PREFERREDCONNECTIONTYPE_BANDWIDTH;
+            RcCoreConstants.PreferredConnectionType defaultPreferredConnectionType = RcApiCore.IsEncodingIct4KSupported() ? RcCoreConstants.PreferredConnectionType.VIDEO : RcCoreConstants.PreferredConnectionType.TEXT;
 
-            RcCoreConstants.ColorDepth defaultColorDepth = RcApiCore.IsEncodingIctSupported() ? RcCoreConstants.ColorDepth.Depth15bit : RcCoreConstants.ColorDepth.Depth8bit;
+            RcCoreConstants.ColorDepth defaultColorDepth = RcApiCore.IsEncodingIctSupported() ? RcCoreConstants.ColorDepth.SUB_YCBCR_555 : RcCoreConstants.ColorDepth.COLOR_8_BIT;
             RcCoreConstants.Compression defaultCompression = RcApiCore.IsEncodingIctSupported() ? RcCoreConstants.Compression.JPEGCompression : RcCoreConstants.Compression.JPEGCompressionExtraLowQuality;
-            RcCoreConstants.ColorSubsampling defaultColorSubsampling = RcApiCore.IsEncodingIct4KSupported() ? RcCoreConstants.ColorSubsampling.Subsampling420 : RcCoreConstants.ColorSubsampling.Subsampling444;
-            RcCoreConstants.Smoothing defaultSmoothing = RcApiCore.IsEncodingIctSupported() ? RcCoreConstants.Smoothing.Off : RcCoreConstants.Smoothing.Low;
+            RcCoreConstants.ColorSubsampling defaultColorSubsampling = RcApiCore.IsEncodingIct4KSupported() ? RcCoreConstants.ColorSubsampling.SUB_420 : RcCoreConstants.ColorSubsampling.SUB_444;
+            RcCoreConstants.Smoothing defaultSmoothing = RcApiCore.IsEncodingIctSupported() ? RcCoreConstants.Smoothing.NONE : RcCoreConstants.Smoothing.LOW;
 
             DevicePreferences devicePreferences = _devicePreferencesManager.DevicePreferences;
             // A stored connection speed means manual settings: speed, subsampling, then colour
@@ -656,7 +656,7 @@ namespace Com.Jalsarix.KxGui
             // Disable preferred contrast for PERFORMANCE, as it doesn't work anyway in PERFORMANCE mode and the option
             // "Preferred contrast" has been disabled for that situation too, i.e. its value does not matter.
             RcApiCore.SetContrastEnhance(
-                RcApiCore.GetPreferredConnectionType() == RcCoreConstants.PreferredConnectionType.PREFERREDCONNECTIONTYPE_PERFORMANCE
+                RcApiCore.GetPreferredConnectionType() == RcCoreConstants.PreferredConnectionType.VIDEO
                     ? 0
                     : RcApiCore.GetEncodingCompression().ToString().StartsWith("JPEG")
                         ? 10
@@ -754,19 +754,19 @@ namespace Com.Jalsarix.KxGui
             // The mouse mode is only set for the item that became checked, not for the one that
             // was cleared.
             if (((ToolStripRadioMenuItem)sender).Checked)
-                setMouseMode(RcCoreConstants.MouseMode.standardMouseMode);
+                setMouseMode(RcCoreConstants.MouseMode.STANDARD);
         }
 
         private void intelligentMouseMenuItem_CheckedChanged(object sender, EventArgs e)
         {
             if (((ToolStripRadioMenuItem)sender).Checked)
-                setMouseMode(RcCoreConstants.MouseMode.intelligentMouseMode);
+                setMouseMode(RcCoreConstants.MouseMode.AUTOMATIC);
         }
 
         private void absoluteMouseMenuItem_CheckedChanged(object sender, EventArgs e)
         {
             if (((ToolStripRadioMenuItem)sender).Checked)
-                setMouseMode(RcCoreConstants.MouseMode.absoluteMouseMode);
+                setMouseMode(RcCoreConstants.MouseMode.ABSOLUTE);
         }
 
         private void setMouseMode(RcCoreConstants.MouseMode mouseMode)

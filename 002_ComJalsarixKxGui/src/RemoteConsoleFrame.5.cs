@@ -289,7 +289,7 @@ namespace Com.Jalsarix.KxGui
             _scalingMenuItem.Checked = scale;
             _scalingButton.Checked = scale;
 
-            RcApiCore.SetInterpolation(scale ? RcCoreConstants.Interpolation.BICUBIC : RcCoreConstants.Interpolation.NEAREST_NEIGHBOR);
+            RcApiCore.SetInterpolation(scale ? RcCoreConstants.Interpolation.BEST : RcCoreConstants.Interpolation.NONE);
             // Interpolation follows the scaling mode: bicubic when scaled, nearest neighbor at
             // 1:1.
             RcApiCore.SetScaleToFit(scale, true, _controlContainer.Size);
@@ -500,19 +500,19 @@ namespace Com.Jalsarix.KxGui
 
         private void PowerOnMenuItemClick(object sender, EventArgs e)
         {
-            PerformPowerControl(RcCoreConstants.PowerControlOperations.POWER_CONTROL_ON,
+            PerformPowerControl(RcCoreConstants.PowerControlOperations.POWER_ON,
                 KxGuiResources.PowerOnConfirm);
         }
 
         private void PowerOffMenuItemClick(object sender, EventArgs e)
         {
-            PerformPowerControl(RcCoreConstants.PowerControlOperations.POWER_CONTROL_OFF,
+            PerformPowerControl(RcCoreConstants.PowerControlOperations.POWER_OFF,
                 KxGuiResources.PowerOffConfirm);
         }
 
         private void PowerCycleMenuItemClick(object sender, EventArgs e)
         {
-            PerformPowerControl(RcCoreConstants.PowerControlOperations.POWER_CONTROL_CYCLE,
+            PerformPowerControl(RcCoreConstants.PowerControlOperations.POWER_CYCLE,
                 KxGuiResources.PowerCycleConfirm);
         }
 
@@ -609,10 +609,10 @@ namespace Com.Jalsarix.KxGui
         {
             if (!IsDisposed)
             {
-                _absoluteMouseMenuItem.Enabled = mouseModes.Contains(RcCoreConstants.MouseMode.MOUSE_MODE_ABSOLUTE);
+                _absoluteMouseMenuItem.Enabled = mouseModes.Contains(RcCoreConstants.MouseMode.ABSOLUTE);
                 _intelligentMouseMenuItem.Enabled =
-                    mouseModes.Contains(RcCoreConstants.MouseMode.MOUSE_MODE_INTELLIGENT);
-                _standardMouseMenuItem.Enabled = mouseModes.Contains(RcCoreConstants.MouseMode.MOUSE_MODE_STANDARD);
+                    mouseModes.Contains(RcCoreConstants.MouseMode.AUTOMATIC);
+                _standardMouseMenuItem.Enabled = mouseModes.Contains(RcCoreConstants.MouseMode.STANDARD);
             }
         }
 
@@ -624,22 +624,22 @@ namespace Com.Jalsarix.KxGui
                 // Sync is offered only in non-absolute mouse modes, only when IsTopLeft holds, and
                 // only with full KVM control permission.
                 _syncMouseMenuItem.Enabled = _syncMouseButton.Enabled =
-                    mode != RcCoreConstants.MouseMode.MOUSE_MODE_ABSOLUTE && IsTopLeft
-                    && KvmPort.KvmPermission == KvmPort.KvmPermissions.KVM_CONTROL;
+                    mode != RcCoreConstants.MouseMode.ABSOLUTE && IsTopLeft
+                    && KvmPort.KvmPermission == KvmPort.KvmPermissions.CONTROL;
                 _syncMouseButton.ToolTipText =
-                    KvmPort.KvmPermission != KvmPort.KvmPermissions.KVM_CONTROL ?
+                    KvmPort.KvmPermission != KvmPort.KvmPermissions.CONTROL ?
                     KxGuiResources.MouseMenu_Tooltip_ControlDenied_Short :
                         IsTopLeft ? KxGuiResources.ToolBar_SyncMouse_ToolTip : KxGuiResources.ToolBar_SyncMouse_ToolTip_NotTopLeft;
 
-                if (mode == RcCoreConstants.MouseMode.MOUSE_MODE_ABSOLUTE)
+                if (mode == RcCoreConstants.MouseMode.ABSOLUTE)
                 {
                     _absoluteMouseMenuItem.Checked = true;
                 }
-                else if (mode == RcCoreConstants.MouseMode.MOUSE_MODE_INTELLIGENT)
+                else if (mode == RcCoreConstants.MouseMode.AUTOMATIC)
                 {
                     _intelligentMouseMenuItem.Checked = true;
                 }
-                else if (mode == RcCoreConstants.MouseMode.MOUSE_MODE_STANDARD)
+                else if (mode == RcCoreConstants.MouseMode.STANDARD)
                 {
                     _standardMouseMenuItem.Checked = true;
                 }

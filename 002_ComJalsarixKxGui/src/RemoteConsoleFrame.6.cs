@@ -301,7 +301,7 @@ namespace Com.Jalsarix.KxGui
             {
                 if (!_disposed)
                 {
-                    if (VMHelper.VMType.LOCAL == type)
+                    if (VMHelper.VMType.LOCAL_DRIVE == type)
                     {
                         LocalMSConnected = false;
                     }
@@ -406,7 +406,7 @@ namespace Com.Jalsarix.KxGui
                 _menuItem.Enabled = IsSwitchCompleted() && (null != SmartCardCore) 
                                     && _kvmPort.VmPortType && SmartCardIndexHelper.IsSmartCardAvailable() 
                                     && _rcCore.IsFeatureLicensed("smartcard")
-                                    && _kvmPort.KvmPermission == RcCore.KvmPort.KvmPermissions.ACCESS
+                                    && _kvmPort.KvmPermission == RcCore.KvmPort.KvmPermissions.CONTROL
                                     && _usersCount == 1 && !IsBothVMMounted() && _parent.IsTopLeft;
 
                 if (IsSwitchCompleted() && !_menuItem.Enabled)
@@ -435,7 +435,7 @@ namespace Com.Jalsarix.KxGui
                         toolTip = string.Format("KX4".Equals(_kvmPort.CimType) ? KxGuiResources.SmartCard_Menu_NotA_VM_CIM_KX4 : KxGuiResources.SmartCard_Menu_NotA_VM_CIM, _kvmPort.PortName) + Environment.NewLine +
                                      KxGuiResources.SmartCard_Menu_Contact_SysAdm;
                     }
-                    else if (_kvmPort.KvmPermission != RcCore.KvmPort.KvmPermissions.ACCESS)
+                    else if (_kvmPort.KvmPermission != RcCore.KvmPort.KvmPermissions.CONTROL)
                     {
                         toolTip = string.Format(KxGuiResources.SmartCard_Menu_Perms_Denied,
                                                             _kvmPort.PortName);
@@ -576,7 +576,7 @@ namespace Com.Jalsarix.KxGui
                 }
                 else
                 {
-                    Logger.Info(errorCode + (obj == null ? "" : obj));
+                    Logger.Info(errorCode + (obj == null ? "" : obj.ToString()));
                 }
 
                 String msg1;

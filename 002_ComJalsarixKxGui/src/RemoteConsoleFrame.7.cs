@@ -66,7 +66,7 @@ namespace Com.Jalsarix.KxGui
                             AudioDevice.AudioDevicesAvailable &&
                             _rcCore.IsFeatureLicensed("audio") &&
                             (_rcCore.IsHdmiAudioSupported() || (_kvmPort.VmPortType && _audioIndexHelper.IsAudioAvailable() && ! IsBothVMMounted())) &&
-                            _kvmPort.KvmPermission == RcCore.KvmPort.KvmPermissions.ADMIN &&
+                            _kvmPort.KvmPermission == RcCore.KvmPort.KvmPermissions.CONTROL &&
                             _parent.IsTopLeft;
 
         // The tooltip explains the disabled state only after the switch is complete; before that
@@ -92,7 +92,7 @@ namespace Com.Jalsarix.KxGui
             string part2 = KxGuiResources.Audio_Menu_Contact_SysAdm;
             msg = part1 + Environment.NewLine + part2;
           }
-          else if (_kvmPort.KvmPermission != RcCore.KvmPort.KvmPermissions.ADMIN)
+          else if (_kvmPort.KvmPermission != RcCore.KvmPort.KvmPermissions.CONTROL)
           {
             msg = string.Format(KxGuiResources.Audio_Menu_Perms_Denied, _kvmPort.PortName);
           }

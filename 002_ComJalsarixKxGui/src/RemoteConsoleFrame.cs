@@ -605,11 +605,11 @@ namespace Com.Jalsarix.KxGui
 
                 for (int i = 0; i < vmConfig.Count; i++)
                 {
-                    if (((int)vmConfig[i] & (int)VMConfigInfo.Config.OPTION_PROXY_MSD) > 0)
+                    if (((int)vmConfig[i] & (int)VMConfigInfo.Config.CD) > 0)
                     {
                         _cdIsoMsIndex = i;
                     }
-                    if (((int)vmConfig[i] & (int)VMConfigInfo.Config.OPTION_LOCAL_MSD) > 0)
+                    if (((int)vmConfig[i] & (int)VMConfigInfo.Config.Removable) > 0)
                     {
                         _localMsIndex = i;
                     }
@@ -623,7 +623,7 @@ namespace Com.Jalsarix.KxGui
             // helpers receive null in that case.
             for (int i = 0; i < vmConfig.Count; i++)
             {
-                if (((int)vmConfig[i] & (int)VMConfigInfo.Config.OPTION_SC) > 0)
+                if (((int)vmConfig[i] & (int)VMConfigInfo.Config.SmartCard) > 0)
                 {
                     if (smartCARDs == null)
                     {
@@ -633,7 +633,7 @@ namespace Com.Jalsarix.KxGui
                     // bits; for example, entry 2 with audio set becomes VMFeatures(2, bits).
                     smartCARDs.Add(new VMFeatures(i, (int)vmConfig[i]));
                 }
-                if (((int)vmConfig[i] & (int)VMConfigInfo.Config.OPTION_Audio) > 0)
+                if (((int)vmConfig[i] & (int)VMConfigInfo.Config.Audio) > 0)
                 {
                     if (AudioTypes == null)
                     {

@@ -178,8 +178,8 @@ namespace Com.Jalsarix.KxGui
                         // The port id is also used as the port number. Full KVM and virtual media
                         // permissions are granted.
                         var kvmPort = new KvmPort(portId, portId, portName,
-                            KvmPort.KvmPermissions.KVM_PERMISSION_ADMIN,
-                            KvmPort.VmPermissions.VM_PERMISSION_ADMIN,
+                            KvmPort.KvmPermissions.CONTROL,
+                            KvmPort.VmPermissions.READWRITE,
                             true);
 
                         var connectionParams = new

@@ -143,14 +143,14 @@ namespace Com.Jalsarix.KxGui
             playbackStatus = new PictureBox();
             // Both timers must exist before SetPlaybackStatus and SetCaptureStatus are called
             // here, because those methods stop or start the timers.
-            SetPlaybackStatus(AudioCoreConstants.DeviceState.Disabled);
+            SetPlaybackStatus(AudioCoreConstants.DeviceState.DISABLED);
             playbackStatus.SizeMode = PictureBoxSizeMode.CenterImage;
             playbackStatus.Margin = new Padding(1, 0, 1, 0);
             playbackStatus.AutoSize = true;
             playbackStatus.Dock = DockStyle.Fill;
 
             captureStatus = new PictureBox();
-            SetCaptureStatus(AudioCoreConstants.DeviceState.Disabled);
+            SetCaptureStatus(AudioCoreConstants.DeviceState.DISABLED);
             captureStatus.SizeMode = PictureBoxSizeMode.CenterImage;
             captureStatus.Margin = new Padding(1, 0, 1, 0);
             captureStatus.AutoSize = true;
@@ -395,18 +395,18 @@ namespace Com.Jalsarix.KxGui
                 // Every update sets all three locks, so a lock missing from the list is shown as
                 // off. An empty list turns every LED white.
                 capsLockStatusText.Enabled =
-                    state.Contains(LedLights.CapsLock);
-                capsLockStatusLed.Image = (state.Contains(LedLights.CapsLock) ?
+                    state.Contains(LedLights.LED_CAPSLOCK);
+                capsLockStatusLed.Image = (state.Contains(LedLights.LED_CAPSLOCK) ?
                         KxGuiResources.img_Common_led_green : KxGuiResources.img_Common_led_white);
 
                 numLockStatusText.Enabled =
-                    state.Contains(LedLights.NumLock);
-                numLockStatusLed.Image = (state.Contains(LedLights.NumLock) ?
+                    state.Contains(LedLights.LED_NUMLOCK);
+                numLockStatusLed.Image = (state.Contains(LedLights.LED_NUMLOCK) ?
                         KxGuiResources.img_Common_led_green : KxGuiResources.img_Common_led_white);
 
                 scrollLockStatusText.Enabled =
-                    state.Contains(LedLights.ScrollLock);
-                scrollLockStatusLed.Image = (state.Contains(LedLights.ScrollLock) ?
+                    state.Contains(LedLights.LED_SCROLLLOCK);
+                scrollLockStatusLed.Image = (state.Contains(LedLights.LED_SCROLLLOCK) ?
                         KxGuiResources.img_Common_led_green : KxGuiResources.img_Common_led_white);
             }
         }
@@ -461,17 +461,17 @@ namespace Com.Jalsarix.KxGui
             // blinking keep their previous state.
             switch (deviceState)
             {
-                case AudioCoreConstants.DeviceState.Disabled:
+                case AudioCoreConstants.DeviceState.DISABLED:
                     playbackTimer.Stop();
                     tooltip.SetToolTip(playbackStatus, KxGuiResources.Audio_SpeakerDisabledTooltip);
                     playbackStatus.Image = KxGuiResources.img_Common_speaker_disabled;
                     break;
-                case AudioCoreConstants.DeviceState.Muted:
+                case AudioCoreConstants.DeviceState.MUTED:
                     playbackTimer.Stop();
                     tooltip.SetToolTip(playbackStatus, KxGuiResources.Audio_SpeakerOffTooltip);
                     playbackStatus.Image = KxGuiResources.img_Common_speaker_off;
                     break;
-                case AudioCoreConstants.DeviceState.Unmuted:
+                case AudioCoreConstants.DeviceState.PLAYING:
                     // Starting the blink timer here makes the speaker icon switch between the two
                     // frames while unmuted. Muting or disabling stops the timer and sets a fixed
                     // image.
@@ -490,17 +490,17 @@ namespace Com.Jalsarix.KxGui
         {
             switch (deviceState)
             {
-                case AudioCoreConstants.DeviceState.Disabled:
+                case AudioCoreConstants.DeviceState.DISABLED:
                     captureTimer.Stop();
                     tooltip.SetToolTip(captureStatus, KxGuiResources.Audio_MicDisabledTooltip);
                     captureStatus.Image = KxGuiResources.img_Common_mic_disabled;
                     break;
-                case AudioCoreConstants.DeviceState.Muted:
+                case AudioCoreConstants.DeviceState.MUTED:
                     captureTimer.Stop();
                     tooltip.SetToolTip(captureStatus, KxGuiResources.Audio_MicOffTooltip);
                     captureStatus.Image = KxGuiResources.img_Common_mic_off;
                     break;
-                case AudioCoreConstants.DeviceState.Unmuted:
+                case AudioCoreConstants.DeviceState.PLAYING:
                     captureTimer.Start();
                     tooltip.SetToolTip(captureStatus, KxGuiResources.Audio_MicOnTooltip);
                     captureStatus.Image = KxGuiResources.img_Common_mic_on;

@@ -83,10 +83,10 @@ namespace Com.Jalsarix.KxGui {
 
             string message = KxGuiResources.VMSucessful_Connect_Message;
             VmCoreConstants.DriveType driveType = _redirectable.GetDriveType();
-            if (driveType == VmCoreConstants.DriveType.DRIVETYPE_FIXED
-                || driveType == VmCoreConstants.DriveType.DRIVETYPE_REMOVABLE
-                || driveType == VmCoreConstants.DriveType.DRIVETYPE_CDROM_ISO
-                || driveType == VmCoreConstants.DriveType.DRIVETYPE_CDROM_REMOTE_ISO) {
+            if (driveType == VmCoreConstants.DriveType.HARD_DISK_PARTITION
+                || driveType == VmCoreConstants.DriveType.REMOVABLE
+                || driveType == VmCoreConstants.DriveType.CDROM
+                || driveType == VmCoreConstants.DriveType.CDROM) {
                 message += "\n" + KxGuiResources.VMSucessful_Connect_Message_Long;
             }
             MsgBox.Show(_parentControl, message, KxGuiResources.VMSucessful_Connect_Title,

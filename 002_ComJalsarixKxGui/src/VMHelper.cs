@@ -63,7 +63,7 @@ namespace Com.Jalsarix.KxGui {
             }
 
             internal bool IsInternalHardDisk() {
-                return _drive.GetDriveType().Equals(VmCoreConstants.DriveType.DRIVETYPE_FIXED) || _drive.GetDriveType().Equals(VmCoreConstants.DriveType.DRIVETYPE_REMOVABLE);
+                return _drive.GetDriveType().Equals(VmCoreConstants.DriveType.HARD_DISK_PARTITION) || _drive.GetDriveType().Equals(VmCoreConstants.DriveType.REMOVABLE);
             }
 
             public override string ToString() {
@@ -75,9 +75,9 @@ namespace Com.Jalsarix.KxGui {
             var ret = new List<DriveInfo>();
             foreach (var drive in RedirectableObject.GetAvailableDrives(VMLogger, true)) {
                 switch (drive.GetDriveType()) {
-                    case VmCoreConstants.DriveType.DRIVETYPE_FLOPPY:
-                    case VmCoreConstants.DriveType.DRIVETYPE_FIXED:
-                    case VmCoreConstants.DriveType.DRIVETYPE_CDROM_ISO:
+                    case VmCoreConstants.DriveType.FLOPPY:
+                    case VmCoreConstants.DriveType.HARD_DISK_PARTITION:
+                    case VmCoreConstants.DriveType.CDROM:
                     case VmCoreConstants.DriveType.DRIVETYPE_NETWORK:
                         ret.Add(new DriveInfo(drive));
                         break;
@@ -90,7 +90,7 @@ namespace Com.Jalsarix.KxGui {
         internal static DriveInfo[] GetCDDrives() {
             var ret = new List<DriveInfo>();
             foreach (var drive in RedirectableObject.GetAvailableDrives(VMLogger, true)) {
-                if (drive.GetDriveType() == VmCoreConstants.DriveType.DRIVETYPE_CDROM) {
+                if (drive.GetDriveType() == VmCoreConstants.DriveType.CDROM) {
                     ret.Add(new DriveInfo(drive));
                 }
             }

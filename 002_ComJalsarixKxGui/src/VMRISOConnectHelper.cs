@@ -54,7 +54,7 @@ namespace Com.Jalsarix.KxGui {
         /// <param name="image">virtual image path</param>
         private void ConnectRISO(string host, string image, string userName, string password) {
             _redirectable = RedirectableObject.GetRemoteIsoImageFile(image, VMHelper.VMLogger);
-            _vmReqRes = new VMMountRequestResponse(VMMountRequestResponse.Options.MOUNT, _msIndex, userName, password, host, image);
+            _vmReqRes = new VMMountRequestResponse(VMMountRequestResponse.Options.CONNECT, _msIndex, userName, password, host, image);
             _rcCore.MountOrUnmountRemoteIso(_vmReqRes);
         }
 
@@ -68,7 +68,7 @@ namespace Com.Jalsarix.KxGui {
                     NotificationPopup.ShowNotificationEvent(_parentControl, evt, _kvmPort.PortName);
                 } else if (evt.IsInfo()) {
                     //OnSuccess
-                    if (mount.Option == VMMountRequestResponse.Options.MOUNT) {
+                    if (mount.Option == VMMountRequestResponse.Options.CONNECT) {
                         _state = VMHelper.State.CONNECTED;
                         CleanupDialogs();
                         MsgBox.Show(_parentControl, KxGuiResources.VMSucessful_Connect_Message, KxGuiResources.VMSucessful_Connect_Title,
@@ -76,7 +76,7 @@ namespace Com.Jalsarix.KxGui {
                         if (!_disposed && VMConnected != null) {
                             VMConnected(Redirectable);
                         }
-                    } else if (mount.Option == VMMountRequestResponse.Options.UNMOUNT) {
+                    } else if (mount.Option == VMMountRequestResponse.Options.DISCONNECT) {
                         MsgBox.Show(_parentControl, KxGuiResources.VMLocalDisconnect_Success_Message,
                             KxGuiResources.VMDisconnect_Success_Title, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                         if (!_disposed) {
@@ -139,7 +139,7 @@ namespace Com.Jalsarix.KxGui {
         public void Disconnect() {
             if (_state == VMHelper.State.CONNECTED) {
                 var disReqRes = new VMMountRequestResponse(_vmReqRes);
-                disReqRes.Option = VMMountRequestResponse.Options.UNMOUNT;
+                disReqRes.Option = VMMountRequestResponse.Options.DISCONNECT;
                 try {
                     _rcCore.MountOrUnmountRemoteIso(disReqRes);
                 } catch (Exception ex) {

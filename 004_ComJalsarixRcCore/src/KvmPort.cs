@@ -22,7 +22,7 @@ namespace Com.Jalsarix.RcCore
         public string Model { get; private set; }
         public string LastIp { get; private set; }
         public string CimType { get; set; }
-        public bool VmPortType { get; private set; }
+        public bool VmPortType { get; set; }
         public PowerPermissions PowerPermission { get; private set; }
         private readonly KvmPermissions kvmPermission;
         private readonly VmPermissions vmPermission;

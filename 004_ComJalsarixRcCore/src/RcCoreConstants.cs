@@ -74,7 +74,8 @@ namespace Com.Jalsarix.RcCore
             [Description("4:2:2")]
             SUB_422,
             [Description("4:4:4")]
-            SUB_444
+            SUB_444,
+            SUB_444_IfAvail
         }
 
         /// <summary>
@@ -116,7 +117,13 @@ namespace Com.Jalsarix.RcCore
             JPEG_92_5,
             JPEG_93_75,
             JPEG_LOSSLESS,
-            LOW_BANDWIDTH_MODE
+            LOW_BANDWIDTH_MODE,
+            JPEG_MEDIUM,
+            JPEG_HIGH,
+            JPEGCompression,
+            JPEGCompressionExtraLowQuality,
+            LAN,
+            COMPRESSION_JPEG420
         }
 
         /// <summary>
@@ -178,7 +185,8 @@ namespace Com.Jalsarix.RcCore
             HARD,
             NORM,
             /// <summary>Sent as wire code 2.</summary>
-            DOUBLE
+            DOUBLE,
+            MOUSE_SYNC_ABSOLUTE
         }
 
         /// <summary>
@@ -233,7 +241,9 @@ namespace Com.Jalsarix.RcCore
             /// </summary>
             UNSPECIFIED,
             TEXT,
-            VIDEO
+            VIDEO,
+            LEGACY,
+            LEGACY_4K
         }
 
         /// <summary>
@@ -273,7 +283,8 @@ namespace Com.Jalsarix.RcCore
             /// </summary>
             SCAN_REFEENCE_ID,
             MULTI_MONITOR_ASSOCIATION_ID,
-            MULTI_MONITOR_NOT_TOP_LEFT
+            MULTI_MONITOR_NOT_TOP_LEFT,
+            CCUserName
         };
 
         /// <summary>

@@ -149,8 +149,8 @@ namespace Com.Jalsarix.KxGui.Dialogs
             _smoothing.BeginInit();
             // Bounds come from the enum's numeric values, so the slider position maps straight
             // back to a Smoothing value in btnApply_Click.
-            _smoothing.Minimum     = Int32.Parse(Enum.Format(typeof(RcCoreConstants.Smoothing) ,RcCoreConstants.Smoothing.SMOOTHING_NORMAL, "D"));
-            _smoothing.Maximum     = Int32.Parse(Enum.Format(typeof(RcCoreConstants.Smoothing) ,RcCoreConstants.Smoothing.SMOOTHING_SPEED, "D"));
+            _smoothing.Minimum     = Int32.Parse(Enum.Format(typeof(RcCoreConstants.Smoothing) ,RcCoreConstants.Smoothing.LOW, "D"));
+            _smoothing.Maximum     = Int32.Parse(Enum.Format(typeof(RcCoreConstants.Smoothing) ,RcCoreConstants.Smoothing.HIGH, "D"));
             _smoothing.LargeChange = 1;
             _slider = new SmoothingSlider(_smoothing);
             mainTable.Controls.Add(_slider, 1, 2);
@@ -163,10 +163,10 @@ namespace Com.Jalsarix.KxGui.Dialogs
             {
                 HandleSecretCodesToDisableSmoothing();
             }
-            else if (smoothing.Equals(RcCoreConstants.Smoothing.SMOOTHING_OFF))
+            else if (smoothing.Equals(RcCoreConstants.Smoothing.NONE))
             {
                 //workaround, as this is only supported by ICT devices yet and e.g. G2 will return wrong smoothing
-                smoothing = RcCoreConstants.Smoothing.SMOOTHING_NORMAL;
+                smoothing = RcCoreConstants.Smoothing.LOW;
             }
 
 
@@ -266,7 +266,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
         {
             // Lowers the minimum to OFF and rebuilds the slider, since a wider range changes the
             // caption layout.
-            _smoothing.Minimum     = Int32.Parse(Enum.Format(typeof(RcCoreConstants.Smoothing), RcCoreConstants.Smoothing.SMOOTHING_OFF, "D"));
+            _smoothing.Minimum     = Int32.Parse(Enum.Format(typeof(RcCoreConstants.Smoothing), RcCoreConstants.Smoothing.NONE, "D"));
             _slider.Create();
         }
 

@@ -22,14 +22,14 @@ namespace Com.Jalsarix.KxGui.Dialogs
         /// </summary>
         private static readonly List<CompressionInfo> VideoCombinations = new List<CompressionInfo>
         {
-            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG90, RcCoreConstants.Compression.COMPRESSION_JPEG90, RcCoreConstants.ColorDepth.COLOR_16BIT_HIGH),
-            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG85, RcCoreConstants.Compression.COMPRESSION_JPEG85, RcCoreConstants.ColorDepth.COLOR_16BIT_HIGH),
-            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG75, RcCoreConstants.Compression.COMPRESSION_JPEG75, RcCoreConstants.ColorDepth.COLOR_16BIT_HIGH),
-            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG65, RcCoreConstants.Compression.COMPRESSION_JPEG65, RcCoreConstants.ColorDepth.COLOR_16BIT_HIGH),
-            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG50, RcCoreConstants.Compression.COMPRESSION_JPEG50, RcCoreConstants.ColorDepth.COLOR_16BIT_HIGH),
-            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG42, RcCoreConstants.Compression.COMPRESSION_JPEG42, RcCoreConstants.ColorDepth.COLOR_16BIT_HIGH),
-            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG36, RcCoreConstants.Compression.COMPRESSION_JPEG36, RcCoreConstants.ColorDepth.COLOR_16BIT_HIGH),
-            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG25, RcCoreConstants.Compression.COMPRESSION_JPEG25, RcCoreConstants.ColorDepth.COLOR_16BIT_HIGH)
+            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG90, RcCoreConstants.Compression.JPEG_90, RcCoreConstants.ColorDepth.COLOR_24_BIT),
+            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG85, RcCoreConstants.Compression.JPEG_85, RcCoreConstants.ColorDepth.COLOR_24_BIT),
+            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG75, RcCoreConstants.Compression.JPEG_75, RcCoreConstants.ColorDepth.COLOR_24_BIT),
+            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG65, RcCoreConstants.Compression.JPEG_65, RcCoreConstants.ColorDepth.COLOR_24_BIT),
+            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG50, RcCoreConstants.Compression.JPEG_50, RcCoreConstants.ColorDepth.COLOR_24_BIT),
+            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG42, RcCoreConstants.Compression.JPEG_42, RcCoreConstants.ColorDepth.COLOR_24_BIT),
+            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG36, RcCoreConstants.Compression.JPEG_36, RcCoreConstants.ColorDepth.COLOR_24_BIT),
+            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG25, RcCoreConstants.Compression.JPEG_25, RcCoreConstants.ColorDepth.COLOR_24_BIT)
         };
 
         /// <summary>
@@ -39,14 +39,14 @@ namespace Com.Jalsarix.KxGui.Dialogs
         /// </summary>
         private static readonly List<CompressionInfo> TextCombinations = new List<CompressionInfo>
         {
-            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG90, RcCoreConstants.Compression.COMPRESSION_JPEG90, RcCoreConstants.ColorDepth.COLOR_16BIT_HIGH),
-            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG85, RcCoreConstants.Compression.COMPRESSION_JPEG85, RcCoreConstants.ColorDepth.COLOR_16BIT_HIGH),
-            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG75, RcCoreConstants.Compression.COMPRESSION_JPEG75, RcCoreConstants.ColorDepth.COLOR_16BIT_HIGH),
-            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG65, RcCoreConstants.Compression.COMPRESSION_JPEG65, RcCoreConstants.ColorDepth.COLOR_16BIT_HIGH),
-            new CompressionInfo(KxGuiResources.Compression_Preset_LBE444, RcCoreConstants.Compression.COMPRESSION_NONE, RcCoreConstants.ColorDepth.COLOR_7BIT),
-            new CompressionInfo(KxGuiResources.Compression_Preset_LBE344, RcCoreConstants.Compression.COMPRESSION_NONE, RcCoreConstants.ColorDepth.COLOR_8BIT_RGB332),
-            new CompressionInfo(KxGuiResources.Compression_Preset_LBEG3, RcCoreConstants.Compression.COMPRESSION_NONE, RcCoreConstants.ColorDepth.COLOR_6BIT_GRAY),
-            new CompressionInfo(KxGuiResources.Compression_Preset_LBEG2, RcCoreConstants.Compression.COMPRESSION_NONE, RcCoreConstants.ColorDepth.COLOR_4BIT_GRAY)
+            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG90, RcCoreConstants.Compression.JPEG_90, RcCoreConstants.ColorDepth.COLOR_24_BIT),
+            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG85, RcCoreConstants.Compression.JPEG_85, RcCoreConstants.ColorDepth.COLOR_24_BIT),
+            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG75, RcCoreConstants.Compression.JPEG_75, RcCoreConstants.ColorDepth.COLOR_24_BIT),
+            new CompressionInfo(KxGuiResources.Compression_Preset_JPEG65, RcCoreConstants.Compression.JPEG_65, RcCoreConstants.ColorDepth.COLOR_24_BIT),
+            new CompressionInfo(KxGuiResources.Compression_Preset_LBE444, RcCoreConstants.Compression.LOW_BANDWIDTH_MODE, RcCoreConstants.ColorDepth.SUB_YCBCR_444),
+            new CompressionInfo(KxGuiResources.Compression_Preset_LBE344, RcCoreConstants.Compression.LOW_BANDWIDTH_MODE, RcCoreConstants.ColorDepth.SUB_YCBCR_344),
+            new CompressionInfo(KxGuiResources.Compression_Preset_LBEG3, RcCoreConstants.Compression.LOW_BANDWIDTH_MODE, RcCoreConstants.ColorDepth.GREY_3_BIT),
+            new CompressionInfo(KxGuiResources.Compression_Preset_LBEG2, RcCoreConstants.Compression.LOW_BANDWIDTH_MODE, RcCoreConstants.ColorDepth.GREY_2_BIT)
         };
 
         /// <summary>
@@ -57,9 +57,9 @@ namespace Com.Jalsarix.KxGui.Dialogs
         /// </summary>
         private static readonly Dictionary<string, RcCoreConstants.PreferredConnectionType> ConnTypesByString = new Dictionary<string, RcCoreConstants.PreferredConnectionType>
         {
-            { KxGuiResources.ConnPropsDlg_PreferVideo, RcCoreConstants.PreferredConnectionType.PREFVIDEO },
-            { KxGuiResources.ConnPropsDlg_PreferText, RcCoreConstants.PreferredConnectionType.PREFTEXT },
-            { KxGuiResources.ConnPropsDlg_AllModes, RcCoreConstants.PreferredConnectionType.ALL },
+            { KxGuiResources.ConnPropsDlg_PreferVideo, RcCoreConstants.PreferredConnectionType.VIDEO },
+            { KxGuiResources.ConnPropsDlg_PreferText, RcCoreConstants.PreferredConnectionType.TEXT },
+            { KxGuiResources.ConnPropsDlg_AllModes, RcCoreConstants.PreferredConnectionType.UNSPECIFIED },
         };
 
         /// <summary>
@@ -68,9 +68,9 @@ namespace Com.Jalsarix.KxGui.Dialogs
         /// </summary>
         private static readonly Dictionary<RcCoreConstants.PreferredConnectionType, string> ConnTypesByType = new Dictionary<RcCoreConstants.PreferredConnectionType, string>
         {
-            { RcCoreConstants.PreferredConnectionType.PREFVIDEO, KxGuiResources.ConnPropsDlg_PreferVideo },
-            { RcCoreConstants.PreferredConnectionType.PREFTEXT, KxGuiResources.ConnPropsDlg_PreferText },
-            { RcCoreConstants.PreferredConnectionType.ALL, KxGuiResources.ConnPropsDlg_AllModes },
+            { RcCoreConstants.PreferredConnectionType.VIDEO, KxGuiResources.ConnPropsDlg_PreferVideo },
+            { RcCoreConstants.PreferredConnectionType.TEXT, KxGuiResources.ConnPropsDlg_PreferText },
+            { RcCoreConstants.PreferredConnectionType.UNSPECIFIED, KxGuiResources.ConnPropsDlg_AllModes },
         };
 
         /// <summary>
@@ -79,9 +79,9 @@ namespace Com.Jalsarix.KxGui.Dialogs
         /// </summary>
         private static readonly Dictionary<RcCoreConstants.PreferredConnectionType, List<CompressionInfo>> CombinationsByType = new Dictionary<RcCoreConstants.PreferredConnectionType, List<CompressionInfo>>
         {
-            { RcCoreConstants.PreferredConnectionType.PREFVIDEO, VideoCombinations },
-            { RcCoreConstants.PreferredConnectionType.PREFTEXT, TextCombinations },
-            { RcCoreConstants.PreferredConnectionType.ALL, null },
+            { RcCoreConstants.PreferredConnectionType.VIDEO, VideoCombinations },
+            { RcCoreConstants.PreferredConnectionType.TEXT, TextCombinations },
+            { RcCoreConstants.PreferredConnectionType.UNSPECIFIED, null },
         };
 
         private readonly Button _btnApply;
@@ -224,7 +224,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
             // must stay in step with the order of the Items added above.
             List<CompressionInfo> combinations = null;
             RcCoreConstants.PreferredConnectionType pref = core.GetPreferredConnectionType();
-            if (pref == RcCoreConstants.PreferredConnectionType.PREFVIDEO)
+            if (pref == RcCoreConstants.PreferredConnectionType.VIDEO)
             {
                 combinations = VideoCombinations;
                 // This assignment raises SelectedValueChanged, which calls CreateSlider with
@@ -232,12 +232,12 @@ namespace Com.Jalsarix.KxGui.Dialogs
                 // null. Both handlers guard against those nulls.
                 _videoStyleCombo.SelectedIndex = 0;
             }
-            else if (pref == RcCoreConstants.PreferredConnectionType.PREFTEXT)
+            else if (pref == RcCoreConstants.PreferredConnectionType.TEXT)
             {
                 combinations = TextCombinations;
                 _videoStyleCombo.SelectedIndex = 1;
             }
-            else if (pref == RcCoreConstants.PreferredConnectionType.ALL)
+            else if (pref == RcCoreConstants.PreferredConnectionType.UNSPECIFIED)
             {
                 combinations = null;
                 _videoStyleCombo.Items.Add(KxGuiResources.ConnPropsDlg_AllModes);
@@ -655,7 +655,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
                     else
                     {
                         string name = KxGuiResources.ResourceManager.GetString("ColDepth_" + d.ToString(), KxGuiResources.Culture);
-                        if (C != RcCoreConstants.Compression.COMPRESSION_NONE)
+                        if (C != RcCoreConstants.Compression.LOW_BANDWIDTH_MODE)
                         {
                             name += ", " + KxGuiResources.ResourceManager.GetString("Compression_" + C.ToString(), KxGuiResources.Culture);
                         }
@@ -766,7 +766,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
                     // gets 0. For example, text with JPEG85 gives 10, and text with
                     // COMPRESSION_NONE plus 4-bit gray gives 0. Video gets 0. ALL leaves the value
                     // as it is. This matches on the enum name prefix "JPEG".
-                    if (type == RcCoreConstants.PreferredConnectionType.PREFTEXT)
+                    if (type == RcCoreConstants.PreferredConnectionType.TEXT)
                     {
                         if (C.ToString().StartsWith("JPEG"))
                         {
@@ -777,7 +777,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
                             _contrastSlider.Value = 0;
                         }
                     }
-                    else if (type == RcCoreConstants.PreferredConnectionType.PREFVIDEO)
+                    else if (type == RcCoreConstants.PreferredConnectionType.VIDEO)
                     {
                         _contrastSlider.Value = 0;
                     }
@@ -1027,7 +1027,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
         private void btnResetClicked(object sender, EventArgs e)
         {
             // use default value for video style
-            string defaultVideoStyle = ConnTypesByType[RcCoreConstants.PreferredConnectionType.PREFTEXT];
+            string defaultVideoStyle = ConnTypesByType[RcCoreConstants.PreferredConnectionType.TEXT];
             // Reset selects the text style, which rebuilds the speed slider through
             // VideoStyleChanged before the loop below searches it.
             _videoStyleCombo.SelectedItem = defaultVideoStyle;
@@ -1039,8 +1039,8 @@ namespace Com.Jalsarix.KxGui.Dialogs
             for (int i = 0; i < _connSpeedStrings.Count; ++i)
             {
                 CompressionInfo info = _connSpeedStrings[i];
-                if (info.Compression == RcCoreConstants.Compression.COMPRESSION_JPEG85 && // defaults
-                     info.ColorDepth == RcCoreConstants.ColorDepth.COLOR_16BIT_HIGH)
+                if (info.Compression == RcCoreConstants.Compression.JPEG_85 && // defaults
+                     info.ColorDepth == RcCoreConstants.ColorDepth.COLOR_24_BIT)
                 {
                     index = i;
                     break;
@@ -1054,7 +1054,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
             // dictionary may still hold one entry.
             for (int i = 0; i < _subsamplingStrings.Count; ++i)
             {
-                if (_subsamplingStrings[i].Subsampling == RcCoreConstants.ColorSubsampling.COLORSUBSAMPLING_420) // default
+                if (_subsamplingStrings[i].Subsampling == RcCoreConstants.ColorSubsampling.SUB_420) // default
                 {
                     index = i;
                     break;

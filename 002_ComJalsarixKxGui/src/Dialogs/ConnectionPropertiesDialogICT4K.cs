@@ -45,44 +45,44 @@ namespace Com.Jalsarix.KxGui.Dialogs
 
         private static readonly List<CompressionInfo> VideoCombinations = new List<CompressionInfo>()
         {
-            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Video, KxGuiResources.Compression_Preset_JPEG90_Short, RcCoreConstants.Compression.COMP_JPEG90, RcCoreConstants.ColorDepth.COL_DEP_8, RcCoreConstants.ColorSubsampling.COL_SUB_422, 0),
-            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Video, KxGuiResources.Compression_Preset_JPEG85_Short, RcCoreConstants.Compression.COMP_VIDEO, RcCoreConstants.ColorDepth.COL_DEP_8, RcCoreConstants.ColorSubsampling.COL_SUB_422, 1),
-            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Video, KxGuiResources.Compression_Preset_JPEG75_Short, RcCoreConstants.Compression.COMP_JPEG75, RcCoreConstants.ColorDepth.COL_DEP_8, RcCoreConstants.ColorSubsampling.COL_SUB_422, 1),
-            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Video, KxGuiResources.Compression_Preset_JPEG65_Short, RcCoreConstants.Compression.COMP_JPEG65, RcCoreConstants.ColorDepth.COL_DEP_8, RcCoreConstants.ColorSubsampling.COL_SUB_422, 2),
-            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Video, KxGuiResources.Compression_Preset_JPEG50_Short, RcCoreConstants.Compression.COMP_JPEG50, RcCoreConstants.ColorDepth.COL_DEP_8, RcCoreConstants.ColorSubsampling.COL_SUB_420, 2),
-            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Video, KxGuiResources.Compression_Preset_JPEG36_Short, RcCoreConstants.Compression.COMP_JPEG36, RcCoreConstants.ColorDepth.COL_DEP_8, RcCoreConstants.ColorSubsampling.COL_SUB_420, 3),
-            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Video, KxGuiResources.Compression_Preset_JPEG25_Short, RcCoreConstants.Compression.COMP_JPEG25, RcCoreConstants.ColorDepth.COL_DEP_8, RcCoreConstants.ColorSubsampling.COL_SUB_420, 3),
-            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Video, KxGuiResources.Compression_Preset_JPEG18_Short, RcCoreConstants.Compression.COMP_JPEG18, RcCoreConstants.ColorDepth.COL_DEP_8, RcCoreConstants.ColorSubsampling.COL_SUB_420, 4),
+            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Video, KxGuiResources.Compression_Preset_JPEG90_Short, RcCoreConstants.Compression.JPEG_90, RcCoreConstants.ColorDepth.COLOR_24_BIT, RcCoreConstants.ColorSubsampling.SUB_422, 0),
+            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Video, KxGuiResources.Compression_Preset_JPEG85_Short, RcCoreConstants.Compression.JPEG_85, RcCoreConstants.ColorDepth.COLOR_24_BIT, RcCoreConstants.ColorSubsampling.SUB_422, 1),
+            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Video, KxGuiResources.Compression_Preset_JPEG75_Short, RcCoreConstants.Compression.JPEG_75, RcCoreConstants.ColorDepth.COLOR_24_BIT, RcCoreConstants.ColorSubsampling.SUB_422, 1),
+            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Video, KxGuiResources.Compression_Preset_JPEG65_Short, RcCoreConstants.Compression.JPEG_65, RcCoreConstants.ColorDepth.COLOR_24_BIT, RcCoreConstants.ColorSubsampling.SUB_422, 2),
+            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Video, KxGuiResources.Compression_Preset_JPEG50_Short, RcCoreConstants.Compression.JPEG_50, RcCoreConstants.ColorDepth.COLOR_24_BIT, RcCoreConstants.ColorSubsampling.SUB_420, 2),
+            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Video, KxGuiResources.Compression_Preset_JPEG36_Short, RcCoreConstants.Compression.JPEG_36, RcCoreConstants.ColorDepth.COLOR_24_BIT, RcCoreConstants.ColorSubsampling.SUB_420, 3),
+            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Video, KxGuiResources.Compression_Preset_JPEG25_Short, RcCoreConstants.Compression.JPEG_25, RcCoreConstants.ColorDepth.COLOR_24_BIT, RcCoreConstants.ColorSubsampling.SUB_420, 3),
+            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Video, KxGuiResources.Compression_Preset_JPEG18_Short, RcCoreConstants.Compression.JPEG_18, RcCoreConstants.ColorDepth.COLOR_24_BIT, RcCoreConstants.ColorSubsampling.SUB_420, 4),
         };
         private static readonly List<CompressionInfo> TextCombinations = new List<CompressionInfo>()
         {
-            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Text, KxGuiResources.Compression_Preset_JPEG90_Short, RcCoreConstants.Compression.COMP_JPEG90, RcCoreConstants.ColorDepth.COL_DEP_8, RcCoreConstants.ColorSubsampling.COL_SUB_444_IF_AVAIL, 0),
-            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Text, KxGuiResources.Compression_Preset_JPEG85_Short, RcCoreConstants.Compression.COMP_VIDEO, RcCoreConstants.ColorDepth.COL_DEP_8, RcCoreConstants.ColorSubsampling.COL_SUB_444_IF_AVAIL, 1),
-            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Text, KxGuiResources.Compression_Preset_JPEG75_Short, RcCoreConstants.Compression.COMP_JPEG75, RcCoreConstants.ColorDepth.COL_DEP_8, RcCoreConstants.ColorSubsampling.COL_SUB_444_IF_AVAIL, 1),
-            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Text, KxGuiResources.Compression_Preset_JPEG65_Short, RcCoreConstants.Compression.COMP_JPEG65, RcCoreConstants.ColorDepth.COL_DEP_8, RcCoreConstants.ColorSubsampling.COL_SUB_444_IF_AVAIL, 2),
-            new CompressionInfo(KxGuiResources.Compression_Category_ReducedColors, KxGuiResources.Compression_Preset_LBE655_Short, RcCoreConstants.Compression.COMP_NO, RcCoreConstants.ColorDepth.COL_DEP_RGB_655, RcCoreConstants.ColorSubsampling.COL_SUB_444_IF_AVAIL, 2),
-            new CompressionInfo(KxGuiResources.Compression_Category_ReducedColors, KxGuiResources.Compression_Preset_LBE544_Short, RcCoreConstants.Compression.COMP_NO, RcCoreConstants.ColorDepth.COL_DEP_RGB_544, RcCoreConstants.ColorSubsampling.COL_SUB_422, 3),
-            new CompressionInfo(KxGuiResources.Compression_Category_ReducedColors, KxGuiResources.Compression_Preset_LBE433_Short, RcCoreConstants.Compression.COMP_NO, RcCoreConstants.ColorDepth.COL_DEP_RGB_433, RcCoreConstants.ColorSubsampling.COL_SUB_422, 3),
-            new CompressionInfo(KxGuiResources.Compression_Category_Gray, KxGuiResources.Compression_Preset_LBEG3_Short, RcCoreConstants.Compression.COMP_NO, RcCoreConstants.ColorDepth.COL_DEP_GRAY_3, RcCoreConstants.ColorSubsampling.COL_SUB_420, 4),
+            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Text, KxGuiResources.Compression_Preset_JPEG90_Short, RcCoreConstants.Compression.JPEG_90, RcCoreConstants.ColorDepth.COLOR_24_BIT, RcCoreConstants.ColorSubsampling.SUB_444_IfAvail, 0),
+            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Text, KxGuiResources.Compression_Preset_JPEG85_Short, RcCoreConstants.Compression.JPEG_85, RcCoreConstants.ColorDepth.COLOR_24_BIT, RcCoreConstants.ColorSubsampling.SUB_444_IfAvail, 1),
+            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Text, KxGuiResources.Compression_Preset_JPEG75_Short, RcCoreConstants.Compression.JPEG_75, RcCoreConstants.ColorDepth.COLOR_24_BIT, RcCoreConstants.ColorSubsampling.SUB_444_IfAvail, 1),
+            new CompressionInfo(KxGuiResources.Compression_Category_FullColors_Text, KxGuiResources.Compression_Preset_JPEG65_Short, RcCoreConstants.Compression.JPEG_65, RcCoreConstants.ColorDepth.COLOR_24_BIT, RcCoreConstants.ColorSubsampling.SUB_444_IfAvail, 2),
+            new CompressionInfo(KxGuiResources.Compression_Category_ReducedColors, KxGuiResources.Compression_Preset_LBE655_Short, RcCoreConstants.Compression.LOW_BANDWIDTH_MODE, RcCoreConstants.ColorDepth.SUB_YCBCR_655, RcCoreConstants.ColorSubsampling.SUB_444_IfAvail, 2),
+            new CompressionInfo(KxGuiResources.Compression_Category_ReducedColors, KxGuiResources.Compression_Preset_LBE544_Short, RcCoreConstants.Compression.LOW_BANDWIDTH_MODE, RcCoreConstants.ColorDepth.SUB_YCBCR_544, RcCoreConstants.ColorSubsampling.SUB_422, 3),
+            new CompressionInfo(KxGuiResources.Compression_Category_ReducedColors, KxGuiResources.Compression_Preset_LBE433_Short, RcCoreConstants.Compression.LOW_BANDWIDTH_MODE, RcCoreConstants.ColorDepth.SUB_YCBCR_433, RcCoreConstants.ColorSubsampling.SUB_422, 3),
+            new CompressionInfo(KxGuiResources.Compression_Category_Gray, KxGuiResources.Compression_Preset_LBEG3_Short, RcCoreConstants.Compression.LOW_BANDWIDTH_MODE, RcCoreConstants.ColorDepth.GREY_3_BIT, RcCoreConstants.ColorSubsampling.SUB_420, 4),
         };
 
         private static readonly Dictionary<String, RcCoreConstants.PreferredConnectionType> ConnTypesByString = new Dictionary<string, RcCoreConstants.PreferredConnectionType>()
         {
             { KxGuiResources.ConnPropsDlg_PreferVideo_KX4, RcCoreConstants.PreferredConnectionType.VIDEO},
             { KxGuiResources.ConnPropsDlg_PreferText_KX4, RcCoreConstants.PreferredConnectionType.TEXT},
-            { KxGuiResources.ConnPropsDlg_AllModes_KX4, RcCoreConstants.PreferredConnectionType.NO},
+            { KxGuiResources.ConnPropsDlg_AllModes_KX4, RcCoreConstants.PreferredConnectionType.UNSPECIFIED},
         };
         private static readonly Dictionary<RcCoreConstants.PreferredConnectionType, String> ConnTypesByType = new Dictionary<RcCoreConstants.PreferredConnectionType, string>()
         {
             { RcCoreConstants.PreferredConnectionType.VIDEO, KxGuiResources.ConnPropsDlg_PreferVideo_KX4},
             { RcCoreConstants.PreferredConnectionType.TEXT, KxGuiResources.ConnPropsDlg_PreferText_KX4},
-            { RcCoreConstants.PreferredConnectionType.NO, KxGuiResources.ConnPropsDlg_AllModes_KX4},
+            { RcCoreConstants.PreferredConnectionType.UNSPECIFIED, KxGuiResources.ConnPropsDlg_AllModes_KX4},
         };
         private static readonly Dictionary<RcCoreConstants.ColorSubsampling, String> SubsamplingsByType = new Dictionary<RcCoreConstants.ColorSubsampling, string>()
         {
-            { RcCoreConstants.ColorSubsampling.COL_SUB_420, KxGuiResources.ColSub_SUB_420},
-            { RcCoreConstants.ColorSubsampling.COL_SUB_422, KxGuiResources.ColSub_SUB_422},
-            { RcCoreConstants.ColorSubsampling.COL_SUB_444_IF_AVAIL, KxGuiResources.ColSub_SUB_444_IfAvail},
+            { RcCoreConstants.ColorSubsampling.SUB_420, KxGuiResources.ColSub_SUB_420},
+            { RcCoreConstants.ColorSubsampling.SUB_422, KxGuiResources.ColSub_SUB_422},
+            { RcCoreConstants.ColorSubsampling.SUB_444_IfAvail, KxGuiResources.ColSub_SUB_444_IfAvail},
         };
         private Dictionary<CheckBox, RcCoreConstants.ColorSubsampling> _subsamplingsByButton;
 
@@ -766,7 +766,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
                         confPos = pos;
                     }
                     string name = KxGuiResources.ResourceManager.GetString("ColDepth_" + depth.ToString(), KxGuiResources.Culture);
-                    if (compression != RcCoreConstants.Compression.COMP_NO)
+                    if (compression != RcCoreConstants.Compression.LOW_BANDWIDTH_MODE)
                     {
                         name += ", " + KxGuiResources.ResourceManager.GetString("Compression_" + compression.ToString(), KxGuiResources.Culture);
                     }
@@ -798,7 +798,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
             // A 4:4:4 button is given a double-width column, so the total unit count gains one.
             // Example: with three subsamplings there are 4 units, so 25% each and 50% for 4:4:4.
             int totalRelativeWidth = supportedList.Count;
-            if (supportedList.Contains(RcCoreConstants.ColorSubsampling.COL_SUB_444_IF_AVAIL))
+            if (supportedList.Contains(RcCoreConstants.ColorSubsampling.SUB_444_IfAvail))
             {
                 totalRelativeWidth += 1;
             }
@@ -817,7 +817,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
                 subsamplingButtons.Controls.Add(btn);
 
                 int percentWidth = 100 / totalRelativeWidth;
-                if (currType == RcCoreConstants.ColorSubsampling.COL_SUB_444_IF_AVAIL)
+                if (currType == RcCoreConstants.ColorSubsampling.SUB_444_IfAvail)
                 {
                     percentWidth *= 2;
                 }
@@ -1029,11 +1029,11 @@ namespace Com.Jalsarix.KxGui.Dialogs
         {
             if(!SelectEncodingButton(_combinationByButtonVideo, compression, depth))
             {
-                SelectEncodingButton(_combinationByButtonVideo, RcCoreConstants.Compression.COMP_VIDEO, RcCoreConstants.ColorDepth.COL_DEP_8);
+                SelectEncodingButton(_combinationByButtonVideo, RcCoreConstants.Compression.JPEG_85, RcCoreConstants.ColorDepth.COLOR_24_BIT);
             }
             if(!SelectEncodingButton(_combinationByButtonText, compression, depth))
             {
-                SelectEncodingButton(_combinationByButtonText, RcCoreConstants.Compression.COMP_VIDEO, RcCoreConstants.ColorDepth.COL_DEP_8);
+                SelectEncodingButton(_combinationByButtonText, RcCoreConstants.Compression.JPEG_85, RcCoreConstants.ColorDepth.COLOR_24_BIT);
             }
         }
 
@@ -1073,7 +1073,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
         {
             RcCoreConstants.PreferredConnectionType initialMode = _core.GetPreferredConnectionType();
             // The "no preference" type has no entry in the combo box, so it opens as video.
-            if (initialMode == RcCoreConstants.PreferredConnectionType.NO)
+            if (initialMode == RcCoreConstants.PreferredConnectionType.UNSPECIFIED)
             {
                 initialMode = RcCoreConstants.PreferredConnectionType.VIDEO;
             }
@@ -1130,7 +1130,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
                 }
             }
 
-            return RcCoreConstants.ColorSubsampling.COL_SUB_422;
+            return RcCoreConstants.ColorSubsampling.SUB_422;
         }
 
         /// <summary>
@@ -1163,7 +1163,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
             else
             {
                 CompressionInfo comb = GetSelectedCombination();
-                return (comb == null) ? RcCoreConstants.Compression.COMP_VIDEO : comb.Compression.Value;
+                return (comb == null) ? RcCoreConstants.Compression.JPEG_85 : comb.Compression.Value;
             }
         }
 
@@ -1176,7 +1176,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
             else
             {
                 CompressionInfo comb = GetSelectedCombination();
-                return (comb == null) ? RcCoreConstants.ColorDepth.COL_DEP_8 : comb.ColorDepth.Value;
+                return (comb == null) ? RcCoreConstants.ColorDepth.COLOR_24_BIT : comb.ColorDepth.Value;
             }
         }
 
@@ -1255,7 +1255,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
             _typeCombo.SelectedItem = ConnTypesByType[RcCoreConstants.PreferredConnectionType.VIDEO];
             ConnectionTypeChanged();
 
-            SelectEncoding(RcCoreConstants.Compression.COMP_VIDEO, RcCoreConstants.ColorDepth.COL_DEP_8, 1);
+            SelectEncoding(RcCoreConstants.Compression.JPEG_85, RcCoreConstants.ColorDepth.COLOR_24_BIT, 1);
 
             // A disabled checkbox means slider mode, so automatic subsampling is left off there.
             if (_autoSubsamplingCheckBox.Enabled)

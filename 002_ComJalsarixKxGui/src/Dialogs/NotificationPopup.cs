@@ -62,22 +62,22 @@ namespace Com.Jalsarix.KxGui.Dialogs
             {
                 // INFORM uses the debug title and logs at debug level, but still shows an
                 // Information box.
-                case Core.NotificationEvent.EventSeverity.INFORM:
+                case Core.NotificationEvent.EventSeverity.SeverityDebug:
                     title = KxGuiResources.NOTIFICATION_TITLE_DEBUG;
                     icon = MessageBoxIcon.Information;
                     NotificationPopup.Logger.DebugFormat("Notification: {0}", s);
                     break;
-                case Core.NotificationEvent.EventSeverity.INFO:
+                case Core.NotificationEvent.EventSeverity.SeverityInfo:
                     title = KxGuiResources.NOTIFICATION_TITLE_INFO;
                     icon = MessageBoxIcon.Information;
                     NotificationPopup.Logger.InfoFormat("Notification: {0}", s);
                     break;
-                case Core.NotificationEvent.EventSeverity.WARNING:
+                case Core.NotificationEvent.EventSeverity.SeverityWarning:
                     title = KxGuiResources.NOTIFICATION_TITLE_WARNING;
                     icon = MessageBoxIcon.Warning;
                     NotificationPopup.Logger.WarnFormat("Notification: {0}", s);
                     break;
-                case Core.NotificationEvent.EventSeverity.ERROR:
+                case Core.NotificationEvent.EventSeverity.SeverityError:
                 // Any severity not listed is handled as an error.
                 default:
                     title = KxGuiResources.NOTIFICATION_TITLE_ERROR;

@@ -103,7 +103,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
 
             // Only an exact READ_WRITE permission allows writing; any other value keeps the check
             // box disabled for every drive.
-            bool readWriteAllowed = VmPermissions.READ_WRITE.Equals(vmPermissions);
+            bool readWriteAllowed = VmPermissions.READWRITE.Equals(vmPermissions);
 
             // The initial state covers only the first drive; the SelectedIndexChanged handler
             // keeps it current afterwards.
@@ -212,7 +212,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
             // Created before the connect starts so CleanupOnConnectError always finds an instance
             // to close.
             _virtualMediaProgressDialog = new VirtualMediaProgressDialog();
-            VMConnectHelper.AsynConnectDrive connectDrive = _vmConnectHelper.GetConnectDelegate();
+            VMConnectHelper.AsynConnectDrive connectDrive = (VMConnectHelper.AsynConnectDrive)_vmConnectHelper.GetConnectDelegate();
             // The connect runs on a thread-pool thread, and the callback runs there too, not on
             // the UI thread.
             connectDrive.BeginInvoke(_selectedRedirectable, _writeEnabled, delegate(IAsyncResult result)

@@ -414,7 +414,7 @@ namespace Com.Jalsarix.KxGui.FavoriteDevices
                     deviceType,
                     null,
                     false,
-                    true
+                    true, null, null, 40, false, null, null, 120
                 );
 
                 //Add to a list we need to tell user to fix DNS issue later.

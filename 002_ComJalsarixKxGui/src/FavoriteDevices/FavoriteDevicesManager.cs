@@ -478,7 +478,7 @@ namespace Com.Jalsarix.KxGui.FavoriteDevices
             Hashtable addDevList = new Hashtable();
             // The selection is a delimited list of keys from the last discovery of the chosen
             // kind.
-            string[] addKeys = addString.Split(FDUtils.DELIMITER);
+            string[] addKeys = addString.Split(new[] { FDUtils.DELIMITER }, StringSplitOptions.None);
 
             for (int i = 0; i < addKeys.Length; i++)
             {
@@ -708,7 +708,7 @@ namespace Com.Jalsarix.KxGui.FavoriteDevices
             }
 
             XPathNavigator navigator = doc.CreateNavigator();
-            string[] deleteKeys = deleteDevices.Split(FDUtils.DELIMITER);
+            string[] deleteKeys = deleteDevices.Split(new[] { FDUtils.DELIMITER }, StringSplitOptions.None);
             for (int i = 0; i < deleteKeys.Length; i++)
             {
                 string xPath = "preferences/root[@type='user']/node[@name='JalsarixDevices']/node[@name='" + deleteKeys[i] + "']";

@@ -24,15 +24,15 @@ namespace Com.Jalsarix.KxGui.Helpers
         /// </summary>
         public const Compression        COMPRESSION_ICT      = Compression.JPEG_MEDIUM;
         public const Compression        COMPRESSION_LEGACY   = Compression.JPEG_HIGH;
-        public const ColorDepth         COLORDEPTH_ICT       = ColorDepth.RGB_555;
-        public const ColorDepth         COLORDEPTH_LEGACY    = ColorDepth.FULL;
-        public const Smoothing          SMOOTHING_ICT        = Smoothing.OFF;
+        public const ColorDepth         COLORDEPTH_ICT       = ColorDepth.SUB_YCBCR_555;
+        public const ColorDepth         COLORDEPTH_LEGACY    = ColorDepth.COLOR_24_BIT;
+        public const Smoothing          SMOOTHING_ICT        = Smoothing.NONE;
         public const Smoothing          SMOOTHING_LEGACY     = Smoothing.LOW;
-        public const ColorSubsampling   SUBSAMPLING          = ColorSubsampling.OFF;
+        public const ColorSubsampling   SUBSAMPLING          = ColorSubsampling.UNSPECIFIED;
         /// <summary>
         /// The 4K subsampling and noise filter values are for the LEGACY_4K connection type above.
         /// </summary>
-        public const ColorSubsampling   SUBSAMPLING_4K       = ColorSubsampling.CHROMA_444_422;
+        public const ColorSubsampling   SUBSAMPLING_4K       = ColorSubsampling.SUB_444_IfAvail;
         public const int                NOISEFILTER          = 2;
         public const int                NOISEFILTER_4K       = 1;
 

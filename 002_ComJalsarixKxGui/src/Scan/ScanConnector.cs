@@ -189,7 +189,7 @@ namespace Com.Jalsarix.KxGui.Scan {
 			_rccore = RcCoreFactory.LoadGraphicalReadOnlyRcCore(_logger, parentControl,out component);
 
 			_rccore.SetScaleToFit(true, true, SCALE_DIMENSION);
-			_rccore.SetInterpolation(RcCoreConstants.Interpolation.BILINEAR);
+			_rccore.SetInterpolation(RcCoreConstants.Interpolation.GOOD);
 			SetParameters(_rccore);
 
 			// Registered ahead of ReceivedNotification and removed after its first match, so the
@@ -234,20 +234,20 @@ namespace Com.Jalsarix.KxGui.Scan {
 			DevicePreferences config = _devPrefsMgr.DevicePreferences;
 			if (config != null) {
 				if (config.ConnectionSpeed != null) {
-					rccore.SetEncodingCompression((int)config.ConnectionSpeed, true);
+					rccore.SetEncodingCompression(config.ConnectionSpeed.Value, true);
 					if (config.ColorDepth != null) {
-						rccore.SetEncodingColorDepth((int)config.ColorDepth, true);
+						rccore.SetEncodingColorDepth(config.ColorDepth.Value, true);
 					}
 				} else if (!config.IsDefault) {
 					rccore.SetEncodingToAuto();
 				}
 				if (config.Smoothing != null) {
-					rccore.SetSmoothing((bool)config.Smoothing);
+					rccore.SetSmoothing(config.Smoothing.Value);
 				}
 			}
 			Dictionary<RcCoreConstants.ClientSessionInitProperties, string> properties = new Dictionary<RcCoreConstants.ClientSessionInitProperties, string>();
 			// Sent with every connection; -1 until Start sets a referral id.
-			properties[RcCoreConstants.ClientSessionInitProperties.REFERAL_ID] = _scanReferralId.ToString();
+			properties[RcCoreConstants.ClientSessionInitProperties.SCAN_REFEENCE_ID] = _scanReferralId.ToString();
 			rccore.SetClientSessionInitProperties(properties);
 		}
 

@@ -206,13 +206,13 @@ namespace Com.Jalsarix.KxGui.Scan {
 			// Statuses not listed below leave the thumbnail INACTIVE.
 			TargetState state = TargetState.INACTIVE;
 			switch (videostatus) {
-				case RcCoreConstants.VideoStatus.VIDEO_NORMAL:
+				case RcCoreConstants.VideoStatus.STABLE:
 					state = TargetState.CONNECTED;
 					break;
 
-				case RcCoreConstants.VideoStatus.NO_TARGET_RESPONSE:
-				case RcCoreConstants.VideoStatus.NO_TARGET_POWER:
-				case RcCoreConstants.VideoStatus.VIDEO_RESET:
+				case RcCoreConstants.VideoStatus.UNKNOWN:
+				case RcCoreConstants.VideoStatus.NO_VIDEO:
+				case RcCoreConstants.VideoStatus.UNSTABLE:
 					state = TargetState.DOWN;
 					break;
 			}

@@ -77,6 +77,9 @@ namespace Com.Jalsarix.VmCore {
             HARD_DISK_FULL_EXTERNAL,
             HARD_DISK_PARTITION,
             HARD_DISK_PARTITION_EXTERNAL,
+            DRIVETYPE_NETWORK,
+            ReadOnlyFloppy,
+            STORED_MEDIA,
         }
 
         /// <summary>

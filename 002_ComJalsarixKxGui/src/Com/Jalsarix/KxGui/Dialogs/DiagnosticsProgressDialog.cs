@@ -427,14 +427,14 @@ namespace Com.Jalsarix.KxGui.Dialogs
                     {
                         switch (this._rawSnapshot.ColorFormat)
                         {
-                            case RcCoreConstants.ColorFormat.RGB:
-                                zipFile.AddEntry("raw_video_rgb24.bin", "", this._rawSnapshot.Data);
+                            case RcCoreConstants.ColorFormat.RGB24:
+                                zipFile.AddEntry("raw_video_rgb24.bin", this._rawSnapshot.Data);
                                 break;
                             case RcCoreConstants.ColorFormat.YCBCR422:
                             case RcCoreConstants.ColorFormat.YCBCR420:
                             case RcCoreConstants.ColorFormat.YCBCR444:
                                 string colorFormat = Enum.GetName(typeof(RcCoreConstants.ColorFormat), this._rawSnapshot.ColorFormat).Replace("YCBCR", "");
-                                zipFile.AddEntry("raw_video_ycbcr" + colorFormat + ".bin", "", this._rawSnapshot.Data);
+                                zipFile.AddEntry("raw_video_ycbcr" + colorFormat + ".bin", this._rawSnapshot.Data);
 
                                 // We need to create a snaphot _rawSnapshot.Data as txt
                                 var tempBuilder = new StringBuilder();
@@ -462,25 +462,25 @@ namespace Com.Jalsarix.KxGui.Dialogs
                                     }
                                 }
                                 
-                                zipFile.AddEntry("raw_video_ycbcr" + colorFormat + ".txt", "", tempBuilder.ToString()); 
+                                zipFile.AddEntry("raw_video_ycbcr" + colorFormat + ".txt", tempBuilder.ToString()); 
                                 break;
                         }
                     }
                     if (null != rawImageData)
                     {
-                        zipFile.AddEntry("raw_video_image.png", "", rawImageData);
+                        zipFile.AddEntry("raw_video_image.png", rawImageData);
                     }
                     if (null != screenshotImageData)
                     {
-                        zipFile.AddEntry("screenshot_image.png", "", screenshotImageData);
+                        zipFile.AddEntry("screenshot_image.png", screenshotImageData);
                     }
                     if (null != this._diagData)
                     {
-                        zipFile.AddEntry(this._rccore.IsEncodingIct4KSupported() ? "diagnostics.zip" : "diagnostics_save", "", this._diagData);
+                        zipFile.AddEntry(this._rccore.IsEncodingIct4KSupported() ? "diagnostics.zip" : "diagnostics_save", this._diagData);
                     }
                     if (null != this._clientLogData)
                     {
-                        zipFile.AddEntry("akc.log", "", this._clientLogData);
+                        zipFile.AddEntry("akc.log", this._clientLogData);
                     }
                     zipFile.Save(this._zipFile);
                 }

@@ -270,21 +270,21 @@ namespace Com.Jalsarix.KxGui.Dialogs
             _blinkIntervalInput.Enabled = _blinkIntervalLabel.Enabled = _blinkRadio.Checked || _pulseButton != null;
             // On and Off are enabled against the last filled state in _config, not the pending
             // choice, so the button for the state the device is already in stays disabled.
-            _onButton.Enabled = _onOffRadio.Checked && _config.Action != TerminalBlockConfig.ActionType.On;
-            _offButton.Enabled = _onOffRadio.Checked && _config.Action != TerminalBlockConfig.ActionType.Off;
+            _onButton.Enabled = _onOffRadio.Checked && _config.Action != TerminalBlockConfig.ActionType.ON;
+            _offButton.Enabled = _onOffRadio.Checked && _config.Action != TerminalBlockConfig.ActionType.OFF;
             if (_pulseButton != null)
                  _pulseButton.Enabled = _onOffRadio.Checked;
             if (sender == _onButton) //On
             {
-                ApplySettings(TerminalBlockConfig.ActionType.On);
+                ApplySettings(TerminalBlockConfig.ActionType.ON);
             }
             else if (sender == _offButton) //Off
             {
-                ApplySettings(TerminalBlockConfig.ActionType.Off);                
+                ApplySettings(TerminalBlockConfig.ActionType.OFF);                
             }
             else if (_pulseButton != null && sender == _pulseButton) //Pulse
             {
-                ApplySettings(TerminalBlockConfig.ActionType.Pulse);                
+                ApplySettings(TerminalBlockConfig.ActionType.PULSE);                
             }
         }
 
@@ -328,19 +328,19 @@ namespace Com.Jalsarix.KxGui.Dialogs
                 {
                     if (_onButton.Enabled == _offButton.Enabled)
                     {
-                        action = TerminalBlockConfig.ActionType.Blink;
+                        action = TerminalBlockConfig.ActionType.BLINK;
                     } else if (_onButton.Enabled)
                     {
-                        action = TerminalBlockConfig.ActionType.Off;
+                        action = TerminalBlockConfig.ActionType.OFF;
                     }
                     else
                     {
-                        action = TerminalBlockConfig.ActionType.On;
+                        action = TerminalBlockConfig.ActionType.ON;
                     }                   
                 }
                 else if (_blinkRadio.Checked)
                 {
-                    action = TerminalBlockConfig.ActionType.Blink;
+                    action = TerminalBlockConfig.ActionType.BLINK;
                 }
             }
             actualConfig.Action = action.Value;
@@ -398,21 +398,21 @@ namespace Com.Jalsarix.KxGui.Dialogs
 
             // Pulse checks neither radio button, because it is a one-shot action shown only in the
             // state text.
-            _onOffRadio.Checked = config.Action == TerminalBlockConfig.ActionType.Off || config.Action == TerminalBlockConfig.ActionType.On;
-            _blinkRadio.Checked = config.Action == TerminalBlockConfig.ActionType.Blink;
+            _onOffRadio.Checked = config.Action == TerminalBlockConfig.ActionType.OFF || config.Action == TerminalBlockConfig.ActionType.ON;
+            _blinkRadio.Checked = config.Action == TerminalBlockConfig.ActionType.BLINK;
             _blinkIntervalInput.Text = config.BlinkInterval + "";
             _onOffRadio.Enabled = config.Enabled;
             // Only the button that would change the state is enabled: On when the device is off,
             // Off when it is on. Both stay disabled for Blink, Pulse or a disabled device.
-            _onButton.Enabled = config.Enabled && config.Action == TerminalBlockConfig.ActionType.Off;
-            _offButton.Enabled = config.Enabled && config.Action == TerminalBlockConfig.ActionType.On;
+            _onButton.Enabled = config.Enabled && config.Action == TerminalBlockConfig.ActionType.OFF;
+            _offButton.Enabled = config.Enabled && config.Action == TerminalBlockConfig.ActionType.ON;
             if (_pulseButton != null)
-                _pulseButton.Enabled = config.Enabled && (config.Action == TerminalBlockConfig.ActionType.On || config.Action == TerminalBlockConfig.ActionType.Off);
+                _pulseButton.Enabled = config.Enabled && (config.Action == TerminalBlockConfig.ActionType.ON || config.Action == TerminalBlockConfig.ActionType.OFF);
             _blinkRadio.Enabled = config.Enabled;
             // The interval is editable in blink mode, or in any mode when pulse is supported,
             // since pulse also uses it.
-            _blinkIntervalInput.Enabled = config.Enabled && (config.Action == TerminalBlockConfig.ActionType.Blink || _pulseButton != null);
-            _blinkIntervalLabel.Enabled = config.Enabled && (config.Action == TerminalBlockConfig.ActionType.Blink || _pulseButton != null);
+            _blinkIntervalInput.Enabled = config.Enabled && (config.Action == TerminalBlockConfig.ActionType.BLINK || _pulseButton != null);
+            _blinkIntervalLabel.Enabled = config.Enabled && (config.Action == TerminalBlockConfig.ActionType.BLINK || _pulseButton != null);
         }
 
         private string GetStateString(TerminalBlockConfig config)
@@ -424,13 +424,13 @@ namespace Com.Jalsarix.KxGui.Dialogs
             }
             switch (config.Action)
             {
-                case TerminalBlockConfig.ActionType.Off:
+                case TerminalBlockConfig.ActionType.OFF:
                     return KxGuiResources.ExternalDevice_State_Off;
-                case TerminalBlockConfig.ActionType.On:
+                case TerminalBlockConfig.ActionType.ON:
                     return KxGuiResources.ExternalDevice_State_On;
-                case TerminalBlockConfig.ActionType.Blink:
+                case TerminalBlockConfig.ActionType.BLINK:
                     return KxGuiResources.ExternalDevice_State_Blink;
-                case TerminalBlockConfig.ActionType.Pulse:
+                case TerminalBlockConfig.ActionType.PULSE:
                     return KxGuiResources.ExternalDevice_State_Pulse;
                 // Any action value not listed above is shown as Unknown instead of throwing.
                 default:
