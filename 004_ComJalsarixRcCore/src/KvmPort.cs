@@ -78,6 +78,12 @@ namespace Com.Jalsarix.RcCore
             return p != null && p.UniquePortId == UniquePortId && p.PortNo == PortNo;
         }
 
+        /// <summary>True when the port has this unique port id.</summary>
+        public bool Equals(string portId)
+        {
+            return UniquePortId == portId;
+        }
+
         public override int GetHashCode()
         {
             return (UniquePortId ?? "").GetHashCode() ^ (PortNo ?? "").GetHashCode();
