@@ -283,6 +283,7 @@ namespace Jalsarix.Stubs
                             U32(4711);
                             Send();
                             SendUsbProfiles();
+                            Notify(0, SWITCH_COMPLETED);
                         }
                         else
                         {
