@@ -1,0 +1,215 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Com.Jalsarix.KxGui;
+using Com.Jalsarix.KxGui.Preferences;
+using Com.Jalsarix.RcCore;
+using Jalsarix.Stubs;
+using Xunit;
+
+namespace Jalsarix.Tests
+{
+    /// <summary>
+    /// The console window as Main opens it from the command line, connected to the device
+    /// stand-in, with its menus clicked as a user does.
+    /// </summary>
+    internal class ConsoleWindow : IDisposable
+    {
+        public readonly DeviceServer device;
+        public RemoteConsoleFrame frame;
+        private readonly Thread ui;
+        private readonly ManualResetEvent shown = new ManualResetEvent(false);
+
+        static ConsoleWindow()
+        {
+            string home = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "guitest" + Guid.NewGuid().ToString("N"));
+            if (Environment.GetEnvironmentVariable("JALSARIX_HOME") == null)
+                Environment.SetEnvironmentVariable("JALSARIX_HOME", home);
+        }
+
+        public ConsoleWindow(DeviceSettings settings = null, string password = null)
+        {
+            settings = settings ?? new DeviceSettings();
+            device = new DeviceServer(settings);
+            device.Start();
+            ui = new Thread(() =>
+            {
+                frame = new RemoteConsoleFrame(new ApplicationPreferencesManager(), null, null, 0, 1, null);
+                frame.Show();
+                frame.ConnectToRemoteConsole(
+                    new KvmPort("P1", "P1", "Server One", KvmPort.KvmPermissions.CONTROL, KvmPort.VmPermissions.READWRITE, true),
+                    null, null,
+                    new DeviceConnectionParams("127.0.0.1", device.Port, false, null, settings.User, password ?? settings.Password,
+                        null, null, null, null, null, null, null),
+                    new DevicePreferencesManager("127.0.0.1"));
+                shown.Set();
+                Application.Run(frame);
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            Assert.True(shown.WaitOne(20000));
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                frame.BeginInvoke(new MethodInvoker(() => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); }));
+            }
+            catch (InvalidOperationException)
+            {
+            }
+            ui.Join(10000);
+            device.Stop();
+        }
+
+        public void Ready()
+        {
+            Assert.NotNull(device.WaitFor("RFB sent picture of port 1", 20000));
+            WaitUntil(() => Menu("Keyboard").Enabled);
+        }
+
+        public T OnUi<T>(Func<T> f)
+        {
+            return (T)frame.Invoke(f);
+        }
+
+        public static void WaitUntil(Func<bool> condition)
+        {
+            for (int i = 0; i < 200 && !condition(); i++) Thread.Sleep(50);
+            Assert.True(condition());
+        }
+
+        public static ToolStripMenuItem Find(ToolStripItemCollection items, string text)
+        {
+            foreach (ToolStripItem item in items)
+            {
+                ToolStripMenuItem mi = item as ToolStripMenuItem;
+                if (mi == null) continue;
+                if (mi.Text == text) return mi;
+                ToolStripMenuItem sub = Find(mi.DropDownItems, text);
+                if (sub != null) return sub;
+            }
+            return null;
+        }
+
+        public ToolStripMenuItem Menu(string text)
+        {
+            return OnUi(() => Find(Descendants(frame).OfType<MenuStrip>().First().Items, text));
+        }
+
+        /// <summary>Clicks the menu item; a dialog it opens keeps running.</summary>
+        public void Click(string text)
+        {
+            ToolStripMenuItem item = Menu(text);
+            Assert.NotNull(item);
+            WaitUntil(() => OnUi(() => item.Enabled));
+            frame.BeginInvoke(new MethodInvoker(item.PerformClick));
+        }
+
+        public T Dialog<T>() where T : Form
+        {
+            T dlg = null;
+            WaitUntil(() => (dlg = OnUi(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible))) != null);
+            return dlg;
+        }
+
+        public void Expect(string line)
+        {
+            Assert.NotNull(device.WaitFor(line, 10000));
+        }
+
+        public static System.Collections.Generic.IEnumerable<Control> Descendants(Control c)
+        {
+            return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x)));
+        }
+
+        /// <summary>All the texts of the form and its controls (Mono's message box paints its own).</summary>
+        public static string Texts(Control c)
+        {
+            System.Reflection.FieldInfo text = c.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            return c.Text + "\n" + (text != null ? text.GetValue(c) : "") + "\n" + string.Join("\n", Descendants(c).Select(x => x.Text));
+        }
+    }
+
+    public class ConsoleTests
+    {
+        [Fact]
+        public void ConnectsAndShowsTheDevicePicture()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => w.frame.RcApiCore.GetResolution()) == new System.Drawing.Size(RfbSession.Width, RfbSession.Height));
+                using (System.Drawing.Bitmap b = w.OnUi(() => w.frame.RcApiCore.GetSnapshot()))
+                    Assert.Equal(RfbSession.Pixel("1", 5, 5), b.GetPixel(5, 5).ToArgb());
+                Assert.Contains("Server One", w.OnUi(() => w.frame.Text));
+            }
+        }
+
+        [Fact]
+        public void SendsCtrlAltDel()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                w.Click("Send Ctrl+Alt+Del");
+                w.Expect("RFB key 0x1d pressed");
+                w.Expect("RFB key 0x38 pressed");
+                w.Expect("RFB key 0x153 pressed");
+                w.Expect("RFB key 0x1d released");
+            }
+        }
+
+        [Fact]
+        public void VideoMenuCommandsReachTheDevice()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                w.Click("Refresh Screen");
+                w.Expect("RFB video refresh");
+                w.Click("Auto-sense Video Settings");
+                w.Expect("RFB video setting");
+            }
+        }
+
+        [Fact]
+        public void MouseModeAndSync()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                w.Click("Intelligent");
+                w.Expect("RFB connection parameter current_mouse_mode=");
+                w.Click("Synchronize Mouse");
+                w.Expect("RFB mouse sync");
+            }
+        }
+
+        [Fact]
+        public void ExitRaisesTheExitEvent()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                int exits = 0;
+                w.OnUi(() => { w.frame.ExitHandlerEvent += () => exits++; return 0; });
+                w.Click("Exit");
+                ConsoleWindow.WaitUntil(() => exits == 1);
+            }
+        }
+
+        [Fact]
+        public void WrongPasswordShowsTheDeviceError()
+        {
+            using (ConsoleWindow w = new ConsoleWindow(null, "wrong"))
+            {
+                w.Expect("RFB authentication refused");
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => Application.OpenForms.Cast<Form>().Any(f => ConsoleWindow.Texts(f).Contains("user name or password is wrong"))));
+            }
+        }
+    }
+}
