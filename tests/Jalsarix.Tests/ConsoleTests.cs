@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Com.Jalsarix.KxGui;
+using Com.Jalsarix.KxGui.Dialogs;
 using Com.Jalsarix.KxGui.Preferences;
 using Com.Jalsarix.RcCore;
 using Jalsarix.Stubs;
@@ -116,6 +117,13 @@ namespace Jalsarix.Tests
             return dlg;
         }
 
+        /// <summary>Clicks the button of the form with this text.</summary>
+        public void Press(Form form, string text)
+        {
+            Button b = OnUi(() => Descendants(form).OfType<Button>().First(x => x.Text == text));
+            frame.BeginInvoke(new MethodInvoker(b.PerformClick));
+        }
+
         public void Expect(string line)
         {
             Assert.NotNull(device.WaitFor(line, 10000));
@@ -209,6 +217,68 @@ namespace Jalsarix.Tests
             {
                 w.Expect("RFB authentication refused");
                 ConsoleWindow.WaitUntil(() => w.OnUi(() => Application.OpenForms.Cast<Form>().Any(f => ConsoleWindow.Texts(f).Contains("user name or password is wrong"))));
+            }
+        }
+
+        [Fact]
+        public void PropertiesAreAppliedAndSavedPerDevice()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                w.Click("Properties...");
+                ConnectionPropertiesDialog dlg = w.Dialog<ConnectionPropertiesDialog>();
+                RcCoreConstants.Compression before = w.OnUi(() => w.frame.RcApiCore.GetEncodingCompression());
+                w.OnUi(() =>
+                {
+                    ComboBox speeds = ConsoleWindow.Descendants(dlg).OfType<ComboBox>().First();
+                    speeds.SelectedIndex = speeds.SelectedIndex == 3 ? 4 : 3;
+                    return 0;
+                });
+                w.Press(dlg, "OK");
+                ConsoleWindow.WaitUntil(() => new DevicePreferencesManager("127.0.0.1").DevicePreferences.ConnectionSpeed != null);
+                RcCoreConstants.Compression saved = new DevicePreferencesManager("127.0.0.1").DevicePreferences.ConnectionSpeed.Value;
+                Assert.NotEqual(before, saved);
+                Assert.Equal(saved, w.OnUi(() => w.frame.RcApiCore.GetEncodingCompression()));
+            }
+        }
+
+        [Fact]
+        public void InfoShowsTheConnection()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                w.Click("Info...");
+                ConnectionInfoDialog dlg = w.Dialog<ConnectionInfoDialog>();
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<DataGridView>().First().Rows
+                    .Cast<DataGridViewRow>().Any(r => "127.0.0.1".Equals(r.Cells[2].Value))));
+            }
+        }
+
+        [Fact]
+        public void SendsTextToTheTarget()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                w.Click("Send Text to Target...");
+                SendTextToTargetDialog dlg = w.Dialog<SendTextToTargetDialog>();
+                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<TextBox>().First().Text = "ab");
+                w.Press(dlg, "OK");
+                w.Expect("RFB key 0x1e pressed");
+                w.Expect("RFB key 0x30 released");
+            }
+        }
+
+        [Fact]
+        public void UsbProfileIsChosenFromTheMenu()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                w.Click("Windows");
+                w.Expect("RFB USB profile 2");
             }
         }
     }
