@@ -112,15 +112,21 @@ namespace Jalsarix.Tests
 
         public T Dialog<T>() where T : Form
         {
-            T dlg = null;
-            WaitUntil(() => (dlg = OnUi(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible))) != null);
+            return (T)Dialog(f => f is T);
+        }
+
+        /// <summary>The open form that satisfies the condition, once it shows.</summary>
+        public Form Dialog(Func<Form, bool> which)
+        {
+            Form dlg = null;
+            WaitUntil(() => (dlg = OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && which(f)))) != null);
             return dlg;
         }
 
         /// <summary>Clicks the button of the form with this text.</summary>
         public void Press(Form form, string text)
         {
-            Button b = OnUi(() => Descendants(form).OfType<Button>().First(x => x.Text == text));
+            Button b = OnUi(() => Descendants(form).OfType<Button>().First(x => x.Text.Replace("&", "") == text));
             frame.BeginInvoke(new MethodInvoker(b.PerformClick));
         }
 
@@ -180,7 +186,9 @@ namespace Jalsarix.Tests
                 w.Click("Refresh Screen");
                 w.Expect("RFB video refresh");
                 w.Click("Auto-sense Video Settings");
-                w.Expect("RFB video setting");
+                w.Expect("RFB video setting 18=0");
+                w.Click("Calibrate Color");
+                w.Expect("RFB video setting 19=0");
             }
         }
 
@@ -279,6 +287,89 @@ namespace Jalsarix.Tests
                 w.Ready();
                 w.Click("Windows");
                 w.Expect("RFB USB profile 2");
+            }
+        }
+
+        [Fact]
+        public void VideoSettingsChangeSaveAndCancel()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                w.Expect("RFB video settings request");
+                Thread.Sleep(500);
+                w.Click("Video Settings...");
+                VideoSettingsDialog dlg = w.Dialog<VideoSettingsDialog>();
+                w.OnUi(() =>
+                {
+                    NumericUpDown n = ConsoleWindow.Descendants(dlg).OfType<NumericUpDown>().First(x => x.Enabled && x.Value < x.Maximum);
+                    n.Value = n.Value + 1;
+                    return 0;
+                });
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<Button>().First(b => b.Text == "Apply").Enabled));
+                w.Press(dlg, "Apply");
+                w.Expect("RFB video setting 16=0");
+                w.Press(dlg, "Cancel");
+                w.Expect("RFB video setting 17=0");
+                ConsoleWindow.WaitUntil(() => !w.OnUi(() => dlg.Visible));
+            }
+        }
+
+        [Fact]
+        public void ViewMenuTogglesToolbarStatusBarScalingAndFullScreen()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                Func<Type, bool> shown = t => w.OnUi(() => ConsoleWindow.Descendants(w.frame).First(c => c.GetType() == t).Visible);
+                Assert.True(shown(typeof(Com.Jalsarix.KxGui.StatusBar)));
+                w.Click("Status Bar");
+                ConsoleWindow.WaitUntil(() => !shown(typeof(Com.Jalsarix.KxGui.StatusBar)));
+                w.Click("Scale Video");
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => w.Menu("Scale Video").Checked));
+                w.Click("Full Screen");
+                w.Press(w.Dialog<InputMessageDialog>(), "OK");
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => w.frame.FormBorderStyle == FormBorderStyle.None));
+            }
+        }
+
+        [Fact]
+        public void OptionsAreSavedAndApplied()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                bool logging = new ApplicationPreferencesManager().AppPreferences.LogEnabled;
+                w.Click("Options...");
+                OptionsDialog dlg = w.Dialog<OptionsDialog>();
+                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<CheckBox>().First(c => c.Text == "Enable logging").Checked = !logging);
+                w.Press(dlg, "OK");
+                ConsoleWindow.WaitUntil(() => new ApplicationPreferencesManager().AppPreferences.LogEnabled == !logging);
+            }
+        }
+
+        [Fact]
+        public void AboutShowsTheVersion()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                w.Click("About...");
+                AboutDialog dlg = w.Dialog<AboutDialog>();
+                Assert.Contains("Version " + RemoteConsoleMain.GetProductVersion(), w.OnUi(() => ConsoleWindow.Texts(dlg)));
+                w.Press(dlg, "Close");
+            }
+        }
+
+        [Fact]
+        public void PowerControlIsConfirmedAndSent()
+        {
+            using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { RfbVersion = "01.31" }))
+            {
+                w.Ready();
+                w.Click("Power Cycle");
+                w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("power cycle the target")), "Yes");
+                w.Expect("RFB power cycle");
             }
         }
     }
