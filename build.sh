@@ -20,7 +20,8 @@ xunit="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools
 rm -f bin/test-results.xml
 cd bin
 set +e
-MONO_WINFORMS_XIM_STYLE=disabled MONO_IOMAP=all xvfb-run -a -s "-screen 0 1280x1024x24" \
+# The GUI's preference files go to a fresh folder for each run.
+JALSARIX_HOME=$(mktemp -d) MONO_WINFORMS_XIM_STYLE=disabled MONO_IOMAP=all xvfb-run -a -s "-screen 0 1280x1024x24" \
     mono "$xunit" Jalsarix.Tests.dll -noappdomain -parallel none -xml test-results.xml "$@"
 rc=$?
 set -e

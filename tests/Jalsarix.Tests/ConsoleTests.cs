@@ -22,13 +22,6 @@ namespace Jalsarix.Tests
         private readonly Thread ui;
         private readonly ManualResetEvent shown = new ManualResetEvent(false);
 
-        static ConsoleWindow()
-        {
-            string home = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "guitest" + Guid.NewGuid().ToString("N"));
-            if (Environment.GetEnvironmentVariable("JALSARIX_HOME") == null)
-                Environment.SetEnvironmentVariable("JALSARIX_HOME", home);
-        }
-
         public ConsoleWindow(DeviceSettings settings = null, string password = null)
         {
             settings = settings ?? new DeviceSettings();
@@ -128,6 +121,14 @@ namespace Jalsarix.Tests
         {
             Button b = OnUi(() => Descendants(form).OfType<Button>().First(x => x.Text.Replace("&", "") == text));
             frame.BeginInvoke(new MethodInvoker(b.PerformClick));
+        }
+
+        /// <summary>Mono's file dialog: types the file name and presses the button.</summary>
+        public void ChooseFile(string path, string button)
+        {
+            Form dlg = Dialog(f => f.GetType().FullName.Contains("CommonDialog"));
+            OnUi(() => Descendants(dlg).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path);
+            Press(dlg, button);
         }
 
         public void Expect(string line)
@@ -370,6 +371,55 @@ namespace Jalsarix.Tests
                 w.Click("Power Cycle");
                 w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("power cycle the target")), "Yes");
                 w.Expect("RFB power cycle");
+            }
+        }
+
+        [Fact]
+        public void KeyboardMacroIsCreatedRunAndExportedAndImported()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                w.Click("Keyboard Macros...");
+                Form list = w.Dialog(f => f.Text == "Keyboard Macros");
+                w.Press(list, "Add...");
+                Form edit = w.Dialog(f => f.Text == "Add Keyboard Macro");
+                w.OnUi(() =>
+                {
+                    ConsoleWindow.Descendants(edit).OfType<TextBox>().First().Text = "Alt";
+                    ComboBox hotkey = ConsoleWindow.Descendants(edit).OfType<ComboBox>().First(c => c.Items.Cast<object>().Any(i => i.ToString() == "Ctrl+Alt+9"));
+                    hotkey.SelectedItem = hotkey.Items.Cast<object>().First(i => i.ToString() == "Ctrl+Alt+9");
+                    ListBox keys = ConsoleWindow.Descendants(edit).OfType<ListBox>().First(l => l.Items.Cast<object>().Any(i => i.ToString() == "Left Alt"));
+                    keys.SelectedItem = keys.Items.Cast<object>().First(i => i.ToString() == "Left Alt");
+                    return 0;
+                });
+                w.Press(edit, "Add Key");
+                w.Press(edit, "OK");
+                ListBox macros = w.OnUi(() => ConsoleWindow.Descendants(list).OfType<ListBox>().First());
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => macros.Items.Count) == 1);
+                w.OnUi(() => macros.SelectedIndex = 0);
+                w.Press(list, "Run Macro");
+                w.Expect("RFB key 0x38 pressed");
+                w.Expect("RFB key 0x38 released");
+                w.Press(list, "Close");
+                ConsoleWindow.WaitUntil(() => KeyboardMacroManager.LoadKeyboardMacros().ContainsKey("Alt"));
+                Assert.Equal(9, ((Com.Jalsarix.KxGui.Preferences.KeyboardMacro)KeyboardMacroManager.LoadKeyboardMacros()["Alt"]).HotKey);
+
+                string file = System.IO.Path.Combine(Utils.HOME_DIR, "exported.xml");
+                w.Click("Export Macros...");
+                Form export = w.Dialog(f => f.Text == "Export Keyboard Macros");
+                w.OnUi(() => { CheckedListBox l = ConsoleWindow.Descendants(export).OfType<CheckedListBox>().First(); l.SetItemChecked(0, true); return 0; });
+                w.Press(export, "OK");
+                w.ChooseFile(file, "Save");
+                ConsoleWindow.WaitUntil(() => KeyboardMacroManager.LoadKeyboardMacros(file).ContainsKey("Alt"));
+
+                System.IO.File.WriteAllText(file, System.IO.File.ReadAllText(file).Replace("name=\"Alt\"", "name=\"Imported\""));
+                w.Click("Import Macros...");
+                w.ChooseFile(file, "Open");
+                Form import = w.Dialog(f => f.Text == "Import Keyboard Macros");
+                w.OnUi(() => { CheckedListBox l = ConsoleWindow.Descendants(import).OfType<CheckedListBox>().First(); l.SetItemChecked(0, true); return 0; });
+                w.Press(import, "OK");
+                ConsoleWindow.WaitUntil(() => KeyboardMacroManager.LoadKeyboardMacros().ContainsKey("Imported"));
             }
         }
     }

@@ -19,12 +19,6 @@ namespace Jalsarix.Tests
     /// </summary>
     public class GuiTests
     {
-        static GuiTests()
-        {
-            string home = Path.Combine(Path.GetTempPath(), "guitest" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("JALSARIX_HOME", home);
-        }
-
         [Fact]
         public void CommandLineParameters()
         {
