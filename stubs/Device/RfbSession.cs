@@ -154,7 +154,7 @@ namespace Jalsarix.Stubs
             string[,] p = { { "BOARD_NAME", "Jalsarix stand-in" }, { "video_settings", "yes" }, { "vs_perm_std", "yes" },
                             { "vs_perm_adv", "yes" }, { "refresh_video", "yes" }, { "color_calibration", "yes" },
                             { "vs_clear_cache", "yes" }, { "mouse_caps", "yes" }, { "audio_support", "yes" },
-                            { "smartcard_support", "yes" }, { "drive_redirection_no_drives", "2" }, { "hwenc", "no" } };
+                            { "smartcard_support", "yes" }, { "drive_redirection_no_drives", "2" }, { "hwenc", "no" }, { "use_iip", "yes" } };
             B(18, p.GetLength(0));
             for (int i = 0; i < p.GetLength(0); i++)
             {

@@ -161,6 +161,7 @@ namespace Jalsarix.Tests
                 using (System.Drawing.Bitmap b = w.OnUi(() => w.frame.RcApiCore.GetSnapshot()))
                     Assert.Equal(RfbSession.Pixel("1", 5, 5), b.GetPixel(5, 5).ToArgb());
                 Assert.Contains("Server One", w.OnUi(() => w.frame.Text));
+                Assert.Contains("160 x 120", w.OnUi(() => ConsoleWindow.Texts(w.frame)));
             }
         }
 
@@ -371,6 +372,7 @@ namespace Jalsarix.Tests
                 w.Click("Power Cycle");
                 w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("power cycle the target")), "Yes");
                 w.Expect("RFB power cycle");
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => ConsoleWindow.Texts(w.frame)).Contains("The power control operation has finished."));
             }
         }
 
@@ -420,6 +422,35 @@ namespace Jalsarix.Tests
                 w.OnUi(() => { CheckedListBox l = ConsoleWindow.Descendants(import).OfType<CheckedListBox>().First(); l.SetItemChecked(0, true); return 0; });
                 w.Press(import, "OK");
                 ConsoleWindow.WaitUntil(() => KeyboardMacroManager.LoadKeyboardMacros().ContainsKey("Imported"));
+            }
+        }
+
+        [Fact]
+        public void ScreenshotIsSavedToAFile()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                string file = System.IO.Path.Combine(Utils.HOME_DIR, "screen.jpg");
+                w.Click("Screenshot from Target...");
+                w.ChooseFile(file, "Save");
+                ConsoleWindow.WaitUntil(() => System.IO.File.Exists(file) && new System.IO.FileInfo(file).Length > 0);
+                Thread.Sleep(200);
+                using (System.Drawing.Image image = System.Drawing.Image.FromFile(file))
+                    Assert.Equal(new System.Drawing.Size(RfbSession.Width, RfbSession.Height), image.Size);
+            }
+        }
+
+        [Fact]
+        public void SingleMouseCursorIsSwitchedOnAfterTheReminder()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                w.Click("Single Mouse Cursor");
+                w.Press(w.Dialog<InputMessageDialog>(), "OK");
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => w.Menu("Single Mouse Cursor").Checked));
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => w.frame.Text).Contains("Press Ctrl+Alt+Q to exit single mouse mode"));
             }
         }
     }
