@@ -1,5 +1,5 @@
 // The RFB (remote console) side of the KVM device stand-in: it logs the client in, sends two ports,
-// connection parameters, mouse modes and USB profiles, and a picture it paints itself in LRLE
+// connection parameters, mouse modes, USB profiles and two virtual media slots, and a picture it paints itself in LRLE
 // (15-bit colours, 16x16 tiles); it answers pings, port switches, video settings, USB profile,
 // power and mouse-mode requests, and prints every key and pointer event it receives.
 using System;
@@ -283,6 +283,8 @@ namespace Jalsarix.Stubs
                             U32(4711);
                             Send();
                             SendUsbProfiles();
+                            B(168, 2, 29, 29);
+                            Send();
                             Notify(0, SWITCH_COMPLETED);
                         }
                         else
