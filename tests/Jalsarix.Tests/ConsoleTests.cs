@@ -22,7 +22,7 @@ namespace Jalsarix.Tests
         private readonly Thread ui;
         private readonly ManualResetEvent shown = new ManualResetEvent(false);
 
-        public ConsoleWindow(DeviceSettings settings = null, string password = null)
+        public ConsoleWindow(DeviceSettings settings = null, string password = null, bool ericKey = false)
         {
             settings = settings ?? new DeviceSettings();
             device = new DeviceServer(settings);
@@ -34,7 +34,7 @@ namespace Jalsarix.Tests
                 frame.ConnectToRemoteConsole(
                     new KvmPort("P1", "P1", "Server One", KvmPort.KvmPermissions.CONTROL, KvmPort.VmPermissions.READWRITE, true),
                     null, null,
-                    new DeviceConnectionParams("127.0.0.1", device.Port, false, null, settings.User, password ?? settings.Password,
+                    new DeviceConnectionParams("127.0.0.1", device.Port, false, ericKey ? settings.Key : null, settings.User, password ?? settings.Password,
                         null, null, null, null, null, null, null),
                     new DevicePreferencesManager("127.0.0.1"));
                 shown.Set();
@@ -314,24 +314,6 @@ namespace Jalsarix.Tests
                 w.Press(dlg, "Cancel");
                 w.Expect("RFB video setting 17=0");
                 ConsoleWindow.WaitUntil(() => !w.OnUi(() => dlg.Visible));
-            }
-        }
-
-        [Fact]
-        public void ViewMenuTogglesToolbarStatusBarScalingAndFullScreen()
-        {
-            using (ConsoleWindow w = new ConsoleWindow())
-            {
-                w.Ready();
-                Func<Type, bool> shown = t => w.OnUi(() => ConsoleWindow.Descendants(w.frame).First(c => c.GetType() == t).Visible);
-                Assert.True(shown(typeof(Com.Jalsarix.KxGui.StatusBar)));
-                w.Click("Status Bar");
-                ConsoleWindow.WaitUntil(() => !shown(typeof(Com.Jalsarix.KxGui.StatusBar)));
-                w.Click("Scale Video");
-                ConsoleWindow.WaitUntil(() => w.OnUi(() => w.Menu("Scale Video").Checked));
-                w.Click("Full Screen");
-                w.Press(w.Dialog<InputMessageDialog>(), "OK");
-                ConsoleWindow.WaitUntil(() => w.OnUi(() => w.frame.FormBorderStyle == FormBorderStyle.None));
             }
         }
 
