@@ -31,25 +31,10 @@ namespace Jalsarix.Stubs
             sOut.WriteInt(reason);
         }
 
-        private bool Authenticate()
-        {
-            int type = sIn.ReadByte();
-            if (type == 7)
-            {
-                return device.RdmLogin("CRP", sIn);
-            }
-            if (type == 6)
-            {
-                return device.KeyLogin("CRP", sIn, sOut);
-            }
-            device.Log("CRP unknown auth type " + type);
-            return false;
-        }
-
         public void Run()
         {
             device.Log("CRP version " + DeviceServer.VersionExchange(sIn, sOut, "CRP", "01.00").Trim());
-            if (!Authenticate())
+            if (!device.Login("CRP", sIn, sOut, -1, 7, 6))
             {
                 device.Log("CRP authentication refused");
                 Ack(0x80, false, AUTH_FAILED);

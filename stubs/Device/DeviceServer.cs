@@ -159,6 +159,20 @@ namespace Jalsarix.Stubs
         }
 
         /// <summary>
+        /// Reads the login type byte and checks the login of that type; each protocol numbers its
+        /// user, RDM-session and key logins differently (-1: the protocol has none).
+        /// </summary>
+        public bool Login(string proto, MonitoringDataInputStream sIn, MonitoringDataOutputStream sOut, int user, int rdm, int key)
+        {
+            int type = sIn.ReadByte();
+            if (type == user) return UserLogin(proto, sIn);
+            if (type == rdm) return RdmLogin(proto, sIn);
+            if (type == key) return KeyLogin(proto, sIn, sOut);
+            Log(proto + " unknown auth type " + type);
+            return false;
+        }
+
+        /// <summary>
         /// The session-key login: sends "XXX CHAL=" and a challenge, reads "XXX RESP=" and the
         /// answer (73 bytes in all) and checks it.
         /// </summary>

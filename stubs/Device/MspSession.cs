@@ -31,29 +31,12 @@ namespace Jalsarix.Stubs
             sOut.WriteInt(reason);
         }
 
-        private bool Authenticate()
-        {
-            int type = sIn.ReadByte();
-            switch (type)
-            {
-                case 0:
-                    return device.UserLogin("MSP", sIn);
-                case 7:
-                    return device.RdmLogin("MSP", sIn);
-                case 6:
-                    return device.KeyLogin("MSP", sIn, sOut);
-                default:
-                    device.Log("MSP unknown auth type " + type);
-                    return false;
-            }
-        }
-
         public void Run()
         {
             string version = DeviceServer.VersionExchange(sIn, sOut, "MSP", device.Settings.MspVersion);
             v0106 = version.Contains("01.06");
             device.Log("MSP version " + version.Trim());
-            if (!Authenticate())
+            if (!device.Login("MSP", sIn, sOut, 0, 7, 6))
             {
                 device.Log("MSP authentication refused");
                 Response(false, AUTH_FAILED);

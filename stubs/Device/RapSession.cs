@@ -60,27 +60,10 @@ namespace Jalsarix.Stubs
             sOut.WriteInt(reason);
         }
 
-        private bool Authenticate()
-        {
-            int type = sIn.ReadByte();
-            switch (type)
-            {
-                case 4:
-                    return device.UserLogin("RAP", sIn);
-                case 6:
-                    return device.RdmLogin("RAP", sIn);
-                case 5:
-                    return device.KeyLogin("RAP", sIn, sOut);
-                default:
-                    device.Log("RAP unknown auth type " + type);
-                    return false;
-            }
-        }
-
         public void Run()
         {
             device.Log("RAP version " + DeviceServer.VersionExchange(sIn, sOut, "RAP", "02.00").Trim());
-            if (!Authenticate())
+            if (!device.Login("RAP", sIn, sOut, 4, 6, 5))
             {
                 device.Log("RAP authentication refused");
                 Response(0x80, false, AUTH_FAILED);

@@ -20,23 +20,6 @@ namespace Jalsarix.Stubs
             this.sOut = sOut;
         }
 
-        private bool Authenticate()
-        {
-            int type = sIn.ReadByte();
-            switch (type)
-            {
-                case 0:
-                    return device.UserLogin("RSP", sIn);
-                case 7:
-                    return device.RdmLogin("RSP", sIn);
-                case 6:
-                    return device.KeyLogin("RSP", sIn, sOut);
-                default:
-                    device.Log("RSP unknown auth type " + type);
-                    return false;
-            }
-        }
-
         private void Answer(int type, bool ok, params int[] values)
         {
             sOut.WriteByte(type);
@@ -48,7 +31,7 @@ namespace Jalsarix.Stubs
         public void Run()
         {
             device.Log("RSP version " + DeviceServer.VersionExchange(sIn, sOut, "RSP", "01.00").Trim());
-            if (!Authenticate())
+            if (!device.Login("RSP", sIn, sOut, 0, 7, 6))
             {
                 device.Log("RSP authentication refused");
                 Answer(0x80, false, unchecked((int)0xA0000001));
