@@ -13,6 +13,13 @@ namespace Com.Jalsarix.KxGui
         public ToolStripRadioMenuItem(string text) : base(text)
         {
         }
+
+        /// <summary>A click checks the item before the Click handlers run.</summary>
+        protected override void OnClick(System.EventArgs e)
+        {
+            Checked = true;
+            base.OnClick(e);
+        }
     }
 
     /// <summary>
@@ -26,7 +33,6 @@ namespace Com.Jalsarix.KxGui
         public void addToolStripRadioMenuItem(ToolStripRadioMenuItem item)
         {
             items.Add(item);
-            item.Click += (s, e) => item.Checked = true;
             item.CheckedChanged += (s, e) =>
             {
                 if (item.Checked)

@@ -208,6 +208,19 @@ namespace Jalsarix.Tests
         }
 
         [Fact]
+        public void CursorShapeIsSetOnThePicture()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                w.Click("Crosshair");
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => ConsoleWindow.Descendants(w.frame).Any(c => c.Cursor == Cursors.Cross)));
+                w.Click("Default");
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => !ConsoleWindow.Descendants(w.frame).Any(c => c.Cursor == Cursors.Cross)));
+            }
+        }
+
+        [Fact]
         public void ExitRaisesTheExitEvent()
         {
             using (ConsoleWindow w = new ConsoleWindow())
@@ -314,6 +327,26 @@ namespace Jalsarix.Tests
                 w.Press(dlg, "Cancel");
                 w.Expect("RFB video setting 17=0");
                 ConsoleWindow.WaitUntil(() => !w.OnUi(() => dlg.Visible));
+            }
+        }
+
+        [Fact]
+        public void ViewMenuTogglesToolbarStatusBarScalingAndFullScreen()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                Func<Type, bool> shown = t => w.OnUi(() => ConsoleWindow.Descendants(w.frame).First(c => c.GetType() == t).Visible);
+                bool status = shown(typeof(Com.Jalsarix.KxGui.StatusBar)), tools = shown(typeof(ToolStrip)), scaled = w.Menu("Scale Video").Checked;
+                w.Click("Status Bar");
+                ConsoleWindow.WaitUntil(() => shown(typeof(Com.Jalsarix.KxGui.StatusBar)) != status);
+                w.Click("Toolbar");
+                ConsoleWindow.WaitUntil(() => shown(typeof(ToolStrip)) != tools);
+                w.Click("Scale Video");
+                ConsoleWindow.WaitUntil(() => w.Menu("Scale Video").Checked != scaled);
+                w.Click("Full Screen");
+                w.Press(w.Dialog<InputMessageDialog>(), "OK");
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => w.frame.FormBorderStyle == FormBorderStyle.None));
             }
         }
 

@@ -57,6 +57,7 @@ namespace Jalsarix.Tests
             Assert.Equal(5001, read.BroadcastPort);
             Assert.Equal(new Size(200, 150), read.ScanThumbnailSize);
             Assert.Equal(Orientation.Vertical, read.ScanOrientation);
+            manager.PersistAppPreferences(p);
         }
 
         [Fact]
