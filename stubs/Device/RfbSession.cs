@@ -139,6 +139,14 @@ namespace Jalsarix.Stubs
             string[] names = { "Server One", "Server Two" };
             for (int i = 0; i < 2; i++)
             {
+                if (TerminalBlock)
+                {
+                    // From 01.32 on the list is the extended one: permissions, name, manufacturer, model, last IP.
+                    B(2, 2, 1, 0);
+                    U16(names[i].Length); U16(0); U16(0); U16(0);
+                    Str(names[i]);
+                    continue;
+                }
                 B(2, 2);
                 U16(i + 1);
                 U16(names[i].Length);
@@ -154,7 +162,8 @@ namespace Jalsarix.Stubs
             string[,] p = { { "BOARD_NAME", "Jalsarix stand-in" }, { "video_settings", "yes" }, { "vs_perm_std", "yes" },
                             { "vs_perm_adv", "yes" }, { "refresh_video", "yes" }, { "color_calibration", "yes" },
                             { "vs_clear_cache", "yes" }, { "mouse_caps", "yes" }, { "audio_support", "yes" },
-                            { "smartcard_support", "yes" }, { "drive_redirection_no_drives", "2" }, { "hwenc", "no" }, { "use_iip", "yes" } };
+                            { "smartcard_support", "yes" }, { "drive_redirection_no_drives", "2" }, { "hwenc", "no" }, { "use_iip", "yes" },
+                            { "terminalblock_support", TerminalBlock ? "yes" : "no" } };
             B(18, p.GetLength(0));
             for (int i = 0; i < p.GetLength(0); i++)
             {
@@ -164,6 +173,18 @@ namespace Jalsarix.Stubs
             }
             Send();
         }
+
+        /// <summary>The external device (terminal block) came with protocol 01.32.</summary>
+        private bool TerminalBlock { get { return string.CompareOrdinal(device.Settings.RfbVersion, "01.32") >= 0; } }
+
+        /// <summary>The terminal block state: enabled, action (0 off, 1 on, 2 blink), blink interval.</summary>
+        private void SendTerminalConfig()
+        {
+            B(173, 1, terminalAction, terminalInterval);
+            Send();
+        }
+
+        private int terminalAction, terminalInterval = 1;
 
         private void SendUsbProfiles()
         {
@@ -263,7 +284,7 @@ namespace Jalsarix.Stubs
                     case 137:
                         sIn.ReadByte();
                         string id = sIn.ReadString(sIn.ReadUnsignedShort());
-                        port = id == "P2" || id == "2" ? "2" : "1";
+                        port = id == "P2" || id == "2" || id == "Server Two" ? "2" : "1";
                         device.Log("RFB switch to port " + id);
                         if (!sentInit)
                         {
@@ -283,6 +304,7 @@ namespace Jalsarix.Stubs
                             U32(4711);
                             Send();
                             SendUsbProfiles();
+                            if (TerminalBlock) SendTerminalConfig();
                             B(168, 2, 29, 29);
                             Send();
                             Notify(0, SWITCH_COMPLETED);
@@ -368,6 +390,12 @@ namespace Jalsarix.Stubs
                         usbProfile = sIn.ReadUnsignedShort();
                         device.Log("RFB USB profile " + usbProfile);
                         SendUsbProfiles();
+                        break;
+                    case 171:
+                        terminalAction = sIn.ReadByte();
+                        terminalInterval = sIn.ReadByte();
+                        device.Log("RFB external device action " + terminalAction + " interval " + terminalInterval);
+                        SendTerminalConfig();
                         break;
                     case 170:
                         device.Log("RFB port list request");

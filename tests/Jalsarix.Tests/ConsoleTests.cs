@@ -22,7 +22,7 @@ namespace Jalsarix.Tests
         private readonly Thread ui;
         private readonly ManualResetEvent shown = new ManualResetEvent(false);
 
-        public ConsoleWindow(DeviceSettings settings = null, string password = null, bool ericKey = false)
+        public ConsoleWindow(DeviceSettings settings = null, string password = null, bool ericKey = false, string portId = "P1")
         {
             settings = settings ?? new DeviceSettings();
             device = new DeviceServer(settings);
@@ -32,7 +32,7 @@ namespace Jalsarix.Tests
                 frame = new RemoteConsoleFrame(new ApplicationPreferencesManager(), null, null, 0, 1, null);
                 frame.Show();
                 frame.ConnectToRemoteConsole(
-                    new KvmPort("P1", "P1", "Server One", KvmPort.KvmPermissions.CONTROL, KvmPort.VmPermissions.READWRITE, true),
+                    new KvmPort("P1", portId, "Server One", KvmPort.KvmPermissions.CONTROL, KvmPort.VmPermissions.READWRITE, true),
                     null, null,
                     new DeviceConnectionParams("127.0.0.1", device.Port, false, ericKey ? settings.Key : null, settings.User, password ?? settings.Password,
                         null, null, null, null, null, null, null),
@@ -217,6 +217,26 @@ namespace Jalsarix.Tests
                 ConsoleWindow.WaitUntil(() => w.OnUi(() => ConsoleWindow.Descendants(w.frame).Any(c => c.Cursor == Cursors.Cross)));
                 w.Click("Default");
                 ConsoleWindow.WaitUntil(() => w.OnUi(() => !ConsoleWindow.Descendants(w.frame).Any(c => c.Cursor == Cursors.Cross)));
+            }
+        }
+
+        [Fact]
+        public void ExternalDeviceIsTurnedOnAndBlinks()
+        {
+            using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { RfbVersion = "01.32" }, portId: "Server One"))
+            {
+                w.Ready();
+                w.Click("External Device Settings...");
+                Form dlg = w.Dialog(f => f.Text == "External Device Settings");
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => ConsoleWindow.Texts(dlg).Contains("State: Off")));
+                w.Press(dlg, "Turn on");
+                w.Expect("RFB external device action 1 interval 1");
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => ConsoleWindow.Texts(dlg).Contains("State: On")));
+                w.OnUi(() => { ConsoleWindow.Descendants(dlg).OfType<RadioButton>().First(r => r.Text == "Blink").PerformClick(); return 0; });
+                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<TextBox>().First().Text = "5");
+                w.Press(dlg, "OK");
+                w.Expect("RFB external device action 2 interval 5");
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => !dlg.Visible));
             }
         }
 
