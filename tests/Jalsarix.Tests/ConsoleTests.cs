@@ -48,14 +48,18 @@ namespace Jalsarix.Tests
 
         public void Dispose()
         {
-            try
+            // Message boxes may stand one in another: each round closes the innermost.
+            for (int i = 0; i < 50 && ui.IsAlive; i++)
             {
-                frame.BeginInvoke(new MethodInvoker(() => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); }));
+                try
+                {
+                    frame.BeginInvoke(new MethodInvoker(() => Application.OpenForms.Cast<Form>().LastOrDefault()?.Close()));
+                }
+                catch (InvalidOperationException)
+                {
+                }
+                ui.Join(200);
             }
-            catch (InvalidOperationException)
-            {
-            }
-            ui.Join(10000);
             device.Stop();
         }
 
@@ -97,9 +101,8 @@ namespace Jalsarix.Tests
         /// <summary>Clicks the menu item; a dialog it opens keeps running.</summary>
         public void Click(string text)
         {
-            ToolStripMenuItem item = Menu(text);
-            Assert.NotNull(item);
-            WaitUntil(() => OnUi(() => item.Enabled));
+            ToolStripMenuItem item = null;
+            WaitUntil(() => (item = Menu(text)) != null && OnUi(() => item.Enabled));
             frame.BeginInvoke(new MethodInvoker(item.PerformClick));
         }
 
@@ -237,6 +240,53 @@ namespace Jalsarix.Tests
                 w.Press(dlg, "OK");
                 w.Expect("RFB external device action 2 interval 5");
                 ConsoleWindow.WaitUntil(() => w.OnUi(() => !dlg.Visible));
+            }
+        }
+
+        [Fact]
+        public void AudioIsConnectedTunedConnectedOnStartAndDisconnected()
+        {
+            DevicePreferences old = new DevicePreferencesManager("127.0.0.1").DevicePreferences;
+            try
+            {
+                using (ConsoleWindow w = new ConsoleWindow(null, null, true))
+                {
+                    w.Ready();
+                    w.Click("Connect Audio...");
+                    Form dlg = w.Dialog<AudioDialog>();
+                    w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<CheckBox>().First(c => c.Text.StartsWith("Connect capture")).Checked = true);
+                    w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<CheckBox>().First(c => c.Text.StartsWith("Connect audio automatically")).Checked = true);
+                    w.Press(dlg, "OK");
+                    w.Expect("RAP sent");
+                    w.Expect("RAP received");
+                    w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("The audio device was connected.")), "OK");
+                    Func<string> tips = () => w.OnUi(() =>
+                    {
+                        Control bar = ConsoleWindow.Descendants(w.frame).First(c => c is Com.Jalsarix.KxGui.StatusBar);
+                        ToolTip tip = (ToolTip)bar.GetType().GetField("tooltip", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(bar);
+                        return string.Join("|", ConsoleWindow.Descendants(bar).Select(tip.GetToolTip));
+                    });
+                    ConsoleWindow.WaitUntil(() => tips().Contains("Speakers: playing") && tips().Contains("Microphone: on"));
+                    w.Click("Audio Settings...");
+                    Form settings = w.Dialog(f => f.Text == "Audio Settings");
+                    w.OnUi(() => ConsoleWindow.Descendants(settings).OfType<TrackBar>().Last().Value = 5);
+                    w.Press(settings, "OK");
+                    w.Expect("RAP block size of device 1: 200 ms");
+                    ConsoleWindow.WaitUntil(() => new DevicePreferencesManager("127.0.0.1").DevicePreferences.PlaybackBufferSize == 200);
+                }
+                using (ConsoleWindow w = new ConsoleWindow(null, null, true))
+                {
+                    w.Expect("RAP connection request: slot 0 rfb session 4711 playback");
+                    w.Click("Disconnect Audio");
+                    w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("disconnect the audio device?")), "Yes");
+                    w.Expect("RAP quit");
+                    w.Dialog(f => ConsoleWindow.Texts(f).Contains("The audio device was disconnected."));
+                    Assert.False(new DevicePreferencesManager("127.0.0.1").DevicePreferences.AutoConnectAudio);
+                }
+            }
+            finally
+            {
+                new DevicePreferencesManager("127.0.0.1").PersistDevicePreferences(old);
             }
         }
 
