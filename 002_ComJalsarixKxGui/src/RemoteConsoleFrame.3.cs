@@ -405,7 +405,7 @@ namespace Com.Jalsarix.KxGui
             // A read-only floppy drive type is reported through the CD/ISO item and button. Every
             // other drive type updates the drive item. Disconnect must mirror this split, keyed on
             // VMType instead.
-            if (!redirectableObject.GetDriveType().Equals(VmCoreConstants.DriveType.ReadOnlyFloppy))
+            if (!redirectableObject.GetDriveType().Equals(VmCoreConstants.DriveType.CDROM))
             {
                 _connectDriveMenuItem.Text = string.Format(KxGuiResources.Menu_DisconnectDrive, redirectableObject.GetShortName());
                 _connectDriveButton.ToolTipText = _connectDriveMenuItem.Text;

@@ -19,7 +19,9 @@ namespace Jalsarix.Tests
     {
         public readonly DeviceServer device;
         public RemoteConsoleFrame frame;
+
         private readonly Thread ui;
+        private Control marshal;
         private readonly ManualResetEvent shown = new ManualResetEvent(false);
 
         public ConsoleWindow(DeviceSettings settings = null, string password = null, bool ericKey = false, string portId = "P1")
@@ -29,6 +31,8 @@ namespace Jalsarix.Tests
             device.Start();
             ui = new Thread(() =>
             {
+                marshal = new Control();
+                marshal.CreateControl();
                 frame = new RemoteConsoleFrame(new ApplicationPreferencesManager(), null, null, 0, 1, null);
                 frame.Show();
                 frame.ConnectToRemoteConsole(
@@ -46,19 +50,27 @@ namespace Jalsarix.Tests
             Assert.True(shown.WaitOne(20000));
         }
 
+        /// <summary>
+        /// Closes the forms, message boxes standing one in another from the innermost; then ends
+        /// the thread, whose loops Mono keeps for dialogs disposed under another one, as Mono's
+        /// X11 driver breaks when the next window's thread runs beside it.
+        /// </summary>
         public void Dispose()
         {
-            // Message boxes may stand one in another: each round closes the innermost.
-            for (int i = 0; i < 50 && ui.IsAlive; i++)
+            bool empty = false;
+            for (int i = 0; i < 50 && ui.IsAlive && !empty; i++)
             {
-                try
+                marshal.BeginInvoke(new MethodInvoker(() =>
                 {
-                    frame.BeginInvoke(new MethodInvoker(() => Application.OpenForms.Cast<Form>().LastOrDefault()?.Close()));
-                }
-                catch (InvalidOperationException)
-                {
-                }
+                    Form last = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible);
+                    if (last != null) last.Close(); else empty = true;
+                }));
                 ui.Join(200);
+            }
+            if (ui.IsAlive)
+            {
+                ui.Abort();
+                ui.Join(5000);
             }
             device.Stop();
         }
@@ -288,6 +300,31 @@ namespace Jalsarix.Tests
             {
                 new DevicePreferencesManager("127.0.0.1").PersistDevicePreferences(old);
             }
+        }
+
+        [Fact]
+        public void IsoImageIsConnectedAndDisconnected()
+        {
+            byte[] iso = new byte[20 * 2048];
+            iso[16 * 2048] = 1;
+            System.Text.Encoding.ASCII.GetBytes("CD001").CopyTo(iso, 16 * 2048 + 1);
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "console-" + Guid.NewGuid() + ".iso");
+            System.IO.File.WriteAllBytes(path, iso);
+            using (ConsoleWindow w = new ConsoleWindow(null, null, true))
+            {
+                w.Ready();
+                w.Click("Connect CD-ROM/ISO Image...");
+                Form dlg = w.Dialog<VirtualMediaImageDialog>();
+                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<RadioButton>().First(r => r.Text == "ISO image:").Checked = true);
+                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<TextBox>().First(t => t.Enabled && t.Visible).Text = path);
+                w.Press(dlg, "OK");
+                w.Expect("MSP read sector 16: 01 43 44 30 30 31");
+                w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("The virtual media was connected.")), "OK");
+                w.Click("Disconnect " + System.IO.Path.GetFileName(path));
+                w.Press(w.Dialog(f => f != dlg && ConsoleWindow.Texts(f).Contains("?")), "Yes");
+                w.Expect("MSP quit");
+            }
+            System.IO.File.Delete(path);
         }
 
         [Fact]

@@ -78,7 +78,6 @@ namespace Com.Jalsarix.VmCore {
             HARD_DISK_PARTITION,
             HARD_DISK_PARTITION_EXTERNAL,
             DRIVETYPE_NETWORK,
-            ReadOnlyFloppy,
             STORED_MEDIA,
         }
 
