@@ -3,7 +3,8 @@
  * library, which can't be had here. It exports the entry points that 006's NativeLibraryLoader,
  * DriveEnumerator and RedirectedDriveNative declare (version 1.1) and serves as drives the image
  * files of the folder named by the setting JALSARIX_DRIVES_DIR: "*.iso" files are CD-ROM drives
- * (2048-byte sectors), every other file a removable drive (512-byte sectors). Sectors are read
+ * (2048-byte sectors), "*.hdd" files hard disk partitions, every other file a removable drive
+ * (512-byte sectors). Sectors are read
  * from and written to the files.
  */
 #include <dirent.h>
@@ -18,7 +19,7 @@
 /* ReadError codes of 006 */
 enum { READ_OK = 0, ACCESS_DENIED, NO_MEDIUM, READ_ERROR };
 /* DriveEnumerator native types */
-enum { TYPE_REMOVABLE = 0, TYPE_CDROM = 2 };
+enum { TYPE_REMOVABLE = 0, TYPE_PARTITION = 1, TYPE_CDROM = 2 };
 
 typedef struct { char name[256]; char path[4096]; int type; } drive_t;
 typedef struct { int count; drive_t **drives; } enumeration_t;
@@ -28,10 +29,10 @@ int csharp_NativeLibraryLoader_getVersionMajor(void) { return 1; }
 int csharp_NativeLibraryLoader_getVersionMinor(void) { return 1; }
 int csharp_NativeLibraryLoader_isSupportedByOSVersion(void) { return 1; }
 
-static int ends_with_iso(const char *n)
+static int ends_with(const char *n, const char *ext)
 {
     size_t l = strlen(n);
-    return l > 4 && strcasecmp(n + l - 4, ".iso") == 0;
+    return l > 4 && strcasecmp(n + l - 4, ext) == 0;
 }
 
 void *csharp_DriveEnumerator_enumerateNative(int checkPermission)
@@ -47,7 +48,7 @@ void *csharp_DriveEnumerator_enumerateNative(int checkPermission)
         snprintf(drv->path, sizeof drv->path, "%s/%s", dir, de->d_name);
         if (stat(drv->path, &st) != 0 || !S_ISREG(st.st_mode)) { free(drv); continue; }
         snprintf(drv->name, sizeof drv->name, "%s", de->d_name);
-        drv->type = ends_with_iso(de->d_name) ? TYPE_CDROM : TYPE_REMOVABLE;
+        drv->type = ends_with(de->d_name, ".iso") ? TYPE_CDROM : ends_with(de->d_name, ".hdd") ? TYPE_PARTITION : TYPE_REMOVABLE;
         e->drives = realloc(e->drives, (e->count + 1) * sizeof *e->drives);
         e->drives[e->count++] = drv;
     }

@@ -328,6 +328,35 @@ namespace Jalsarix.Tests
         }
 
         [Fact]
+        public void DriveOfTheDriveLibraryIsConnectedReadWriteAndDisconnected()
+        {
+            string drives = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "console-drives-" + Guid.NewGuid());
+            System.IO.Directory.CreateDirectory(drives);
+            byte[] disk = new byte[64 * 512];
+            System.Text.Encoding.ASCII.GetBytes("DISKDATA").CopyTo(disk, 0);
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(drives, "disk.hdd"), disk);
+            Environment.SetEnvironmentVariable("JALSARIX_DRIVES_DIR", drives);
+            using (ConsoleWindow w = new ConsoleWindow(null, null, true))
+            {
+                w.Ready();
+                w.Click("Connect Drive...");
+                Form dlg = w.Dialog<VirtualMediaLocalDialog>();
+                    Assert.Equal("disk.hdd (Hard Disk Partition)", w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<ComboBox>().Single().Text));
+                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<CheckBox>().Single().Checked = true);
+                w.Press(dlg, "OK");
+                w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("Do you want to continue?")), "Yes");
+                w.Expect("read-only False sector size 512 last sector 63");
+                w.Expect("MSP read sector 0: 44 49 53 4b 44 41 54 41");
+                w.Expect("MSP write sector 0: accepted");
+                w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("The virtual media was connected.")), "OK");
+                w.Click("Disconnect disk.hdd");
+                w.Press(w.Dialog(f => f != dlg && ConsoleWindow.Texts(f).Contains("?")), "Yes");
+                w.Expect("MSP quit");
+            }
+            System.IO.Directory.Delete(drives, true);
+        }
+
+        [Fact]
         public void ExitRaisesTheExitEvent()
         {
             using (ConsoleWindow w = new ConsoleWindow())
