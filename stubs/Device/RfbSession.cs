@@ -1,8 +1,10 @@
 // The RFB (remote console) side of the KVM device stand-in: it logs the client in, sends two ports,
-// connection parameters, mouse modes, USB profiles and two virtual media slots, and a picture it paints itself in LRLE
-// (15-bit colours, 16x16 tiles); it answers pings, port switches, video settings, USB profile,
-// power and mouse-mode requests, and prints every key and pointer event it receives.
+// connection parameters, mouse modes, USB profiles, two virtual media slots, the ISO list of its image server, and a
+// picture it paints itself in LRLE (15-bit colours, 16x16 tiles); it answers pings, port switches, video settings,
+// USB profile, power, mouse-mode, remote ISO mount and (from 01.32) external device requests, and prints every key and
+// pointer event it receives.
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
@@ -17,6 +19,9 @@ namespace Jalsarix.Stubs
         private const int AUTH_FAILED = 0x10000003;
         private const int SWITCH_COMPLETED = 0x1202000B;
         private const int POWER_COMPLETED = 0x12080001;
+        private const int REMOTE_ISO_DONE = 0x12010001, REMOTE_ISO_DENIED = 0x10010003;
+        /// <summary>The image the device offers from its ISO server.</summary>
+        public const string RemoteIsoHost = "isoserver", RemoteIsoImage = "/images/tools.iso";
         private readonly DeviceServer device;
         private readonly MonitoringDataInputStream sIn;
         private readonly MonitoringDataOutputStream sOut;
@@ -307,6 +312,10 @@ namespace Jalsarix.Stubs
                             if (TerminalBlock) SendTerminalConfig();
                             B(168, 2, 29, 29);
                             Send();
+                            B(167, 1, RemoteIsoHost.Length, RemoteIsoImage.Length);
+                            Str(RemoteIsoHost);
+                            Str(RemoteIsoImage);
+                            Send();
                             Notify(0, SWITCH_COMPLETED);
                         }
                         else
@@ -396,6 +405,18 @@ namespace Jalsarix.Stubs
                         terminalInterval = sIn.ReadByte();
                         device.Log("RFB external device action " + terminalAction + " interval " + terminalInterval);
                         SendTerminalConfig();
+                        break;
+                    case 166:
+                        int option = sIn.ReadByte(), slot = sIn.ReadByte();
+                        int[] lengths = { sIn.ReadByte(), sIn.ReadByte(), sIn.ReadByte(), sIn.ReadByte() };
+                        sIn.ReadByte();
+                        string[] fields = lengths.Select(l => sIn.ReadString(l)).ToArray();
+                        bool granted = fields[0] == device.Settings.User && fields[1] == device.Settings.Password;
+                        device.Log(string.Format("RFB remote ISO {0} slot {1}: {2} on {3} as {4}, {5}", option == 1 ? "mount" : "unmount",
+                            slot, fields[3], fields[2], fields[0], granted ? "done" : "denied"));
+                        B(166, option, slot, 0);
+                        U32(granted ? REMOTE_ISO_DONE : REMOTE_ISO_DENIED);
+                        Send();
                         break;
                     case 170:
                         device.Log("RFB port list request");

@@ -328,6 +328,25 @@ namespace Jalsarix.Tests
         }
 
         [Fact]
+        public void RemoteIsoOfTheDeviceIsMountedAndUnmounted()
+        {
+            using (ConsoleWindow w = new ConsoleWindow(null, null, true))
+            {
+                w.Ready();
+                w.Click("Connect CD-ROM/ISO Image...");
+                Form dlg = w.Dialog<VirtualMediaImageDialog>();
+                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<RadioButton>().First(r => r.Text == "Remote server ISO image:").Checked = true);
+                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<TextBox>().Where(t => t.Enabled).Select((t, i) => t.Text = i == 0 ? w.device.Settings.User : w.device.Settings.Password).ToList());
+                w.Press(dlg, "OK");
+                w.Expect("RFB remote ISO mount slot 1: /images/tools.iso on isoserver as admin, done");
+                w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("The virtual media was connected.")), "OK");
+                w.Click("Disconnect tools.iso");
+                w.Press(w.Dialog(f => f != dlg && ConsoleWindow.Texts(f).Contains("?")), "Yes");
+                w.Expect("RFB remote ISO unmount slot 1");
+            }
+        }
+
+        [Fact]
         public void DriveOfTheDriveLibraryIsConnectedReadWriteAndDisconnected()
         {
             string drives = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "console-drives-" + Guid.NewGuid());
