@@ -42,7 +42,17 @@ namespace Jalsarix.Tests
                         null, null, null, null, null, null, null),
                     new DevicePreferencesManager("127.0.0.1"));
                 shown.Set();
-                Application.Run(frame);
+                Application.ThreadException += (sender, e) =>
+                {
+                    if (e.Exception is WindowClosed) throw e.Exception;
+                };
+                try
+                {
+                    Application.Run(frame);
+                }
+                catch (WindowClosed)
+                {
+                }
             });
             ui.SetApartmentState(ApartmentState.STA);
             ui.IsBackground = true;
@@ -53,7 +63,8 @@ namespace Jalsarix.Tests
         /// <summary>
         /// Closes the forms, message boxes standing one in another from the innermost; then ends
         /// the thread, whose loops Mono keeps for dialogs disposed under another one, as Mono's
-        /// X11 driver breaks when the next window's thread runs beside it.
+        /// X11 driver breaks when the next window's thread runs beside it: an exception thrown
+        /// on it leaves all loops.
         /// </summary>
         public void Dispose()
         {
@@ -67,10 +78,19 @@ namespace Jalsarix.Tests
                 }));
                 ui.Join(200);
             }
-            if (ui.IsAlive)
+            for (int i = 0; i < 50 && ui.IsAlive; i++)
             {
-                ui.Abort();
-                ui.Join(5000);
+                marshal.BeginInvoke(new MethodInvoker(() =>
+                {
+                    System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 1 };
+                    timer.Tick += (sender, e) =>
+                    {
+                        timer.Dispose();
+                        throw new WindowClosed();
+                    };
+                    timer.Start();
+                }));
+                ui.Join(100);
             }
             device.Stop();
         }
@@ -162,6 +182,10 @@ namespace Jalsarix.Tests
             System.Reflection.FieldInfo text = c.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             return c.Text + "\n" + (text != null ? text.GetValue(c) : "") + "\n" + string.Join("\n", Descendants(c).Select(x => x.Text));
         }
+    }
+
+    internal class WindowClosed : Exception
+    {
     }
 
     public class ConsoleTests
