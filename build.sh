@@ -5,7 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 missing=""
-for p in mono-complete xvfb xauth libgdiplus gcc; do
+for p in mono-complete xvfb xauth libgdiplus gcc openssl; do
     dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"
 done
 if [ -n "$missing" ]; then

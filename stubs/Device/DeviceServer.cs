@@ -1,11 +1,15 @@
 // Stand-in for the KVM device, which can't be had here: a plain loopback server that answers the
 // client's hello, version line and login for each of the client's protocols, does the device's
-// side of each session with computed data, and prints what it receives.
+// side of each session with computed data, and prints what it receives. A connection that begins
+// with a TLS handshake is served inside TLS.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -25,6 +29,8 @@ namespace Jalsarix.Stubs
         public string Rdm = "rdm";
         public string MspVersion = "01.06";
         public string RfbVersion = "01.28";
+        /// <summary>The certificate for TLS connections (the build makes it and trusts it for this user).</summary>
+        public string Certificate = Path.Combine(Path.GetDirectoryName(typeof(DeviceSettings).Assembly.Location), "device.pfx");
     }
 
     public class DeviceServer
@@ -104,7 +110,15 @@ namespace Jalsarix.Stubs
             {
                 using (c)
                 {
-                    NetworkStream ns = c.GetStream();
+                    Stream ns = c.GetStream();
+                    byte[] first = new byte[1];
+                    if (c.Client.Receive(first, SocketFlags.Peek) == 1 && first[0] == 0x16)
+                    {
+                        // A TLS handshake record: the session runs inside TLS.
+                        SslStream tls = new SslStream(ns);
+                        tls.AuthenticateAsServer(new X509Certificate2(Settings.Certificate, "device"), false, SslProtocols.Tls12, false);
+                        ns = tls;
+                    }
                     MonitoringDataInputStream sIn = new MonitoringDataInputStream(ns, true);
                     MonitoringDataOutputStream sOut = new MonitoringDataOutputStream(ns, true);
                     string hello = sIn.ReadString(11);

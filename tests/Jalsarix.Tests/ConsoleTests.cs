@@ -371,6 +371,26 @@ namespace Jalsarix.Tests
         }
 
         [Fact]
+        public void SmartCardReaderIsMountedOverTlsCardRemovedAndUnmounted()
+        {
+            using (ConsoleWindow w = new ConsoleWindow(null, null, true))
+            {
+                w.Ready();
+                w.Click("Smart Card Reader...");
+                Form dlg = w.Dialog<SmartCardReaderDialog>();
+                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<ListBox>().Single().SelectedIndex = 0);
+                w.Press(dlg, "Mount");
+                w.Press(w.Dialog<SmartCardMountInProgressDialog>(), "OK");
+                w.Expect("CRP mount reader");
+                w.Expect("CRP response APDU 1: 00 a4 04 00 07 a0 00 00 02 47 10 01 90 00");
+                w.Press(dlg, "Remove/Reinsert Card");
+                w.Expect("CRP card removed");
+                w.Press(dlg, "Unmount");
+                w.Expect("CRP quit");
+            }
+        }
+
+        [Fact]
         public void DriveOfTheDriveLibraryIsConnectedReadWriteAndDisconnected()
         {
             string drives = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "console-drives-" + Guid.NewGuid());

@@ -32,6 +32,8 @@ namespace Jalsarix.Tests
         {
             device.Stop();
             File.Delete(cardFile);
+            Environment.SetEnvironmentVariable("JALSARIX_CARD_FILE", null);
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
         }
 
         public void CardInserted(string cardReaderName, IntPtr hContext) { }
