@@ -420,6 +420,48 @@ namespace Jalsarix.Tests
         }
 
         [Fact]
+        public void PortIsSwitchedFromThePortList()
+        {
+            DeviceServer device = new DeviceServer(new DeviceSettings());
+            device.Start();
+            RemoteConsoleLoader loader = null;
+            Control marshal = null;
+            ManualResetEvent ready = new ManualResetEvent(false);
+            Thread ui = new Thread(() =>
+            {
+                marshal = new Control();
+                marshal.CreateControl();
+                loader = new RemoteConsoleLoader("<param name=\"SESSION_ID\" value=\"" + device.Settings.Key + "\"/><param name=\"HOST\" value=\"127.0.0.1\"/>" +
+                    "<param name=\"PORT\" value=\"" + device.Port + "\"/>", "127.0.0.1", new DevicePreferencesManager("127.0.0.1"), new ApplicationPreferencesManager(), marshal);
+                loader.Connect(0, null, "1", "P1", "Server One", KvmPort.KvmPermissions.CONTROL, KvmPort.VmPermissions.READWRITE, true, null);
+                ready.Set();
+                Application.Run();
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            try
+            {
+                Assert.True(ready.WaitOne(20000));
+                Assert.NotNull(device.WaitFor("RFB sent picture of port 1", 20000));
+                marshal.Invoke(new MethodInvoker(() => loader.Connect(1, "1", "2", "P2", "Server Two", KvmPort.KvmPermissions.CONTROL, KvmPort.VmPermissions.READWRITE, true, null)));
+                Assert.NotNull(device.WaitFor("RFB switch to port P2", 10000));
+                Assert.NotNull(device.WaitFor("RFB sent picture of port 2", 10000));
+                ConsoleWindow.WaitUntil(() => ((string)marshal.Invoke(new Func<string>(() => Application.OpenForms.Cast<Form>().First(f => f is RemoteConsoleFrame).Text))).StartsWith("Server Two"));
+            }
+            finally
+            {
+                marshal.Invoke(new MethodInvoker(() =>
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
+                    Application.ExitThread();
+                }));
+                ui.Join(10000);
+                device.Stop();
+            }
+        }
+
+        [Fact]
         public void ExitRaisesTheExitEvent()
         {
             using (ConsoleWindow w = new ConsoleWindow())
