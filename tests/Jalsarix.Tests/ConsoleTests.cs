@@ -371,22 +371,53 @@ namespace Jalsarix.Tests
         }
 
         [Fact]
-        public void SmartCardReaderIsMountedOverTlsCardRemovedAndUnmounted()
+        public void SmartCardReaderIsMountedOverTlsCardRemovedMountedOnStartAndUnmounted()
+        {
+            DevicePreferences old = new DevicePreferencesManager("127.0.0.1").DevicePreferences;
+            try
+            {
+                using (ConsoleWindow w = new ConsoleWindow(null, null, true))
+                {
+                    w.Ready();
+                    w.Click("Smart Card Reader...");
+                    Form dlg = w.Dialog<SmartCardReaderDialog>();
+                    w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<ListBox>().Single().SelectedIndex = 0);
+                    w.Press(dlg, "Mount");
+                    Form mounting = w.Dialog<SmartCardMountInProgressDialog>();
+                    w.OnUi(() => ConsoleWindow.Descendants(mounting).OfType<CheckBox>().Single().Checked = true);
+                    w.Press(mounting, "OK");
+                    w.Expect("CRP mount reader");
+                    w.Expect("CRP response APDU 1: 00 a4 04 00 07 a0 00 00 02 47 10 01 90 00");
+                    w.Press(dlg, "Remove/Reinsert Card");
+                    w.Expect("CRP card removed");
+                }
+                using (ConsoleWindow w = new ConsoleWindow(null, null, true))
+                {
+                    w.Expect("CRP mount reader");
+                    w.Click("Smart Card Reader...");
+                    w.Press(w.Dialog<SmartCardReaderDialog>(), "Unmount");
+                    w.Expect("CRP quit");
+                }
+            }
+            finally
+            {
+                new DevicePreferencesManager("127.0.0.1").PersistDevicePreferences(old);
+            }
+        }
+
+        [Fact]
+        public void RefusedRemoteIsoMountShowsTheDeviceError()
         {
             using (ConsoleWindow w = new ConsoleWindow(null, null, true))
             {
                 w.Ready();
-                w.Click("Smart Card Reader...");
-                Form dlg = w.Dialog<SmartCardReaderDialog>();
-                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<ListBox>().Single().SelectedIndex = 0);
-                w.Press(dlg, "Mount");
-                w.Press(w.Dialog<SmartCardMountInProgressDialog>(), "OK");
-                w.Expect("CRP mount reader");
-                w.Expect("CRP response APDU 1: 00 a4 04 00 07 a0 00 00 02 47 10 01 90 00");
-                w.Press(dlg, "Remove/Reinsert Card");
-                w.Expect("CRP card removed");
-                w.Press(dlg, "Unmount");
-                w.Expect("CRP quit");
+                w.Click("Connect CD-ROM/ISO Image...");
+                Form dlg = w.Dialog<VirtualMediaImageDialog>();
+                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<RadioButton>().First(r => r.Text == "Remote server ISO image:").Checked = true);
+                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<TextBox>().Where(t => t.Enabled).Select((t, i) => t.Text = i == 0 ? w.device.Settings.User : "wrong").ToList());
+                w.Press(dlg, "OK");
+                w.Expect("RFB remote ISO mount slot 1: /images/tools.iso on isoserver as admin, denied");
+                w.Dialog(f => ConsoleWindow.Texts(f).Contains("The virtual media connection to Server One was denied."));
             }
         }
 

@@ -77,7 +77,8 @@ namespace Jalsarix.Tests
         public void WrongPasswordGivesTheDeviceErrorNotification()
         {
             Control control;
-            core = RcCoreFactory.LoadGraphicalRcCore(Log, null, out control);
+            // The device ends this session itself; the core is not disconnected again.
+            RcCore core = RcCoreFactory.LoadGraphicalRcCore(Log, null, out control);
             NotificationEvent notification = null;
             ManualResetEvent down = new ManualResetEvent(false);
             core.ReceivedNotification += (s, e) => notification = e;
