@@ -351,17 +351,24 @@ namespace Jalsarix.Tests
             System.IO.File.Delete(path);
         }
 
+        /// <summary>Asks the device to mount the image of its list, as the device's user with this password.</summary>
+        private static Form RequestRemoteIso(ConsoleWindow w, string password)
+        {
+            w.Click("Connect CD-ROM/ISO Image...");
+            Form dlg = w.Dialog<VirtualMediaImageDialog>();
+            w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<RadioButton>().First(r => r.Text == "Remote server ISO image:").Checked = true);
+            w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<TextBox>().Where(t => t.Enabled).Select((t, i) => t.Text = i == 0 ? w.device.Settings.User : password).ToList());
+            w.Press(dlg, "OK");
+            return dlg;
+        }
+
         [Fact]
         public void RemoteIsoOfTheDeviceIsMountedAndUnmounted()
         {
             using (ConsoleWindow w = new ConsoleWindow(null, null, true))
             {
                 w.Ready();
-                w.Click("Connect CD-ROM/ISO Image...");
-                Form dlg = w.Dialog<VirtualMediaImageDialog>();
-                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<RadioButton>().First(r => r.Text == "Remote server ISO image:").Checked = true);
-                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<TextBox>().Where(t => t.Enabled).Select((t, i) => t.Text = i == 0 ? w.device.Settings.User : w.device.Settings.Password).ToList());
-                w.Press(dlg, "OK");
+                Form dlg = RequestRemoteIso(w, w.device.Settings.Password);
                 w.Expect("RFB remote ISO mount slot 1: /images/tools.iso on isoserver as admin, done");
                 w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("The virtual media was connected.")), "OK");
                 w.Click("Disconnect tools.iso");
@@ -390,7 +397,14 @@ namespace Jalsarix.Tests
                     w.Expect("CRP response APDU 1: 00 a4 04 00 07 a0 00 00 02 47 10 01 90 00");
                     w.Press(dlg, "Remove/Reinsert Card");
                     w.Expect("CRP card removed");
+                    Assert.Equal("Jalsarix Virtual Reader 0", new DevicePreferencesManager("127.0.0.1").DevicePreferences.SmartCardReaderName);
+                    // Unmounted before the window closes: under Mono a session ending after its
+                    // window is gone reports to a dead control and the process dies.
+                    w.Press(dlg, "Unmount");
+                    w.Expect("CRP quit");
+                    ConsoleWindow.WaitUntil(() => new DevicePreferencesManager("127.0.0.1").DevicePreferences.SmartCardReaderName == null);
                 }
+                SmartCardMountInProgressDialog.SaveCardReaderName("Jalsarix Virtual Reader 0", new DevicePreferencesManager("127.0.0.1"));
                 using (ConsoleWindow w = new ConsoleWindow(null, null, true))
                 {
                     w.Expect("CRP mount reader");
@@ -411,11 +425,7 @@ namespace Jalsarix.Tests
             using (ConsoleWindow w = new ConsoleWindow(null, null, true))
             {
                 w.Ready();
-                w.Click("Connect CD-ROM/ISO Image...");
-                Form dlg = w.Dialog<VirtualMediaImageDialog>();
-                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<RadioButton>().First(r => r.Text == "Remote server ISO image:").Checked = true);
-                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<TextBox>().Where(t => t.Enabled).Select((t, i) => t.Text = i == 0 ? w.device.Settings.User : "wrong").ToList());
-                w.Press(dlg, "OK");
+                RequestRemoteIso(w, "wrong");
                 w.Expect("RFB remote ISO mount slot 1: /images/tools.iso on isoserver as admin, denied");
                 w.Dialog(f => ConsoleWindow.Texts(f).Contains("The virtual media connection to Server One was denied."));
             }
@@ -435,7 +445,7 @@ namespace Jalsarix.Tests
                 w.Ready();
                 w.Click("Connect Drive...");
                 Form dlg = w.Dialog<VirtualMediaLocalDialog>();
-                    Assert.Equal("disk.hdd (Hard Disk Partition)", w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<ComboBox>().Single().Text));
+                Assert.Equal("disk.hdd (Hard Disk Partition)", w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<ComboBox>().Single().Text));
                 w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<CheckBox>().Single().Checked = true);
                 w.Press(dlg, "OK");
                 w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("Do you want to continue?")), "Yes");
