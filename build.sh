@@ -22,7 +22,7 @@ cd bin
 set +e
 # The GUI's preference files go to a fresh folder for each run.
 JALSARIX_HOME=$(mktemp -d) MONO_WINFORMS_XIM_STYLE=disabled MONO_IOMAP=all xvfb-run -a -s "-screen 0 1280x1024x24" \
-    mono "$xunit" Jalsarix.Tests.dll -noappdomain -parallel none -xml test-results.xml "$@"
+    mono "$xunit" Jalsarix.Tests.exe -noappdomain -parallel none -xml test-results.xml "$@"
 rc=$?
 set -e
 summary=$(grep -o '<assembly [^>]*>' test-results.xml 2>/dev/null | head -1 || true)

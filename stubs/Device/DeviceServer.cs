@@ -1,7 +1,7 @@
 // Stand-in for the KVM device, which can't be had here: a plain loopback server that answers the
 // client's hello, version line and login for each of the client's protocols, does the device's
 // side of each session with computed data, and prints what it receives. A connection that begins
-// with a TLS handshake is served inside TLS.
+// with a TLS handshake is served inside TLS; one that begins with an HTTP request gets a web page.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,10 +27,18 @@ namespace Jalsarix.Stubs
         /// <summary>The session key (eric key / HTTP session id) and the RDM session id it accepts.</summary>
         public string Key = "key";
         public string Rdm = "rdm";
+        /// <summary>The monitors of the target: with two, port P2 is the second monitor of P1.</summary>
+        public int Monitors = 1;
         public string MspVersion = "01.06";
         public string RfbVersion = "01.28";
         /// <summary>The certificate for TLS connections (the build makes it and trusts it for this user).</summary>
         public string Certificate = Path.Combine(Path.GetDirectoryName(typeof(DeviceSettings).Assembly.Location), "device.pfx");
+
+        /// <summary>The RDM session of the device, or the one its gateway hands out: "id":"key".</summary>
+        public bool RdmAccepted(string rdm)
+        {
+            return rdm == Rdm || rdm == "\"" + Rdm + "\":\"" + Key + "\"";
+        }
     }
 
     public class DeviceServer
@@ -124,6 +132,16 @@ namespace Jalsarix.Stubs
                     string hello = sIn.ReadString(11);
                     proto = hello.Substring(6, 3);
                     Log("hello: " + hello.Trim());
+                    if (hello.StartsWith("GET ") || hello.StartsWith("POST "))
+                    {
+                        new HttpSession(this, sIn, ns).Run(hello);
+                        return;
+                    }
+                    if (hello == "CSC_Discove")
+                    {
+                        new HttpSession(this, sIn, ns).Discovery();
+                        return;
+                    }
                     switch (proto)
                     {
                         case "MSP":
@@ -215,7 +233,7 @@ namespace Jalsarix.Stubs
         {
             string rdm = sIn.ReadString(sIn.ReadByte()).TrimEnd('\0');
             Log(proto + " rdm session " + rdm);
-            return rdm == Settings.Rdm;
+            return Settings.RdmAccepted(rdm);
         }
 
         /// <summary>The answer the device expects: hex SHA-256 of the challenge and the key.</summary>

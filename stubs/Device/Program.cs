@@ -1,6 +1,6 @@
 // Starts the KVM device stand-in (DeviceServer.cs) on 127.0.0.1.
 // Options: --port N (0: any free port), --host A, --user U, --password P, --key K, --rdm R,
-// --msp-version MM.mm, --rfb-version MM.mm.
+// --msp-version MM.mm, --rfb-version MM.mm, --monitors N (1 or 2).
 using System;
 using System.Threading;
 
@@ -24,6 +24,7 @@ namespace Jalsarix.Stubs
                     case "--rdm": s.Rdm = v; break;
                     case "--msp-version": s.MspVersion = v; break;
                     case "--rfb-version": s.RfbVersion = v; break;
+                    case "--monitors": s.Monitors = int.Parse(v); break;
                     default: Console.Error.WriteLine("unknown option " + args[i]); return;
                 }
             }

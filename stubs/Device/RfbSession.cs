@@ -16,6 +16,7 @@ namespace Jalsarix.Stubs
     public class RfbSession
     {
         public const int Width = 160, Height = 120;
+        public static readonly string[] PortNames = { "Server One", "Server Two" };
         private const int AUTH_FAILED = 0x10000003;
         private const int SWITCH_COMPLETED = 0x1202000B;
         private const int POWER_COMPLETED = 0x12080001;
@@ -125,7 +126,7 @@ namespace Jalsarix.Stubs
                     return user == device.Settings.User && response == md5;
                 case 16:
                     device.Log("RFB rdm session " + response);
-                    return response == device.Settings.Rdm;
+                    return device.Settings.RdmAccepted(response);
                 case 1:
                     byte[] c64 = new byte[64];
                     Array.Copy(challenge, c64, 64);
@@ -141,7 +142,7 @@ namespace Jalsarix.Stubs
         {
             B(4, 0);
             U16(2);
-            string[] names = { "Server One", "Server Two" };
+            string[] names = PortNames;
             for (int i = 0; i < 2; i++)
             {
                 if (TerminalBlock)
@@ -168,7 +169,8 @@ namespace Jalsarix.Stubs
                             { "vs_perm_adv", "yes" }, { "refresh_video", "yes" }, { "color_calibration", "yes" },
                             { "vs_clear_cache", "yes" }, { "mouse_caps", "yes" }, { "audio_support", "yes" },
                             { "smartcard_support", "yes" }, { "drive_redirection_no_drives", "2" }, { "hwenc", "no" }, { "use_iip", "yes" },
-                            { "terminalblock_support", TerminalBlock ? "yes" : "no" } };
+                            { "terminalblock_support", TerminalBlock ? "yes" : "no" },
+                            { "RawVideoSupport", string.CompareOrdinal(device.Settings.RfbVersion, "01.31") >= 0 ? "RGB24" : "" } };
             B(18, p.GetLength(0));
             for (int i = 0; i < p.GetLength(0); i++)
             {
@@ -257,6 +259,27 @@ namespace Jalsarix.Stubs
             Send();
             dirty = pending = false;
             device.Log("RFB sent picture of port " + port + " (" + Width + "x" + Height + ")");
+        }
+
+        /// <summary>
+        /// The captured picture, uncompressed: RGB24 in 16x16 chunks of 768 bytes, the rows padded
+        /// with black to whole chunks (160x128).
+        /// </summary>
+        private void SendRawSnapshot()
+        {
+            int h = (Height + 15) / 16 * 16;
+            B(171, 0);
+            U16(Width); U16(h); U16(0); U32(0);
+            U32(Width * h * 3);
+            for (int ty = 0; ty < h; ty += 16)
+                for (int tx = 0; tx < Width; tx += 16)
+                    for (int y = ty; y < ty + 16; y++)
+                        for (int x = tx; x < tx + 16; x++)
+                        {
+                            int p = y < Height ? Pixel(port, x, y) : 0;
+                            B(p >> 16, p >> 8, p);
+                        }
+            Send();
         }
 
         public void Run()
@@ -417,6 +440,10 @@ namespace Jalsarix.Stubs
                         B(166, option, slot, 0);
                         U32(granted ? REMOTE_ISO_DONE : REMOTE_ISO_DENIED);
                         Send();
+                        break;
+                    case 157:
+                        device.Log("RFB raw video snapshot, format " + sIn.ReadByte());
+                        SendRawSnapshot();
                         break;
                     case 170:
                         device.Log("RFB port list request");

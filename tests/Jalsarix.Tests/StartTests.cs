@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Web;
+using System.Windows.Forms;
+using Com.Jalsarix.KxGui;
+using Jalsarix.Stubs;
+using Xunit;
+
+namespace Jalsarix.Tests
+{
+    /// <summary>
+    /// The program started from an activation URL, in its own process (each start ends the process
+    /// with Environment.Exit): this assembly's Main runs the program's Main and prints each window
+    /// it shows, with the text of a message box.
+    /// </summary>
+    public class StartTests : IDisposable
+    {
+        public static int Main(string[] args)
+        {
+            HashSet<string> seen = new HashSet<string>();
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+                {
+                    string text = f.Visible ? ConsoleWindow.Texts(f).Split('\n')[1] : null;
+                    if (text != null && seen.Add(f.GetHashCode() + f.Text + text)) Console.WriteLine("window: " + f.Text + " | " + text);
+                }
+            };
+            timer.Start();
+            RemoteConsoleMain.Main(args);
+            return 0;
+        }
+
+        private readonly DeviceServer device;
+        private Process program;
+        private readonly List<string> shown = new List<string>();
+
+        public StartTests()
+        {
+            device = new DeviceServer(new DeviceSettings());
+            device.Start();
+        }
+
+        /// <summary>Starts the program as ClickOnce does, from the activation URL.</summary>
+        private void Start(string query)
+        {
+            string exe = typeof(StartTests).Assembly.Location;
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                WorkingDirectory = Path.GetDirectoryName(exe)
+            };
+            info.EnvironmentVariables["JALSARIX_ACTIVATION_URL"] = "https://127.0.0.1:" + device.Port + "/" + (query.Length > 0 ? "?" + query : "");
+            program = Process.Start(info);
+            program.OutputDataReceived += (s, e) => { lock (shown) if (e.Data != null) shown.Add(e.Data); };
+            program.BeginOutputReadLine();
+        }
+
+        private string Window(string text)
+        {
+            ConsoleWindow.WaitUntil(() => { lock (shown) return shown.Any(l => l.Contains(text)); });
+            lock (shown) return shown.First(l => l.Contains(text));
+        }
+
+        private void Expect(string line)
+        {
+            Assert.NotNull(device.WaitFor(line, 10000));
+        }
+
+        public void Dispose()
+        {
+            if (program != null && !program.HasExited) program.Kill();
+            device.Stop();
+        }
+
+        [Fact]
+        public void DpaTokenConnectsWithTheTokenAsKey()
+        {
+            Start("appid=dpa&token=key&port=1&portid=P1&portname=Server%20One&perm=cccc&tcpport=" + device.Port + "&ssl=false");
+            Expect("RFB session key response");
+            Expect("RFB sent picture of port 1");
+            Window("Server One");
+        }
+
+        [Fact]
+        public void DpaSessionFetchesItsParametersAndOpensAFramePerMonitor()
+        {
+            device.Settings.Monitors = 2;
+            Start("appid=dpa&sid=key");
+            Expect("HTTP GET /akc_dpa_get_param.asp");
+            Expect("RFB switch to port P1");
+            Expect("RFB switch to port P2");
+            Window("Server One");
+            Window("Server Two");
+        }
+
+        [Fact]
+        public void DpaErrorOfTheDeviceIsShown()
+        {
+            Start("appid=dpa&sid=expired");
+            Assert.Contains("[0x80000002] : The session on 127.0.0.1 has timed out.", Window("Error"));
+            Assert.DoesNotContain(device.Lines(), l => l.StartsWith("RFB"));
+        }
+
+        [Fact]
+        public void GatewayCertModeReadsCscInfoAndConnectsWithItsSession()
+        {
+            Start("appid=ccsg&url=" + HttpUtility.UrlEncode("https://127.0.0.1:" + device.Port + "/CSC_Info"));
+            Expect("HTTP GET /CSC_Info");
+            Expect("RFB rdm session \"rdm\":\"key\"");
+            Expect("RFB sent picture of port 1");
+            Window("Server One");
+        }
+
+        [Fact]
+        public void GatewayFileModeReadsTheUrlFromTheTempFileAndDeletesIt()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "csc" + Guid.NewGuid().ToString("N"));
+            File.WriteAllText(file, "url=" + HttpUtility.UrlEncode("https://127.0.0.1:" + device.Port + "/CSC_Info"));
+            Start("appid=ccsg&link2=" + Path.GetFileName(file));
+            Expect("RFB rdm session");
+            Window("Server One");
+            Assert.False(File.Exists(file));
+        }
+
+        [Fact]
+        public void PlainActivationOpensTheBrowserFrame()
+        {
+            Start("");
+            Assert.Contains("KVM Client", Window("KVM Client"));
+        }
+    }
+}
