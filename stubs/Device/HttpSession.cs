@@ -37,7 +37,7 @@ namespace Jalsarix.Stubs
         {
             DeviceSettings s = device.Settings;
             StringBuilder sb = new StringBuilder();
-            sb.AppendFormat("<CSC_Info><Device HostName=\"{0}\" SessionID=\"{1}\" SessionKey=\"{2}\" TCPPort=\"{3}\" Access=\"Control\" VirtualMedia=\"read-write\"/>",
+            sb.AppendFormat("<CSC_Info><Device id=\"stand-in-{3}\" Name=\"Device stand-in\" HostName=\"{0}\" SessionID=\"{1}\" SessionKey=\"{2}\" TCPPort=\"{3}\" Access=\"Control\" VirtualMedia=\"read-write\"/>",
                 s.Host, s.Rdm, s.Key, device.Port);
             for (int i = 1; i <= s.Monitors; i++)
             {

@@ -739,6 +739,27 @@ namespace Jalsarix.Tests
         }
 
         [Fact]
+        public void DiagnosticSnapshotZipHoldsRawVideoScreenshotDiagnosticsAndLog()
+        {
+            using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { RfbVersion = "01.31" }, ericKey: true))
+            {
+                w.Ready();
+                string file = System.IO.Path.Combine(Utils.HOME_DIR, "snapshot.zip");
+                w.Click("Diagnostic Snapshot...");
+                w.Expect("RFB raw video snapshot, format 0");
+                w.ChooseFile(file, "Save");
+                w.Expect("HTTP diagnostics sent");
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => !Application.OpenForms.OfType<DiagnosticsProgressDialog>().Any()));
+                using (Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(file))
+                {
+                    Assert.Equal(new[] { "akc.log", "diagnostics_save", "raw_video_image.png", "raw_video_rgb24.bin", "screenshot_image.png" },
+                        zip.EntryFileNames.OrderBy(n => n));
+                    Assert.Equal(RfbSession.Width * 128 * 3, zip["raw_video_rgb24.bin"].UncompressedSize);
+                }
+            }
+        }
+
+        [Fact]
         public void SingleMouseCursorIsSwitchedOnAfterTheReminder()
         {
             using (ConsoleWindow w = new ConsoleWindow())

@@ -49,14 +49,18 @@ namespace Jalsarix.Tests
         /// <summary>Starts the program as ClickOnce does, from the activation URL.</summary>
         private void Start(string query)
         {
-            string exe = typeof(StartTests).Assembly.Location;
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\"")
+            Run(typeof(StartTests).Assembly.Location, "", "https://127.0.0.1:" + device.Port + "/" + (query.Length > 0 ? "?" + query : ""));
+        }
+
+        private void Run(string exe, string args, string activationUrl)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 WorkingDirectory = Path.GetDirectoryName(exe)
             };
-            info.EnvironmentVariables["JALSARIX_ACTIVATION_URL"] = "https://127.0.0.1:" + device.Port + "/" + (query.Length > 0 ? "?" + query : "");
+            if (activationUrl != null) info.EnvironmentVariables["JALSARIX_ACTIVATION_URL"] = activationUrl;
             program = Process.Start(info);
             program.OutputDataReceived += (s, e) => { lock (shown) if (e.Data != null) shown.Add(e.Data); };
             program.BeginOutputReadLine();
@@ -64,8 +68,9 @@ namespace Jalsarix.Tests
 
         private string Window(string text)
         {
-            ConsoleWindow.WaitUntil(() => { lock (shown) return shown.Any(l => l.Contains(text)); });
-            lock (shown) return shown.First(l => l.Contains(text));
+            Func<bool> found = () => { lock (shown) return shown.Any(l => l.Contains(text)); };
+            for (int i = 0; i < 900 && !found(); i++) Thread.Sleep(100);
+            lock (shown) return shown.FirstOrDefault(l => l.Contains(text)) ?? Assert.IsType<string>(null);
         }
 
         private void Expect(string line)
@@ -134,6 +139,21 @@ namespace Jalsarix.Tests
         {
             Start("");
             Assert.Contains("KVM Client", Window("KVM Client"));
+        }
+    
+        [Fact]
+        public void BrowserModeExampleDrivesConsolesScanAndFavourites()
+        {
+            Run(Path.Combine(Path.GetDirectoryName(typeof(StartTests).Assembly.Location), "BrowserPage.exe"), "127.0.0.1 " + device.Port + " key", null);
+            Window("page: used ports 1_1");
+            Window("page: used ports 2_1");
+            Window("page: used ports 1_1 2_1");
+            Expect("RSP scan request for ports P1,P2, referral id " + RspSession.ReferralId);
+            Expect("RFB client init, flags 2");
+            Assert.Contains("Device stand-in", Window("page: discovered 127.0.0.1"));
+            Window("page: has 127.0.0.1 True");
+            Assert.True(program.WaitForExit(60000));
+            Assert.Equal(0, program.ExitCode);
         }
     }
 }

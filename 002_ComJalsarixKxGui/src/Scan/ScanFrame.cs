@@ -59,7 +59,8 @@ namespace Com.Jalsarix.KxGui.Scan
             Width = 800;
             Height = 600;
             Load += (s, e) => StartScanSession();
-            FormClosed += (s, e) => Stop();
+            FormClosing += (s, e) => Stop(e);
+            FormClosed += (s, e) => _scanSession?.Dispose();
         }
 
         /// <summary>Asks the device for a scan session; its referral id starts the scan.</summary>
@@ -123,16 +124,24 @@ namespace Com.Jalsarix.KxGui.Scan
             _loaderMgmt.RemoteConsoleLoader.Connect(port);
         }
 
-        private void Stop()
+        /// <summary>
+        /// Stops the scan on the first close. The scan session reports its end through this
+        /// window, so the window stays until the session has ended.
+        /// </summary>
+        private void Stop(FormClosingEventArgs e)
         {
+            if (_stopped) return;
+            _stopped = true;
             _connector.Stop();
             _connector.Dispose();
             if (_scanSession != null)
             {
+                e.Cancel = true;
+                _scanSession.Disconnected += (s, locally, ex) => Close();
                 _scanSession.Close();
-                _scanSession.Dispose();
-                _scanSession = null;
             }
         }
+
+        private bool _stopped;
     }
 }
