@@ -1,8 +1,8 @@
 // The RFB (remote console) side of the KVM device stand-in: it logs the client in, sends two ports,
 // connection parameters, mouse modes, USB profiles, two virtual media slots, the ISO list of its image server, and a
 // picture it paints itself in LRLE (15-bit colours, 16x16 tiles); it answers pings, port switches, video settings,
-// USB profile, power, mouse-mode, remote ISO mount and (from 01.32) external device requests, and prints every key and
-// pointer event it receives.
+// USB profile, power, mouse-mode, remote ISO mount, (from 01.31) raw video snapshot and (from 01.32) external device
+// requests, and prints every key and pointer event it receives.
 using System;
 using System.Linq;
 using System.Collections.Generic;

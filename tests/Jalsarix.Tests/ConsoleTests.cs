@@ -488,13 +488,13 @@ namespace Jalsarix.Tests
                 marshal.Invoke(new MethodInvoker(() => loader.Connect(1, "1", "2", "P2", "Server Two", KvmPort.KvmPermissions.CONTROL, KvmPort.VmPermissions.READWRITE, true, null)));
                 Assert.NotNull(device.WaitFor("RFB switch to port P2", 10000));
                 Assert.NotNull(device.WaitFor("RFB sent picture of port 2", 10000));
-                ConsoleWindow.WaitUntil(() => ((string)marshal.Invoke(new Func<string>(() => Application.OpenForms.Cast<Form>().First(f => f is RemoteConsoleFrame).Text))).StartsWith("Server Two"));
+                ConsoleWindow.WaitUntil(() => ((string)marshal.Invoke(new Func<string>(() => Application.OpenForms.Cast<Form>().First(f => f is RemoteConsoleFrame && !f.InvokeRequired).Text))).StartsWith("Server Two"));
             }
             finally
             {
                 marshal.Invoke(new MethodInvoker(() =>
                 {
-                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close();
+                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !f.InvokeRequired).ToList()) f.Close();
                     Application.ExitThread();
                 }));
                 ui.Join(10000);
