@@ -19,6 +19,7 @@ namespace Jalsarix.Tests
     /// </summary>
     public class StartTests : IDisposable
     {
+        [STAThread]
         public static int Main(string[] args)
         {
             HashSet<string> seen = new HashSet<string>();
