@@ -541,9 +541,9 @@ namespace Jalsarix.Tests
                     return 0;
                 });
                 w.Press(dlg, "OK");
-                ConsoleWindow.WaitUntil(() => new DevicePreferencesManager("127.0.0.1").DevicePreferences.ConnectionSpeed != null);
+                // An earlier test may have saved a speed already: wait for the new one.
+                ConsoleWindow.WaitUntil(() => new DevicePreferencesManager("127.0.0.1").DevicePreferences.ConnectionSpeed is RcCoreConstants.Compression c && c != before);
                 RcCoreConstants.Compression saved = new DevicePreferencesManager("127.0.0.1").DevicePreferences.ConnectionSpeed.Value;
-                Assert.NotEqual(before, saved);
                 Assert.Equal(saved, w.OnUi(() => w.frame.RcApiCore.GetEncodingCompression()));
             }
         }

@@ -62,6 +62,8 @@ namespace Jalsarix.Tests
                 WorkingDirectory = Path.GetDirectoryName(exe)
             };
             if (activationUrl != null) info.EnvironmentVariables["JALSARIX_ACTIVATION_URL"] = activationUrl;
+            // Preferences of its own, so that what it saves doesn't reach the other tests.
+            info.EnvironmentVariables["JALSARIX_HOME"] = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             program = Process.Start(info);
             program.OutputDataReceived += (s, e) => { lock (shown) if (e.Data != null) shown.Add(e.Data); };
             program.BeginOutputReadLine();
