@@ -142,22 +142,21 @@ namespace Jalsarix.Stubs
         {
             B(4, 0);
             U16(2);
-            string[] names = PortNames;
             for (int i = 0; i < 2; i++)
             {
                 if (TerminalBlock)
                 {
                     // From 01.32 on the list is the extended one: permissions, name, manufacturer, model, last IP.
                     B(2, 2, 1, 0);
-                    U16(names[i].Length); U16(0); U16(0); U16(0);
-                    Str(names[i]);
+                    U16(PortNames[i].Length); U16(0); U16(0); U16(0);
+                    Str(PortNames[i]);
                     continue;
                 }
                 B(2, 2);
                 U16(i + 1);
-                U16(names[i].Length);
+                U16(PortNames[i].Length);
                 U16(("P" + (i + 1)).Length);
-                Str(names[i]);
+                Str(PortNames[i]);
                 Str("P" + (i + 1));
             }
             Send();
@@ -170,7 +169,7 @@ namespace Jalsarix.Stubs
                             { "vs_clear_cache", "yes" }, { "mouse_caps", "yes" }, { "audio_support", "yes" },
                             { "smartcard_support", "yes" }, { "drive_redirection_no_drives", "2" }, { "hwenc", "no" }, { "use_iip", "yes" },
                             { "terminalblock_support", TerminalBlock ? "yes" : "no" },
-                            { "RawVideoSupport", string.CompareOrdinal(device.Settings.RfbVersion, "01.31") >= 0 ? "RGB24" : "" } };
+                            { "RawVideoSupport", Speaks("01.31") ? "RGB24" : "" } };
             B(18, p.GetLength(0));
             for (int i = 0; i < p.GetLength(0); i++)
             {
@@ -181,8 +180,11 @@ namespace Jalsarix.Stubs
             Send();
         }
 
+        /// <summary>Whether the device speaks the protocol version or a later one.</summary>
+        private bool Speaks(string version) { return string.CompareOrdinal(device.Settings.RfbVersion, version) >= 0; }
+
         /// <summary>The external device (terminal block) came with protocol 01.32.</summary>
-        private bool TerminalBlock { get { return string.CompareOrdinal(device.Settings.RfbVersion, "01.32") >= 0; } }
+        private bool TerminalBlock { get { return Speaks("01.32"); } }
 
         /// <summary>The terminal block state: enabled, action (0 off, 1 on, 2 blink), blink interval.</summary>
         private void SendTerminalConfig()

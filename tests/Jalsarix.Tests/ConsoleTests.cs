@@ -15,6 +15,47 @@ namespace Jalsarix.Tests
     /// The console window as Main opens it from the command line, connected to the device
     /// stand-in, with its menus clicked as a user does.
     /// </summary>
+    /// <summary>A GUI thread of its own, set up by the test, with a control that runs code on it.</summary>
+    internal class GuiThread : IDisposable
+    {
+        private readonly Thread ui;
+        private Control marshal;
+
+        public GuiThread(Action<Control> setup)
+        {
+            ManualResetEvent ready = new ManualResetEvent(false);
+            ui = new Thread(() =>
+            {
+                marshal = new Control();
+                marshal.CreateControl();
+                setup(marshal);
+                ready.Set();
+                Application.Run();
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+            Assert.True(ready.WaitOne(20000));
+        }
+
+        public T OnUi<T>(Func<T> f)
+        {
+            return (T)marshal.Invoke(f);
+        }
+
+        /// <summary>Closes the thread's windows and ends it.</summary>
+        public void Dispose()
+        {
+            OnUi(() =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !f.InvokeRequired).ToList()) f.Close();
+                Application.ExitThread();
+                return 0;
+            });
+            ui.Join(10000);
+        }
+    }
+
     internal class ConsoleWindow : IDisposable
     {
         public readonly DeviceServer device;
@@ -466,38 +507,24 @@ namespace Jalsarix.Tests
             DeviceServer device = new DeviceServer(new DeviceSettings());
             device.Start();
             RemoteConsoleLoader loader = null;
-            Control marshal = null;
-            ManualResetEvent ready = new ManualResetEvent(false);
-            Thread ui = new Thread(() =>
-            {
-                marshal = new Control();
-                marshal.CreateControl();
-                loader = new RemoteConsoleLoader("<param name=\"SESSION_ID\" value=\"" + device.Settings.Key + "\"/><param name=\"HOST\" value=\"127.0.0.1\"/>" +
-                    "<param name=\"PORT\" value=\"" + device.Port + "\"/>", "127.0.0.1", new DevicePreferencesManager("127.0.0.1"), new ApplicationPreferencesManager(), marshal);
-                loader.Connect(0, null, "1", "P1", "Server One", KvmPort.KvmPermissions.CONTROL, KvmPort.VmPermissions.READWRITE, true, null);
-                ready.Set();
-                Application.Run();
-            });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.IsBackground = true;
-            ui.Start();
             try
             {
-                Assert.True(ready.WaitOne(20000));
-                Assert.NotNull(device.WaitFor("RFB sent picture of port 1", 20000));
-                marshal.Invoke(new MethodInvoker(() => loader.Connect(1, "1", "2", "P2", "Server Two", KvmPort.KvmPermissions.CONTROL, KvmPort.VmPermissions.READWRITE, true, null)));
-                Assert.NotNull(device.WaitFor("RFB switch to port P2", 10000));
-                Assert.NotNull(device.WaitFor("RFB sent picture of port 2", 10000));
-                ConsoleWindow.WaitUntil(() => ((string)marshal.Invoke(new Func<string>(() => Application.OpenForms.Cast<Form>().First(f => f is RemoteConsoleFrame && !f.InvokeRequired).Text))).StartsWith("Server Two"));
+                using (GuiThread ui = new GuiThread(marshal =>
+                {
+                    loader = new RemoteConsoleLoader("<param name=\"SESSION_ID\" value=\"" + device.Settings.Key + "\"/><param name=\"HOST\" value=\"127.0.0.1\"/>" +
+                        "<param name=\"PORT\" value=\"" + device.Port + "\"/>", "127.0.0.1", new DevicePreferencesManager("127.0.0.1"), new ApplicationPreferencesManager(), marshal);
+                    loader.Connect(0, null, "1", "P1", "Server One", KvmPort.KvmPermissions.CONTROL, KvmPort.VmPermissions.READWRITE, true, null);
+                }))
+                {
+                    Assert.NotNull(device.WaitFor("RFB sent picture of port 1", 20000));
+                    ui.OnUi(() => { loader.Connect(1, "1", "2", "P2", "Server Two", KvmPort.KvmPermissions.CONTROL, KvmPort.VmPermissions.READWRITE, true, null); return 0; });
+                    Assert.NotNull(device.WaitFor("RFB switch to port P2", 10000));
+                    Assert.NotNull(device.WaitFor("RFB sent picture of port 2", 10000));
+                    ConsoleWindow.WaitUntil(() => ui.OnUi(() => Application.OpenForms.Cast<Form>().First(f => f is RemoteConsoleFrame && !f.InvokeRequired).Text).StartsWith("Server Two"));
+                }
             }
             finally
             {
-                marshal.Invoke(new MethodInvoker(() =>
-                {
-                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !f.InvokeRequired).ToList()) f.Close();
-                    Application.ExitThread();
-                }));
-                ui.Join(10000);
                 device.Stop();
             }
         }
