@@ -148,6 +148,30 @@ namespace Com.Jalsarix.Core
             return !IsWindows || SetProcessDPIAwareNative();
         }
 
+        public const int WPF_RESTORETOMAXIMIZED = 0x0002;
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct WINDOWPLACEMENT
+        {
+            public int length;
+            public int flags;
+            public int showCmd;
+            public POINT ptMinPosition;
+            public POINT ptMaxPosition;
+            public int left, top, right, bottom;
+        }
+
+        [DllImport("user32.dll", EntryPoint = "GetWindowPlacement")]
+        private static extern bool GetWindowPlacementNative(IntPtr hWnd, ref WINDOWPLACEMENT placement);
+
+        /// <summary>
+        /// Reads the window's placement; off Windows there is none and the call returns false.
+        /// </summary>
+        public static bool GetWindowPlacement(IntPtr hWnd, ref WINDOWPLACEMENT placement)
+        {
+            return IsWindows && GetWindowPlacementNative(hWnd, ref placement);
+        }
+
         [DllImport("user32.dll", EntryPoint = "PostQuitMessage")]
         private static extern void PostQuitMessageNative(int exitCode);
 

@@ -25,6 +25,7 @@ namespace Com.Jalsarix.KxGui
     using global::Com.Jalsarix.KxGui.Helpers;
     using global::Com.Jalsarix.KxGui.Preferences;
     using global::Com.Jalsarix.RcCore;
+    using global::Com.Jalsarix.KxGui.model;
     using UrlHelper = global::Com.Jalsarix.KxGui.Helpers.UrlHelper;
 
     public class RemoteConsoleMain
@@ -174,25 +175,7 @@ namespace Com.Jalsarix.KxGui
                         string password = ParameterUtils.GetParameter(s, "password");
                         string portId = ParameterUtils.GetParameter(s, "portid");
                         string portName = ParameterUtils.GetParameter(s, "portname", "unknown");
-
-                        // The port id is also used as the port number. Full KVM and virtual media
-                        // permissions are granted.
-                        var kvmPort = new KvmPort(portId, portId, portName,
-                            KvmPort.KvmPermissions.CONTROL,
-                            KvmPort.VmPermissions.READWRITE,
-                            true);
-
-                        var connectionParams = new
-                            DeviceConnectionParams(host, port, ssl, dpaKey, username, password, rdmSession, null,
-                                null, null, null, null, null);
-                        DevicePreferencesManager deviceManager = new DevicePreferencesManager(host);
-
-
-                        RemoteConsoleFrame frame = CreateRemoteConsoleFrame(applicationPreferencesManager, null, null, 0, 1);
-                        frame.Show();
-                        frame.ConnectToRemoteConsole(kvmPort, null, null,
-                            connectionParams, deviceManager);
-                        Application.Run(frame);
+                        ConnectAndRun(applicationPreferencesManager, host, port, ssl, dpaKey, rdmSession, username, password, portId, portName);
                     }
                     else
                     {
@@ -209,7 +192,44 @@ namespace Com.Jalsarix.KxGui
                         }
                     }
                 }
+                else
+                {
+                    // No arguments: the login dialog asks for what the named parameters give; Cancel ends the program.
+                    using (LoginDialog login = new LoginDialog())
+                    {
+                        if (login.ShowDialog() != DialogResult.OK)
+                        {
+                            return;
+                        }
+                        LoginData data = login.Result;
+                        ConnectAndRun(applicationPreferencesManager, data.Endpoint.Address.ToString(), data.Endpoint.Port, false, null, null,
+                            data.Username, data.Password, data.PortId, "unknown");
+                    }
+                }
             }
+        }
+
+        private static void ConnectAndRun(ApplicationPreferencesManager applicationPreferencesManager, string host, int port, bool ssl,
+            string dpaKey, string rdmSession, string username, string password, string portId, string portName)
+        {
+            // The port id is also used as the port number. Full KVM and virtual media
+            // permissions are granted.
+            var kvmPort = new KvmPort(portId, portId, portName,
+                KvmPort.KvmPermissions.CONTROL,
+                KvmPort.VmPermissions.READWRITE,
+                true);
+
+            var connectionParams = new
+                DeviceConnectionParams(host, port, ssl, dpaKey, username, password, rdmSession, null,
+                    null, null, null, null, null);
+            DevicePreferencesManager deviceManager = new DevicePreferencesManager(host);
+
+
+            RemoteConsoleFrame frame = CreateRemoteConsoleFrame(applicationPreferencesManager, null, null, 0, 1);
+            frame.Show();
+            frame.ConnectToRemoteConsole(kvmPort, null, null,
+                connectionParams, deviceManager);
+            Application.Run(frame);
         }
 
         private static void LaunchBrowserFrame(ApplicationPreferencesManager applicationPreferencesManager, IPAddress ipAddress, string url)

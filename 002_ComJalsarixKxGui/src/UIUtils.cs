@@ -154,8 +154,18 @@ namespace Com.Jalsarix.KxGui
             }
         }
 
+        /// <summary>
+        /// Whether a minimized window is restored maximized: its placement says so on Windows; elsewhere
+        /// its current state answers.
+        /// </summary>
         public static bool IsPreviouslyMaximized(Form form)
         {
+            Win32.WINDOWPLACEMENT placement = new Win32.WINDOWPLACEMENT();
+            placement.length = System.Runtime.InteropServices.Marshal.SizeOf(placement);
+            if (Win32.GetWindowPlacement(form.Handle, ref placement))
+            {
+                return (placement.flags & Win32.WPF_RESTORETOMAXIMIZED) != 0;
+            }
             return form.WindowState == FormWindowState.Maximized;
         }
 

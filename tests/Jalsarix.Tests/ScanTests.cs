@@ -55,6 +55,9 @@ namespace Jalsarix.Tests
                         use("OnClick", "P2");
                         Assert.Equal("Pause", ui.OnUi(() => pause.Text));
                         Assert.NotNull(device.WaitFor("RFB switch to port P2", 10000));
+                        // Paused at P2, the button resumes there.
+                        ui.OnUi(() => { pause.PerformClick(); pause.PerformClick(); return 0; });
+                        ConsoleWindow.WaitUntil(() => device.Lines().Count(l => l.Contains("RFB switch to port P2")) == 2);
                         use("OnDoubleClick", "P1");
                         Assert.NotNull(device.WaitFor("RFB client init, flags 0", 10000));
                         ConsoleWindow.WaitUntil(() => ui.OnUi(() => Application.OpenForms.OfType<RemoteConsoleFrame>().Any(f => !f.InvokeRequired && f.Text.StartsWith("Server One"))));

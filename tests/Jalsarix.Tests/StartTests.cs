@@ -7,6 +7,7 @@ using System.Threading;
 using System.Web;
 using System.Windows.Forms;
 using Com.Jalsarix.KxGui;
+using Com.Jalsarix.KxGui.Dialogs;
 using Jalsarix.Stubs;
 using Xunit;
 
@@ -23,9 +24,20 @@ namespace Jalsarix.Tests
         public static int Main(string[] args)
         {
             HashSet<string> seen = new HashSet<string>();
+            // Host|port|user|password|port id for the login dialog: typed in and OK pressed; a dialog still open then is refused and cancelled.
+            string[] login = Environment.GetEnvironmentVariable("JALSARIX_TEST_LOGIN")?.Split('|');
+            bool loginFilled = false;
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
             timer.Tick += (s, e) =>
             {
+                LoginDialog dialog = Application.OpenForms.OfType<LoginDialog>().FirstOrDefault(d => d.Visible);
+                if (login != null && dialog != null)
+                {
+                    if (loginFilled) Console.WriteLine("login refused");
+                    else ConsoleWindow.Descendants(dialog).OfType<TextBoxBase>().Select((box, i) => box.Text = login[i]).ToArray();
+                    (loginFilled ? dialog.CancelButton : dialog.AcceptButton).PerformClick();
+                    loginFilled = true;
+                }
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
                 {
                     string text = f.Visible ? ConsoleWindow.Texts(f).Split('\n')[1] : null;
@@ -53,7 +65,7 @@ namespace Jalsarix.Tests
             Run(typeof(StartTests).Assembly.Location, "", "https://127.0.0.1:" + device.Port + "/" + (query.Length > 0 ? "?" + query : ""));
         }
 
-        private void Run(string exe, string args, string activationUrl)
+        private void Run(string exe, string args, string activationUrl, string login = null)
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
             {
@@ -62,6 +74,7 @@ namespace Jalsarix.Tests
                 WorkingDirectory = Path.GetDirectoryName(exe)
             };
             if (activationUrl != null) info.EnvironmentVariables["JALSARIX_ACTIVATION_URL"] = activationUrl;
+            if (login != null) info.EnvironmentVariables["JALSARIX_TEST_LOGIN"] = login;
             // Preferences of its own, so that what it saves doesn't reach the other tests.
             info.EnvironmentVariables["JALSARIX_HOME"] = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             program = Process.Start(info);
@@ -135,6 +148,32 @@ namespace Jalsarix.Tests
             Expect("RFB rdm session");
             Window("Server One");
             Assert.False(File.Exists(file));
+        }
+
+        [Fact]
+        public void CommandLineStartConnectsToTheNamedPort()
+        {
+            Run(typeof(StartTests).Assembly.Location, "/host=127.0.0.1 /port=" + device.Port + " /username=admin /password=secret /portid=P1 /portname=Server", null);
+            Expect("RFB sent picture of port 1");
+            Window("window: Server");
+        }
+
+        [Fact]
+        public void StartWithoutArgumentsConnectsWithTheLoginDialogsValues()
+        {
+            Run(typeof(StartTests).Assembly.Location, "", null, "127.0.0.1|" + device.Port + "|admin|secret|P1");
+            Expect("RFB sent picture of port 1");
+            Window("window: unknown");
+            Assert.DoesNotContain(shown, l => l.Contains("login refused"));
+        }
+
+        [Fact]
+        public void LoginDialogRefusesAnEmptyHostAndCancelEndsTheProgram()
+        {
+            Run(typeof(StartTests).Assembly.Location, "", null, "|" + device.Port + "|admin|secret|P1");
+            Window("login refused");
+            Assert.True(program.WaitForExit(30000));
+            Assert.DoesNotContain(device.Lines(), l => l.StartsWith("RFB"));
         }
 
         [Fact]

@@ -52,7 +52,7 @@ namespace Com.Jalsarix.KxGui.Scan
             _pauseButton = new Button { Text = KxGuiResources.Scan_Pause, AutoSize = true, Dock = DockStyle.Top };
             _pauseButton.Click += (s, e) =>
             {
-                if (_paused) ResumeAt(_ports[0]); else Pause();
+                if (_paused) Resume(); else Pause();
             };
             Controls.Add(split);
             Controls.Add(_pauseButton);
@@ -109,6 +109,13 @@ namespace Com.Jalsarix.KxGui.Scan
         {
             _connector.Pause();
             SetPaused(true);
+        }
+
+        /// <summary>Goes on with the port at which the scan was paused.</summary>
+        public void Resume()
+        {
+            _connector.Resume();
+            SetPaused(false);
         }
 
         public void ResumeAt(KvmPort port)
