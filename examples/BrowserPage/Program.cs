@@ -4,7 +4,7 @@
 // frame on the device, takes the mediator from the frame's browser and calls it as the page's
 // scripts do, one call every few seconds, printing what it gets back; the program's own classes do
 // the rest. Closing the frame ends the program.
-// Usage (from bin/, with a display): mono BrowserPage.exe <host> <port> <session id>
+// Usage (from bin/, with a display): mono BrowserPage.exe <host> <port> <session id> [<UDP discovery port>]
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -46,6 +46,8 @@ namespace Jalsarix.Examples
                 () => page.DisconnectAll(),
                 () => page.Scan("1\n2", "P1\nP2", "Server One\nServer Two", "kvm\nkvm", "cccc\ncccc"),
                 () => print("discovered " + page.DiscoverDevices(host, int.Parse(port))),
+                // Without a server: a broadcast on the discovery port, answered by each device.
+                () => print("client discovered " + (args.Length > 3 ? page.DiscoverDevices(null, int.Parse(args[3])) : "")),
                 () => print("favourites " + page.AddDiscoveredToFavorites(host, true)),
                 () => print("has " + host + " " + page.FavListHasThisKey(host)),
                 () => print("favourites " + page.DeleteFromFavorites(host)),

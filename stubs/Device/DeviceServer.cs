@@ -29,6 +29,21 @@ namespace Jalsarix.Stubs
         public string Rdm = "rdm";
         /// <summary>The monitors of the target: with two, port P2 is the second monitor of P1.</summary>
         public int Monitors = 1;
+        /// <summary>
+        /// The features the device reports licensed (license_audio, license_smartcard, license_power); an
+        /// unlicensed device reports them "no". Only a test's own code adds to it.
+        /// </summary>
+        public readonly HashSet<string> Licensed = new HashSet<string>();
+        /// <summary>The target's keyboard layout, sent as the keyboard layout message ("sun": the Sun keys).</summary>
+        public string KeyboardLayout;
+        /// <summary>The device hides the client's menu and toolbar (HideToolMenuBar=on).</summary>
+        public bool HideMenu;
+        /// <summary>The HDMI audio format ("rate/bits/channels"), when the target sends its audio over HDMI.</summary>
+        public string HdmiAudioFormat;
+        /// <summary>An on-screen display text, shown with the picture blanked, and a message for the user.</summary>
+        public string Osd, Message;
+        /// <summary>The UDP port on which the device answers client discovery broadcasts (0: none).</summary>
+        public int DiscoveryPort;
         public string MspVersion = "01.06";
         public string RfbVersion = "01.28";
         /// <summary>The certificate for TLS connections (the build makes it and trusts it for this user).</summary>
@@ -92,11 +107,42 @@ namespace Jalsarix.Stubs
             Thread t = new Thread(AcceptLoop) { IsBackground = true, Name = "device" };
             t.Start();
             Log("device listening on " + Settings.Host + ":" + Port);
+            if (Settings.DiscoveryPort > 0)
+            {
+                new Thread(AnswerDiscovery) { IsBackground = true }.Start(discovery = new UdpClient(new IPEndPoint(IPAddress.Any, Settings.DiscoveryPort)));
+            }
         }
 
         public void Stop()
         {
             listener.Stop();
+            discovery?.Close();
+        }
+
+        private UdpClient discovery;
+
+        /// <summary>
+        /// Answers each client discovery broadcast ("CSC_Discover") with the device's CSC information;
+        /// a broadcast doesn't reach a loopback address, so this port listens on all addresses.
+        /// </summary>
+        private void AnswerDiscovery(object udp)
+        {
+            UdpClient u = (UdpClient)udp;
+            try
+            {
+                while (true)
+                {
+                    IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                    string request = Encoding.ASCII.GetString(u.Receive(ref from));
+                    Log("client discovery request " + request + " from " + from.Address);
+                    if (request != "CSC_Discover") continue;
+                    byte[] answer = Encoding.UTF8.GetBytes(HttpSession.CscInfo(this));
+                    u.Send(answer, answer.Length, from);
+                }
+            }
+            catch (Exception)
+            {
+            }
         }
 
         private void AcceptLoop()

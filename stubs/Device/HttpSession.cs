@@ -33,7 +33,7 @@ namespace Jalsarix.Stubs
         }
 
         /// <summary>The ports of the target, as the gateway describes them: the second only when the target has two monitors.</summary>
-        private string CscInfo()
+        public static string CscInfo(DeviceServer device)
         {
             DeviceSettings s = device.Settings;
             StringBuilder sb = new StringBuilder();
@@ -102,7 +102,7 @@ namespace Jalsarix.Stubs
                     answer = DpaParams(query["sid"] ?? query["link"]);
                     break;
                 case "/CSC_Info":
-                    answer = CscInfo();
+                    answer = CscInfo(device);
                     type = "text/xml";
                     break;
                 case "/license/licences.asp":
@@ -135,7 +135,7 @@ namespace Jalsarix.Stubs
         {
             sIn.ReadByte();
             device.Log("discovery request");
-            byte[] line = Encoding.UTF8.GetBytes(device.Settings.Host + " " + CscInfo() + "\n");
+            byte[] line = Encoding.UTF8.GetBytes(device.Settings.Host + " " + CscInfo(device) + "\n");
             stream.Write(line, 0, line.Length);
             stream.Flush();
         }

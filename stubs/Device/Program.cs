@@ -1,6 +1,7 @@
 // Starts the KVM device stand-in (DeviceServer.cs) on 127.0.0.1.
 // Options: --port N (0: any free port), --host A, --user U, --password P, --key K, --rdm R,
-// --msp-version MM.mm, --rfb-version MM.mm, --monitors N (1 or 2).
+// --msp-version MM.mm, --rfb-version MM.mm, --monitors N (1 or 2), --keyboard-layout L (sun), --hide-menu on,
+// --hdmi-audio RATE/BITS/CHANNELS, --osd TEXT, --message TEXT, --discovery-port N (UDP).
 using System;
 using System.Threading;
 
@@ -25,6 +26,12 @@ namespace Jalsarix.Stubs
                     case "--msp-version": s.MspVersion = v; break;
                     case "--rfb-version": s.RfbVersion = v; break;
                     case "--monitors": s.Monitors = int.Parse(v); break;
+                    case "--keyboard-layout": s.KeyboardLayout = v; break;
+                    case "--hide-menu": s.HideMenu = v == "on"; break;
+                    case "--hdmi-audio": s.HdmiAudioFormat = v; break;
+                    case "--osd": s.Osd = v; break;
+                    case "--message": s.Message = v; break;
+                    case "--discovery-port": s.DiscoveryPort = int.Parse(v); break;
                     default: Console.Error.WriteLine("unknown option " + args[i]); return;
                 }
             }

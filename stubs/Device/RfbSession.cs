@@ -2,7 +2,9 @@
 // connection parameters, mouse modes, USB profiles, two virtual media slots, the ISO list of its image server, and a
 // picture it paints itself in LRLE (15-bit colours, 16x16 tiles); it answers pings, port switches, video settings,
 // USB profile, power, mouse-mode, remote ISO mount, (from 01.31) raw video snapshot and (from 01.32) external device
-// requests, and prints every key and pointer event it receives.
+// requests (with its pulse), and prints every key and pointer event it receives. It reports its features unlicensed
+// unless a test licenses them, lets the lock keys it receives toggle its keyboard LEDs, enables power control from
+// 01.31 and sends what its settings turn on: hidden client menu, HDMI audio, keyboard layout, OSD, user message.
 using System;
 using System.Linq;
 using System.Collections.Generic;
@@ -169,7 +171,10 @@ namespace Jalsarix.Stubs
                             { "vs_clear_cache", "yes" }, { "mouse_caps", "yes" }, { "audio_support", "yes" },
                             { "smartcard_support", "yes" }, { "drive_redirection_no_drives", "2" }, { "hwenc", "no" }, { "use_iip", "yes" },
                             { "terminalblock_support", TerminalBlock ? "yes" : "no" },
-                            { "RawVideoSupport", Speaks("01.31") ? "RGB24" : "" } };
+                            { "RawVideoSupport", Speaks("01.31") ? "RGB24" : "" },
+                            { "terminalblock_pulse_support", TerminalBlock ? "yes" : "no" }, { "cim_lang_option", "yes" },
+                            { "port_scan_support", "yes" }, { "license_audio", Licensed("audio") }, { "license_smartcard", Licensed("smartcard") },
+                            { "license_power", Licensed("power") } };
             B(18, p.GetLength(0));
             for (int i = 0; i < p.GetLength(0); i++)
             {
@@ -179,6 +184,59 @@ namespace Jalsarix.Stubs
             }
             Send();
         }
+
+        private string Licensed(string feature) { return device.Settings.Licensed.Contains(feature) ? "yes" : "no"; }
+
+        /// <summary>
+        /// What the device's settings turn on: power control (from 01.31), the hidden client menu, HDMI
+        /// audio, the keyboard layout, the on-screen display (the picture blanked) and a message for the user.
+        /// </summary>
+        private void SendDeviceState()
+        {
+            DeviceSettings s = device.Settings;
+            if (Speaks("01.31")) ServerCommand("PowerCtrl", "enable");
+            if (s.HideMenu) ServerCommand("HideToolMenuBar", "on");
+            if (s.HdmiAudioFormat != null)
+            {
+                ServerCommand("HDMI_AUDIO", "yes");
+                ServerCommand("HDMI_AUDIO_FORMAT", s.HdmiAudioFormat);
+            }
+            if (s.KeyboardLayout != null)
+            {
+                B(9, 0);
+                U16(s.KeyboardLayout.Length);
+                Str(s.KeyboardLayout);
+                Send();
+            }
+            if (s.Osd != null)
+            {
+                B(16, 1);
+                U16(0);
+                U16(s.Osd.Length);
+                Str(s.Osd);
+                Send();
+            }
+            if (s.Message != null)
+            {
+                B(131, 0, 0, 0);
+                U32(s.Message.Length);
+                Str(s.Message);
+                Send();
+            }
+        }
+
+        /// <summary>The target's lock keys (Caps, Num, Scroll Lock scan codes): a press toggles the key's LED.</summary>
+        private void ToggleLed(int key)
+        {
+            string[] names = { "capslockled", "numlockled", "scrolllockled" };
+            int i = Array.IndexOf(new[] { 0x3a, 0x45, 0x46 }, key);
+            if (i < 0) return;
+            leds[i] = !leds[i];
+            ServerCommand(names[i], leds[i] ? "on" : "off");
+            device.Log("RFB " + names[i] + " " + (leds[i] ? "on" : "off"));
+        }
+
+        private readonly bool[] leds = new bool[3];
 
         /// <summary>Whether the device speaks the protocol version or a later one.</summary>
         private bool Speaks(string version) { return string.CompareOrdinal(device.Settings.RfbVersion, version) >= 0; }
@@ -342,6 +400,7 @@ namespace Jalsarix.Stubs
                             Str(RemoteIsoImage);
                             Send();
                             Notify(0, SWITCH_COMPLETED);
+                            SendDeviceState();
                         }
                         else
                         {
@@ -366,6 +425,7 @@ namespace Jalsarix.Stubs
                         sIn.ReadByte();
                         int key = sIn.ReadUnsignedShort();
                         device.Log(string.Format("RFB key 0x{0:x2} {1}", key & 0x7FFF, (key & 0x8000) != 0 ? "pressed" : "released"));
+                        if ((key & 0x8000) != 0) ToggleLed(key & 0x7FFF);
                         break;
                     case 5:
                     case 147:
@@ -428,7 +488,7 @@ namespace Jalsarix.Stubs
                     case 171:
                         terminalAction = sIn.ReadByte();
                         terminalInterval = sIn.ReadByte();
-                        device.Log("RFB external device action " + terminalAction + " interval " + terminalInterval);
+                        device.Log("RFB external device " + (terminalAction == 3 ? "pulse" : "action " + terminalAction) + " interval " + terminalInterval);
                         SendTerminalConfig();
                         break;
                     case 166:

@@ -166,16 +166,34 @@ namespace Jalsarix.Tests
             return null;
         }
 
+        /// <summary>The menu item with this text; "Menu>Item" looks for the item in that menu.</summary>
         public ToolStripMenuItem Menu(string text)
         {
-            return OnUi(() => Find(Descendants(frame).OfType<MenuStrip>().First().Items, text));
+            return OnUi(() =>
+            {
+                ToolStripMenuItem item = null;
+                foreach (string name in text.Split('>'))
+                    if ((item = Find(item == null ? Descendants(frame).OfType<MenuStrip>().First().Items : item.DropDownItems, name)) == null) return null;
+                return item;
+            });
         }
 
-        /// <summary>Clicks the menu item; a dialog it opens keeps running.</summary>
+        /// <summary>Whether a user can click the item: it and every menu above it are shown and enabled.</summary>
+        public bool Reachable(ToolStripItem item)
+        {
+            return OnUi(() =>
+            {
+                for (ToolStripItem i = item; i != null; i = i.OwnerItem)
+                    if (!i.Available || !i.Enabled || (i.OwnerItem == null && !i.Owner.Visible)) return false;
+                return true;
+            });
+        }
+
+        /// <summary>Clicks the menu item once a user can reach it; a dialog it opens keeps running.</summary>
         public void Click(string text)
         {
             ToolStripMenuItem item = null;
-            WaitUntil(() => (item = Menu(text)) != null && OnUi(() => item.Enabled));
+            WaitUntil(() => (item = Menu(text)) != null && Reachable(item));
             frame.BeginInvoke(new MethodInvoker(item.PerformClick));
         }
 
@@ -301,7 +319,7 @@ namespace Jalsarix.Tests
         }
 
         [Fact]
-        public void ExternalDeviceIsTurnedOnAndBlinks()
+        public void ExternalDeviceIsTurnedOnPulsedAndBlinks()
         {
             using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { RfbVersion = "01.32" }, portId: "Server One"))
             {
@@ -312,6 +330,8 @@ namespace Jalsarix.Tests
                 w.Press(dlg, "Turn on");
                 w.Expect("RFB external device action 1 interval 1");
                 ConsoleWindow.WaitUntil(() => w.OnUi(() => ConsoleWindow.Texts(dlg).Contains("State: On")));
+                w.Press(dlg, "Pulse");
+                w.Expect("RFB external device pulse");
                 w.OnUi(() => { ConsoleWindow.Descendants(dlg).OfType<RadioButton>().First(r => r.Text == "Blink").PerformClick(); return 0; });
                 w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<TextBox>().First().Text = "5");
                 w.Press(dlg, "OK");
@@ -326,7 +346,7 @@ namespace Jalsarix.Tests
             DevicePreferences old = new DevicePreferencesManager("127.0.0.1").DevicePreferences;
             try
             {
-                using (ConsoleWindow w = new ConsoleWindow(null, null, true))
+                using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { Licensed = { "audio" } }, null, true))
                 {
                     w.Ready();
                     w.Click("Connect Audio...");
@@ -351,7 +371,7 @@ namespace Jalsarix.Tests
                     w.Expect("RAP block size of device 1: 200 ms");
                     ConsoleWindow.WaitUntil(() => new DevicePreferencesManager("127.0.0.1").DevicePreferences.PlaybackBufferSize == 200);
                 }
-                using (ConsoleWindow w = new ConsoleWindow(null, null, true))
+                using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { Licensed = { "audio" } }, null, true))
                 {
                     w.Expect("RAP connection request: slot 0 rfb session 4711 playback");
                     w.Click("Disconnect Audio");
@@ -424,7 +444,7 @@ namespace Jalsarix.Tests
             DevicePreferences old = new DevicePreferencesManager("127.0.0.1").DevicePreferences;
             try
             {
-                using (ConsoleWindow w = new ConsoleWindow(null, null, true))
+                using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { Licensed = { "smartcard" } }, null, true))
                 {
                     w.Ready();
                     w.Click("Smart Card Reader...");
@@ -446,7 +466,7 @@ namespace Jalsarix.Tests
                     ConsoleWindow.WaitUntil(() => new DevicePreferencesManager("127.0.0.1").DevicePreferences.SmartCardReaderName == null);
                 }
                 SmartCardMountInProgressDialog.SaveCardReaderName("Jalsarix Virtual Reader 0", new DevicePreferencesManager("127.0.0.1"));
-                using (ConsoleWindow w = new ConsoleWindow(null, null, true))
+                using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { Licensed = { "smartcard" } }, null, true))
                 {
                     w.Expect("CRP mount reader");
                     w.Click("Smart Card Reader...");
@@ -690,7 +710,7 @@ namespace Jalsarix.Tests
         [Fact]
         public void PowerControlIsConfirmedAndSent()
         {
-            using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { RfbVersion = "01.31" }))
+            using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { RfbVersion = "01.31", Licensed = { "power" } }))
             {
                 w.Ready();
                 w.Click("Power Cycle");
@@ -796,6 +816,138 @@ namespace Jalsarix.Tests
                 w.Press(w.Dialog<InputMessageDialog>(), "OK");
                 ConsoleWindow.WaitUntil(() => w.OnUi(() => w.Menu("Single Mouse Cursor").Checked));
                 ConsoleWindow.WaitUntil(() => w.OnUi(() => w.frame.Text).Contains("Press Ctrl+Alt+Q to exit single mouse mode"));
+            }
+        }
+
+        [Fact]
+        public void UnlicensedAudioSmartCardAndPowerAreRefusedWithTheirLicenceTips()
+        {
+            using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { RfbVersion = "01.31" }))
+            {
+                w.Ready();
+                foreach (string[] item in new[] { new[] { "Power", "Power control is not licensed on this device." },
+                                                  new[] { "Connect Audio...", "Audio is not licensed on this device." },
+                                                  new[] { "Smart Card Reader...", "Smart card redirection is not licensed on this device." } })
+                {
+                    ToolStripMenuItem mi = w.Menu(item[0]);
+                    ConsoleWindow.WaitUntil(() => w.OnUi(() => mi.ToolTipText) == item[1]);
+                    Assert.False(w.Reachable(mi));
+                }
+            }
+        }
+
+        [Fact]
+        public void CimKeyboardMouseOptionsSendCtrlNumLock()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                w.Click("Keyboard/Mouse Options...");
+                w.Expect("RFB key 0x1d pressed");
+                w.Expect("RFB key 0x45 pressed");
+                w.Expect("RFB key 0x1d released");
+            }
+        }
+
+        [Fact]
+        public void SunKeysAreOfferedForTheSunLayout()
+        {
+            using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { KeyboardLayout = "sun" }))
+            {
+                w.Ready();
+                w.Click("Sun Keys>Stop");
+                w.Expect("RFB key 0x75 pressed");
+            }
+        }
+
+        [Fact]
+        public void ScanSettingsAreSaved()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                int interval = new ApplicationPreferencesManager().AppPreferences.ScanDisplayInterval == 12 ? 13 : 12;
+                w.Click("Options...");
+                OptionsDialog dlg = w.Dialog<OptionsDialog>();
+                w.OnUi(() =>
+                {
+                    TabControl tabs = ConsoleWindow.Descendants(dlg).OfType<TabControl>().First();
+                    tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().First(t => t.Text == "Scan Settings");
+                    return ConsoleWindow.Descendants(tabs.SelectedTab).OfType<TextBox>().First().Text = interval.ToString();
+                });
+                w.Press(dlg, "OK");
+                ConsoleWindow.WaitUntil(() => new ApplicationPreferencesManager().AppPreferences.ScanDisplayInterval == interval);
+            }
+        }
+
+        [Fact]
+        public void LockKeyLedsFollowTheTarget()
+        {
+            using (ConsoleWindow w = new ConsoleWindow())
+            {
+                w.Ready();
+                Control caps = w.OnUi(() => ConsoleWindow.Descendants(w.frame).First(c => c.Text == "CAPS"));
+                Assert.False(w.OnUi(() => caps.Enabled));
+                Com.Jalsarix.RcCore.KeyboardMacro macro = new Com.Jalsarix.RcCore.KeyboardMacro("caps");
+                macro.Add(Keys.CapsLock, true);
+                macro.Add(Keys.CapsLock, false);
+                w.OnUi(() => { w.frame.RcApiCore.SendKeyboardMacro(macro); return 0; });
+                w.Expect("RFB capslockled on");
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => caps.Enabled));
+            }
+        }
+
+        [Fact]
+        public void DeviceHidesTheMenuAndToolbar()
+        {
+            using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { HideMenu = true }))
+            {
+                w.Expect("RFB sent picture of port 1");
+                ConsoleWindow.WaitUntil(() => w.Menu("Send Ctrl+Alt+Del") == null);
+                Assert.NotNull(w.Menu("Exit"));
+                Assert.False(w.OnUi(() => ConsoleWindow.Descendants(w.frame).OfType<ToolStrip>().First(t => !(t is MenuStrip) && !(t is StatusStrip)).Visible));
+            }
+        }
+
+        [Fact]
+        public void HdmiAudioConnectsWithoutAVirtualMediaSlot()
+        {
+            using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { HdmiAudioFormat = "48000/16/2", Licensed = { "audio" } }, null, true))
+            {
+                w.Ready();
+                w.Click("Connect Audio...");
+                w.Press(w.Dialog<AudioDialog>(), "OK");
+                w.Expect("RAP connection request: slot 255");
+                w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("The audio device was connected.")), "OK");
+                w.Click("Disconnect Audio");
+                w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("disconnect the audio device?")), "Yes");
+                w.Expect("RAP quit");
+            }
+        }
+
+        [Fact]
+        public void OnScreenDisplayBlanksThePictureAndShowsNoVideo()
+        {
+            using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { Osd = "No video from target server" }))
+            {
+                w.Ready();
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => ConsoleWindow.Texts(w.frame)).Contains("No video"));
+                object osd = w.OnUi(() =>
+                {
+                    Control renderer = ConsoleWindow.Descendants(w.frame).First(c => c.GetType().Name.StartsWith("RemoteConsoleRenderer"));
+                    return renderer.GetType().BaseType.BaseType.GetField("_osd", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(renderer);
+                });
+                Assert.True((bool)osd.GetType().GetMethod("OsdBlank").Invoke(osd, null));
+            }
+        }
+
+        [Fact]
+        public void DeviceMessageIsShown()
+        {
+            using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { Message = "Target maintenance at noon" }))
+            {
+                w.Ready();
+                ConsoleWindow.WaitUntil(() => w.OnUi(() => ConsoleWindow.Texts(w.frame)).Contains("Target maintenance at noon"));
             }
         }
     }

@@ -49,7 +49,7 @@ namespace Jalsarix.Tests
             return 0;
         }
 
-        private readonly DeviceServer device;
+        private DeviceServer device;
         private Process program;
         private readonly List<string> shown = new List<string>();
 
@@ -184,15 +184,21 @@ namespace Jalsarix.Tests
         }
     
         [Fact]
-        public void BrowserModeExampleDrivesConsolesScanAndFavourites()
+        public void BrowserModeExampleDrivesConsolesScanDiscoveryAndFavourites()
         {
-            Run(Path.Combine(Path.GetDirectoryName(typeof(StartTests).Assembly.Location), "BrowserPage.exe"), "127.0.0.1 " + device.Port + " key", null);
+            device.Stop();
+            int udp;
+            using (System.Net.Sockets.UdpClient probe = new System.Net.Sockets.UdpClient(0)) udp = ((System.Net.IPEndPoint)probe.Client.LocalEndPoint).Port;
+            device = new DeviceServer(new DeviceSettings { DiscoveryPort = udp });
+            device.Start();
+            Run(Path.Combine(Path.GetDirectoryName(typeof(StartTests).Assembly.Location), "BrowserPage.exe"), "127.0.0.1 " + device.Port + " key " + udp, null);
             Window("page: used ports 1_1");
             Window("page: used ports 2_1");
             Window("page: used ports 1_1 2_1");
             Expect("RSP scan request for ports P1,P2, referral id " + RspSession.ReferralId);
             Expect("RFB client init, flags 2");
             Assert.Contains("Device stand-in", Window("page: discovered 127.0.0.1"));
+            Assert.Contains("Device stand-in", Window("page: client discovered"));
             Window("page: has 127.0.0.1 True");
             Assert.True(program.WaitForExit(60000));
             Assert.Equal(0, program.ExitCode);
