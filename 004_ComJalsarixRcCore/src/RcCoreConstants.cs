@@ -75,7 +75,9 @@ namespace Com.Jalsarix.RcCore
             SUB_422,
             [Description("4:4:4")]
             SUB_444,
-            SUB_444_IfAvail
+            /// <summary>The GUI's name for 4:4:4, which the device uses where it has it: the same value.</summary>
+            [Description("4:4:4")]
+            SUB_444_IfAvail = SUB_444
         }
 
         /// <summary>

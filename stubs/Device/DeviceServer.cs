@@ -44,6 +44,8 @@ namespace Jalsarix.Stubs
         public string Osd, Message;
         /// <summary>The UDP port on which the device answers client discovery broadcasts (0: none).</summary>
         public int DiscoveryPort;
+        /// <summary>The ICT encoding the device offers (ict_enc): "yes" (RFB 01.30 and later) or "4k" (01.32 and later).</summary>
+        public string Ict;
         public string MspVersion = "01.06";
         public string RfbVersion = "01.28";
         /// <summary>The certificate for TLS connections (the build makes it and trusts it for this user).</summary>

@@ -1,7 +1,7 @@
 // Starts the KVM device stand-in (DeviceServer.cs) on 127.0.0.1.
 // Options: --port N (0: any free port), --host A, --user U, --password P, --key K, --rdm R,
 // --msp-version MM.mm, --rfb-version MM.mm, --monitors N (1 or 2), --keyboard-layout L (sun), --hide-menu on,
-// --hdmi-audio RATE/BITS/CHANNELS, --osd TEXT, --message TEXT, --discovery-port N (UDP).
+// --hdmi-audio RATE/BITS/CHANNELS, --osd TEXT, --message TEXT, --discovery-port N (UDP), --ict yes|4k.
 using System;
 using System.Threading;
 
@@ -32,6 +32,7 @@ namespace Jalsarix.Stubs
                     case "--osd": s.Osd = v; break;
                     case "--message": s.Message = v; break;
                     case "--discovery-port": s.DiscoveryPort = int.Parse(v); break;
+                    case "--ict": s.Ict = v; break;
                     default: Console.Error.WriteLine("unknown option " + args[i]); return;
                 }
             }

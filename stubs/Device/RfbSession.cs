@@ -1,6 +1,7 @@
 // The RFB (remote console) side of the KVM device stand-in: it logs the client in, sends two ports,
 // connection parameters, mouse modes, USB profiles, two virtual media slots, the ISO list of its image server, and a
-// picture it paints itself in LRLE (15-bit colours, 16x16 tiles); it answers pings, port switches, video settings,
+// picture it paints itself in LRLE (15-bit colours, 16x16 tiles) or, when it offers ICT (--ict) and the client asks
+// for it, ICT-coded (IctEncoder); it answers pings, port switches, video settings,
 // USB profile, power, mouse-mode, remote ISO mount, (from 01.31) raw video snapshot and (from 01.32) external device
 // requests (with its pulse), and prints every key and pointer event it receives. It reports its features unlicensed
 // unless a test licenses them, lets the lock keys it receives toggle its keyboard LEDs, enables power control from
@@ -12,6 +13,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Com.Jalsarix.Core.Impl;
+using Com.Jalsarix.RcCore.Impl.Rfb.Encodings.Hive;
 
 namespace Jalsarix.Stubs
 {
@@ -174,7 +176,7 @@ namespace Jalsarix.Stubs
                             { "RawVideoSupport", Speaks("01.31") ? "RGB24" : "" },
                             { "terminalblock_pulse_support", TerminalBlock ? "yes" : "no" }, { "cim_lang_option", "yes" },
                             { "port_scan_support", "yes" }, { "license_audio", Licensed("audio") }, { "license_smartcard", Licensed("smartcard") },
-                            { "license_power", Licensed("power") } };
+                            { "license_power", Licensed("power") }, { "ict_enc", device.Settings.Ict ?? "no" } };
             B(18, p.GetLength(0));
             for (int i = 0; i < p.GetLength(0); i++)
             {
@@ -280,9 +282,40 @@ namespace Jalsarix.Stubs
             Send();
         }
 
-        /// <summary>One update with the whole picture, LRLE subencoding 1 (15-bit colours).</summary>
+        private uint ict;
+
+        /// <summary>
+        /// The whole picture ICT-coded in the encoding the client asked for (its subencoding names the
+        /// quality), padded with black to whole tiles (160x128) and to 8 bytes.
+        /// </summary>
+        private void SendIctPicture()
+        {
+            int h = (Height + 15) / 16 * 16, enc = (int)(ict & 0xFF), ccr = (int)(ict >> 12) & 0xF;
+            byte[] data = IctEncoder.Encode((x, y) => y < Height ? Pixel(port, x, y) : 0, Width, h, ccr,
+                enc == 132 ? 1 : enc == 133 ? 2 : 0, enc == 129 ? 0 : Speaks("01.33") ? 2 : 1);
+            int pad = (8 - data.Length % 8) % 8;
+            B(0, 0);
+            U16(1);
+            U32(12 + data.Length + pad);
+            U16(0); U16(0); U16(Width); U16(h);
+            U32((int)ict);
+            U32(data.Length);
+            msg.Write(data, 0, data.Length);
+            for (int i = 0; i < pad; i++) B(0);
+            Send();
+            dirty = pending = false;
+            device.Log(string.Format("RFB sent picture of port {0} ({1}x{2}), ICT encoding {3} quality {4} ({5})", port, Width, h, enc,
+                IctTables.Qualities[ccr], enc == 132 ? "4:2:2" : enc == 133 ? "4:4:4" : "4:2:0"));
+        }
+
+        /// <summary>One update with the whole picture, LRLE subencoding 1 (15-bit colours), or ICT when asked for.</summary>
         private void SendPicture()
         {
+            if (ict != 0)
+            {
+                SendIctPicture();
+                return;
+            }
             MemoryStream data = new MemoryStream();
             for (int ty = 0; ty < Height; ty += 16)
             {
@@ -307,7 +340,8 @@ namespace Jalsarix.Stubs
                     }
                 }
             }
-            int size = (int)data.Length, pad = (4 - size % 4) % 4;
+            // Padded to 4 bytes, or to 8 when the device offers ICT.
+            int align = device.Settings.Ict != null ? 8 : 4, size = (int)data.Length, pad = (align - size % align) % align;
             B(0, 0);
             U16(1);
             U32(12 + size + pad);
@@ -414,7 +448,13 @@ namespace Jalsarix.Stubs
                         break;
                     case 2:
                         sIn.ReadByte();
-                        sIn.ReadFully(new byte[4 * sIn.ReadUnsignedShort()]);
+                        uint[] encodings = new uint[sIn.ReadUnsignedShort()];
+                        for (int i = 0; i < encodings.Length; i++) encodings[i] = sIn.ReadUnsignedInt();
+                        // The first ICT encoding asked for (129, or 131/132/133 for 4K 4:2:0/4:2:2/4:4:4) is sent.
+                        ict = device.Settings.Ict == null ? 0 : encodings.FirstOrDefault(e => (e & 0xFF) == 129 || ((e & 0xFF) >= 131 && (e & 0xFF) <= 133));
+                        device.Log("RFB encodings " + string.Join(",", encodings.Select(e => "0x" + e.ToString("x"))));
+                        dirty = true;
+                        if (pending) SendPicture();
                         break;
                     case 3:
                         bool incremental = sIn.ReadBoolean();

@@ -950,5 +950,77 @@ namespace Jalsarix.Tests
                 ConsoleWindow.WaitUntil(() => w.OnUi(() => ConsoleWindow.Texts(w.frame)).Contains("Target maintenance at noon"));
             }
         }
+
+        /// <summary>The console shows the stand-in's colours at the middle of its bars and squares, within a small tolerance.</summary>
+        private static void ShowsThePicture(ConsoleWindow w)
+        {
+            Func<bool> close = () =>
+            {
+                using (System.Drawing.Bitmap b = w.OnUi(() => w.frame.RcApiCore.GetSnapshot()))
+                    return new[] { 20, 60, 100, 140 }.SelectMany(x => new[] { new[] { x, 30 }, new[] { x - 16, 68 }, new[] { x - 8, 68 } }).All(p =>
+                    {
+                        System.Drawing.Color got = b.GetPixel(p[0], p[1]), want = System.Drawing.Color.FromArgb(RfbSession.Pixel("1", p[0], p[1]));
+                        return Math.Abs(got.R - want.R) < 40 && Math.Abs(got.G - want.G) < 40 && Math.Abs(got.B - want.B) < 40;
+                    });
+            };
+            ConsoleWindow.WaitUntil(close);
+        }
+
+        /// <summary>Clicks Apply and waits for the picture in the coding that the device prints.</summary>
+        private static void ApplyAndExpect(ConsoleWindow w, Form dlg, string sent)
+        {
+            int before = w.device.Lines().Count(l => l.Contains(sent));
+            w.Press(dlg, "Apply");
+            ConsoleWindow.WaitUntil(() => w.device.Lines().Count(l => l.Contains(sent)) > before);
+            ShowsThePicture(w);
+        }
+
+        [Fact]
+        public void IctPictureIsShownAtTheJpegLevelsChosenInTheIctDialog()
+        {
+            using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { RfbVersion = "01.30", Ict = "yes" }))
+            {
+                w.Ready();
+                w.Expect("ICT encoding 129");
+                ShowsThePicture(w);
+                w.Click("Properties...");
+                ConnectionPropertiesDialogICT dlg = w.Dialog<ConnectionPropertiesDialogICT>();
+                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<CheckBox>().Where(c => c.Text == "Automatic").Select(c => c.Checked = false).ToList());
+                TrackBar speed = w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<TrackBar>().First());
+                Func<int, string> level = position => w.OnUi(() =>
+                {
+                    speed.Value = position;
+                    return ConsoleWindow.Descendants(dlg).OfType<Label>().First(l => l.Text.StartsWith("Video mode:")).Text;
+                });
+                int now = w.OnUi(() => speed.Value);
+                // Two JPEG levels other than the one in use.
+                foreach (int position in Enumerable.Range(0, w.OnUi(() => speed.Maximum) + 1).Where(p => p != now && level(p).Contains("JPEG")).Take(2).ToList())
+                {
+                    ApplyAndExpect(w, dlg, "encoding 129 quality " + System.Text.RegularExpressions.Regex.Match(level(position), "JPEG ([0-9.]+)%").Groups[1].Value + " (4:2:0)");
+                }
+            }
+        }
+
+        [Fact]
+        public void Ict4kPictureIsShownAtTheLevelsAndChromaLayoutsChosenInTheIct4kDialog()
+        {
+            using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { RfbVersion = "01.32", Ict = "4k" }, portId: "Server One"))
+            {
+                w.Ready();
+                w.Expect("ICT encoding 131");
+                w.Click("Properties...");
+                ConnectionPropertiesDialogICT4K dlg = w.Dialog<ConnectionPropertiesDialogICT4K>();
+                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<CheckBox>().First(c => c.Text == "Automatic").Checked = false);
+                foreach (string[] choice in new[] { new[] { "JPEG 75", "4:2:2", "encoding 132 quality 75 (4:2:2)" }, new[] { "JPEG 65", "4:4:4 if available", "encoding 133 quality 65 (4:4:4)" } })
+                {
+                    foreach (string button in choice.Take(2))
+                    {
+                        CheckBox b = w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<CheckBox>().First(c => c.Visible && c.Text == button));
+                        w.OnUi(() => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(b, new object[] { EventArgs.Empty }));
+                    }
+                    ApplyAndExpect(w, dlg, choice[2]);
+                }
+            }
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using Com.Jalsarix.Core;
 using log4net;
 
@@ -10,8 +11,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings.Hive
     /// block of 8x8 DCT coefficients, Huffman coded as in baseline JPEG (DC difference, then the AC
     /// run/size codes in zig-zag order), dequantised by the tables of the tile's quality level (the
     /// low four bits of the subencoding) and turned into pixels by the inverse DCT. Subclasses change
-    /// the chroma layout. The quantisation and Huffman tables of the device are not known here:
-    /// HookUpQuanttable refuses the decoding until they are given.
+    /// the chroma layout. The tables are those of baseline JPEG (IctTables).
     /// </summary>
     class ImageDecoderIctCs : ImageDecoderIct
     {
@@ -22,12 +22,6 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings.Hive
             public int Code;
             public int Symbol;
         }
-
-        private static readonly int[] ZigZag = {
-             0,  1,  8, 16,  9,  2,  3, 10, 17, 24, 32, 25, 18, 11,  4,  5,
-            12, 19, 26, 33, 40, 48, 41, 34, 27, 20, 13,  6,  7, 14, 21, 28,
-            35, 42, 49, 56, 57, 50, 43, 36, 29, 22, 15, 23, 30, 37, 44, 51,
-            58, 59, 52, 45, 38, 31, 39, 46, 53, 60, 61, 54, 47, 55, 62, 63 };
 
         protected int ccr = -1;
         protected int[] currentYQTable;
@@ -77,10 +71,20 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings.Hive
         /// <summary>Selects the quantisation and Huffman tables of the quality level ccr.</summary>
         protected void HookUpQuanttable()
         {
-            if (currentYQTable == null || currentCQTable == null || pHuffDcL == null)
+            currentYQTable = IctTables.Quantisation(ccr, false);
+            currentCQTable = IctTables.Quantisation(ccr, true);
+            if (pHuffDcL == null)
             {
-                throw new RcException(T._("ICT encoding is not supported: its coding tables are not known"));
+                pHuffDcL = Huffman(IctTables.DcLuminanceBits, IctTables.DcValues);
+                pHuffAcL = Huffman(IctTables.AcLuminanceBits, IctTables.AcLuminanceValues);
+                pHuffDcC = Huffman(IctTables.DcChrominanceBits, IctTables.DcValues);
+                pHuffAcC = Huffman(IctTables.AcChrominanceBits, IctTables.AcChrominanceValues);
             }
+        }
+
+        private static HuffEntry[] Huffman(byte[] bits, byte[] values)
+        {
+            return IctTables.Codes(bits, values).Select(c => new HuffEntry { Length = c[0], Code = c[1], Symbol = c[2] }).ToArray();
         }
 
         private int DecodeSymbol(HuffEntry[] table)
@@ -128,7 +132,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings.Hive
                 }
                 k += run;
                 if (k > 63) break;
-                coef[ofs + ZigZag[k]] = (short)(Extend(size) * q[k]);
+                coef[ofs + IctTables.ZigZag[k]] = (short)(Extend(size) * q[k]);
                 k++;
             }
             return dcValue;
