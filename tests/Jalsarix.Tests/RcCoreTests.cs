@@ -1,9 +1,11 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Com.Jalsarix.Core;
 using Com.Jalsarix.RcCore;
+using Com.Jalsarix.RcCore.Impl.Rfb.Encodings.Hive;
 using Com.Jalsarix.RcCore.Scan;
 using Jalsarix.Stubs;
 using log4net;
@@ -136,6 +138,19 @@ namespace Jalsarix.Tests
             Assert.NotNull(device.WaitFor("RSP pong", 5000));
             scan.Close();
             Assert.NotNull(device.WaitFor("RSP quit", 5000));
+        }
+
+        [Fact]
+        public void IctQuantisationScalesTheAnnexKTablesToEachQuality()
+        {
+            // Quality 50 (ccr 7) is the Annex K table itself, in zig-zag order: 16, 11, 12, 14, ...
+            Assert.Equal(new[] { 16, 11, 12, 14, 12, 10 }, IctTables.Quantisation(7, false).Take(6));
+            // Below 50 by 5000/q percent, kept within 255: quality 9 makes 16 into 89 and the chroma 99s into 255.
+            Assert.Equal(89, IctTables.Quantisation(0, false)[0]);
+            Assert.Equal(255, IctTables.Quantisation(0, true)[63]);
+            // From 50 on by 200 - 2q percent, rounded: quality 92.5 makes 16 into 2 and 99 into 15.
+            Assert.Equal(2, IctTables.Quantisation(15, false)[0]);
+            Assert.Equal(15, IctTables.Quantisation(15, true)[63]);
         }
     }
 }
