@@ -34,15 +34,6 @@ namespace Jalsarix.Stubs
             }
         }
 
-        private static readonly double[,] Basis = new double[8, 8];
-
-        static IctEncoder()
-        {
-            for (int x = 0; x < 8; x++)
-                for (int u = 0; u < 8; u++)
-                    Basis[x, u] = (u == 0 ? Math.Sqrt(0.5) : 1.0) * Math.Cos((2 * x + 1) * u * Math.PI / 16) / 2;
-        }
-
         private readonly int width;
         private readonly double[][] planes;
         private readonly int[] qY, qC;
@@ -130,7 +121,7 @@ namespace Jalsarix.Stubs
                 int v = IctTables.ZigZag[k] / 8, u = IctTables.ZigZag[k] % 8;
                 double f = 0;
                 for (int y = 0; y < 8; y++)
-                    for (int x = 0; x < 8; x++) f += Basis[y, v] * Basis[x, u] * samples[y * 8 + x];
+                    for (int x = 0; x < 8; x++) f += IctTables.Basis[y, v] * IctTables.Basis[x, u] * samples[y * 8 + x];
                 zz[k] = Math.Max(-1023, Math.Min(1023, (int)Math.Round(f / q[k])));
             }
             Dictionary<int, int[]> dc = plane == 0 ? dcL : dcC, ac = plane == 0 ? acL : acC;

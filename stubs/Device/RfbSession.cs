@@ -293,17 +293,7 @@ namespace Jalsarix.Stubs
             int h = (Height + 15) / 16 * 16, enc = (int)(ict & 0xFF), ccr = (int)(ict >> 12) & 0xF;
             byte[] data = IctEncoder.Encode((x, y) => y < Height ? Pixel(port, x, y) : 0, Width, h, ccr,
                 enc == 132 ? 1 : enc == 133 ? 2 : 0, enc == 129 ? 0 : Speaks("01.33") ? 2 : 1);
-            int pad = (8 - data.Length % 8) % 8;
-            B(0, 0);
-            U16(1);
-            U32(12 + data.Length + pad);
-            U16(0); U16(0); U16(Width); U16(h);
-            U32((int)ict);
-            U32(data.Length);
-            msg.Write(data, 0, data.Length);
-            for (int i = 0; i < pad; i++) B(0);
-            Send();
-            dirty = pending = false;
+            SendUpdate(h, (int)ict, data);
             device.Log(string.Format("RFB sent picture of port {0} ({1}x{2}), ICT encoding {3} quality {4} ({5})", port, Width, h, enc,
                 IctTables.Qualities[ccr], enc == 132 ? "4:2:2" : enc == 133 ? "4:4:4" : "4:2:0"));
         }
@@ -340,19 +330,27 @@ namespace Jalsarix.Stubs
                     }
                 }
             }
-            // Padded to 4 bytes, or to 8 when the device offers ICT.
-            int align = device.Settings.Ict != null ? 8 : 4, size = (int)data.Length, pad = (align - size % align) % align;
+            SendUpdate(Height, 0x100B, data.ToArray());
+            device.Log("RFB sent picture of port " + port + " (" + Width + "x" + Height + ")");
+        }
+
+        /// <summary>
+        /// One update of one rectangle at the origin, the whole width and h lines high, in the encoding;
+        /// padded to 4 bytes, or to 8 when the device offers ICT.
+        /// </summary>
+        private void SendUpdate(int h, int encoding, byte[] data)
+        {
+            int align = device.Settings.Ict != null ? 8 : 4, pad = (align - data.Length % align) % align;
             B(0, 0);
             U16(1);
-            U32(12 + size + pad);
-            U16(0); U16(0); U16(Width); U16(Height);
-            U32(0x100B);
-            U32(size);
-            data.WriteTo(msg);
+            U32(12 + data.Length + pad);
+            U16(0); U16(0); U16(Width); U16(h);
+            U32(encoding);
+            U32(data.Length);
+            msg.Write(data, 0, data.Length);
             for (int i = 0; i < pad; i++) B(0);
             Send();
             dirty = pending = false;
-            device.Log("RFB sent picture of port " + port + " (" + Width + "x" + Height + ")");
         }
 
         /// <summary>

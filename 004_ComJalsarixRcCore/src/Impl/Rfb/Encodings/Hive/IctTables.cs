@@ -17,6 +17,23 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings.Hive
             35, 42, 49, 56, 57, 50, 43, 36, 29, 22, 15, 23, 30, 37, 44, 51,
             58, 59, 52, 45, 38, 31, 39, 46, 53, 60, 61, 54, 47, 55, 62, 63 };
 
+        /// <summary>
+        /// The orthonormal 8-point DCT basis: Basis[x, u] is the weight of frequency u at sample x, so the
+        /// inverse transform sums Basis[x, u] * coefficient and the forward one Basis[x, u] * sample.
+        /// </summary>
+        public static readonly double[,] Basis = new double[8, 8];
+
+        static IctTables()
+        {
+            for (int x = 0; x < 8; x++)
+            {
+                for (int u = 0; u < 8; u++)
+                {
+                    Basis[x, u] = (u == 0 ? Math.Sqrt(0.5) : 1.0) * Math.Cos((2 * x + 1) * u * Math.PI / 16) / 2;
+                }
+            }
+        }
+
         /// <summary>The JPEG quality in percent of each ccr (rfbICTSubencQuality090 ... 925).</summary>
         public static readonly double[] Qualities = { 9, 12.5, 18, 25, 31, 36, 42, 50, 60, 65, 70, 75, 80, 85, 90, 92.5 };
 

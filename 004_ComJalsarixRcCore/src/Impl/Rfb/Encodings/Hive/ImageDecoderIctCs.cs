@@ -208,19 +208,6 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings.Hive
         /// </summary>
         protected class InverseDct
         {
-            private static readonly double[,] Basis = new double[8, 8];
-
-            static InverseDct()
-            {
-                for (int x = 0; x < 8; x++)
-                {
-                    for (int u = 0; u < 8; u++)
-                    {
-                        Basis[x, u] = (u == 0 ? Math.Sqrt(0.5) : 1.0) * Math.Cos((2 * x + 1) * u * Math.PI / 16) / 2;
-                    }
-                }
-            }
-
             public void Transform(short[] coef, int ofs, byte[] dst, int dstOfs, int lineWidth)
             {
                 double[] tmp = new double[64];
@@ -229,7 +216,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings.Hive
                     for (int u = 0; u < 8; u++)
                     {
                         double s = 0;
-                        for (int v = 0; v < 8; v++) s += Basis[y, v] * coef[ofs + v * 8 + u];
+                        for (int v = 0; v < 8; v++) s += IctTables.Basis[y, v] * coef[ofs + v * 8 + u];
                         tmp[y * 8 + u] = s;
                     }
                 }
@@ -238,7 +225,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings.Hive
                     for (int x = 0; x < 8; x++)
                     {
                         double s = 128;
-                        for (int u = 0; u < 8; u++) s += Basis[x, u] * tmp[y * 8 + u];
+                        for (int u = 0; u < 8; u++) s += IctTables.Basis[x, u] * tmp[y * 8 + u];
                         dst[dstOfs + y * lineWidth + x] = (byte)Math.Max(0, Math.Min(255, (int)Math.Round(s)));
                     }
                 }
