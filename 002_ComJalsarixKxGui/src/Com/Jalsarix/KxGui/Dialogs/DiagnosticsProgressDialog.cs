@@ -301,7 +301,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
             try
             {
                 HttpWebRequest req = null;
-                ServicePointManager.ServerCertificateValidationCallback = delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors) { return true; };
+                ServicePointManager.ServerCertificateValidationCallback = delegate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors) { return null != oldValidationCallback ? oldValidationCallback(sender, certificate, chain, sslPolicyErrors) : SslPolicyErrors.None == sslPolicyErrors; };
                 if (this._rccore.IsEncodingIct4KSupported())
                 {
                     var tlsProtocols = SecurityProtocolType.SystemDefault;
