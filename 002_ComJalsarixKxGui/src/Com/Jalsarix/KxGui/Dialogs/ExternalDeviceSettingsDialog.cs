@@ -343,7 +343,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
                     action = TerminalBlockConfig.ActionType.BLINK;
                 }
             }
-            actualConfig.Action = action.Value;
+            actualConfig.Action = action ?? actualConfig.Action;
                         
             try
             {
