@@ -102,14 +102,15 @@ namespace Com.Jalsarix.KxGui.Helpers
                     return;
                 }
             };
-            new Thread(start).Start();
+            // The worker starts only once the dialog is shown, so every outcome finds it visible.
+            this._progressDialog = new AudioProgressDialog();
+            this._progressDialog.Shown += (s, e) => new Thread(start).Start();
             // ShowDialog blocks here until a connect, notification or failure closes the dialog.
             ShowProgressDialog();
         }
 
         private void ShowProgressDialog()
         {
-            this._progressDialog = new AudioProgressDialog();
             this._progressDialog.ShowDialog(this._parent);
         }
 
