@@ -354,7 +354,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
 
                     try
                     {
-                        ReassignHref(AboutDialog.ParseTable(val));
+                        licStatement += ReassignHref(AboutDialog.ParseTable(val));
                     }
                     catch (Exception ex)
                     {
