@@ -466,6 +466,8 @@ namespace Com.Jalsarix.KxGui.Dialogs
             // The buttons are disabled while connecting. Success closes the dialog, and failures
             // or notifications enable them again.
             btnOK.Enabled = btnCancel.Enabled = false;
+            progressDialog = new AudioProgressDialog();
+            progressDialog.Show(this);
 
             try {
                 ConnectAudio(playbackDevice, playbackFormat, captureDevice, captureFormat, autoConnectAudio);
