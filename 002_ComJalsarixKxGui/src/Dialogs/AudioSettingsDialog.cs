@@ -339,9 +339,9 @@ namespace Com.Jalsarix.KxGui.Dialogs {
 
         private void SetValue(TrackBar slider, int value) {
             // Integer division maps milliseconds to a slider step, e.g. 120 ms gives 3 and 130 ms
-            // also gives 3. A result outside 1..10 (under 40 ms or 440 ms and up) makes
-            // TrackBar.Value throw ArgumentOutOfRangeException.
-            slider.Value = value / 40;
+            // also gives 3. A result outside 1..10 (under 40 ms or 440 ms and up) is clamped to
+            // the slider's range.
+            slider.Value = Math.Max(slider.Minimum, Math.Min(slider.Maximum, value / 40));
         }
 
         private int GetValue(TrackBar slider) {
