@@ -426,6 +426,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
             _core.CancelVideoSettings();
             _core.StopVideoSettingsUpdates();
             RemoveStatuslisteners();
+            _core.VideoSettingsUpdated -= RcCoreNoiseFilterSettingsUpdated;
         }
 
         #region initial state
@@ -630,7 +631,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
             string currCategory = combinations[0].Category;
             int catCount = 0, catPos = 0;
             // Runs one step past the end so the last open category is flushed. Example: categories
-            // A,A,B give a span of 2 at column 0 and a span of 1 at column 1.
+            // A,A,B give a span of 2 at column 0 and a span of 1 at column 2.
             for (int i = 0; i < combinations.Count + 1; ++i)
             {
                 CompressionInfo c = null;
@@ -651,9 +652,8 @@ namespace Com.Jalsarix.KxGui.Dialogs
                 catBorderPanel.Dock = DockStyle.Fill;
                 catBorderPanel.Margin = new Padding(3, 0, 3, 0);
                 catBorderPanel.Padding = new Padding(0, 3, 0, 2);
-                // catPos counts categories, not buttons, so the second group lands at column 1
-                // even when the first group spans 4 columns. Only the first category starts under
-                // its buttons.
+                // catPos is the first column of the current category, so each category starts
+                // under its buttons.
                 buttonpanel.Controls.Add(catBorderPanel, catPos, 1);
 
                 Label catLbl = new Label();
@@ -666,7 +666,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
                 buttonpanel.SetColumnSpan(catLbl, catCount);
                 buttonpanel.SetColumnSpan(catBorderPanel, catCount);
 
-                ++catPos;
+                catPos += catCount;
 
                 if (c != null)
                 {
@@ -724,13 +724,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
 
             // Keeps the noise filter range and value in step with settings pushed by the device.
             // Minimum and Maximum are set before Value so that Value stays in range.
-            _core.VideoSettingsUpdated += delegate (object o, VideoSettings s)
-            {
-                _noiseFilterSlider.Minimum = s.NoiseFilter.MinValue;
-                _noiseFilterSlider.Maximum = s.NoiseFilter.MaxValue;
-                _noiseFilterSlider.Value = s.NoiseFilter.Value;
-                NoiseFilterChanged();
-            };
+            _core.VideoSettingsUpdated += RcCoreNoiseFilterSettingsUpdated;
             _core.RequestVideoSettingsUpdates();
 
             VideoSettings vs = _core.GetVideoSettings();
@@ -985,6 +979,14 @@ namespace Com.Jalsarix.KxGui.Dialogs
         private void NoiseFilterChanged()
         {
             _noiseFilterLabel.Text = String.Format(KxGuiResources.ConnPropsDlg_NoiseFilter, _noiseFilterSlider.Value);
+        }
+
+        private void RcCoreNoiseFilterSettingsUpdated(object o, VideoSettings s)
+        {
+            _noiseFilterSlider.Minimum = s.NoiseFilter.MinValue;
+            _noiseFilterSlider.Maximum = s.NoiseFilter.MaxValue;
+            _noiseFilterSlider.Value = s.NoiseFilter.Value;
+            NoiseFilterChanged();
         }
         #endregion
 
