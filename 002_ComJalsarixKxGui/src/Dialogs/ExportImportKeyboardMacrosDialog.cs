@@ -220,7 +220,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
                                 while (true)
                                 {
                                     // The rename dialog is shown again until the user cancels or
-                                    // gives a name not already in the existing macros.
+                                    // gives a name not already in the existing or imported macros.
                                     using (RenameKeyboardMacroDialog dlgRename = new RenameKeyboardMacroDialog((string)entry.Key))
                                     {
                                         result = dlgRename.ShowDialog(this);
@@ -230,7 +230,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
                                     if (result == DialogResult.Cancel)
                                         break;
 
-                                    if (!macros.ContainsKey(newName))
+                                    if (!macros.ContainsKey(newName) && !importMacros.ContainsKey(newName) && !finalMacros.ContainsKey(newName))
                                         break;
 
                                     MsgBox.Show(this,
