@@ -256,7 +256,10 @@ namespace Com.Jalsarix.KxGui.Dialogs
         /// </summary>
         protected virtual LoginData createResult()
         {
-            return new LoginData(new IPEndPoint(IPAddress.Parse(tbHost.Text), int.Parse(tbPort.Text)),
+            IPAddress address;
+            if (!IPAddress.TryParse(tbHost.Text, out address))
+                address = Dns.GetHostAddresses(tbHost.Text)[0];
+            return new LoginData(new IPEndPoint(address, int.Parse(tbPort.Text)),
                     tbUsername.Text, tbPassword.Text, tbPortId.Text);
         }
     }
