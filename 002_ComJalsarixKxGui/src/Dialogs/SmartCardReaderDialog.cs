@@ -155,6 +155,16 @@ namespace Com.Jalsarix.KxGui.Dialogs
             ResumeLayout(false);
 
             VisibleChanged += SmartCardReaderDialog_VisibleChanged;
+            FormClosed += SmartCardReaderDialog_FormClosed;
+        }
+
+        /// <summary>
+        /// Remove listeners when the dialog closes by any means.
+        /// </summary>
+        private void SmartCardReaderDialog_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            if (_smartCardBean != null)
+                BtnCloseClick(sender, e);
         }
 
         /// <summary>
@@ -225,7 +235,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
                 LoadCardReaders();
 
                 // Each listener is added here and removed in BtnCloseClick; showing the dialog
-                // again without closing through that button would register the same handler twice.
+                // again without closing it first would register the same handler twice.
                 _smartCardBean.AddPropertyChangeListener("CARD_READER_SESSION", PropertyChangedMountUnmountEvents);
                 // The current session is read right after subscribing so buttons match a mount
                 // that happened before the dialog was shown.
