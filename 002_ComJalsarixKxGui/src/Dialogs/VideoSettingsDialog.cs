@@ -1084,6 +1084,10 @@ namespace Com.Jalsarix.KxGui.Dialogs
         private void BtnApplyClick(object sender, EventArgs e)
         {
             _btnApply.Enabled = false;
+            if (_commitTimer.Enabled)
+            {
+                commitTimer_Tick(_commitTimer, EventArgs.Empty);
+            }
             try
             {
                 _rcCore.SaveVideoSettings();
