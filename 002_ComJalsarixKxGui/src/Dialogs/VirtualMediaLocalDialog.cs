@@ -196,6 +196,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
         private void BtnOkClick(object sender, EventArgs e)
         {
             _selectedRedirectable = ((DriveInfo) _drives.SelectedItem).Drive;
+            _writeEnabled = false;
 
             // Writing is requested only if the box is ticked and the user answers Yes; answering
             // No still connects the drive read-only.
