@@ -103,8 +103,13 @@ namespace Com.Jalsarix.KxGui.FavoriteDevices
             try
             {
                 // Decryption runs inside the try, but only XmlException is caught; a null from a
-                // failed decryption makes LoadXml throw ArgumentNullException, which propagates.
+                // failed decryption is logged and returns null before LoadXml is reached.
                 response = FDUtils.DecryptCscInfo(response);
+                if (response == null)
+                {
+                    Logger.Error("Error decrypting kx CSC_Info params");
+                    return null;
+                }
                 doc.LoadXml(response);
             }
             catch (XmlException e)
@@ -264,10 +269,9 @@ namespace Com.Jalsarix.KxGui.FavoriteDevices
                 //sort by dnsname
                 Array.Sort(ds, (dev1, dev2) =>
                 {
-                    // Any null DNS name compares equal to everything, so devices without a name
-                    // keep no defined place in the order.
-                    return (dev1.DnsName == null || dev2.DnsName == null) ?
-                    0 : dev1.DnsName.CompareTo(dev2.DnsName);
+                    // A null DNS name sorts before any name, so devices without a name come
+                    // first.
+                    return string.Compare(dev1.DnsName, dev2.DnsName);
                 });
 
             }
