@@ -955,7 +955,7 @@ namespace Com.Jalsarix.KxGui.FavoriteDevices
             // query all
             lock (mtx)
             {
-                foreach (DevicePreferences preferences in dnsRequiredList)
+                foreach (DevicePreferences preferences in dnsRequiredList.ToArray())
                 {
                     try
                     {
@@ -965,6 +965,12 @@ namespace Com.Jalsarix.KxGui.FavoriteDevices
                     {
                         Logger.Error("A error occurred while attempting to DNS GetHostEntry, ip=" + preferences.IpAddress +
                                      ", dnsName=" + preferences.DnsName + ", error=" + e.Message);
+                        preferences.DnsName = FDUtils.CANNOT_BE_RESOLVED;
+                        dnsRequiredList.Remove(preferences);
+                        if (0 == dnsRequiredList.Count)
+                        {
+                            evt.Set();
+                        }
                     }
                 }
             }
