@@ -56,8 +56,11 @@ namespace Com.Jalsarix.KxGui.Helpers
                     Win32.POINT pt = new Win32.POINT();
                     // One pixel inside the top-left corner, so the monitor found is the one
                     // holding the control's corner and not a neighbour on the border.
-                    pt.x = control.Bounds.Left + 1;
-                    pt.y = control.Bounds.Top + 1;
+                    System.Drawing.Rectangle bounds = control.Parent != null
+                        ? control.Parent.RectangleToScreen(control.Bounds)
+                        : control.Bounds;
+                    pt.x = bounds.Left + 1;
+                    pt.y = bounds.Top + 1;
                     IntPtr monitor = Win32.MonitorFromPoint(pt, Win32.MonitorOptions.MONITOR_DEFAULTTONEAREST);
                     UInt32 dpiX;
                     UInt32 dpiY;
