@@ -708,7 +708,7 @@ namespace Com.Jalsarix.KxGui.Helpers
                 if (propName.Equals(PROPERTY_QUIT_NOTIFICATION_FROM_SERVER)
                         || propName.Equals(PROPERTY_DISCONNECTED)
                         || propName.Equals(PROPERTY_QUIT_ISSUED)
-                        || propName.Equals(PROPERTY_CANCEL_ISSUED)
+                        || (propName.Equals(PROPERTY_CANCEL_ISSUED) && session == null)
                         || propName.Equals(PROPERTY_CARD_READER_STATUS))
                 {
                     _parent.SetCardReaderName(null);
