@@ -20,6 +20,11 @@ namespace Com.Jalsarix.KxGui
                     new KeyboardLanguage(KeyboardLanguage.KeyboardLanguageId.TRANSLATE_FRENCH_ENGLISH, KxGuiResources.ResourceManager.GetString("KeyboardLang_" + KeyboardLanguage.KeyboardLanguageId.TRANSLATE_FRENCH_ENGLISH, KxGuiResources.Culture)),
                     new KeyboardLanguage(KeyboardLanguage.KeyboardLanguageId.TRANSLATE_FRENCH_ENGLISH_INTL, KxGuiResources.ResourceManager.GetString("KeyboardLang_" + KeyboardLanguage.KeyboardLanguageId.TRANSLATE_FRENCH_ENGLISH_INTL, KxGuiResources.Culture))
                 };
+                for (int i = 0; i < 16; i++)
+                {
+                    var id = (KeyboardLanguage.KeyboardLanguageId)i;
+                    list.Add(new KeyboardLanguage(id, KxGuiResources.ResourceManager.GetString("KeyboardLang_" + id, KxGuiResources.Culture)));
+                }
                 // Sorting uses KeyboardLanguage.CompareTo, which orders by the localised name in
                 // the current culture.
                 list.Sort();
