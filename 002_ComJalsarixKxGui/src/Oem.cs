@@ -62,9 +62,9 @@ namespace Com.Jalsarix.KxGui
 			if (s1 == null || s2 == null)
 				return false;
 
-			// ToLower uses the current culture. Under some cultures, such as Turkish, characters
-			// like 'I' may not match.
-			return s1.ToLower().Equals(s2.ToLower());
+			// An ordinal comparison is used so that the result does not depend on the current
+			// culture.
+			return string.Equals(s1, s2, System.StringComparison.OrdinalIgnoreCase);
 		}
 		
 		private static Oem GetInstance() {
