@@ -64,10 +64,10 @@ namespace Com.Jalsarix.KxGui.Preferences
                     throw new ArgumentNullException("MacroSequence", "MacroSequence Cannot be null");
                 if (value.Length > KeyboardMacro.ValueMaxLength || value.Length == 0)
                     throw new ArgumentOutOfRangeException("MacroSequence", "MacroSequence cannot be empty or more than " + KeyboardMacro.ValueMaxLength + " characters");
-                // Appends the parsed keys to the existing keycodes instead of replacing them.
-                // Setting this twice concatenates both sequences, which affects the XmlSerializer
-                // path, where the parameterless constructor starts with an empty macro.
-                _macro.Add(KeyboardMacro.GetSequence(value));
+                // Replaces the existing keycodes with the parsed keys.
+                KeySequence sequence = KeyboardMacro.GetSequence(value);
+                _macro.Clear();
+                _macro.Add(sequence);
             }
         }
 
