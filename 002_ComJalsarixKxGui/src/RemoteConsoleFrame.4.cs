@@ -775,10 +775,10 @@ namespace Com.Jalsarix.KxGui
             {
                 RcApiCore.SetMouseMode(mouseMode);
             }
-            catch (IOException)
+            catch (IOException x)
             {
-                // Any IOException is passed on unchanged to the caller.
-                throw;
+                // An IOException here is only logged.
+                Logger.Error("Exception on setting mouse mode", x);
             }
         }
 
