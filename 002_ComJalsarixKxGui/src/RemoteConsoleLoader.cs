@@ -205,9 +205,8 @@ namespace Com.Jalsarix.KxGui
             // A switch request only applies to a port that is already open. Its frame is reused
             // for the new target, and the entry keeps its old key until the connected notification
             // arrives.
-            if (ports.ContainsKey(fromPort))
+            if (TryGetPort(fromPort, out PortInfo oldPortInfo))
             {
-                PortInfo oldPortInfo = ports[fromPort];
                 oldPortInfo.PortStatusVal = PortStatus.StatusSwitching;
                 KvmPort port = new KvmPort(toPort, portId, channelName, kvmPermissions, vmPermissions, isVmPort);
                 Logger.Debug("Interpreted Port Information : " + port?.ToString());
@@ -275,14 +274,17 @@ namespace Com.Jalsarix.KxGui
                 // If any requested port still has an entry whose frame is already disposed, the
                 // entries for the whole requested group are dropped, so that all of them are
                 // opened again instead of bringing a dead window to the front.
-                if (ports.ContainsKey(toPorts[i]) && ports[toPorts[i]].Rcf != null && ports[toPorts[i]].Rcf.IsDisposed)
+                lock (ports)
                 {
-                    // remove all the ports if one of chosen was closed
-                    for (var j = 0; j < toPorts.Length; ++j)
+                    if (ports.ContainsKey(toPorts[i]) && ports[toPorts[i]].Rcf != null && ports[toPorts[i]].Rcf.IsDisposed)
                     {
-                        ports.Remove(toPorts[j]);
+                        // remove all the ports if one of chosen was closed
+                        for (var j = 0; j < toPorts.Length; ++j)
+                        {
+                            ports.Remove(toPorts[j]);
+                        }
+                        break;
                     }
-                    break;
                 }
             }
             // No new frame is added to the ports dictionary in this loop; that only happens after
@@ -290,7 +292,7 @@ namespace Com.Jalsarix.KxGui
             // exception are never shown.
             for (var i = 0; i < toPorts.Length; ++i)
             {
-                if (!ports.ContainsKey(toPorts[i]))
+                if (!TryGetPort(toPorts[i], out PortInfo existing))
                 {
                     // Every port in a group receives the most restrictive permissions found across
                     // the whole group, not its own permissions.
@@ -323,7 +325,7 @@ namespace Com.Jalsarix.KxGui
                     // and the whole request is dropped, including ports that have not been opened
                     // yet.
                     Logger.Info("Port " + toPorts[i] + " is already connected. Ignoring connect request");
-                    RemoteConsoleFrame rcFrame = ports[toPorts[i]].Rcf;
+                    RemoteConsoleFrame rcFrame = existing.Rcf;
                     MethodInvoker invoker = rcFrame.BringToFront;
                     if (rcFrame.InvokeRequired)
                     {
@@ -332,6 +334,10 @@ namespace Com.Jalsarix.KxGui
                     else
                     {
                         invoker.Invoke();
+                    }
+                    if (UseMultipleGuiThreads)
+                    {
+                        Win32.PostQuitMessage(0);
                     }
                     return;
                 }
@@ -342,10 +348,13 @@ namespace Com.Jalsarix.KxGui
             if (primaryPort == null) throw new ArgumentException("No primary port");
             // Both maps are filled before any frame connects, so that the connected-notification
             // handler can find the linked ports.
-            primaryToSecondaryMap[primaryPort] = secondaryPorts;
-            foreach (PortInfo secondaryPort in secondaryPorts)
+            lock (ports)
             {
-                secondaryToPrimaryMap[secondaryPort] = primaryPort;
+                primaryToSecondaryMap[primaryPort] = secondaryPorts;
+                foreach (PortInfo secondaryPort in secondaryPorts)
+                {
+                    secondaryToPrimaryMap[secondaryPort] = primaryPort;
+                }
             }
 
             // The primary port is shown and connected first, followed by the secondaries in the
@@ -358,7 +367,10 @@ namespace Com.Jalsarix.KxGui
                 int count = 0;
                 foreach (PortInfo pi in allPorts)
                 {
-                    ports.Add(pi.PortIndex, pi);
+                    lock (ports)
+                    {
+                        ports.Add(pi.PortIndex, pi);
+                    }
                     RemoteConsoleFrame rcFrame = pi.Rcf;
                     rcFrame.Show();
                     rcFrame.ConnectToRemoteConsole(pi.Port, null, null, _deviceConnectionParams, _devicePreferencesManager);
@@ -384,7 +396,10 @@ namespace Com.Jalsarix.KxGui
                 foreach (PortInfo pi in allPorts)
                 {
                     pi.Disconnected(null, false, e);
-                    ports.Remove(pi.PortIndex);
+                    lock (ports)
+                    {
+                        ports.Remove(pi.PortIndex);
+                    }
                 }
             }
         }
@@ -398,7 +413,7 @@ namespace Com.Jalsarix.KxGui
             if (UseMultipleGuiThreads)
             {
                 // Application.Run without a form keeps this thread's message loop running until
-                // PostQuitMessage is called from the Disposed counter above.
+                // PostQuitMessage is called, by the Disposed counter above or when the request is dropped.
                 Thread uiThread = new Thread(() => {
                     ConnectToPortsInternal(toPorts, portIds, channelNames, kvmPermissions, vmPermissions, isVmPort, monitorIndexes, monitorPositions, resolutions, r);
                     System.Windows.Forms.Application.Run();
@@ -415,9 +430,9 @@ namespace Com.Jalsarix.KxGui
 
         public void Disconnect(string port)
         {
-            if (ports.ContainsKey(port))
+            if (TryGetPort(port, out PortInfo portInfo))
             {
-                RemoteConsoleFrame rcFrame = ports[port].Rcf;
+                RemoteConsoleFrame rcFrame = portInfo.Rcf;
                 MethodInvoker invoker = delegate
                 {
                     rcFrame.Close();
@@ -444,9 +459,22 @@ namespace Com.Jalsarix.KxGui
         /// </summary>
         private void CleanupOnDisconnect(string p)
         {
-            if (ports.Remove(p))
+            bool removed;
+            lock (ports)
+            {
+                removed = ports.Remove(p);
+            }
+            if (removed)
             {
                 KvmDisconnectedEvent.Invoke(p);
+            }
+        }
+
+        private bool TryGetPort(string portNo, out PortInfo portInfo)
+        {
+            lock (ports)
+            {
+                return ports.TryGetValue(portNo, out portInfo);
             }
         }
 
@@ -457,24 +485,27 @@ namespace Com.Jalsarix.KxGui
         private List<PortInfo> GetAssociatedPorts(PortInfo port)
         {
             List<PortInfo> associatedPorts = new List<PortInfo>();
-            if (port.IsPrimary)
+            lock (ports)
             {
-                if (primaryToSecondaryMap.ContainsKey(port))
+                if (port.IsPrimary)
                 {
-                    var associated = primaryToSecondaryMap[port];
-                    associatedPorts.AddRange(associated);
-                }
-            }
-            else
-            {
-                if (secondaryToPrimaryMap.ContainsKey(port))
-                {
-                    PortInfo primary = secondaryToPrimaryMap[port];
-                    associatedPorts.Add(primary);
-                    if (primaryToSecondaryMap.ContainsKey(primary))
+                    if (primaryToSecondaryMap.ContainsKey(port))
                     {
-                        var secondaries = primaryToSecondaryMap[primary];
-                        associatedPorts.AddRange(secondaries.Where(portInfo => !Equals(portInfo, port)));
+                        var associated = primaryToSecondaryMap[port];
+                        associatedPorts.AddRange(associated);
+                    }
+                }
+                else
+                {
+                    if (secondaryToPrimaryMap.ContainsKey(port))
+                    {
+                        PortInfo primary = secondaryToPrimaryMap[port];
+                        associatedPorts.Add(primary);
+                        if (primaryToSecondaryMap.ContainsKey(primary))
+                        {
+                            var secondaries = primaryToSecondaryMap[primary];
+                            associatedPorts.AddRange(secondaries.Where(portInfo => !Equals(portInfo, port)));
+                        }
                     }
                 }
             }
@@ -488,38 +519,46 @@ namespace Com.Jalsarix.KxGui
         /// </summary>
         private void RemoveAssociations(PortInfo port, bool doDisconnect)
         {
-            if (port.IsPrimary)
+            List<PortInfo> toDisconnect = new List<PortInfo>();
+            lock (ports)
             {
-                if (primaryToSecondaryMap.ContainsKey(port))
+                if (port.IsPrimary)
                 {
-                    var secondaries = primaryToSecondaryMap[port];
-                    primaryToSecondaryMap.Remove(port);
-                    foreach (PortInfo secondaryPort in secondaries)
+                    if (primaryToSecondaryMap.ContainsKey(port))
                     {
-                        secondaryToPrimaryMap.Remove(secondaryPort);
-                        if (doDisconnect)
+                        var secondaries = primaryToSecondaryMap[port];
+                        primaryToSecondaryMap.Remove(port);
+                        foreach (PortInfo secondaryPort in secondaries)
                         {
-                            DisconnectPort(secondaryPort);
+                            secondaryToPrimaryMap.Remove(secondaryPort);
+                            if (doDisconnect)
+                            {
+                                toDisconnect.Add(secondaryPort);
+                            }
                         }
                     }
                 }
-            }
-            else
-            {
-                if (secondaryToPrimaryMap.ContainsKey(port))
+                else
                 {
-                    PortInfo primaryPort = secondaryToPrimaryMap[port];
-                    secondaryToPrimaryMap.Remove(port);
-                    if (primaryToSecondaryMap.ContainsKey(primaryPort))
+                    if (secondaryToPrimaryMap.ContainsKey(port))
                     {
-                        primaryToSecondaryMap[primaryPort].Remove(port);
-                    }
-                    if (doDisconnect)
-                    {
-                        DisconnectPort(primaryPort);
-                    }
+                        PortInfo primaryPort = secondaryToPrimaryMap[port];
+                        secondaryToPrimaryMap.Remove(port);
+                        if (primaryToSecondaryMap.ContainsKey(primaryPort))
+                        {
+                            primaryToSecondaryMap[primaryPort].Remove(port);
+                        }
+                        if (doDisconnect)
+                        {
+                            toDisconnect.Add(primaryPort);
+                        }
 
+                    }
                 }
+            }
+            foreach (PortInfo linkedPort in toDisconnect)
+            {
+                DisconnectPort(linkedPort);
             }
         }
 
@@ -560,9 +599,12 @@ namespace Com.Jalsarix.KxGui
             // The result is each entry's port and status followed by a space, for example "1_1 2_2
             // ".
             string result = "";
-            foreach (var entry in ports)
+            lock (ports)
             {
-                result = result + entry.Value + " ";
+                foreach (var entry in ports)
+                {
+                    result = result + entry.Value + " ";
+                }
             }
             return result;
         }
@@ -575,8 +617,12 @@ namespace Com.Jalsarix.KxGui
         {
             // Copy ports values, because ports dictionary gets thread
             // modified during closing the window.
-            var portsCopy = new PortInfo[ports.Count];
-            ports.Values.CopyTo(portsCopy, 0);
+            PortInfo[] portsCopy;
+            lock (ports)
+            {
+                portsCopy = new PortInfo[ports.Count];
+                ports.Values.CopyTo(portsCopy, 0);
+            }
 
             foreach (var pi in portsCopy)
             {
@@ -685,12 +731,18 @@ namespace Com.Jalsarix.KxGui
                         // again, this instance must unsubscribe afterwards or every later event
                         // would be handled twice.
                         _parent.RemoveAssociations(this, true);
-                        _parent.ports.Remove(PortIndex);
+                        lock (_parent.ports)
+                        {
+                            _parent.ports.Remove(PortIndex);
+                        }
                         PortInfo switched = new PortInfo(SwitchToPort, Rcf, _parent, Port, IsPrimary)
                         {
                             PortStatusVal = PortStatus.StatusConnected
                         };
-                        _parent.ports.Add(switched.PortIndex, switched);
+                        lock (_parent.ports)
+                        {
+                            _parent.ports.Add(switched.PortIndex, switched);
+                        }
                         // PortIndex still holds the old port number here, so listeners receive the
                         // pair (old, new).
                         _parent.KvmSwitchedEvent.Invoke(PortIndex.ToString(), switched.PortIndex.ToString());
@@ -708,13 +760,16 @@ namespace Com.Jalsarix.KxGui
                 var portToBringToFront = this;
                 if (!IsPrimary)
                 {
-                    if (_parent.secondaryToPrimaryMap.ContainsKey(this))
+                    lock (_parent.ports)
                     {
-                        portToBringToFront = _parent.secondaryToPrimaryMap[this];
-                    }
-                    else
-                    {
-                        portToBringToFront = null;
+                        if (_parent.secondaryToPrimaryMap.ContainsKey(this))
+                        {
+                            portToBringToFront = _parent.secondaryToPrimaryMap[this];
+                        }
+                        else
+                        {
+                            portToBringToFront = null;
+                        }
                     }
                 }
                 portToBringToFront?._rcf.BeginInvoke(new MethodInvoker(portToBringToFront._rcf.BringToFront));
