@@ -798,14 +798,14 @@ namespace Com.Jalsarix.KxGui
         private static AppDomain _appDomain;
 
         /// <summary>
-        /// WebUtils is created in a separate AppDomain based on the current directory and reached
+        /// WebUtils is created in a separate AppDomain based on the application directory and reached
         /// through remoting. The object returned is a proxy.
         /// </summary>
         private static void InitializeWebUtils()
         {
             AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
             setup.LoaderOptimization = LoaderOptimization.MultiDomain;
-            setup.ApplicationBase = Environment.CurrentDirectory;
+            setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory;
 
 
             _appDomain = AppDomain.CreateDomain("com.jalsarix.akc", null, setup);
