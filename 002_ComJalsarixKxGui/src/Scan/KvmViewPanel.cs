@@ -99,9 +99,15 @@ namespace Com.Jalsarix.KxGui.Scan
 
 		private void RemoveControl()
 		{
-			// Only the snapshot holder is owned and disposed here; the live video panel is just
-			// detached.
+			// The scroll wrapper and the snapshot holder are owned and disposed here; the live
+			// video panel is just detached.
 			Controls.Clear();
+			if (_controlContainer != null)
+			{
+				_controlContainer.Controls.Clear();
+				_controlContainer.Dispose();
+				_controlContainer = null;
+			}
 			_kvmControl = null;
 			if (_imgHolder != null)
 			{
