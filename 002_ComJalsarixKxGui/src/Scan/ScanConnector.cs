@@ -335,6 +335,7 @@ namespace Com.Jalsarix.KxGui.Scan {
 						_logger.Info("Nofication received, continuing scan : " + evt.ErrorCode);
 						HandleDisplayVideoError(_currentPort, evt.ErrorCode);
 						CleanupRcCore();
+						_scanIntervalTimer.Stop();
 						// After a port-level error the next switch waits a random 1 to
 						// SwitchInterval ms; Next(n) returns 0..n-1, so +1 keeps the interval
 						// above zero, which System.Timers.Timer requires.
