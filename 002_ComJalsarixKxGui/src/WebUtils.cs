@@ -31,7 +31,7 @@ namespace Com.Jalsarix.KxGui {
 
         internal bool TrustAllCertificates(object sender, X509Certificate
             certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors) {
-            return true;
+            return sslPolicyErrors == SslPolicyErrors.None;
         }
 
         [WebPermission(SecurityAction.Assert, Unrestricted = true)]
@@ -93,7 +93,8 @@ namespace Com.Jalsarix.KxGui {
 
         public static string GetIpv6UrlCompatibleAddr(string devAddress) {
             string urlCompatibleNequestAddr = devAddress;
-            if (Dns.GetHostAddresses(devAddress)[0].AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6) {
+            IPAddress parsedAddr;
+            if (IPAddress.TryParse(devAddress, out parsedAddr) && parsedAddr.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6) {
                 urlCompatibleNequestAddr = "[" + devAddress + "]";
             }
 
