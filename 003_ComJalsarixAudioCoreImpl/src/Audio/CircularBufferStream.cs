@@ -61,6 +61,11 @@ namespace Com.Jalsarix.AudioCore.Impl.Audio
                 BufReset();
                 return 0;
             }
+            //if the buffer is empty, there is nothing to read
+            if (bufBytes == 0)
+            {
+                return 0;
+            }
             //if there is more data to read that we need, read up to the requested size
             if (availableToLast >= dataLength && availableToLast > 0)
             {
