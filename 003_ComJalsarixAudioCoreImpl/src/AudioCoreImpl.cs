@@ -40,9 +40,9 @@ namespace Com.Jalsarix.AudioCore.Impl {
         /// cache handlers, so no late event reaches a disposed core.
         /// </summary>
         public override void Dispose() {
+            // Disconnect closes rapHandler and stops the removal timer before the base teardown.
+            Disconnect();
             base.Dispose();
-            // rapHandler is only dropped here, not closed; Disconnect is the step that closes it
-            // and stops the removal timer.
             rapHandler = null;
             PlaybackDeviceStateChanged = null;
             CaptureDeviceStateChanged = null;
