@@ -106,7 +106,7 @@ namespace Com.Jalsarix.RcCore.Impl.Mouse
                         Point p = Cursor.Position;
                         foreach (MouseHandlerAbsolute handler in AssociatedMouseHandlers)
                         {
-                            Rectangle r = handler.renderer.RectangleToScreen(handler.renderer.Bounds);
+                            Rectangle r = handler.renderer.RectangleToScreen(handler.renderer.ClientRectangle);
                             // Only the first matching renderer gets the event; if none contains
                             // the cursor, nothing is sent.
                             if (r.Contains(p))
