@@ -2134,6 +2134,11 @@ namespace Com.Jalsarix.RcCore.Impl
 			}
 			catch (Exception)
 			{
+				if (rfbHandler != null) {
+					rfbHandler.Dispose();
+					rfbHandler = null;
+				}
+				renderer.Close();
 				connector.Disconnect();
 				throw;
 			}
