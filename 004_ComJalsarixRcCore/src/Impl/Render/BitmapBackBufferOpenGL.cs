@@ -127,7 +127,7 @@ internal class BitmapBackBufferOpenGL : BitmapBackBuffer {
 
     private void SetColorSpace(RendererColorSpace colorSpace) {
         this.DoCreateBuffers(colorSpace);
-
+        this.needCreateTexture = true;
     }
 
     /// <summary>
