@@ -101,7 +101,7 @@ internal class RemoteConsoleOsdOpenGL : RemoteConsoleOsd {
 
         gl.Begin(OpenGL.GL_QUADS);
 
-        if ((osdPosition == RcCoreConstants.OsdPosition.TOP_TEXT_WIDTH) || (osdPosition == RcCoreConstants.OsdPosition.BOTTOM_OBS)) {
+        if ((osdPosition == RcCoreConstants.OsdPosition.TOP_TEXT_WIDTH) || (osdPosition == RcCoreConstants.OsdPosition.TOP_FULL_WIDTH)) {
             // ny is window height over OSD height; coordinates beyond 1 fall to the clamped
             // border.
             float ny = (float)dim.Height / position.Height;
