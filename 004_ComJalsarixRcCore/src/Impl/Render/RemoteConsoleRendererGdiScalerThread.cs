@@ -31,6 +31,10 @@ namespace Com.Jalsarix.RcCore.Impl.Render {
         /// </summary>
         private bool scalerShouldRun;
         /// <summary>
+        /// Flag indicating scaling work is pending for the scaler thread
+        /// </summary>
+        private bool scalerPending;
+        /// <summary>
         /// Scaler thread condition variable lock
         /// </summary>
         private object scalerCond = new object();
@@ -137,6 +141,7 @@ namespace Com.Jalsarix.RcCore.Impl.Render {
             lock (scalerCond) {
                 // The pulse wakes the scaler so the full-screen rescale starts without waiting for
                 // new data.
+                scalerPending = true;
                 Monitor.Pulse(scalerCond);
             }
         }
@@ -182,8 +187,9 @@ namespace Com.Jalsarix.RcCore.Impl.Render {
             // rectangle means nothing is pending.
             scalingRectangle = (scalingRectangle.IsEmpty) ? changedRect : Rectangle.Union(scalingRectangle, changedRect);
             lock (scalerCond) {
-                // Monitor.Pulse wakes the scaler only if it is already waiting; a pulse sent while
-                // it is busy scaling is lost.
+                // Monitor.Pulse wakes the scaler only if it is already waiting; the pending flag
+                // makes it run another pass if it is busy scaling.
+                scalerPending = true;
                 Monitor.Pulse(scalerCond);
             }
         }
@@ -219,9 +225,11 @@ namespace Com.Jalsarix.RcCore.Impl.Render {
             // never start a second scaler.
             if (scalerThread == null) {
                 scalerShouldRun = true;
+                scalerPending = true;
                 // The first pass covers the whole screen, so the scaled copy starts out complete.
                 scalingRectangle = new Rectangle(x: 0, y: 0, width: resolution.Width, height: resolution.Height);
                 scalerThread = new Thread(new ThreadStart(ScalerThread));
+                scalerThread.IsBackground = true;
                 scalerThread.Start();
             }
         }
@@ -248,12 +256,15 @@ namespace Com.Jalsarix.RcCore.Impl.Render {
         private void ScalerThread() {
             while (true) {
                 lock (scalerCond) {
-                    // The thread waits for a pulse before each pass. The stop flag is checked
+                    // The thread waits until work is pending before each pass. The stop flag is checked
                     // under the same lock that StopScalerThread uses to set it.
-                    Monitor.Wait(scalerCond);
+                    while (scalerShouldRun && !scalerPending) {
+                        Monitor.Wait(scalerCond);
+                    }
                     if (!scalerShouldRun) {
                         break;
                     }
+                    scalerPending = false;
                 }
                 // Scaling runs outside scalerCond, so new changes can still be posted and pulsed
                 // while a pass is in progress.
