@@ -459,15 +459,18 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
         /// </summary>
         public const System.Runtime.InteropServices.CallingConvention Convention = System.Runtime.InteropServices.CallingConvention.Cdecl;
 
+        [UnmanagedFunctionPointer(Convention)]
         private delegate void LoggerDel(String s);
         private LoggerDel loggerDel;
 
         /// <summary>
         /// Native code passes a raw buffer pointer, which is bound to the IntPtr overload of Read.
         /// </summary>
+        [UnmanagedFunctionPointer(Convention)]
         private delegate int ReadDel(IntPtr array,int len);
         private ReadDel readDel;
 
+        [UnmanagedFunctionPointer(Convention)]
         private delegate void StallDel(IntPtr array, int off, int len);
         private StallDel stallDel;
 
