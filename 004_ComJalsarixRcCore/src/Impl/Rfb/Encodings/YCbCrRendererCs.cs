@@ -38,6 +38,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
         private bool clientPostprocessingEnabled;
         private int framebufferWidth;
         private int framebufferHeight;
+        private int updateStride;
 
         private readonly log4net.ILog logger;
         
@@ -479,7 +480,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
                         pY[currSrc] = cLut[(pY[currSrc] & 0xff)];
                         ++currSrc;
                     }
-                    currSrc += framebufferWidth - w;
+                    currSrc += updateStride - w;
                 }
             }
         }
@@ -497,6 +498,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
             int currSrcC = 0;
             int currSrcCr = 0;
             
+            updateStride = updateWidth;
             ApplyContrastEnhancement(w, h, pY, 8, skipTiles);
 
             int halfWidth = w / 2;
@@ -551,7 +553,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
 
                 for (int i = 0; i < halfWidth; ++i)
                 {
-                    tile = currTileRow + ((x + 2 * i) / 16);
+                    tile = currTileRow + ((2 * i) / 16);
                     if (skipTiles != null && skipTiles[tile] != 0) {
                         currSrcY += 16;
                         currFb += 16;
@@ -601,6 +603,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
             int currSrcC = 0;
             int currSrcCr = 0;
             
+            updateStride = updateWidth;
             ApplyContrastEnhancement(w, h, pY, 8, skipTiles);
 
             int halfWidth = w / 2;
@@ -670,6 +673,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
             int currSrcC = 0;
             int currSrcCr = 0;
             
+            updateStride = updateWidth;
             ApplyContrastEnhancement(w, h, pY, 8, skipTiles);
 
             for (int row = 0; row < h; ++row)
@@ -767,6 +771,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
             int currSrcY = 0;
             int currSrcC = 0;
             
+            updateStride = updateWidth;
             ApplyContrastEnhancement(w, h, pY, ySize, skipTiles);
 
             for (int j = 0; j < h / 2; ++j)
@@ -823,6 +828,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
             int currSrcY = 0;
             int currSrcC = 0;
             
+            updateStride = updateWidth;
             ApplyContrastEnhancement(w, h, pY, ySize, skipTiles);
 
             for (int j = 0; j < h; ++j)
@@ -872,6 +878,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
             int currSrcY = 0;
             int currSrcC = 0;
             
+            updateStride = updateWidth;
             ApplyContrastEnhancement(w, h, pY, ySize, skipTiles);
 
             for (int row = 0; row < h; ++row)
