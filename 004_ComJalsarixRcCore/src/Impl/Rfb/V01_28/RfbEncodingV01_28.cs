@@ -296,7 +296,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.V01_28
 			colorDepthsHw.Add(new ColorDepth(RcCoreConstants.ColorDepth.COLOR_4_BIT,
 			                                 allCompressions,
 			                                 4,
-			                                 5,
+			                                 4,
 			                                 5,
 			                                 RfbPixelFormat.rfbPixelFormat16Bit));
 
