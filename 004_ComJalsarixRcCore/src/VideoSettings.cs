@@ -215,7 +215,7 @@ namespace Com.Jalsarix.RcCore
                 {
                     base.Value = value;
                     if (settingCb != null)
-                        settingCb.Invoke (value);
+                        settingCb.Invoke (intValue);
                 }
             }
 
