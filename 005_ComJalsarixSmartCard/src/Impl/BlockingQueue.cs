@@ -58,8 +58,8 @@ namespace Com.Jalsarix.SmartCard.Impl {
                 queueCount = _queue.Count;
                 _queue.Enqueue(item);
             }
-            // Only the empty to non-empty change signals. Consumers loop and drain while items
-            // remain, so one Set is enough to restart them.
+            // Only the empty to non-empty change signals. A consumer that takes an item while
+            // more remain signals again, so one Set is enough to restart them.
             if (queueCount == 0) {
                 _event.Set();
             }
@@ -76,7 +76,11 @@ namespace Com.Jalsarix.SmartCard.Impl {
             do {
                 lock (_queueLock) {
                     if (_queue.Count != 0) {
-                        return _queue.Dequeue();
+                        T item = _queue.Dequeue();
+                        if (_queue.Count != 0) {
+                            _event.Set();
+                        }
+                        return item;
                     } else {
                         // Clear any leftover signal while holding the lock. The next Set then
                         // comes from an Enqueue made after this empty check.
