@@ -79,12 +79,12 @@ namespace Com.Jalsarix.SmartCard.Impl {
                 _ioRequest = new WinSCard.SCARD_IO_REQUEST();
                 // For any protocol other than T=0 or T=1, dwProtocol stays at its default.
                 if ("T=0".Equals(protocol)) {
-                    IoRequest.dwProtocol = WinSCard.SCARD_PROTOCOL_T0;
+                    _ioRequest.dwProtocol = WinSCard.SCARD_PROTOCOL_T0;
                 } else if ("T=1".Equals(protocol)) {
-                    IoRequest.dwProtocol = WinSCard.SCARD_PROTOCOL_T1;
+                    _ioRequest.dwProtocol = WinSCard.SCARD_PROTOCOL_T1;
                 }
                 // cbPciLength must hold the struct's own size for SCardTransmit.
-                IoRequest.cbPciLength = (uint)Marshal.SizeOf(IoRequest);
+                _ioRequest.cbPciLength = (uint)Marshal.SizeOf(_ioRequest);
             }
 
             public IntPtr HContext { get { return _hContext; } }
