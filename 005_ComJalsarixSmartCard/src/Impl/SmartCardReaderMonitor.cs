@@ -70,6 +70,8 @@ namespace Com.Jalsarix.SmartCard.Impl
 
 		private BackgroundWorker _backgroundWorker;
 
+		private bool _readersChanged;
+
 		internal SmartCardReaderMonitor(IntPtr hContext, ISmartCardReaderListener listener)
 		{
 			_hContext = hContext;
@@ -91,8 +93,10 @@ namespace Com.Jalsarix.SmartCard.Impl
 					}
 					else
 					{
-						// The worker is blocked in SCardGetStatusChange with the old reader list;
-						// cancelling wakes it so it rebuilds the list and includes the new reader.
+						// The worker may be blocked in SCardGetStatusChange with the old reader list;
+						// cancelling wakes it so it rebuilds the list and includes the new reader,
+						// and the mark makes it rebuild when it was busy with events instead.
+						_readersChanged = true;
 						WinSCard.SCardCancel(_hContext);
 					}
 				}
@@ -172,12 +176,43 @@ namespace Com.Jalsarix.SmartCard.Impl
 				}
 				else if (num == 2148532270u || num == 2148532247u)
 				{
+					for (int j = 0; j < readerstates.Length; j++)
+					{
+						WinSCard.SCARD_READERSTATE[] probe = new WinSCard.SCARD_READERSTATE[1];
+						probe[0] = readerstates[j];
+						probe[0].dwCurrentState = 0u;
+						if (num == 2148532270u || WinSCard.SCardGetStatusChange(_hContext, 0u, probe, 1u) == 2148532247u || (probe[0].dwEventState & 0xC) != 0)
+						{
+							lock (_monitoredReaders)
+							{
+								_monitoredReaders.Remove(readerstates[j].szReader);
+							}
+							NotifyListeners(new ReaderState(readerstates[j].szReader, WinSCard.SCStates.Unknown));
+						}
+					}
+					flag = true;
+				}
+				else
+				{
 					lock (_monitoredReaders)
 					{
-						_monitoredReaders.Remove(readerstates[0].szReader);
+						for (int j = 0; j < readerstates.Length; j++)
+						{
+							_monitoredReaders.Remove(readerstates[j].szReader);
+						}
 					}
-					NotifyListeners(new ReaderState(readerstates[0].szReader, WinSCard.SCStates.Unknown));
+					for (int j = 0; j < readerstates.Length; j++)
+					{
+						NotifyListeners(new ReaderState(readerstates[j].szReader, WinSCard.SCStates.Unknown));
+					}
 					flag = true;
+				}
+				lock (_monitoredReaders)
+				{
+					if (_readersChanged)
+					{
+						flag = true;
+					}
 				}
 				if (flag)
 				{
@@ -196,6 +231,7 @@ namespace Com.Jalsarix.SmartCard.Impl
 			{
 				WinSCard.SCARD_READERSTATE[] array = new WinSCard.SCARD_READERSTATE[_monitoredReaders.Count];
 				readerStates = new ReaderState[_monitoredReaders.Count];
+				_readersChanged = false;
 				int num = 0;
 				foreach (KeyValuePair<string, ReaderState> monitoredReader in _monitoredReaders)
 				{
@@ -263,6 +299,7 @@ namespace Com.Jalsarix.SmartCard.Impl
 			{
 				if (_monitoredReaders.Remove(cardReaderName))
 				{
+					_readersChanged = true;
 					WinSCard.SCardCancel(_hContext);
 				}
 			}
@@ -332,6 +369,7 @@ namespace Com.Jalsarix.SmartCard.Impl
 			lock (_monitoredReaders)
 			{
 				_monitoredReaders.Clear();
+				_readersChanged = true;
 				WinSCard.SCardCancel(_hContext);
 			}
 		}
