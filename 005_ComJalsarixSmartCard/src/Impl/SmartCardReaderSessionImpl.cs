@@ -274,6 +274,10 @@ namespace Com.Jalsarix.SmartCard.Impl
 					return;
 				}
 			}
+			if (bool.TrueString.Equals(obj) || Interlocked.CompareExchange(ref _handle, bool.TrueString, obj) != obj)
+			{
+				return;
+			}
 			_cardAccessManager.UnmountSmartCardReader((CardAccessManager.Handle)obj);
 			if (startTimer)
 			{
