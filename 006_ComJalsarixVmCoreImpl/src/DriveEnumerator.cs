@@ -179,9 +179,8 @@ namespace Com.Jalsarix.VmCore.Impl
                 try
                 {
                     // This takes the native path with checkPermission false rather than
-                    // EnumerateLspDrives, and it does not call LoadLibrary first, so the version
-                    // check is not enforced here.
-                    toReturn = EnumerateNativeDrives(false);
+                    // EnumerateLspDrives; the native library must pass the version check first.
+                    toReturn = LoadLibrary(logger) ? EnumerateNativeDrives(false) : new List<RedirectableObject>();
                 }
                 catch (Exception e)
                 {
