@@ -129,6 +129,19 @@ namespace Com.Jalsarix.VmCore.Impl.Lsp
 
 		protected override void Disconnected (Boolean disconnectedLocally, Exception e)
 		{
+			// Drives the peer left open are closed once the connection is gone.
+			foreach (RedirectedDriveNative openedDrive in this.openedDrives)
+			{
+				try
+				{
+					openedDrive.Close ();
+				}
+				catch
+				{
+				}
+			}
+			this.openedDrives.Clear ();
+
 			// Listeners are told only about disconnects that happen while the server is still
 			// meant to run.
 			if (shouldRun == true)
