@@ -45,10 +45,11 @@ namespace Com.Jalsarix.VmCore.Impl.Media {
 
         public override void Open(VmCoreConstants.FailBehavior failBehaviour, VmCoreImpl vmCoreImpl)
         {
-            // Reopening frees the previous handle first, so Open can be called repeatedly without
-            // leaking the native object.
+            // Reopening closes and frees the previous handle first, so Open can be called repeatedly
+            // without leaking the native object.
             if (redirectedNative != IntPtr.Zero)
             {
+                CloseNative(redirectedNative);
                 FreeNative(redirectedNative);
             }
 
