@@ -1129,7 +1129,7 @@ namespace Com.Jalsarix.VmCore.Impl.Media
         }
 
         /// <summary>
-        /// Writes src as two bytes per character (low byte, then 0) plus a 0,0 terminator, then
+        /// Writes src as two bytes per character (low byte, then high byte) plus a 0,0 terminator, then
         /// pads with 0xFF to a multiple of 26. Returns that padded length; the name is cut at
         /// MaxFilenameLength characters.
         /// </summary>
@@ -1138,8 +1138,8 @@ namespace Com.Jalsarix.VmCore.Impl.Media
             int i;
             for (i = 0; i < MaxFilenameLength && i < src.Length; i++)
             {
-                dest[2 * i] = src[i];
-                dest[2 * i + 1] = (char)0;
+                dest[2 * i] = (char)(src[i] & 0xFF);
+                dest[2 * i + 1] = (char)((src[i] >> 8) & 0xFF);
             }
             dest[2 * i] = dest[2 * i + 1] = (char)0x00;
             i = 2 * i + 2;
@@ -1287,6 +1287,7 @@ namespace Com.Jalsarix.VmCore.Impl.Media
                     // cluster rather than stale buffer contents.
                     if (readCluster != 0)
                     {
+                        vfat.currentCluster = -1;
                         Array.Clear(vfat.clusterBuffer, 0, vfat.clusterBuffer.Length);
                     }
 
