@@ -282,12 +282,9 @@ namespace Com.Jalsarix.KxGui.Dialogs
             };
 
             // Keeps the noise filter slider in step with settings pushed by the core. The value is
-            // assigned directly without checking it against Minimum and Maximum, and the handler
-            // stays subscribed after Dispose.
-            core.VideoSettingsUpdated += delegate(object o, VideoSettings s)
-            {
-                _noiseFilterSlider.Value = s.NoiseFilter.Value;
-            };
+            // assigned directly without checking it against Minimum and Maximum; Dispose
+            // unsubscribes the handler.
+            core.VideoSettingsUpdated += RcCoreNoiseFilterSettingsUpdated;
             // Updates requested here are stopped in Dispose, so every dialog instance must be
             // disposed.
             core.RequestVideoSettingsUpdates();
@@ -579,8 +576,14 @@ namespace Com.Jalsarix.KxGui.Dialogs
             // disposing is true, and before the base class releases the core reference.
             _core.CancelVideoSettings();
             _core.StopVideoSettingsUpdates();
+            _core.VideoSettingsUpdated -= RcCoreNoiseFilterSettingsUpdated;
 
             base.Dispose(disposing);
+        }
+
+        private void RcCoreNoiseFilterSettingsUpdated(object o, VideoSettings s)
+        {
+            _noiseFilterSlider.Value = s.NoiseFilter.Value;
         }
 
         /// <summary>
