@@ -332,6 +332,14 @@ namespace Jalsarix.Tests
                 ConsoleWindow.WaitUntil(() => w.OnUi(() => ConsoleWindow.Texts(dlg).Contains("State: On")));
                 w.Press(dlg, "Pulse");
                 w.Expect("RFB external device pulse");
+                // After a pulse neither action is checked: Apply keeps the device's action and sends the new interval.
+                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<TextBox>().First().Text = "3");
+                System.Threading.ManualResetEventSlim echoed = new System.Threading.ManualResetEventSlim();
+                w.frame.RcApiCore.TerminalBlockConfigChanged += (s, c) => { if (c.BlinkInterval == 3) echoed.Set(); };
+                w.Press(dlg, "Apply");
+                w.Expect(" interval 3");
+                // The dialog shows the device's answer before the Blink choice below.
+                Assert.True(echoed.Wait(10000));
                 w.OnUi(() => { ConsoleWindow.Descendants(dlg).OfType<RadioButton>().First(r => r.Text == "Blink").PerformClick(); return 0; });
                 w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<TextBox>().First().Text = "5");
                 w.Press(dlg, "OK");

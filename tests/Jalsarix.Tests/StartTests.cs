@@ -158,10 +158,12 @@ namespace Jalsarix.Tests
             Window("window: Server");
         }
 
-        [Fact]
-        public void StartWithoutArgumentsConnectsWithTheLoginDialogsValues()
+        [Theory]
+        [InlineData("127.0.0.1")]
+        [InlineData("localhost")]
+        public void StartWithoutArgumentsConnectsWithTheLoginDialogsValues(string host)
         {
-            Run(typeof(StartTests).Assembly.Location, "", null, "127.0.0.1|" + device.Port + "|admin|secret|P1");
+            Run(typeof(StartTests).Assembly.Location, "", null, host + "|" + device.Port + "|admin|secret|P1");
             Expect("RFB sent picture of port 1");
             Window("window: unknown");
             Assert.DoesNotContain(shown, l => l.Contains("login refused"));
