@@ -12,7 +12,7 @@ namespace Com.Jalsarix.KxGui {
         [SecurityPermission(SecurityAction.Assert, Infrastructure = true)]
         public WebUtils() {
             ServicePointManager.ServerCertificateValidationCallback =
-                TrustAllCertificates;
+                ValidateServerCertificate;
         }
 
         static WebUtils() {
@@ -29,7 +29,7 @@ namespace Com.Jalsarix.KxGui {
             return null;
         }
 
-        internal bool TrustAllCertificates(object sender, X509Certificate
+        internal bool ValidateServerCertificate(object sender, X509Certificate
             certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors) {
             return sslPolicyErrors == SslPolicyErrors.None;
         }
@@ -92,13 +92,13 @@ namespace Com.Jalsarix.KxGui {
         }
 
         public static string GetIpv6UrlCompatibleAddr(string devAddress) {
-            string urlCompatibleNequestAddr = devAddress;
+            string urlCompatibleRequestAddr = devAddress;
             IPAddress parsedAddr;
             if (IPAddress.TryParse(devAddress, out parsedAddr) && parsedAddr.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6) {
-                urlCompatibleNequestAddr = "[" + devAddress + "]";
+                urlCompatibleRequestAddr = "[" + devAddress + "]";
             }
 
-            return urlCompatibleNequestAddr;
+            return urlCompatibleRequestAddr;
         }
     }
 }
