@@ -883,7 +883,7 @@ namespace Com.Jalsarix.KxGui
 
         internal void ShowNotificationEvent(NotificationEvent e)
         {
-            if (e.ErrorCode == 285671426)
+            if (e.ErrorCode == ErrorCodes.PP_WARN_RFB_USB_PROFILE_NOT_PREFERRED)
             {
                 NotificationPopup.ShowNotificationEvent(this, e, _usbProfileList.Active.Name, _usbProfileList.Preferred.Name);
             }
@@ -893,15 +893,15 @@ namespace Com.Jalsarix.KxGui
             }
 
             // These codes end a power operation, whether it succeeded or failed, so the menu is
-            // unblocked. Only 302514177 is reported as finished; the others are reported as
-            // failed.
-            if (e.ErrorCode == 268959746
-                || e.ErrorCode == 268959747
-                || e.ErrorCode == 268959748
-                || e.ErrorCode == 302514177)// powerControlFinished
+            // unblocked. Only PP_INFO_RFB_POWER_COMPLETED is reported as finished; the others are
+            // reported as failed.
+            if (e.ErrorCode == ErrorCodes.PP_ERR_RFB_POWER_FAILED
+                || e.ErrorCode == ErrorCodes.PP_ERR_RFB_POWER_DENIED
+                || e.ErrorCode == ErrorCodes.PP_ERR_RFB_POWER_IN_PROGRESS
+                || e.ErrorCode == ErrorCodes.PP_INFO_RFB_POWER_COMPLETED)// powerControlFinished
             {
                 PowerOperationInProgress = false;
-                _statusBar.SetStatusMessage(e.ErrorCode == 302514177 ? KxGuiResources.PowerControlFinished : KxGuiResources.PowerControlFailed);
+                _statusBar.SetStatusMessage(e.ErrorCode == ErrorCodes.PP_INFO_RFB_POWER_COMPLETED ? KxGuiResources.PowerControlFinished : KxGuiResources.PowerControlFailed);
             }
         }
 

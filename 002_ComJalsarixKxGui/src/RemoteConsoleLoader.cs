@@ -703,7 +703,7 @@ namespace Com.Jalsarix.KxGui
                 // A notification with this error code marks a completed connection; it is handled
                 // as a fresh connect when no switch is pending and as the end of a switch
                 // otherwise.
-                if (evt.ErrorCode == 302120971)
+                if (evt.ErrorCode == ErrorCodes.PP_INFO_RFB_SWITCH_COMPLETED)
                 {
                     if (SwitchToPort == null)
                     {

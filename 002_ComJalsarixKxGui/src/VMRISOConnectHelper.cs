@@ -91,7 +91,7 @@ namespace Com.Jalsarix.KxGui {
             if (!_disposed) {
                 var errorCode = e.ErrorCode;
                 // disconnect caused by the device - for example VM access was disabled during active session
-                if (errorCode >= 302055433 && errorCode <= 302055436) {
+                if (errorCode >= ErrorCodes.PP_INFO_RFB_VM_DRIVE_1_DISCONNECTED && errorCode <= ErrorCodes.PP_INFO_RFB_VM_DRIVE_4_DISCONNECTED) {
                     Logger.Warn("Virtual Media Connection for: " + Redirectable.GetShortName() + " for index: " + _msIndex + " disconnected by the device");
                     CleanupDialogs();
                     MsgBox.Show(_parentControl, KxGuiResources.VMAbruptDisconnect_Message,

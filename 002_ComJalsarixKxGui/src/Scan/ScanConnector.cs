@@ -305,7 +305,7 @@ namespace Com.Jalsarix.KxGui.Scan {
 
 		private void SwitchSuccessNotification(object sender, NotificationEvent evt) {
 			if (sender == _rccore) {
-				if (evt.ErrorCode == 302120971) {
+				if (evt.ErrorCode == ErrorCodes.PP_INFO_RFB_SWITCH_COMPLETED) {
 					Dbg("RFB Switch completed, starting disconnect timer with timeout of " + _scanIntervalTimer.Interval);
 					HandleDisplayVideoStart(_currentPort, false);
 					_scanIntervalTimer.Start();
@@ -320,17 +320,17 @@ namespace Com.Jalsarix.KxGui.Scan {
 			if (sender == _rccore) {
 				Dbg("Notification received: " + evt);
 				switch (evt.ErrorCode) {
-					case 268435457:
-					case 268566529:
-					case 268566530:
-					case 268566531:
-					case 268566532:
-					case 268566533:
-					case 268566534:
-					case 268566540:
-					case 268566541:
-					case 268697601:
-					case 268697604:
+					case ErrorCodes.PP_ERR_RFB_NO_PERM:
+					case ErrorCodes.PP_ERR_RFB_EXCL_ACCESS:
+					case ErrorCodes.PP_ERR_RFB_KVM_PORT_DENIED:
+					case ErrorCodes.PP_ERR_RFB_TOO_MANY_CLIENTS:
+					case ErrorCodes.PP_ERR_RFB_PORT_CONNECT_FAILED:
+					case ErrorCodes.PP_ERR_RFB_ALL_LINKS_BUSY:
+					case ErrorCodes.PP_ERR_RFB_SWITCHING_VM_SHARE_DENIED:
+					case ErrorCodes.PP_ERR_RFB_SWITCH_AUDIO_SHARE_DENIED:
+					case ErrorCodes.PP_ERR_RFB_REMOTE_ACCESS_DENIED:
+					case ErrorCodes.PP_ERR_RFB_UNEXPECTED:
+					case ErrorCodes.PP_ERR_RFB_INTERNAL_ERROR:
 
 						_logger.Info("Nofication received, continuing scan : " + evt.ErrorCode);
 						HandleDisplayVideoError(_currentPort, evt.ErrorCode);
@@ -343,11 +343,11 @@ namespace Com.Jalsarix.KxGui.Scan {
 						break;
 
 
-					case 268435459:
-					case 268697602:
-					case 268697603:
-					case 268828673:
-					case 302383106:
+					case ErrorCodes.PP_ERR_RFB_AUTH_FAILED:
+					case ErrorCodes.PP_ERR_RFB_BAD_PROTO_VER:
+					case ErrorCodes.PP_ERR_RFB_PROTO_ERROR:
+					case ErrorCodes.PP_ERR_RFB_NO_SSL_CONN:
+					case ErrorCodes.PP_INFO_RFB_DISCONNECT_CONN:
 						_logger.Info("Nofication received, aborting scan : " + evt.ErrorCode);
 						AbortScan(evt);
 						break;

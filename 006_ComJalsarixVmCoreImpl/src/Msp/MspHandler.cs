@@ -209,7 +209,7 @@ namespace Com.Jalsarix.VmCore.Impl.Msp
                 {
                     // The quit is best effort; a broken socket must not stop base.Close from
                     // releasing resources.
-                    WriteQuitMsg( 838991875 );
+                    WriteQuitMsg( ErrorCodes.PP_INFO_MSP_QUIT_USER_CANCELLED );
                 }
                 catch ( Exception )
                 {

@@ -2234,7 +2234,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb
             NotificationEvent notification = ReadUserNotificationMsg();
             rcCoreImpl.HandleReceivedNotification(notification);
             // check for successful maintenance mode login
-            if (notification.ErrorCode == 302120971)
+            if (notification.ErrorCode == ErrorCodes.PP_INFO_RFB_SWITCH_COMPLETED)
             {
                 rcCoreImpl.HandleSwitchedToPort(portID);
             }

@@ -14,6 +14,7 @@ using System.Windows.Forms;
 using Com.Jalsarix.KxGui.Helpers;
 using Com.Jalsarix.KxGui.Dialogs;
 using Com.Jalsarix.KxGui.Helpers;
+using Com.Jalsarix.Core;
 using Com.Jalsarix.RcCore;
 
 namespace Com.Jalsarix.KxGui.Dialogs
@@ -160,10 +161,10 @@ namespace Com.Jalsarix.KxGui.Dialogs
         {
             switch(e.ErrorCode)
             {
-                case 268632065: // Screenshot Permission
+                case ErrorCodes.PP_ERR_RFB_VIDEO_RAW_FB_DENIED: // Screenshot Permission
                     this._errorMessage = KxGuiResources.Snapshot_Denied;
                     break;
-                case 268632066:
+                case ErrorCodes.PP_ERR_RFB_VIDEO_RAW_FB_FAILED:
                     this._errorMessage = KxGuiResources.Snapshot_Failed;
                     break;
                 default:
