@@ -125,13 +125,13 @@ namespace Com.Jalsarix.SmartCard.Impl
 			BackgroundWorker backgroundWorker = (BackgroundWorker)sender;
 			while (readerstates.Length != 0)
 			{
-				bool flag = false;
+				bool rebuildReaders = false;
 				// Timeout uint.MaxValue waits without limit, so only a change or SCardCancel
 				// returns control.
-				uint num = WinSCard.SCardGetStatusChange(_hContext, uint.MaxValue, readerstates, (uint)readerstates.Length);
-				Logger.Debug("SCardGetStatusChange : " + (WinSCard.SmartCardReturnValues)num);
-				Console.WriteLine("SCardGetStatusChange : " + (WinSCard.SmartCardReturnValues)num);
-				if (num == 0)
+				WinSCard.SmartCardReturnValues result = (WinSCard.SmartCardReturnValues)WinSCard.SCardGetStatusChange(_hContext, uint.MaxValue, readerstates, (uint)readerstates.Length);
+				Logger.Debug("SCardGetStatusChange : " + result);
+				Console.WriteLine("SCardGetStatusChange : " + result);
+				if (result == WinSCard.SmartCardReturnValues.SCARD_S_SUCCESS)
 				{
 					for (int i = 0; i < readerstates.Length; i++)
 					{
@@ -139,30 +139,30 @@ namespace Com.Jalsarix.SmartCard.Impl
 						Console.WriteLine("Card Reader " + readerstates[i].szReader + " state :  " + GetSCStates(readerstates[i].dwEventState));
 						// Bit 2 marks a changed reader; unchanged entries keep their current state
 						// untouched.
-						if ((readerstates[i].dwEventState & 2) == 0)
+						if ((readerstates[i].dwEventState & (uint)WinSCard.SCStates.Changed) == 0)
 						{
 							continue;
 						}
 						// Compares against the last known state so the same presence is reported
 						// only on its transition, e.g. 0x10 to 0x20 reports an insertion once.
-						if ((readerstates[i].dwEventState & 0x20) != 0 && (readerstates[i].dwCurrentState & 0x20) == 0)
+						if ((readerstates[i].dwEventState & (uint)WinSCard.SCStates.Present) != 0 && (readerstates[i].dwCurrentState & (uint)WinSCard.SCStates.Present) == 0)
 						{
 							NotifyListeners(new ReaderState(readerstates[i].szReader, WinSCard.SCStates.Present));
 						}
-						else if ((readerstates[i].dwEventState & 0x10) != 0 && (readerstates[i].dwCurrentState & 0x10) == 0)
+						else if ((readerstates[i].dwEventState & (uint)WinSCard.SCStates.Empty) != 0 && (readerstates[i].dwCurrentState & (uint)WinSCard.SCStates.Empty) == 0)
 						{
 							NotifyListeners(new ReaderState(readerstates[i].szReader, WinSCard.SCStates.Empty));
 						}
-						else if (((readerstates[i].dwEventState & 4) != 0 && (readerstates[i].dwCurrentState & 4) == 0) || ((readerstates[i].dwEventState & 8) != 0 && (readerstates[i].dwCurrentState & 8) == 0))
+						else if (((readerstates[i].dwEventState & (uint)WinSCard.SCStates.Unknown) != 0 && (readerstates[i].dwCurrentState & (uint)WinSCard.SCStates.Unknown) == 0) || ((readerstates[i].dwEventState & (uint)WinSCard.SCStates.Unavailable) != 0 && (readerstates[i].dwCurrentState & (uint)WinSCard.SCStates.Unavailable) == 0))
 						{
 							// A reader now unknown (4) or unavailable (8) is dropped from the set,
-							// and the flag forces the array to be rebuilt without it.
+							// and rebuildReaders forces the array to be rebuilt without it.
 							lock (_monitoredReaders)
 							{
 								_monitoredReaders.Remove(readerstates[i].szReader);
 							}
 							NotifyListeners(new ReaderState(readerstates[i].szReader, WinSCard.SCStates.Unknown));
-							flag = true;
+							rebuildReaders = true;
 						}
 						// Both copies must be updated: the ReaderState survives rebuilds, while
 						// the struct is what the next wait compares against.
@@ -170,18 +170,18 @@ namespace Com.Jalsarix.SmartCard.Impl
 						readerstates[i].dwCurrentState = readerstates[i].dwEventState;
 					}
 				}
-				else if (num == 2148532226u)
+				else if (result == WinSCard.SmartCardReturnValues.SCARD_E_CANCELLED)
 				{
-					flag = true;
+					rebuildReaders = true;
 				}
-				else if (num == 2148532270u || num == 2148532247u)
+				else if (result == WinSCard.SmartCardReturnValues.SCARD_E_NO_READERS_AVAILABLE || result == WinSCard.SmartCardReturnValues.SCARD_E_READER_UNAVAILABLE)
 				{
 					for (int j = 0; j < readerstates.Length; j++)
 					{
 						WinSCard.SCARD_READERSTATE[] probe = new WinSCard.SCARD_READERSTATE[1];
 						probe[0] = readerstates[j];
 						probe[0].dwCurrentState = 0u;
-						if (num == 2148532270u || WinSCard.SCardGetStatusChange(_hContext, 0u, probe, 1u) == 2148532247u || (probe[0].dwEventState & 0xC) != 0)
+						if (result == WinSCard.SmartCardReturnValues.SCARD_E_NO_READERS_AVAILABLE || WinSCard.SCardGetStatusChange(_hContext, 0u, probe, 1u) == (uint)WinSCard.SmartCardReturnValues.SCARD_E_READER_UNAVAILABLE || (probe[0].dwEventState & ((uint)WinSCard.SCStates.Unknown | (uint)WinSCard.SCStates.Unavailable)) != 0)
 						{
 							lock (_monitoredReaders)
 							{
@@ -190,7 +190,7 @@ namespace Com.Jalsarix.SmartCard.Impl
 							NotifyListeners(new ReaderState(readerstates[j].szReader, WinSCard.SCStates.Unknown));
 						}
 					}
-					flag = true;
+					rebuildReaders = true;
 				}
 				else
 				{
@@ -205,16 +205,16 @@ namespace Com.Jalsarix.SmartCard.Impl
 					{
 						NotifyListeners(new ReaderState(readerstates[j].szReader, WinSCard.SCStates.Unknown));
 					}
-					flag = true;
+					rebuildReaders = true;
 				}
 				lock (_monitoredReaders)
 				{
 					if (_readersChanged)
 					{
-						flag = true;
+						rebuildReaders = true;
 					}
 				}
-				if (flag)
+				if (rebuildReaders)
 				{
 					readerstates = GetReaderstates(out readerStates);
 				}
@@ -232,18 +232,18 @@ namespace Com.Jalsarix.SmartCard.Impl
 				WinSCard.SCARD_READERSTATE[] array = new WinSCard.SCARD_READERSTATE[_monitoredReaders.Count];
 				readerStates = new ReaderState[_monitoredReaders.Count];
 				_readersChanged = false;
-				int num = 0;
+				int index = 0;
 				foreach (KeyValuePair<string, ReaderState> monitoredReader in _monitoredReaders)
 				{
-					array[num] = default(WinSCard.SCARD_READERSTATE);
-					array[num].szReader = monitoredReader.Value.ReaderName;
-					array[num].pvUserData = IntPtr.Zero;
-					array[num].dwCurrentState = monitoredReader.Value.CurrentState;
-					array[num].dwEventState = 0u;
-					array[num].cbAtr = 0u;
-					array[num].rgbAtr = null;
-					readerStates[num] = monitoredReader.Value;
-					num++;
+					array[index] = default(WinSCard.SCARD_READERSTATE);
+					array[index].szReader = monitoredReader.Value.ReaderName;
+					array[index].pvUserData = IntPtr.Zero;
+					array[index].dwCurrentState = monitoredReader.Value.CurrentState;
+					array[index].dwEventState = 0u;
+					array[index].cbAtr = 0u;
+					array[index].rgbAtr = null;
+					readerStates[index] = monitoredReader.Value;
+					index++;
 				}
 				return array;
 			}
@@ -255,15 +255,15 @@ namespace Com.Jalsarix.SmartCard.Impl
 		/// </summary>
 		private void NotifyListeners(ReaderState state)
 		{
-			if (state.CurrentState == 32)
+			if (state.CurrentState == (uint)WinSCard.SCStates.Present)
 			{
 				_listener.CardInserted(state.ReaderName, _hContext);
 			}
-			else if (state.CurrentState == 16)
+			else if (state.CurrentState == (uint)WinSCard.SCStates.Empty)
 			{
 				_listener.CardRemoved(state.ReaderName);
 			}
-			else if (state.CurrentState == 4)
+			else if (state.CurrentState == (uint)WinSCard.SCStates.Unknown)
 			{
 				_listener.CardReaderRemoved(state.ReaderName);
 			}
