@@ -259,26 +259,26 @@ namespace Com.Jalsarix.SmartCard.Impl
 		private void Close(bool startTimer)
 		{
 			// Comparand is a fresh object, so this never swaps and only reads _handle.
-			object obj = Interlocked.CompareExchange(ref _handle, null, new object());
-			if (bool.TrueString.Equals(obj))
+			object currentHandle = Interlocked.CompareExchange(ref _handle, null, new object());
+			if (bool.TrueString.Equals(currentHandle))
 			{
 				return;
 			}
-			if (obj == null)
+			if (currentHandle == null)
 			{
 				// Closed before the mount finished: leaves "True" so Start sees a non-null value
 				// and unmounts itself.
-				obj = Interlocked.CompareExchange(ref _handle, bool.TrueString, null);
-				if (obj == null)
+				currentHandle = Interlocked.CompareExchange(ref _handle, bool.TrueString, null);
+				if (currentHandle == null)
 				{
 					return;
 				}
 			}
-			if (bool.TrueString.Equals(obj) || Interlocked.CompareExchange(ref _handle, bool.TrueString, obj) != obj)
+			if (bool.TrueString.Equals(currentHandle) || Interlocked.CompareExchange(ref _handle, bool.TrueString, currentHandle) != currentHandle)
 			{
 				return;
 			}
-			_cardAccessManager.UnmountSmartCardReader((CardAccessManager.Handle)obj);
+			_cardAccessManager.UnmountSmartCardReader((CardAccessManager.Handle)currentHandle);
 			if (startTimer)
 			{
 				StartCleanupTimer();
@@ -307,10 +307,10 @@ namespace Com.Jalsarix.SmartCard.Impl
 			{
 				_protoHandler.Init(networkConnector, LogManager.GetLogger(LOGGER_NAME));
 			}
-			catch (IOException ex2)
+			catch (IOException ex)
 			{
 				networkConnector.Disconnect();
-				throw ex2;
+				throw ex;
 			}
 			// Listeners are added before the protocol Connect so no early notification or
 			// disconnect is lost.
@@ -328,15 +328,15 @@ namespace Com.Jalsarix.SmartCard.Impl
 			{
 				_protoHandler.Connect(null, null, _ericKey, _rdmSessionId);
 			}
-			catch (IOException ex3)
+			catch (IOException ex)
 			{
 				networkConnector.Disconnect();
-				throw ex3;
+				throw ex;
 			}
-			catch (SmartCardException ex4)
+			catch (SmartCardException ex)
 			{
 				networkConnector.Disconnect();
-				throw ex4;
+				throw ex;
 			}
 			if (smartCardReaderListener != null)
 			{
@@ -387,10 +387,10 @@ namespace Com.Jalsarix.SmartCard.Impl
 		public void SimulateRemoveAndReinsert()
 		{
 			// Reads the handle without changing it; the type check skips the closed marker string.
-			object obj = Interlocked.CompareExchange(ref _handle, null, new object());
-			if (obj != null && obj.GetType().Equals(typeof(CardAccessManager.Handle)))
+			object currentHandle = Interlocked.CompareExchange(ref _handle, null, new object());
+			if (currentHandle != null && currentHandle.GetType().Equals(typeof(CardAccessManager.Handle)))
 			{
-				_cardAccessManager.SimulateRemoveAndReinsert((CardAccessManager.Handle)obj);
+				_cardAccessManager.SimulateRemoveAndReinsert((CardAccessManager.Handle)currentHandle);
 			}
 		}
 	}
