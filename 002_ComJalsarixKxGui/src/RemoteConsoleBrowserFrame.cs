@@ -84,7 +84,7 @@ namespace Com.Jalsarix.KxGui
 
             SuspendLayout();
             _webBrowser = CreateWebBrowser();
-            LayoutChilderen();
+            LayoutChildren();
             ResumeLayout();
             
             Load += RemoteConsoleBrowserFrame_Load;
@@ -291,7 +291,7 @@ namespace Com.Jalsarix.KxGui
         }
 
 
-        private void LayoutChilderen()
+        private void LayoutChildren()
         {
             var rootPanel = new TableLayoutPanel();
             rootPanel.SuspendLayout();

@@ -61,7 +61,7 @@ namespace Com.Jalsarix.KxGui
             _statusBar.Visible = ((ToolStripMenuItem)sender).Checked;
         }
 
-        private void LayoutChilderen(MenuStrip menuStrip, ToolStrip toolStrip, StatusBar statusBar, Control kvmControl)
+        private void LayoutChildren(MenuStrip menuStrip, ToolStrip toolStrip, StatusBar statusBar, Control kvmControl)
         {
             _containerPanel = new TableLayoutPanel();
             _containerPanel.SuspendLayout();

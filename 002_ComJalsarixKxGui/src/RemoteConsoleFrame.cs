@@ -411,7 +411,7 @@ namespace Com.Jalsarix.KxGui
             _toolStrip.Visible = _applicationPreferencesManager.AppPreferences.AlwaysShowToolbar;
             _statusBar.Visible = _applicationPreferencesManager.AppPreferences.AlwaysShowStatusBar;
 
-            LayoutChilderen(CreateMenuBar(), _toolStrip, _statusBar, _kvmControl);
+            LayoutChildren(CreateMenuBar(), _toolStrip, _statusBar, _kvmControl);
 
             // Clicking the video area gives keyboard input back to the remote target after a menu
             // took it away.
@@ -419,7 +419,7 @@ namespace Com.Jalsarix.KxGui
 
             LoadKeyboardMacroMenu();
             // The client size is taken from the container's preferred size, so it must follow
-            // LayoutChilderen and the macro menu load.
+            // LayoutChildren and the macro menu load.
             ClientSize = _containerPanel.PreferredSize;
 
             // An enforced hide is applied once here, before layout resumes; later changes arrive

@@ -196,6 +196,6 @@ namespace Com.Jalsarix.KxGui {
             return new AsynConnectDrive(ConnectDrive);
         }
 
-        internal delegate void ConnectClenaup(Exception exception);
+        internal delegate void ConnectCleanup(Exception exception);
     }
 }

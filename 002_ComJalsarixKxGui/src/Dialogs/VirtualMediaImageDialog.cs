@@ -418,7 +418,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
                                                                                 catch (Exception ex)
                                                                                 {
                                                                                     var m =
-                                                                                        new VMConnectHelper.ConnectClenaup(
+                                                                                        new VMConnectHelper.ConnectCleanup(
                                                                                             CleanupOnConnectError);
                                                                                     // Control.BeginInvoke queues the cleanup onto the UI
                                                                                     // thread. The progress dialog and message box must
@@ -459,7 +459,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
                                                     }
                                                     catch (Exception ex)
                                                     {
-                                                        var end = new VMConnectHelper.ConnectClenaup(CleanupOnConnectError);
+                                                        var end = new VMConnectHelper.ConnectCleanup(CleanupOnConnectError);
                                                         BeginInvoke(end, new object[] { ex });
                                                     }
                                                 }, null);

@@ -231,7 +231,7 @@ namespace Com.Jalsarix.KxGui.Dialogs
                 {
                     // Controls may only be touched on the UI thread, so the cleanup is marshalled
                     // there. It runs while the modal loop below is pumping messages.
-                    VMConnectHelper.ConnectClenaup del = new VMConnectHelper.ConnectClenaup(CleanupOnConnectError);
+                    VMConnectHelper.ConnectCleanup del = new VMConnectHelper.ConnectCleanup(CleanupOnConnectError);
                     BeginInvoke(del, new object[] {ex});
                 }
             }, null);

@@ -692,9 +692,9 @@ namespace Com.Jalsarix.KxGui.Helpers
         {
             readonly private SmartCardBean _parent;
 
-            public LastInNotifier(SmartCardBean parnet)
+            public LastInNotifier(SmartCardBean parent)
             {
-                _parent = parnet;
+                _parent = parent;
             }
 
             public void PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs evt)

@@ -96,7 +96,7 @@ namespace Com.Jalsarix.KxGui.Helpers
                     _parent.Invoke((MethodInvoker) ( () =>
                     {
                         DisposeProgressDialog();
-                        DetactListeners();
+                        DetachListeners();
                         this._audioBean.errorMessage(_parent, ex is AudioException ? ex.Message : "Unexpected Error happened during Audio connection.");
                     }));
                     return;
@@ -125,7 +125,7 @@ namespace Com.Jalsarix.KxGui.Helpers
             }
         }
 
-        private void DetactListeners()
+        private void DetachListeners()
         {
             _audiocore.Connected -= AudioConnected;
             _audiocore.ReceivedNotification -= AudioReceivedNotification;
@@ -134,7 +134,7 @@ namespace Com.Jalsarix.KxGui.Helpers
         private void AudioReceivedNotification(object sender, NotificationEvent evt)
         {
             DisposeProgressDialog();
-            DetactListeners();
+            DetachListeners();
             // The unplugged code gets its own warning and does not disconnect.
             if (evt.ErrorCode == ERROR_UNIT_NOT_PLUGGED)
             {
@@ -154,7 +154,7 @@ namespace Com.Jalsarix.KxGui.Helpers
         {
             ApplyBufferSizes();
             DisposeProgressDialog();
-            DetactListeners();
+            DetachListeners();
         }
 
         private void ApplyBufferSizes()
