@@ -38,7 +38,6 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
         private bool clientPostprocessingEnabled;
         private int framebufferWidth;
         private int framebufferHeight;
-        private int updateStride;
 
         private readonly log4net.ILog logger;
         
@@ -403,7 +402,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
             }
         }
         
-        private void ApplyContrastEnhancement(int w, int h, byte[] pY, int ySize, byte[] skipTiles) {
+        private void ApplyContrastEnhancement(int w, int h, int updateWidth, byte[] pY, int ySize, byte[] skipTiles) {
             byte[] cLut;
             switch (ySize) {
             case 8:
@@ -480,7 +479,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
                         pY[currSrc] = cLut[(pY[currSrc] & 0xff)];
                         ++currSrc;
                     }
-                    currSrc += updateStride - w;
+                    currSrc += updateWidth - w;
                 }
             }
         }
@@ -498,8 +497,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
             int currSrcC = 0;
             int currSrcCr = 0;
             
-            updateStride = updateWidth;
-            ApplyContrastEnhancement(w, h, pY, 8, skipTiles);
+            ApplyContrastEnhancement(w, h, updateWidth, pY, 8, skipTiles);
 
             int halfWidth = w / 2;
 
@@ -603,8 +601,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
             int currSrcC = 0;
             int currSrcCr = 0;
             
-            updateStride = updateWidth;
-            ApplyContrastEnhancement(w, h, pY, 8, skipTiles);
+            ApplyContrastEnhancement(w, h, updateWidth, pY, 8, skipTiles);
 
             int halfWidth = w / 2;
 
@@ -673,8 +670,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
             int currSrcC = 0;
             int currSrcCr = 0;
             
-            updateStride = updateWidth;
-            ApplyContrastEnhancement(w, h, pY, 8, skipTiles);
+            ApplyContrastEnhancement(w, h, updateWidth, pY, 8, skipTiles);
 
             for (int row = 0; row < h; ++row)
             {
@@ -771,8 +767,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
             int currSrcY = 0;
             int currSrcC = 0;
             
-            updateStride = updateWidth;
-            ApplyContrastEnhancement(w, h, pY, ySize, skipTiles);
+            ApplyContrastEnhancement(w, h, updateWidth, pY, ySize, skipTiles);
 
             for (int j = 0; j < h / 2; ++j)
             {
@@ -828,8 +823,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
             int currSrcY = 0;
             int currSrcC = 0;
             
-            updateStride = updateWidth;
-            ApplyContrastEnhancement(w, h, pY, ySize, skipTiles);
+            ApplyContrastEnhancement(w, h, updateWidth, pY, ySize, skipTiles);
 
             for (int j = 0; j < h; ++j)
             {
@@ -878,8 +872,7 @@ namespace Com.Jalsarix.RcCore.Impl.Rfb.Encodings
             int currSrcY = 0;
             int currSrcC = 0;
             
-            updateStride = updateWidth;
-            ApplyContrastEnhancement(w, h, pY, ySize, skipTiles);
+            ApplyContrastEnhancement(w, h, updateWidth, pY, ySize, skipTiles);
 
             for (int row = 0; row < h; ++row)
             {
