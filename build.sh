@@ -22,8 +22,10 @@ cd bin
 set +e
 # The GUI's preference files go to a fresh folder for each run.
 JALSARIX_HOME=$(mktemp -d) MONO_WINFORMS_XIM_STYLE=disabled MONO_IOMAP=all xvfb-run -a -s "-screen 0 1280x1024x24" \
-    mono "$xunit" Jalsarix.Tests.exe -noappdomain -parallel none -xml test-results.xml "$@"
-rc=$?
+    mono "$xunit" Jalsarix.Tests.exe -noappdomain -parallel none -xml test-results.xml "$@" 2>&1 | tee test-output.log
+rc=${PIPESTATUS[0]}
+# The failures again at the end, where a shortened log still shows them.
+grep -A 20 '\[FAIL\]' test-output.log || true
 set -e
 summary=$(grep -o '<assembly [^>]*>' test-results.xml 2>/dev/null | head -1 || true)
 passed=$(echo "$summary" | sed -n 's/.* passed="\([0-9]*\)".*/\1/p')

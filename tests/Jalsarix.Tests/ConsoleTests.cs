@@ -466,6 +466,7 @@ namespace Jalsarix.Tests
                     w.Expect("CRP response APDU 1: 00 a4 04 00 07 a0 00 00 02 47 10 01 90 00");
                     w.Press(dlg, "Remove/Reinsert Card");
                     w.Expect("CRP card removed");
+                    w.Expect("CRP response APDU 2: ");
                     Assert.Equal("Jalsarix Virtual Reader 0", new DevicePreferencesManager("127.0.0.1").DevicePreferences.SmartCardReaderName);
                     // Unmounted before the window closes: under Mono a session ending after its
                     // window is gone reports to a dead control and the process dies.
