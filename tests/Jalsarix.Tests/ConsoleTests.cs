@@ -330,13 +330,19 @@ namespace Jalsarix.Tests
                 w.Press(dlg, "Turn on");
                 w.Expect("RFB external device action 1 interval 1");
                 ConsoleWindow.WaitUntil(() => w.OnUi(() => ConsoleWindow.Texts(dlg).Contains("State: On")));
-                w.Press(dlg, "Pulse");
-                w.Expect("RFB external device pulse");
-                // After a pulse neither action is checked: Apply keeps the device's action and sends the new interval.
-                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<TextBox>().First().Text = "3");
-                System.Threading.ManualResetEventSlim echoed = new System.Threading.ManualResetEventSlim();
+                ManualResetEventSlim echoed = new ManualResetEventSlim();
                 w.frame.RcApiCore.TerminalBlockConfigChanged += (s, c) => { if (c.BlinkInterval == 3) echoed.Set(); };
-                w.Press(dlg, "Apply");
+                // After a pulse neither action is checked: Apply keeps the device's action and sends the new interval.
+                // All in one UI call, so the device's answer to the pulse does not refill the dialog in between.
+                w.OnUi(() =>
+                {
+                    Button[] buttons = ConsoleWindow.Descendants(dlg).OfType<Button>().ToArray();
+                    buttons.First(b => b.Text.Replace("&", "") == "Pulse").PerformClick();
+                    ConsoleWindow.Descendants(dlg).OfType<TextBox>().First().Text = "3";
+                    buttons.First(b => b.Text.Replace("&", "") == "Apply").PerformClick();
+                    return 0;
+                });
+                w.Expect("RFB external device pulse");
                 w.Expect(" interval 3");
                 // The dialog shows the device's answer before the Blink choice below.
                 Assert.True(echoed.Wait(10000));
