@@ -213,8 +213,14 @@ namespace Jalsarix.Tests
         /// <summary>Clicks the button of the form with this text.</summary>
         public void Press(Form form, string text)
         {
-            Button b = OnUi(() => Descendants(form).OfType<Button>().First(x => x.Text.Replace("&", "") == text));
+            Button b = OnUi(() => ButtonOf(form, text));
             frame.BeginInvoke(new MethodInvoker(b.PerformClick));
+        }
+
+        /// <summary>The button of the form with this text, its mnemonic left out; call it on the form's thread.</summary>
+        public static Button ButtonOf(Form form, string text)
+        {
+            return Descendants(form).OfType<Button>().First(x => x.Text.Replace("&", "") == text);
         }
 
         /// <summary>Mono's file dialog: types the file name and presses the button.</summary>
@@ -336,10 +342,9 @@ namespace Jalsarix.Tests
                 // All in one UI call, so the device's answer to the pulse does not refill the dialog in between.
                 w.OnUi(() =>
                 {
-                    Button[] buttons = ConsoleWindow.Descendants(dlg).OfType<Button>().ToArray();
-                    buttons.First(b => b.Text.Replace("&", "") == "Pulse").PerformClick();
+                    ConsoleWindow.ButtonOf(dlg, "Pulse").PerformClick();
                     ConsoleWindow.Descendants(dlg).OfType<TextBox>().First().Text = "3";
-                    buttons.First(b => b.Text.Replace("&", "") == "Apply").PerformClick();
+                    ConsoleWindow.ButtonOf(dlg, "Apply").PerformClick();
                     return 0;
                 });
                 w.Expect("RFB external device pulse");
