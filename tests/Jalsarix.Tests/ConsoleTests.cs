@@ -1003,8 +1003,14 @@ namespace Jalsarix.Tests
                 w.Ready();
                 w.Expect("ICT encoding 129");
                 ShowsThePicture(w);
+                // The device reports automatic encoding, supported and in use: the dialog opens with it checked.
+                Com.Jalsarix.RcCore.Impl.RcCoreImpl core = (Com.Jalsarix.RcCore.Impl.RcCoreImpl)w.frame.RcApiCore;
+                core.HandleEncodingAutoSupportedChanged(true);
+                core.HandleEncodingAutoChanged(true);
+                ConsoleWindow.WaitUntil(() => core.IsEncodingAutoSupported() && core.IsEncodingAuto());
                 w.Click("Properties...");
                 ConnectionPropertiesDialogICT dlg = w.Dialog<ConnectionPropertiesDialogICT>();
+                Assert.True(w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<CheckBox>().Single(c => c.Text == "Automatic").Checked));
                 w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<CheckBox>().Where(c => c.Text == "Automatic").Select(c => c.Checked = false).ToList());
                 TrackBar speed = w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<TrackBar>().First());
                 Func<int, string> level = position => w.OnUi(() =>

@@ -163,14 +163,12 @@ namespace Com.Jalsarix.KxGui.Dialogs
                 Dock = DockStyle.Fill,
                 Margin = new Padding(24, 5, 0, 5)
             };
-            _autoCheck.CheckedChanged += (object sender, EventArgs e) => { CheckAuto(); };
             _autoCheck.CheckedChanged += ValueChanged;
 
-            // Assigning Checked here fires CheckAuto before _connSpeedSlider exists. This is safe
-            // only because the setter raises CheckedChanged just when the value changes from false
-            // to true. If the initial state becomes true while the sliders are still null, this
-            // line throws.
+            // Checked is assigned before CheckAuto is subscribed, because the sliders it enables do
+            // not exist yet; the constructor calls CheckAuto once they do.
             _autoCheck.Checked = core.IsEncodingAutoSupported() && core.IsEncodingAuto();
+            _autoCheck.CheckedChanged += (object sender, EventArgs e) => { CheckAuto(); };
 
             _connSpeedSlider = new TrackBar
             {
