@@ -110,7 +110,7 @@ namespace Jalsarix.Tests
         }
 
         [Fact]
-        public void AudioSlotPrefersFewestOptionsAndAvoidsBusySlot()
+        public void AudioAndSmartCardSlotsPreferFewestOptionsAndAvoidBusySlot()
         {
             List<VMFeatures> slots = new List<VMFeatures>
             {
@@ -125,6 +125,9 @@ namespace Jalsarix.Tests
             Assert.Equal(1, helper.GetAudioIndex(true, false, false, 2, -1, -1));
             Assert.Equal(2, helper.GetAudioIndex(false, true, false, 0, 3, -1));
             Assert.False(new AudioIndexHelper(null).IsAudioAvailable());
+            // A single slot is used even when busy.
+            Assert.Equal(3, new AudioIndexHelper(new List<VMFeatures> { new VMFeatures(3, (int)Config.RemovableAndAudio) }).GetAudioIndex(true, false, false, 3, -1, -1));
+            Assert.Equal(1, new SmartCardIndexHelper(new List<VMFeatures> { new VMFeatures(1, (int)Config.SmartCardAndAudio) }).GetSmartCardIndex(true, false, false, 1, -1, -1));
         }
     }
 }

@@ -46,25 +46,24 @@ namespace Com.Jalsarix.KxGui.Helpers
             // Important: Make sure with local storage index from card reader for audo index. 
             List<VMFeatures> vmFeatures = _vmFeatures;
             // After the sort, the first feature gives the preferred audio slot and the second is
-            // the fallback; an empty list throws here.
+            // the fallback, or the first again when it is the only one; an empty list throws here.
             vmFeatures.Sort(VMFeatures.Comparison);
             int audioIndex = vmFeatures[0].GetIndex();
+            int fallbackIndex = vmFeatures.Count > 1 ? vmFeatures[1].GetIndex() : audioIndex;
             
             // Only the first connected device in the order local storage, CD/ISO, smart card is
             // checked; a clash with a later one is not seen.
             if (isLocalMSConnected)
             {
-                // A clash with the first slot needs a second feature; with only one, indexing it
-                // throws ArgumentOutOfRangeException.
-                return localMSIndex == audioIndex ? vmFeatures[1].GetIndex() : audioIndex;
+                return localMSIndex == audioIndex ? fallbackIndex : audioIndex;
             }
             else if (isCdIsoMSConnected)
             {
-                return cdIsoIndex == audioIndex ? vmFeatures[1].GetIndex() : audioIndex;
+                return cdIsoIndex == audioIndex ? fallbackIndex : audioIndex;
             }
             else if (isSmartCardConnected)
             {
-                return smartCardIndex == audioIndex ? vmFeatures[1].GetIndex() : audioIndex;
+                return smartCardIndex == audioIndex ? fallbackIndex : audioIndex;
             }
             return audioIndex;
         }

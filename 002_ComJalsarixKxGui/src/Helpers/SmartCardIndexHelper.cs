@@ -33,9 +33,11 @@ namespace Com.Jalsarix.KxGui.Helpers
         {
             var vmDevicesList = _vmFeatures;
             // This sorts the list passed to the constructor in place, because no copy is made. At
-            // least one entry is required, and two when the first slot is taken.
+            // least one entry is required; when the first slot is taken, the second is used, or the
+            // first again when it is the only one.
             vmDevicesList.Sort(VMFeatures.Comparison);
            var smCardIndex = vmDevicesList[0].GetIndex();
+            var fallbackIndex = vmDevicesList.Count > 1 ? vmDevicesList[1].GetIndex() : smCardIndex;
 
             // Only the first connected device type is checked, in the order local MS, CD/ISO,
             // audio. For example, if local MS is on slot 1 and the lowest sorted slot is 1, the
@@ -44,7 +46,7 @@ namespace Com.Jalsarix.KxGui.Helpers
             {
                 if (localMSIndex == smCardIndex)
                 {
-                    return vmDevicesList[1].GetIndex();
+                    return fallbackIndex;
                 }
                 return smCardIndex;
             }
@@ -53,7 +55,7 @@ namespace Com.Jalsarix.KxGui.Helpers
             {
                 if (cdIsoIndex == smCardIndex)
                 {
-                    return vmDevicesList[1].GetIndex();
+                    return fallbackIndex;
                 }
                 return smCardIndex;
             }
@@ -62,7 +64,7 @@ namespace Com.Jalsarix.KxGui.Helpers
             {
                 if (audioIndex == smCardIndex)
                 {
-                    return vmDevicesList[1].GetIndex();
+                    return fallbackIndex;
                 }
                 return smCardIndex;
             }
