@@ -439,10 +439,8 @@ namespace Com.Jalsarix.KxGui
             /// <param name="factor"></param>
             public void Zoom(int factor)
             {
-                // The factor is squared and divided by 100, so 100 stays 100 but a scale of 125
-                // becomes 156 and 150 becomes 225; integer division truncates. Values outside
-                // 50..1600 are clamped by the browser, not here.
-                object zoom = factor * factor / 100;
+                // Values outside 50..1600 are clamped by the browser, not here.
+                object zoom = factor;
                 object zero = 0;
                 try
                 {
