@@ -64,7 +64,10 @@ namespace Com.Jalsarix.KxGui {
             if (!_disposed) {
                 NotificationEvent evt = mount.NotificationEvent;
                 if (evt.IsError()) {
-                    _dialog.DisposeProgressDialog();
+                    // No dialog is left after a successful mount, when an unmount is refused.
+                    if (_dialog != null) {
+                        _dialog.DisposeProgressDialog();
+                    }
                     NotificationPopup.ShowNotificationEvent(_parentControl, evt, _kvmPort.PortName);
                 } else if (evt.IsInfo()) {
                     //OnSuccess

@@ -501,13 +501,22 @@ namespace Jalsarix.Tests
         }
 
         [Fact]
-        public void RefusedRemoteIsoMountShowsTheDeviceError()
+        public void RefusedRemoteIsoMountAndUnmountShowTheDeviceError()
         {
             using (ConsoleWindow w = new ConsoleWindow(null, null, true))
             {
                 w.Ready();
-                RequestRemoteIso(w, "wrong");
+                Form dlg = RequestRemoteIso(w, "wrong");
                 w.Expect("RFB remote ISO mount slot 1: /images/tools.iso on isoserver as admin, denied");
+                w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("The virtual media connection to Server One was denied.")), "OK");
+                // Mounted with the right password, then the device refuses the unmount, when no connect dialog is left.
+                w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<TextBox>().Last(t => t.Enabled).Text = w.device.Settings.Password);
+                w.Press(dlg, "OK");
+                w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("The virtual media was connected.")), "OK");
+                w.device.Settings.Password = "changed";
+                w.Click("Disconnect tools.iso");
+                w.Press(w.Dialog(f => f != dlg && ConsoleWindow.Texts(f).Contains("?")), "Yes");
+                w.Expect("RFB remote ISO unmount slot 1: /images/tools.iso on isoserver as admin, denied");
                 w.Dialog(f => ConsoleWindow.Texts(f).Contains("The virtual media connection to Server One was denied."));
             }
         }
