@@ -402,10 +402,10 @@ namespace Com.Jalsarix.KxGui
 
         private void VMConnectHelperVMConnected(RedirectableObject redirectableObject)
         {
-            // A read-only floppy drive type is reported through the CD/ISO item and button. Every
-            // other drive type updates the drive item. Disconnect must mirror this split, keyed on
-            // VMType instead.
-            if (!redirectableObject.GetDriveType().Equals(VmCoreConstants.DriveType.CDROM))
+            // The medium of the CD/ISO helper is reported through the CD/ISO item and button. Every
+            // other medium, a CD-ROM drive connected through the drive item too, updates the drive
+            // item. This mirrors the disconnect, which is keyed on VMType.
+            if (_vmCDISOConnectHelper == null || _vmCDISOConnectHelper.Redirectable != redirectableObject)
             {
                 _connectDriveMenuItem.Text = string.Format(KxGuiResources.Menu_DisconnectDrive, redirectableObject.GetShortName());
                 _connectDriveButton.ToolTipText = _connectDriveMenuItem.Text;

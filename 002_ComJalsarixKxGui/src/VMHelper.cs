@@ -77,6 +77,7 @@ namespace Com.Jalsarix.KxGui {
                 switch (drive.GetDriveType()) {
                     case VmCoreConstants.DriveType.FLOPPY:
                     case VmCoreConstants.DriveType.HARD_DISK_PARTITION:
+                    case VmCoreConstants.DriveType.REMOVABLE:
                     case VmCoreConstants.DriveType.CDROM:
                     case VmCoreConstants.DriveType.DRIVETYPE_NETWORK:
                         ret.Add(new DriveInfo(drive));

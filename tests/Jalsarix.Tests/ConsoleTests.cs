@@ -529,13 +529,18 @@ namespace Jalsarix.Tests
             byte[] disk = new byte[64 * 512];
             System.Text.Encoding.ASCII.GetBytes("DISKDATA").CopyTo(disk, 0);
             System.IO.File.WriteAllBytes(System.IO.Path.Combine(drives, "disk.hdd"), disk);
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(drives, "stick.img"), disk);
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(drives, "cd.iso"), new byte[20 * 2048]);
             Environment.SetEnvironmentVariable("JALSARIX_DRIVES_DIR", drives);
             using (ConsoleWindow w = new ConsoleWindow(null, null, true))
             {
                 w.Ready();
                 w.Click("Connect Drive...");
                 Form dlg = w.Dialog<VirtualMediaLocalDialog>();
-                Assert.Equal("disk.hdd (Hard Disk Partition)", w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<ComboBox>().Single().Text));
+                ComboBox drive = w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<ComboBox>().Single());
+                Assert.Equal(new[] { "cd.iso (CD-ROM)", "disk.hdd (Hard Disk Partition)", "stick.img (Removable)" },
+                    w.OnUi(() => drive.Items.Cast<object>().Select(d => d.ToString()).OrderBy(d => d).ToArray()));
+                w.OnUi(() => drive.SelectedIndex = drive.Items.Cast<object>().ToList().FindIndex(d => d.ToString().StartsWith("disk.hdd")));
                 w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<CheckBox>().Single().Checked = true);
                 w.Press(dlg, "OK");
                 w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("Do you want to continue?")), "Yes");
@@ -546,6 +551,19 @@ namespace Jalsarix.Tests
                 w.Click("Disconnect disk.hdd");
                 w.Press(w.Dialog(f => f != dlg && ConsoleWindow.Texts(f).Contains("?")), "Yes");
                 w.Expect("MSP quit");
+                w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("The drive was disconnected.")), "OK");
+                // A CD-ROM drive connected through the drive item is shown on that item, which its disconnect resets.
+                w.Click("Connect Drive...");
+                dlg = w.Dialog<VirtualMediaLocalDialog>();
+                drive = w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<ComboBox>().Single());
+                w.OnUi(() => drive.SelectedIndex = drive.Items.Cast<object>().ToList().FindIndex(d => d.ToString().StartsWith("cd.iso")));
+                w.Press(dlg, "OK");
+                w.Expect("MSP write sector 0: refused");
+                w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("The virtual media was connected.")), "OK");
+                w.Click("Disconnect cd.iso");
+                Assert.NotNull(w.Menu("Connect CD-ROM/ISO Image..."));
+                w.Press(w.Dialog(f => f != dlg && ConsoleWindow.Texts(f).Contains("?")), "Yes");
+                ConsoleWindow.WaitUntil(() => w.device.Lines().Count(l => l.Contains("MSP quit")) == 2);
             }
             System.IO.Directory.Delete(drives, true);
         }
