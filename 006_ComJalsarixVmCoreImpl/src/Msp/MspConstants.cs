@@ -6,10 +6,10 @@ namespace Com.Jalsarix.VmCore.Impl.Msp
     internal class MspConstants
     {
         /// <summary>
-        /// Matched against the start of the device's version line; the xx.xx in the format string
-        /// holds major and minor.
+        /// The init string is the hello the client sends, not part of the version line; the xx.xx
+        /// in the format string holds major and minor.
         /// </summary>
-        public const string mspProtocolInitString     = "e-RIC MSP P"; // beginning of version message
+        public const string mspProtocolInitString     = "e-RIC MSP P"; // the hello the client sends
         public const string mspProtocolVersionFormat  = "e-RIC MSP xx.xx\n";
 
         public const string mspAuthChallengePrefix    = "MSP CHAL=";

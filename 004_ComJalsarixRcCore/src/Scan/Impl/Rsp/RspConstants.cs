@@ -7,8 +7,9 @@ namespace Com.Jalsarix.RcCore.Scan.Impl.Rsp
         // Version and protocol
         public const String RspProtocolCharset = "ISO-8859-1";
         /// <summary>
-        /// The init string is the leading part of the version line. The xx.xx in the format holds
-        /// the version digits, and the line ends with a newline.
+        /// The init string is the hello the client sends (RspHelloMessage); it is not part of the
+        /// version line. The xx.xx in the format holds the version digits, and the line ends with a
+        /// newline.
         /// </summary>
         public const String RspProtocolInitString = "e-RIC RSP P";
         public const String RspProtocolVersionFormat = "e-RIC RSP xx.xx\n";
