@@ -489,6 +489,8 @@ namespace Jalsarix.Tests
                 using (ConsoleWindow w = new ConsoleWindow(new DeviceSettings { Licensed = { "smartcard" } }, null, true))
                 {
                     w.Expect("CRP mount reader");
+                    // The card's first answer is awaited, so the unmount does not race the session.
+                    w.Expect("CRP response APDU 1: ");
                     w.Click("Smart Card Reader...");
                     w.Press(w.Dialog<SmartCardReaderDialog>(), "Unmount");
                     w.Expect("CRP quit");
