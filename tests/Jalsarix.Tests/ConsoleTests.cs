@@ -542,7 +542,7 @@ namespace Jalsarix.Tests
                 ComboBox drive = w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<ComboBox>().Single());
                 Assert.Equal(new[] { "cd.iso (CD-ROM)", "disk.hdd (Hard Disk Partition)", "stick.img (Removable)" },
                     w.OnUi(() => drive.Items.Cast<object>().Select(d => d.ToString()).OrderBy(d => d).ToArray()));
-                w.OnUi(() => drive.SelectedIndex = drive.Items.Cast<object>().ToList().FindIndex(d => d.ToString().StartsWith("disk.hdd")));
+                w.OnUi(() => drive.SelectedIndex = drive.FindString("disk.hdd"));
                 w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<CheckBox>().Single().Checked = true);
                 w.Press(dlg, "OK");
                 w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("Do you want to continue?")), "Yes");
@@ -558,7 +558,7 @@ namespace Jalsarix.Tests
                 w.Click("Connect Drive...");
                 dlg = w.Dialog<VirtualMediaLocalDialog>();
                 drive = w.OnUi(() => ConsoleWindow.Descendants(dlg).OfType<ComboBox>().Single());
-                w.OnUi(() => drive.SelectedIndex = drive.Items.Cast<object>().ToList().FindIndex(d => d.ToString().StartsWith("cd.iso")));
+                w.OnUi(() => drive.SelectedIndex = drive.FindString("cd.iso"));
                 w.Press(dlg, "OK");
                 w.Expect("MSP write sector 0: refused");
                 w.Press(w.Dialog(f => ConsoleWindow.Texts(f).Contains("The virtual media was connected.")), "OK");
